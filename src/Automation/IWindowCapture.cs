@@ -1,0 +1,11 @@
+using System;
+using System.Drawing;
+namespace Automation;
+/// <summary>
+/// Extends IDisposable, so whoever holds an instance must dispose it.
+/// </summary>
+internal interface IWindowCapture: IDisposable {
+    void Attach(nint p0);
+    Bitmap Capture(Rectangle p0);
+    bool Closed { get; }
+}

@@ -1,0 +1,821 @@
+using System;
+using App.Vision;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Widgets;
+
+namespace Automation
+{
+	internal partial class OverlayForm : Form
+	{
+		private void ApplyPriceList(PriceBook by)
+		{
+			BumpExpeditionGeneration();
+			ResetMarketView();
+			// Quantities survive reloads of the same league and the first load. They are cleared
+			// only when the league actually changes, since keys from another league would not
+			// match.
+			if (marketLeague != null && marketLeague != by.League) quantities.Clear();
+			marketLeague = by.League;
+			prices = by;
+			string db = categories.SelectedIndex < 0 ? null : MarketData.Categories[categoryOffset + categories.SelectedIndex][1];
+			string @do = search.Text.Trim();
+			List<DataGridViewRow> en = new List<DataGridViewRow>(by.Items.Count);
+			grid.SuspendLayout();
+			try
+			{
+				// The current cell is dropped before rows are cleared or hidden, so the grid holds
+				// no cell on a row being removed.
+				grid.CurrentCell = null;
+				grid.Rows.Clear();
+				foreach (MarketItem id in by.Items.OrderBy<MarketItem, string>(GetItemName, StringComparer.OrdinalIgnoreCase))
+				{
+					DataGridViewRow @in = (DataGridViewRow)grid.RowTemplate.Clone();
+					DataGridViewRow ys = @in;
+					DataGridView @add = grid;
+					// Nine cells match the grid's nine columns; indexes 3, 4 and 6 stay null, and
+					// column 6 is drawn by PaintPriceHistory.
+					object[] on = new object[9];
+					on[0] = StashText.CurrencyDisplayName(id.Name) + (string.IsNullOrEmpty(id.BaseType) ? "" : " — " + StashText.CurrencyDisplayName(id.BaseType)) + (string.IsNullOrEmpty(id.Variant) ? "" : " (" + StashText.LocalizeCorrupted(id.Variant) + ")");
+					// The boxed 0 gives both branches the type object for the cell array.
+					on[1] = (quantities.TryGetValue(id.Key, out var @if) ? @if : (object)0);
+					on[2] = id.Value;
+					on[5] = id.Change;
+					on[7] = id.Volume;
+					on[8] = id.Popular ?? "—";
+					ys.CreateCells(@add, on);
+					@in.Tag = id;
+					// This is the same visibility rule as RefreshVisibleRows. With no category
+					// selected, db is null, so only rows whose Category is null stay visible.
+					@in.Visible = id.Category == db && StashText.MatchesSearch(id.Name, @do);
+					en.Add(@in);
+				}
+				grid.Rows.AddRange(en.ToArray());
+				// This returns early when no category is selected, leaving the visibility set
+				// above.
+				RefreshVisibleRows();
+				UpdateTotals();
+				RefreshOverview();
+			}
+			finally
+			{
+				grid.ResumeLayout(true);
+			}
+		}
+
+		private void RefreshVisibleRows()
+		{
+			if (categories.SelectedIndex < 0) return;
+			string by = MarketData.Categories[categoryOffset + categories.SelectedIndex][1];
+			string db = search.Text.Trim();
+			grid.CurrentCell = null;
+			foreach (DataGridViewRow @do in grid.Rows)
+			{
+				if (@do.Tag is MarketItem en)
+				{
+					bool id = en.Category == by && StashText.MatchesSearch(en.Name, db);
+					@do.Visible = id;
+				}
+			}
+			UpdateEmptyState();
+			// The category name gets an unavailable suffix when its load failed and is listed in
+			// prices.Errors.
+			if (prices != null) status.Text = MarketData.Categories[categoryOffset + categories.SelectedIndex][0] + (prices.Errors.Contains(MarketData.Categories[categoryOffset + categories.SelectedIndex][0]) ? " — категория недоступна" : "");
+		}
+
+		private void PaintPriceHistory(object by, DataGridViewCellPaintingEventArgs db)
+		{
+			if (db.ColumnIndex != 6 || db.RowIndex < 0) return;
+			MarketItem @do = grid.Rows[db.RowIndex].Tag as MarketItem;
+			if (@do == null) return;
+			db.PaintBackground(db.ClipBounds, true);
+			List<decimal?> en = @do.History;
+			int id = 0;
+			decimal @if = default(decimal);
+			decimal @in = default(decimal);
+			foreach (decimal? @is in en)
+			{
+				if (@is.HasValue)
+				{
+					if (id == 0)
+					{
+						@if = (@in = @is.Value);
+					}
+					else
+					{
+						@if = Math.Min(@if, @is.Value);
+						@in = Math.Max(@in, @is.Value);
+					}
+					id++;
+				}
+			}
+			// A line needs at least two slots and two known values; otherwise a dash is drawn.
+			if (en.Count < 2 || id < 2)
+			{
+				TextRenderer.DrawText(db.Graphics, "—", Font, db.CellBounds, Color.Gray, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+				db.Handled = true;
+				return;
+			}
+			// A flat series would divide by zero. Widening the range by 1 draws it along the
+			// bottom edge.
+			if (@in == @if) @in += 1m;
+			Rectangle on = Rectangle.Inflate(db.CellBounds, -6, -10);
+			// Clip and smoothing are changed on the shared cell Graphics, so its state is saved
+			// and restored around the drawing.
+			GraphicsState @or = db.Graphics.Save();
+			db.Graphics.SetClip(db.CellBounds);
+			db.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+			using (Pen xs = new Pen((@do.Change ?? 0m) >= 0m ? Color.FromArgb(113, 194, 142) : Color.FromArgb(222, 125, 112), 1.6f))
+			{
+				PointF? ys = null;
+				for (int @add = 0; @add < en.Count; @add++)
+				{
+					if (!en[@add].HasValue)
+					{
+						// A null value ends the current segment rather than bridging the gap.
+						ys = null;
+						continue;
+					}
+					// X is spaced by index, gaps included, so missing points keep their time slot.
+					// Y runs from the bottom (min) to the top (max). For example, history [5,
+					// null, 7, 6] gives min 5 and max 7, so 7 sits at the top, 5 at the bottom,
+					// and the null breaks the line.
+					PointF @and = new PointF((float)on.Left + (float)(@add * on.Width) / (float)(en.Count - 1), (float)on.Bottom - (float)((en[@add].Value - @if) / (@in - @if)) * (float)on.Height);
+					if (ys.HasValue) db.Graphics.DrawLine(xs, ys.Value, @and);
+					ys = @and;
+				}
+			}
+			db.Graphics.Restore(@or);
+			db.Handled = true;
+		}
+
+		private string CurrentCurrencyCode()
+		{
+			if (categories.SelectedIndex >= 0) return MarketData.Categories[categoryOffset + categories.SelectedIndex][2];
+			return "currency";
+		}
+
+		public void RunItemGroupTest()
+		{
+			PriceBook by = MarketData.ParseCategoryOverview(File.ReadAllText("price-fixture.json"), "Fixture", MarketData.Categories[0]);
+			PriceBook db = MarketData.ParseItemOverview(File.ReadAllText("items-fixture.json"), "Fixture", MarketData.Categories[14]);
+			foreach (MarketItem @do in db.Items.Take(3))
+			{
+				@do.Image = null;
+				by.Items.Add(@do);
+			}
+			ApplyPriceList(by);
+			marketGroup.SelectedIndex = 1;
+			// The item group is expected to list 7 categories and hide column 7, and the currency
+			// group to list 14 and show it.
+			if (categories.Items.Count != 7 || grid.Rows.GetRowCount(DataGridViewElementStates.Visible) != 3 || grid.Columns[7].Visible || CurrentCurrencyCode() != "unique-weapons") throw new Exception("Item group");
+			categories.SelectedIndex = 1;
+			if (grid.Rows.GetRowCount(DataGridViewElementStates.Visible) != 0) throw new Exception("Item category isolation");
+			marketGroup.SelectedIndex = 0;
+			if (categories.Items.Count != 14 || !grid.Columns[7].Visible || CurrentCurrencyCode() != "currency") throw new Exception("Currency group");
+		}
+
+		public void RunMarketGridTest()
+		{
+			PriceBook by = MarketData.ParseCategoryOverview(File.ReadAllText("price-fixture.json"), "Fixture", MarketData.Categories[0]);
+			ApplyPriceList(by);
+			if (grid.Columns.Count != 9 || grid.Rows.Count < 40) throw new Exception("Market grid");
+			categories.SelectedIndex = 1;
+			if (grid.Rows.GetRowCount(DataGridViewElementStates.Visible) != 0) throw new Exception("Category filter");
+			categories.SelectedIndex = 0;
+			search.Text = "Divine";
+			if (grid.Rows.GetRowCount(DataGridViewElementStates.Visible) != 1) throw new Exception("Search");
+			search.Text = "";
+			PerformLayout();
+			Application.DoEvents();
+			Stopwatch db = Stopwatch.StartNew();
+			// This waits up to 10 seconds for pending images, pumping messages so they can arrive,
+			// before capturing the preview.
+			while (pendingImages.Count > 0 && db.ElapsedMilliseconds < 10000)
+			{
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+			using (Bitmap @do = new Bitmap(Width, Height))
+			{
+				DrawToBitmap(@do, new Rectangle(Point.Empty, Size));
+				@do.Save("preview.png");
+			}
+		}
+
+		private string FindQuoteForSlot(string by, Rectangle db)
+		{
+			// A cell with no slot entry is a free slot and yields null; a known slot with no
+			// matching quote yields "unquoted:" plus its name.
+			SlotMap.SlotEntry en = SlotMap.Find(by, db);
+			if (en == null) return null;
+			if (prices == null) return "unquoted:" + en.Name;
+			// A slot whose variant is "Normal" also matches a quote with no variant.
+			MarketItem @do = prices.Items.Find((MarketItem id) => StashText.MatchesSearch(id.Name, en.Name) && (StashText.MatchesSearch(id.Variant, en.variant) || (en.variant == "Normal" && string.IsNullOrEmpty(id.Variant))));
+			if (@do != null)
+			{
+				return @do.Key;
+			}
+			return "unquoted:" + en.Name;
+		}
+
+		public void VerifySlotMap()
+		{
+			List<SlotMap.SlotEntry> by = SlotMap.LoadSlots();
+			HashSet<string> db = new HashSet<string>();
+			foreach (SlotMap.SlotEntry @do in by)
+			{
+				Rectangle en = new Rectangle(@do.Cell[0], @do.Cell[1], @do.Cell[2], @do.Cell[3]);
+				// Each cell must pass the template's Contains check, and no template and rectangle
+				// pair may repeat.
+				if (!matcher.A(@do.template).Contains(en) || !db.Add(FormatLayoutKey(@do.template, en))) throw new Exception("Invalid slot map");
+			}
+			if (by.Count < 470 || !by.Exists(IsMirrorOfKalandra) || !by.Exists(IsPerfectRegalOrb)) throw new Exception("Incomplete slot map");
+			PriceBook id = prices;
+			try
+			{
+				// The price book is swapped for the fixture and restored in finally, even when a
+				// check throws.
+				prices = new PriceBook();
+				prices.Items.Add(new MarketItem
+				{
+					Id = "mirror",
+					Name = "Mirror of Kalandra",
+					Category = "Currency",
+					Value = 100m
+				});
+				Rectangle @if = matcher.A("template-07")[51];
+				// This expects keys of the form Category:Id.
+				if (FindQuoteForSlot("template-07", @if) != "Currency:mirror") throw new Exception("Mirror binding");
+				if (FindQuoteForSlot("template-07", matcher.A("template-07")[36]) != null) throw new Exception("Free slot bound");
+				if (!FindQuoteForSlot("template-07", matcher.A("template-07")[50]).StartsWith("unquoted:")) throw new Exception("Unquoted slot guessed");
+			}
+			finally
+			{
+				prices = id;
+			}
+		}
+
+		public void RunBindingTest()
+		{
+			PriceBook by = prices;
+			LayoutMatch db = activeLayout;
+			Bitmap @do = referenceFrame;
+			List<ItemReading> en = slotReadings;
+			string id = valuation;
+			try
+			{
+				VerifySlotMap();
+				MarketData.VerifyDisplayFormatting();
+				prices = new PriceBook
+				{
+					League = "Fixture"
+				};
+				prices.Items.Add(new MarketItem
+				{
+					Id = "test",
+					Name = "Test",
+					Category = "Currency",
+					Value = 1m
+				});
+				valuation = "Exalted";
+				activeLayout = new LayoutMatch
+				{
+					Name = "template-07"
+				};
+				referenceFrame = new Bitmap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates", "template-07.png"));
+				Rectangle @if = matcher.A("template-07")[0];
+				slotReadings = new List<ItemReading>
+				{
+					new ItemReading
+					{
+						SourceCell = @if,
+						Count = 1374L,
+						ItemKey = "Currency:test"
+					}
+				};
+				using (Bitmap @in = RenderTemplatePreview())
+				{
+					int @is = 0;
+					for (int on = 0; on < @in.Height; on++)
+					{
+						for (int or = 0; or < @in.Width; or++)
+						{
+							if (@in.GetPixel(or, on).A != 0)
+							{
+								@is++;
+								// Every drawn pixel must lie in a band from 25 px above to 2 px
+								// below the cell bottom and within 18 px of either side. At least
+								// 10 pixels must be drawn.
+								if (on < @if.Bottom - 25 || on > @if.Bottom + 2 || or < @if.Left - 18 || or > @if.Right + 18) throw new Exception("Slot frame remains");
+							}
+						}
+					}
+					if (@is < 10) throw new Exception("Slot price missing");
+					@in.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "price-guide-test.png"));
+				}
+				RunRitualRewardTest();
+			}
+			finally
+			{
+				// Only the bitmap loaded by this test is disposed; the caller's frame is put back
+				// untouched.
+				if (referenceFrame != @do)
+				{
+					referenceFrame?.Dispose();
+				}
+				prices = by;
+				activeLayout = db;
+				referenceFrame = @do;
+				slotReadings = en;
+				valuation = id;
+			}
+		}
+
+		private void RunRitualRewardTest()
+		{
+			string by = Localizer.Code;
+			Rectangle art = new Rectangle(16, 20, 53, 53);
+			MarketItem db = new MarketItem
+			{
+				Id = "ordinary",
+				Name = "Fixture",
+				Category = "UniqueArmours",
+				BaseType = "Cap",
+				Value = 1m
+			};
+			MarketItem @do = new MarketItem
+			{
+				Id = "mastered",
+				Name = "Fixture",
+				Category = "UniqueArmours",
+				BaseType = "Runemastered Cap",
+				Value = 9m
+			};
+			MarketItem en = new MarketItem
+			{
+				Id = "forged",
+				Name = "Fixture",
+				Category = "UniqueArmours",
+				BaseType = "Runeforged Cap",
+				Value = 8m
+			};
+			List<MarketItem> id = new List<MarketItem>
+			{
+				@do,
+				en
+			};
+			// Runemastered and Runeforged quotes alone must not match by name; only the plain base
+			// type may.
+			if (PriceLookup.FindItemByName(id, "Fixture", "UniqueArmours", null) != null) throw new Exception("Ritual accepted an upgraded quote");
+			id.Add(db);
+			if (PriceLookup.FindItemByName(id, "Fixture", "UniqueArmours", null) != db) throw new Exception("Ritual missed the ordinary quote");
+			db.Image = (en.Image = (@do.Image = "/fixture.png"));
+			// The tiered lookup prefers the plain quote, then Runeforged over Runemastered, and it
+			// requires the same artwork path.
+			if (PriceLookup.FindTieredItem(id, "Fixture", "UniqueArmours", "/fixture.png", null) != db) throw new Exception("Ritual fallback replaced the ordinary quote");
+			id.Remove(db);
+			if (PriceLookup.FindTieredItem(id, "Fixture", "UniqueArmours", "/fixture.png", null) != en) throw new Exception("Ritual missed the Runeforged quote");
+			id.Remove(en);
+			if (PriceLookup.FindTieredItem(id, "Fixture", "UniqueArmours", "/fixture.png", null) != @do || PriceLookup.FindTieredItem(id, "Fixture", "UniqueArmours", "/another.png", null) != null) throw new Exception("Ritual fallback did not enforce artwork identity");
+			activeLayout = new LayoutMatch
+			{
+				Name = "ritual-rewards"
+			};
+			ItemReading @if = new ItemReading
+			{
+				SourceCell = art,
+				Count = 1L,
+				RecognizedWithoutQuote = true
+			};
+			slotReadings = new List<ItemReading>
+			{
+				@if
+			};
+			Action<Color?> @in = delegate(Color? value)
+			{
+				using (Bitmap bitmap = new Bitmap(96, 64))
+				{
+					using (Graphics graphics = Graphics.FromImage(bitmap))
+					{
+						graphics.Clear(Color.Black);
+						if (value.HasValue)
+						{
+							using (Brush brush = new SolidBrush(value.Value))
+							{
+								graphics.FillRectangle(brush, art);
+							}
+						}
+					}
+					ProcessRitualFrame(new Bitmap(bitmap), 0L);
+				}
+			};
+			try
+			{
+				// The same frame is rendered once per UI language code, and the caller's code is
+				// restored in finally.
+				foreach (string item in StashText.Codes)
+				{
+					Localizer.Code = item;
+					@in(Color.LightGreen);
+				}
+				@if.Count = null;
+				@in(null);
+				@if.Count = 1L;
+				@if.RecognizedWithoutQuote = false;
+				@in(null);
+				prices.Items.Add(en);
+				@if.ItemKey = en.Key;
+				@if.Status = "Unique: Fixture";
+				prices.Prices["Chaos Orb"] = 1m;
+				prices.Prices["Divine Orb"] = 2m;
+				@in(Color.FromArgb(255, 125, 125));
+				@if.ItemKey = "Currency:test";
+				@in(Color.White);
+				@if.Count = 60L;
+				@in(Color.Red);
+				@if.Count = 90L;
+				@in(Color.Red);
+			}
+			finally
+			{
+				Localizer.Code = by;
+			}
+		}
+
+		private Image GetCurrencyIcon(string by)
+		{
+			// Only non-null icons are cached, so a failed or missing lookup is retried on the next
+			// call.
+			if (currencyIcons.TryGetValue(by, out var db))
+			{
+				return db;
+			}
+			try
+			{
+				db = CurrencyCatalogue.GetIcon(by);
+				if (db != null) currencyIcons[by] = db;
+				return db;
+			}
+			catch
+			{
+				return null;
+			}
+		}
+
+		private void PaintCurrencyOverlays()
+		{
+			foreach (DataGridViewRow @by in grid.Rows)
+			{
+				if (@by.Tag is MarketItem { Category: "Currency" } @do && (@do.Name == "Divine Orb" || @do.Name == "Chaos Orb" || @do.Name == "Exalted Orb")) DrawCurrencyOverlay(@by, @do);
+			}
+		}
+
+		public string IntegratedRitualTooltipLanguage => ritualTooltipLanguage;
+
+		private void LoadRitualSettings()
+		{
+			ritualGameOptions = OverlaySettings.LoadUserSettings();
+			try
+			{
+				if (File.Exists(RitualTooltipLanguagePath))
+				{
+					string by = OverlaySettings.NormalizeLanguageTag(File.ReadAllText(RitualTooltipLanguagePath));
+					// A stored tag is kept only if it maps to a culture. Read errors leave the
+					// current setting in place.
+					if (OverlaySettings.ToCultureName(by) != null) ritualTooltipLanguage = by;
+				}
+			}
+			catch (IOException)
+			{
+			}
+			catch (UnauthorizedAccessException)
+			{
+			}
+		}
+
+		public void SetTooltipLanguage(string by)
+		{
+			// "auto" or any tag with a culture is accepted. Repeats and calls during shutdown are
+			// ignored, and test mode skips the disk write.
+			if (!closing && !(by == ritualTooltipLanguage) && (by == "auto" || !(OverlaySettings.ToCultureName(by) == null)))
+			{
+				if (!testMode)
+				{
+					Directory.CreateDirectory(Path.GetDirectoryName(RitualTooltipLanguagePath));
+					File.WriteAllText(RitualTooltipLanguagePath, by);
+				}
+				ritualTooltipLanguage = by;
+				ritualGameOptions = OverlaySettings.LoadUserSettings();
+				ResetRitualTooltipState();
+				ResetStashTooltip();
+			}
+		}
+
+		private void ResetRitualTooltipState()
+		{
+			ritualTooltipCell = Rectangle.Empty;
+			retryRitualTooltipUtc = DateTime.MinValue;
+			ritualTooltipAttempts = 0;
+		}
+
+		private void ClearRitualTooltipCache()
+		{
+			ResetRitualTooltipState();
+			lastRitualTooltip = null;
+			lastRitualTooltipHeader?.Dispose();
+			lastRitualTooltipCell?.Dispose();
+			lastRitualTooltipHeader = null;
+			lastRitualTooltipCell = null;
+		}
+
+		private Rectangle GetHoveredRitualCell()
+		{
+			if (activeLayout == null || activeLayout.Name != "ritual-rewards" || trackingFrame == null) return Rectangle.Empty;
+			Point by = Cursor.Position;
+			by.Offset(-gameBounds.X, -gameBounds.Y);
+			Rectangle db = activeLayout.Area;
+			if (!db.Contains(by)) return Rectangle.Empty;
+			// The area splits into 12 columns and 10 rows. For example, an offset of 125 in a
+			// 600-wide area gives column 125 * 12 / 600 = 2.
+			int @do = (by.X - db.X) * 12 / db.Width;
+			int en = (by.Y - db.Y) * 10 / db.Height;
+			return OmenScanner.GridCellBounds(@do, en);
+		}
+
+		private void CaptureRitualTooltip(ItemSnapshot by, Bitmap db)
+		{
+			// The previous crops are disposed before being replaced. The header crop is null when
+			// the snapshot has no header.
+			lastRitualTooltipHeader?.Dispose();
+			lastRitualTooltipCell?.Dispose();
+			lastRitualTooltipHeader = db == null || by.Header.IsEmpty ? null : db.Clone(by.Header, PixelFormat.Format32bppArgb);
+			lastRitualTooltipCell = db == null ? null : db.Clone(by.Cell, PixelFormat.Format32bppArgb);
+			lastRitualTooltip = by;
+		}
+
+		public void SaveRitualDiagnostics()
+		{
+			if (closing || testMode || activeLayout == null || activeLayout.Name != "ritual-rewards") return;
+			try
+			{
+				string path = Path.Combine(Path.GetDirectoryName(RitualTooltipLanguagePath), "Diagnostics");
+				Directory.CreateDirectory(path);
+				// A millisecond timestamp keeps the file names of successive saves apart.
+				string text = Path.Combine(path, "ritual-tooltip-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff"));
+				lastRitualTooltipHeader?.Save(text + "-header.png", ImageFormat.Png);
+				lastRitualTooltipCell?.Save(text + "-cell.png", ImageFormat.Png);
+				PriceBook prices = this.prices;
+				File.WriteAllText(text + ".json", new JavaScriptSerializer().Serialize(new
+				{
+					Utc = DateTime.UtcNow,
+					League = prices?.League,
+					PricesLoaded = prices?.Loaded.ToUniversalTime(),
+					ReadingTooltip = lastRitualTooltip,
+					Slots = slotReadings.Select(CreateSlotRecord).ToArray()
+				}));
+			}
+			catch (IOException)
+			{
+			}
+			catch (UnauthorizedAccessException)
+			{
+			}
+		}
+
+		private void ResetRitualCancellation()
+		{
+			// The old source is cancelled before disposal, so work still holding its token sees
+			// the cancellation.
+			ritualCancellation.Cancel();
+			ritualCancellation.Dispose();
+			ritualCancellation = new CancellationTokenSource();
+		}
+
+		private void StartRitualReader()
+		{
+			// The reader is started at most once, not again while a task or a reader exists.
+			if (ritualReaderTask == null && ritualReader == null)
+			{
+				ritualReaderTask = Task.Run<OmenScanner>(CreateMarketStore);
+			}
+		}
+
+		private void ResetRitualSession()
+		{
+			ritualRetainedPrices.Clear();
+			ResetRitualCancellation();
+			ClearRitualTooltipCache();
+			ritualScene = null;
+			ritualPendingScene = null;
+			ritualSettled = false;
+			ritualSuccessfulReads = 0;
+			ritualObservedVersion = 0L;
+			ritualRevision++;
+		}
+
+		private void ClearSlotReadings()
+		{
+			slotReadings.Clear();
+			countStabilizer.A();
+			uniqueHits.Clear();
+			if (templatePreview != null)
+			{
+				using Bitmap bitmap = new Bitmap(638, 532);
+				templatePreview.A(bitmap);
+			}
+			overlay.Hide();
+			if (totalHud != null)
+			{
+				totalHud.Hide();
+			}
+			totalHudKey = null;
+		}
+
+		/// <summary>
+		/// A nonzero version equal to the last one seen is skipped unless a change is waiting for
+		/// confirmation; version 0, as the self-test passes, is always processed. Frames are also
+		/// ignored while the cursor is over a tracked cell.
+		/// </summary>
+		private void ProcessRitualFrame(Bitmap by, long db)
+		{
+			if (db != 0L && db == ritualObservedVersion && ritualPendingScene == null)
+			{
+				return;
+			}
+			if (IsCursorOverTrackedCell())
+			{
+				return;
+			}
+			ritualObservedVersion = db;
+			BoardSnapshot scene = new BoardSnapshot(by, activeLayout.Area, ritualLocator.B(by, activeLayout.Area));
+			if (ritualScene == null)
+			{
+				ScanStashSlots(by);
+				ritualScene = scene;
+				ritualRevision++;
+			}
+			else if (ritualScene.Differs(scene))
+			{
+				// A changed board is accepted only when two consecutive frames agree. The first
+				// differing frame is parked as pending, and a second frame equal to it commits the
+				// change, so one-frame flicker never rescans.
+				if (ritualPendingScene == null || ritualPendingScene.Differs(scene))
+				{
+					ritualPendingScene = scene;
+					return;
+				}
+				ritualRetainedPrices.Clear();
+				// Readings are carried over only when either scene is deferring, and only for
+				// cells present in both the old and the new scene.
+				if (ritualScene.Deferring || scene.Deferring)
+				{
+					ritualRetainedPrices.AddRange(slotReadings.Where((ItemReading slot) => ritualScene.Contains(slot.SourceCell) && scene.Contains(slot.SourceCell)));
+				}
+				ScanStashSlots(by);
+				ritualScene = scene;
+				ritualPendingScene = null;
+				// Bumping the revision makes TrackRitualFrame report false to any caller holding
+				// the older revision.
+				ritualRevision++;
+				ritualSettled = false;
+				ritualSuccessfulReads = 0;
+				ResetRitualCancellation();
+				ClearRitualTooltipCache();
+				if (ritualRetainedPrices.Count == 0)
+				{
+					ClearSlotReadings();
+				}
+				else
+				{
+					slotReadings = new List<ItemReading>(ritualRetainedPrices);
+					countStabilizer.A();
+					uniqueHits.Clear();
+					RefreshTemplatePreview();
+				}
+			}
+			else
+			{
+				// A frame that matches the committed scene again drops the pending change as
+				// flicker.
+				ritualPendingScene = null;
+			}
+		}
+
+		private void ScanStashSlots(Bitmap by)
+		{
+			Rectangle db = activeLayout.Area;
+			// The scan is skipped when the layout area does not fit inside the captured bitmap.
+			if (new Rectangle(Point.Empty, by.Size).Contains(db))
+			{
+				stashSlots.A(new PixelBuffer(by, db), db);
+			}
+		}
+
+		private bool ScanStashSlotsIfVisible(Bitmap by)
+		{
+			Rectangle db = activeLayout.Area;
+			if (stashSlots.A(db) && new Rectangle(Point.Empty, by.Size).Contains(db))
+			{
+				return stashSlots.a(new PixelBuffer(by, db), db);
+			}
+			return false;
+		}
+
+		private static void MergeSlotReadings(List<ItemReading> by, List<ItemReading> db)
+		{
+			// Old readings are added only for cells missing from the new list, and then all
+			// readings are renumbered from 1.
+			foreach (ItemReading old in db)
+			{
+				if (!by.Any((ItemReading slot) => slot.SourceCell == old.SourceCell))
+				{
+					by.RemoveAll((ItemReading slot) => slot.SourceCell == old.SourceCell);
+					by.Add(old);
+				}
+			}
+			for (int i = 0; i < by.Count; i++)
+			{
+				by[i].Index = i + 1;
+			}
+		}
+
+		private bool RitualNeedsReading => !ritualSettled;
+
+		private void RecordSuccessfulRitualRead()
+		{
+			// A scene counts as settled after two successful reads. Scene changes reset the
+			// counter.
+			if (++ritualSuccessfulReads >= 2)
+			{
+				ritualSettled = true;
+			}
+		}
+
+		private void ApplyRitualReadings()
+		{
+			if (activeLayout != null && activeLayout.Name == "ritual-rewards")
+			{
+				OmenScanner.ApplyMarketMatches(slotReadings, prices.Items);
+			}
+		}
+
+		private bool TrackRitualFrame(int by)
+		{
+			if (closing || !ritualTracking || activeLayout == null || activeLayout.Name != "ritual-rewards")
+			{
+				return false;
+			}
+			Rectangle db;
+			long num;
+			using (Bitmap bitmap = CaptureGameFrameWithVersion(out db, out num, 0))
+			{
+				if (bitmap == null)
+				{
+					return false;
+				}
+				LayoutMatch m = LocateRitualItems(bitmap);
+				// A rejected layout or moved or resized game bounds invalidates tracking instead
+				// of applying the frame.
+				if (!m.Accepted || db != gameBounds)
+				{
+					ResetWatchers();
+					return false;
+				}
+				ApplyCapture(bitmap, db, m, num);
+			}
+			// True only if no scene change was committed or queued during this capture and the
+			// cursor is clear of the cells.
+			if (by == ritualRevision && ritualPendingScene == null)
+			{
+				return !IsCursorOverTrackedCell();
+			}
+			return false;
+		}
+
+		private bool TrackingEnabled
+		{
+			get
+			{
+				// While the stash scanner is on, tracking is always enabled; otherwise it follows
+				// ritual tracking.
+				if (!StashScannerEnabled)
+				{
+					return ritualTracking;
+				}
+				return true;
+			}
+		}
+
+		public bool IntegratedRitual => ritualTracking;
+	}
+}

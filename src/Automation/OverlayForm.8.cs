@@ -1,0 +1,389 @@
+namespace Automation;
+using Widgets;
+using App.Vision;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+internal partial class OverlayForm : Form
+    {
+        [DllImport("user32.dll")] private static extern bool GetWindowDisplayAffinity(IntPtr window, out uint affinity);
+        [DllImport("user32.dll")] private static extern bool GetClientRect(IntPtr window, out NativeRect area);
+        [DllImport("user32.dll")] private static extern bool ClientToScreen(IntPtr window, ref Point point);
+        [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(IntPtr window, uint affinity);
+        [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int key);
+        [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr window, out uint process);
+        [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr window, int command);
+        [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr window, out NativeRect area);
+        [DllImport("user32.dll")] private static extern bool SetWindowPos(IntPtr window, IntPtr insertAfter, int x, int y, int width, int height, uint flags);
+        private static RitualRow<Rectangle, string, string, long?, long?, string> CreateSlotRecord(ItemReading by)
+        {
+            return new RitualRow<Rectangle, string, string, long?, long?, string>(by.SourceCell, by.RitualName, by.ItemKey, by.Count, by.DisplayCount, by.Status);
+        }
+        /// <summary>
+        /// In test mode no cache path is passed.
+        /// </summary>
+        private OmenScanner CreateMarketStore() { return new OmenScanner(AppDomain.CurrentDomain.BaseDirectory, testMode ? null : MarketCachePath); }
+        private void HandleFormClosing(object by, FormClosingEventArgs db)
+        {
+            StopWatchers();
+        }
+        private static ItemReading CopyReading(ItemReading by) { return by.ShallowCopy(); }
+        private static bool HasPositiveCount(ItemReading by)
+        {
+            long? value = by.Count;
+            // A null count gives the default 0, so this is false for both null and non-positive
+            // counts.
+            return value.GetValueOrDefault() > 0L && value != null;
+        }
+        /// <summary>
+        /// This matches a cell that holds something but whose count could not be read.
+        /// </summary>
+        private static bool HasNoCount(ItemReading by) { return !by.Empty && by.Count == null; }
+        private static IEnumerable<Rectangle> GetGemCellRects(GemScanner.GemBand by) { return by.Cells; }
+        private static ItemReading DuplicateReading(ItemReading by) { return by.ShallowCopy(); }
+        /// <summary>
+        /// For example, a cell at 10,20 of size 40x40 with count 5 gives "10,20x40x40=5". Without a
+        /// count, the "=" part is left off.
+        /// </summary>
+        private static string BuildCellKey(ItemReading by) { return by.SourceCell.X + "," + by.SourceCell.Y + "x" + by.SourceCell.Width + "x" + by.SourceCell.Height +
+                    (by.Count == null ? "" : "=" + by.Count.Value); }
+        private static bool HasCount(ItemReading by) { return by.Count != null; }
+        /// <summary>
+        /// Status, DisplayCount and RitualName are not compared, so readings that differ only in
+        /// those count as equivalent.
+        /// </summary>
+        private static bool AreEquivalentReadings(ItemReading by, ItemReading db) { return by.SourceCell == db.SourceCell && by.Count == db.Count && by.Empty == db.Empty && by.ItemKey == db.ItemKey; }
+        private static bool PassThrough(bool by) { return by; }
+        private static DateTime GetUtcNow() { return DateTime.UtcNow; }
+        private void OnPriceCellFormatting(object by, DataGridViewCellFormattingEventArgs db)
+        {
+            decimal value;
+            // Only column 2 is reformatted, and only once prices are loaded. A value that does not
+            // parse keeps its raw text.
+            if (db.ColumnIndex != 2 || db.Value == null || prices == null || !TryParseCount(db.Value, out value)) return;
+            db.Value = MarketData.FormatPrice(value, prices, valuation);
+            db.FormattingApplied = true;
+        }
+        private void HandleCellClick(object by, DataGridViewCellEventArgs db)
+        {
+            UpdateTotals();
+        }
+        private static void SuppressDataError(object by, DataGridViewDataErrorEventArgs db) { db.ThrowException = false; }
+        private void ToggleOverlay()
+        {
+            if (overlay.Visible) overlay.Hide(); else overlay.Show();
+        }
+        private void HandleWatchToggled(object by, EventArgs db)
+        {
+            if (watch.Checked)
+            {
+                // Watching cannot start without templates. The box is unchecked again and the
+                // reason is shown instead.
+                if (matcher == null || matcher.Count == 0) { watch.Checked = false; status.Text = "Нет трафаретов в папке Templates."; return; }
+            }
+            UpdateWatcherState();
+        }
+        private void ShowOverlayIfHidden(object by, EventArgs db)
+        {
+            if (!overlay.Visible) CloseTotalHud();
+        }
+        private void HideOnUserClose(object by, FormClosingEventArgs db)
+        {
+            // Closing by the user only hides the form. Other close reasons, such as application
+            // exit, let it close.
+            if (db.CloseReason == CloseReason.UserClosing) { db.Cancel = true; overlay.Hide(); }
+        }
+        private void OpenMarketPage()
+        {
+            // Nothing opens while no league is known. The page path is built from the league slug
+            // and the current currency code.
+            if (league is not null) Process.Start("https://poe.ninja/poe2/economy/" + league.Slug + "/" + CurrentCurrencyCode());
+        }
+        private void MarkClosing(object by, FormClosingEventArgs db)
+        {
+            closing = true;
+            // Bumping the version on close means work started under the old value no longer
+            // matches the current one.
+            requestVersion++;
+        }
+        private void DisposeResources(object by, FormClosedEventArgs db)
+        {
+            // The watchers are stopped first, before the resources are released and the overlay is
+            // disposed.
+            StopWatchers();
+            ReleaseResources();
+            CloseTemplatePreview();
+            previewExpiry.Dispose();
+            foreach (Image image in currencyIcons.Values) image.Dispose();
+            if (template != null) template.Dispose();
+            overlay.Dispose();
+        }
+        private static bool IsRitualItem(MarketItem by)
+        {
+            return by.Category == "Ritual";
+        }
+        private void PaintRowColorDot(object by, DataGridViewCellPaintingEventArgs db)
+        {
+            // The header row (-1) and other columns keep the default painting.
+            if (db.RowIndex < 0 || db.ColumnIndex != 0) return;
+            db.PaintBackground(db.ClipBounds, true);
+            OverviewEntry row = overviewRows.Rows[db.RowIndex].Tag as OverviewEntry;
+            // A 10 px dot sits 9 px from the left edge and is centred vertically. For example, a
+            // cell height of 22 puts it 6 px below the top.
+            if (row != null) using (var brush = new SolidBrush(row.Color)) db.Graphics.FillEllipse(brush, db.CellBounds.Left + 9, db.CellBounds.Top + (db.CellBounds.Height - 10) / 2, 10, 10);
+            // Handled stops the grid from painting the cell's own content over the dot.
+            db.Handled = true;
+        }
+        private static bool HasPositiveTotal(OverviewEntry by) { return by.Total > 0; }
+        private static decimal TotalOf(OverviewEntry by) { return by.Total; }
+        private void OnOverviewRefresh(object by, EventArgs db)
+        {
+            SaveCacheIfDue(false);
+            RefreshOverview();
+        }
+        private void OnOverviewClosing(object by, FormClosingEventArgs db)
+        {
+            SaveCacheIfDue(true);
+        }
+        private void DisposeOverviewClock(object by, FormClosedEventArgs db)
+        {
+            overviewClock.Dispose();
+        }
+        private static bool HasUnknownValue(OverviewEntry by) { return by.HasValue && by.Unknown > 0; }
+        private static bool IsValued(OverviewEntry by) { return by.HasValue; }
+        private static decimal ValueOf(OverviewEntry by) { return by.Total; }
+        /// <summary>
+        /// This returns -1 when the Id is not in OverviewTabs.
+        /// </summary>
+        private static int FindTabIndex(OverviewEntry by) { return Array.FindIndex(OverviewTabs, layout => by.Id == layout[0]); }
+        /// <summary>
+        /// Total uses the invariant culture so the key does not change with the locale. LastScanUtc
+        /// and Color are not part of the key.
+        /// </summary>
+        private static string FormatRowKey(OverviewEntry by) { return by.Id + ":" + by.HasValue + ":" + by.Total.ToString(CultureInfo.InvariantCulture) + ":" + by.Unknown + ":" + by.Profit + ":" + by.BaselineUtc + ":" + by.ProfitUtc + ":" + by.Stale; }
+        private static bool RowHasValue(OverviewEntry by) { return by.HasValue; }
+        private static decimal TotalAmount(OverviewEntry by) { return by.Total; }
+        private static bool HasUnknownItems(OverviewEntry by) { return by.Unknown > 0; }
+        private bool IsActionControl(Control by)
+        {
+            return by is Button || by == watch;
+        }
+        private void OnIntegratedClosing(object by, FormClosingEventArgs db)
+        {
+            integratedRefresh.Stop();
+        }
+        private void DisposeTimers(object by, FormClosedEventArgs db)
+        {
+            integratedRefresh.Dispose();
+            categoryTip.Dispose();
+        }
+        private void UpdateCategoryTip(object by, MouseEventArgs db)
+        {
+            int item = categories.IndexFromPoint(db.Location);
+            string text = item >= 0 ? Convert.ToString(categories.Items[item]) : "";
+            // The tooltip is set again only when the hovered text changes. Outside any item the
+            // text is empty.
+            if (text == categoryTipText) return;
+            categoryTipText = text;
+            categoryTip.SetToolTip(categories, text);
+        }
+        /// <summary>
+        /// Uncut and lineage support gems are left out of this category list.
+        /// </summary>
+        private static bool IsStandardCategory(MarketItem by) { return by.Category != "UncutGems" && by.Category != "LineageSupportGems"; }
+        private static string GetKey(MarketItem by) { return by.Key; }
+        private static MarketItem FirstOfGroup(IGrouping<string, MarketItem> by) { return by.First(); }
+        private static string GetName(MarketItem by) { return by.Name; }
+        /// <summary>
+        /// For example, a name "A" with base type "B" and variant "C" shows as "A - B (C)". The
+        /// base and variant parts are dropped when they are empty.
+        /// </summary>
+        private static CategoryOption ToCategoryOption(MarketItem by) { return new CategoryOption { Key = by.Key, Name = StashText.CurrencyDisplayName(by.Name) + (string.IsNullOrEmpty(by.BaseType) ? "" : " - " + StashText.CurrencyDisplayName(by.BaseType)) + (string.IsNullOrEmpty(by.Variant) ? "" : " (" + StashText.LocalizeCorrupted(by.Variant) + ")") }; }
+        private static void IgnoreDataError(object by, DataGridViewDataErrorEventArgs db) { db.ThrowException = false; }
+        private static CellSnapshot<Rectangle, string, long?, long?, string> ToPriceRecord(ItemReading by) { return new CellSnapshot<Rectangle, string, long?, long?, string>(by.SourceCell, by.ItemKey, by.Count, by.DisplayCount, by.Status); }
+        private void OnLayoutTick(object by, EventArgs db)
+        {
+            StopSectionAnimation();
+        }
+        private void OnTotalsTabChecked(object by, EventArgs db)
+        {
+            if (stashTotalsTab.Checked) AnimateSectionSwitch();
+        }
+        private void OnHourlyTabChecked(object by, EventArgs db)
+        {
+            if (stashHourlyTab.Checked) AnimateSectionSwitch();
+        }
+        private void OnStripLayout(object by, LayoutEventArgs db)
+        {
+            // While the switch animation runs, it owns the highlight. Layout passes move the
+            // highlight only when no animation is running.
+            if (sectionAnimation == null || !sectionAnimation.Running)
+                stashSectionStrip.SetHighlight(stashSectionStrip.GetSlotBounds(stashHourlyTab.Checked ? stashHourlyTab : stashTotalsTab));
+        }
+        private void DisposeSectionResources(object by, FormClosedEventArgs db)
+        {
+            if (sectionAnimation != null) sectionAnimation.Dispose();
+            if (sectionCanvas != null) sectionCanvas.Dispose();
+        }
+        private static bool IsVisibleDataRow(DataGridViewRow by) { return by.Visible && !by.IsNewRow; }
+        private static bool IsRowVisible(DataGridViewRow by) { return by.Visible; }
+        private void OnTabletTick(object by, EventArgs db)
+        {
+            UpdateGradeOverlay();
+        }
+        private void OnTabletClosing(object by, FormClosingEventArgs db)
+        {
+            // The timer stops before the overlays are reset, so no later tick redraws them.
+            tabletTimer.Stop();
+            ResetTabletOverlays();
+        }
+        private void DisposeTabletTimers(object by, FormClosedEventArgs db)
+        {
+            tabletTimer.Dispose();
+            tabletBadgeTimer.Dispose();
+            // The scan cache is cleared once the form has closed.
+            tabletScanCache.Clear();
+        }
+        private static bool HasTier(TabletReader.TextBlock by) { return by.Tier != null; }
+        private static Rectangle GetArea(LayoutRegion by) { return by.Area; }
+        private bool IsStash12WatcherActive()
+        {
+            // This is true only while the "stash-12" layout is active and watcher3 is running.
+            return activeLayout != null && activeLayout.Name == "stash-12" && watcher3.Enabled;
+        }
+        private static bool IsNotEmpty(ItemReading by) { return !by.Empty; }
+        private bool HasStash12FullRow()
+        {
+            // This needs at least 5 "test-mega" jewel readings from the last "stash-12" scan.
+            return lastReadingTemplate == "stash-12" && slotReadings.Count(IsTestJewelSlot) >= 5;
+        }
+        private static bool IsTestJewelEntry(ItemReading by) { return by.ItemKey == "UniqueJewels:test-mega"; }
+        private bool HasStash24FullRow()
+        {
+            // The "stash-24" template needs only 3 "test-mega" jewel readings.
+            return lastReadingTemplate == "stash-24" && slotReadings.Count(IsTestJewelReading) >= 3;
+        }
+        private static bool IsTestJewelItem(ItemReading by) { return by.ItemKey == "UniqueJewels:test-mega"; }
+        private static bool HasItemKey(ItemReading by) { return by.ItemKey != null; }
+        private static string BuildStatusKey(ItemReading by) { return by.Status + ":" + by.ItemKey; }
+        private bool HasStash12FullRowAtTop()
+        {
+            // The area's Y must be within 2 px of 124 (122 to 126), with at least 10 readings that
+            // have a cell width.
+            return lastReadingTemplate == "stash-12" && activeLayout != null && Math.Abs(activeLayout.Area.Y - 124) <= 2 && slotReadings.Count(HasPositiveWidth2) >= 10;
+        }
+        private static bool HasCellWidth(ItemReading by) { return by.SourceCell.Width > 0; }
+        private bool HasAnySlot()
+        {
+            return slotReadings.Any(IsFixtureSlot);
+        }
+        private static bool IsFixtureIngenuity(ItemReading by)
+        {
+            // The expected cell is computed for a 638 x 638 area, so this matches only readings
+            // taken at that size.
+            return by.ItemKey == "UniqueAccessories:fixture-ingenuity" && by.SourceCell == StashDetector.GetCellBounds(new Size(638, 638), 12, 6, 2, 2, 1);
+        }
+        private static bool IsTestJewelSlot(ItemReading by) { return by.ItemKey == "UniqueJewels:test-mega"; }
+        private static bool IsTestJewelReading(ItemReading by) { return by.ItemKey == "UniqueJewels:test-mega"; }
+        private static bool HasPositiveWidth2(ItemReading by) { return by.SourceCell.Width > 0; }
+        private static bool IsFixtureSlot(ItemReading by)
+        {
+            return by.ItemKey == "UniqueAccessories:fixture-ingenuity" && by.SourceCell == StashDetector.GetCellBounds(new Size(638, 638), 12, 6, 2, 2, 1);
+        }
+        private static bool HasCellArea(ItemReading by) { return by.SourceCell.Width > 0; }
+        private static string GetTabKey(string[] by) { return by[0]; }
+        private static bool IsNotSocketTab(string by) { return by != "socketables"; }
+    private sealed class ResizeBlockerWindow : NativeWindow
+    {
+        internal bool Resized;
+        /// <summary>
+        /// The field order and types must match the native WINDOWPOS layout, because the struct is
+        /// marshalled straight from the message's LParam.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)] private struct WindowPosData
+        {
+            public IntPtr Window,InsertAfter;
+            public int X,Y,Width,Height;
+            public uint Flags;
+        }
+        protected override void WndProc(ref Message message)
+        {
+            if (message.Msg == 0x46)
+            {
+                // WM_WINDOWPOSCHANGING: the proposed position is read from LParam and edited in
+                // place before the default handler sees it.
+                WindowPosData position = (WindowPosData)Marshal.PtrToStructure(message.LParam, typeof(WindowPosData));
+                // This runs only when SWP_HIDEWINDOW (0x80) is set. On that path the size is
+                // forced to 43 x 19, and SWP_NOSIZE (0x1) is cleared so the new size is applied.
+                if ((position.Flags & 0x80) != 0)
+                {
+                    position.Width = 43;
+                    position.Height = 19;
+                    position.Flags &= ~0x1u;
+                    // The edited struct must be written back to LParam, or the change to the local
+                    // copy is lost.
+                    Marshal.StructureToPtr(position, message.LParam, false);
+                    Resized = true;
+                }
+            }
+            base.WndProc(ref message);
+        }
+    }
+    private sealed class ExpeditionEntry { public ulong Key; public Size FrameSize; public Rectangle Panel; public OverlayState Scan; }
+    private sealed class LabelItem { public string Key; public override string ToString() { return StashText.Translate(Key); } }
+    private sealed class ScanContext
+    {
+        internal string Template;
+        internal Rectangle Area;
+        internal PixelBuffer Pixels;
+        internal PixelBuffer TabStrip;
+        internal PriceBook Market;
+        internal List<ItemReading> Readings;
+        internal List<GemScanner.GemBand> Gems;
+        internal bool HasEverySlot;
+        /// <summary>
+        /// Reuse needs the same template name, the same area and identical tab strip pixels. A null
+        /// strip never matches.
+        /// </summary>
+        internal bool MatchesLayout(LayoutMatch by, PixelBuffer db) { return Template == by.Name && Area == by.Area && db != null && db.SamePixels(TabStrip); }
+        internal bool UpdateMarket(PriceBook by)
+        {
+            // The same price book instance is always accepted.
+            if (ReferenceEquals(Market, by)) return true;
+            // A missing book or a change of league rejects the cached scan.
+            if (Market == null || by == null || Market.League != by.League) return false;
+            Dictionary<string, MarketItem> index = MarketData.BuildItemIndex(by);
+            // A newer book from the same league is accepted only if every reading with a positive
+            // count has a key that book can price. Readings with a null or zero count are ignored
+            // here.
+            if (Readings.Any(reading => reading.Count > 0 && (string.IsNullOrEmpty(reading.ItemKey) || !index.ContainsKey(reading.ItemKey)))) return false;
+            Market = by;
+            return true;
+        }
+    }
+    private sealed class OverviewEntry
+    {
+        public string Id; public decimal Total; public bool HasValue, Stale; public int Unknown; public decimal? Profit;
+        public long LastScanUtc, BaselineUtc, ProfitUtc; public Color Color;
+    }
+    private sealed class BufferedPanel : Panel { public BufferedPanel() { DoubleBuffered = true; ResizeRedraw = true; } }
+    private sealed class CategoryOption
+    {
+        public string Key { get; set; }
+        public string Name { get; set; }
+    }
+    private sealed class LayoutRegion
+    {
+        internal string Text;
+        internal Rectangle Area;
+    }
+}
