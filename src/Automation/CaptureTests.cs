@@ -290,7 +290,7 @@ namespace Automation {
 					previewForm.ClientSize = new Size(320, 240);
 					previewForm.BackColor = Color.FromArgb(30, 80, 150);
 					using (Bitmap overlayBitmap = new Bitmap(80, 60))
-					using (OverlayForm overlay = new OverlayForm(overlayBitmap, false))
+					using (Widgets.OverlayForm overlay = new Widgets.OverlayForm(overlayBitmap, false))
 					using (WindowCapture nativeCapture = new WindowCapture()) {
 						previewForm.Show();
 						await Task.Delay(100);

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using App.Vision;
 using Widgets;
+using DigitReader = App.Vision.DigitReader;
 namespace Automation
 {
     internal sealed partial class CraftingChecks : UserControl

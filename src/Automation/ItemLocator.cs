@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using App.Vision;
 using Widgets;
+using DigitReader = Widgets.DigitReader;
 
 namespace Automation
 {

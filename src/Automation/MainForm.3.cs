@@ -15,24 +15,6 @@ namespace Automation;
 
 internal partial class MainForm : global::System.Windows.Forms.Form
 {
-    [global::System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-    private static extern nint GetWindowLongPtrW(nint p0, int p1);
-    [global::System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
-    private static extern nint SetWindowLongPtrW(nint p0, int p1, nint p2);
-    [global::System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetLayeredWindowAttributes")]
-    private static extern bool SetLayeredWindowAttributes(nint p0, uint p1, byte p2, uint p3);
-    [global::System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
-    private static extern nint GetForegroundWindow();
-    [global::System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
-    private static extern bool SetForegroundWindow(nint p0);
-    [global::System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetActiveWindow")]
-    private static extern nint SetActiveWindow(nint p0);
-    [global::System.Runtime.InteropServices.DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute")]
-    private static extern int DwmSetWindowAttribute(nint p0, int p1, ref int p2, int p3);
-    [global::System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "ReleaseCapture")]
-    private static extern bool ReleaseCapture();
-    [global::System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SendMessage")]
-    private static extern nint SendMessage(nint p0, int p1, nint p2, nint p3);
 
     private void RunOverlayIconChecks()
     {

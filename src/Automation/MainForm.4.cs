@@ -15,34 +15,6 @@ using Widgets;
 
 namespace Automation {
     internal partial class MainForm : Form {
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        static extern IntPtr SendMessage(IntPtr wnd, int msg, IntPtr wp, IntPtr lp);
-
-        [DllImport("user32.dll")]
-        static extern bool ReleaseCapture();
-        [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-        static extern IntPtr GetWindowLongPtrW(IntPtr hWnd, int nIndex);
-
-        [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
-        static extern IntPtr SetWindowLongPtrW(IntPtr hWnd, int nIndex,
-            IntPtr dwNewLong);
-
-        [DllImport("user32.dll")]
-        static extern bool SetLayeredWindowAttributes(IntPtr hWnd, uint key,
-            byte alpha, uint flags);
-
-        [DllImport("user32.dll")]
-        static extern IntPtr GetForegroundWindow();
-
-        [DllImport("user32.dll")]
-        static extern bool SetForegroundWindow(IntPtr hWnd);
-
-        [DllImport("user32.dll")]
-        static extern IntPtr SetActiveWindow(IntPtr hWnd);
-
-        [DllImport("dwmapi.dll")]
-        static extern int DwmSetWindowAttribute(IntPtr hWnd,
-            int attribute, ref int value, int size);
         static readonly string ShortcutPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "PoEHub", "shortcut.txt");

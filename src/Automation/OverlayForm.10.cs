@@ -265,20 +265,5 @@ namespace Automation
                 }
             }
         }
-
-        [StructLayout(LayoutKind.Auto)]
-        private partial struct ImageGridTest : IAsyncStateMachine
-        {
-            public int State;
-            public AsyncTaskMethodBuilder Builder;
-            public OverlayForm Owner;
-            public PriceBook Dataset;
-            public int RequestsBeforeScroll;
-            public string PinnedKey;
-            public PriceBook Fixture;
-            public LoaderCounters Counters;
-            private TaskAwaiter awaiter;
-            private object pendingState;
-        }
     }
 }

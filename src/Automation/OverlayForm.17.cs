@@ -226,7 +226,7 @@ namespace Automation
 		/// Returns true while the hovered cell is still being handled, so polling continues.
 		/// Returns false when no cell is hovered or both tooltip reads are used up.
 		/// </summary>
-		private async Task<bool> CaptureStashTab(Bitmap sourceFrame)
+		private async Task<bool> PollStashTooltipAsync(Bitmap sourceFrame)
 		{
 			Rectangle cell;
 			ItemReading reading;

@@ -16,23 +16,6 @@ namespace Automation
 {
     internal partial class OverlayForm : Form
     {
-        [DllImport("user32.dll")]
-        private static extern bool GetWindowDisplayAffinity(IntPtr hWnd, out uint affinity);
-
-        [DllImport("user32.dll")]
-        private static extern bool GetClientRect(IntPtr hWnd, out NativeRect rect);
-
-        [DllImport("user32.dll")]
-        private static extern bool ClientToScreen(IntPtr hWnd, ref Point point);
-
-        [DllImport("user32.dll")]
-        private static extern bool SetWindowDisplayAffinity(IntPtr hWnd, uint affinity);
-
-        [DllImport("user32.dll")]
-        private static extern bool ShowWindow(IntPtr hWnd, int command);
-
-        [DllImport("user32.dll")]
-        private static extern bool SetWindowPos(IntPtr hWnd, IntPtr insertAfter, int x, int y, int width, int height, uint flags);
 
         private void ShowAtlasRumours(Size reference, Rectangle client)
         {

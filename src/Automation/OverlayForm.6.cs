@@ -11,24 +11,6 @@ using Widgets;
 
 namespace Automation {
     internal partial class OverlayForm : Form {
-        [DllImport("user32.dll")]
-        static extern bool GetWindowDisplayAffinity(nint hWnd, out uint affinity);
-        [DllImport("user32.dll")]
-        static extern bool GetClientRect(nint hWnd, out NativeRect rect);
-        [DllImport("user32.dll")]
-        static extern bool ClientToScreen(nint hWnd, ref Point point);
-        [DllImport("user32.dll")]
-        static extern bool SetWindowDisplayAffinity(nint hWnd, uint affinity);
-        [DllImport("user32.dll")]
-        static extern short GetAsyncKeyState(int key);
-        [DllImport("user32.dll")]
-        static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
-        [DllImport("user32.dll")]
-        static extern bool ShowWindow(nint hWnd, int command);
-        [DllImport("user32.dll")]
-        static extern bool GetWindowRect(nint hWnd, out NativeRect rect);
-        [DllImport("user32.dll")]
-        static extern bool SetWindowPos(nint hWnd, nint insertAfter, int x, int y, int width, int height, uint flags);
         void BuildLayout() {
             InitializeCache();
             var split = new TableLayoutPanel {Dock = DockStyle.Fill, BackColor = DarkBackground, Padding = new Padding(8, 14, 0, 8), ColumnCount = 2, RowCount = 1};

@@ -15,15 +15,6 @@ using System.Windows.Forms;
 
 internal partial class OverlayForm : Form
     {
-        [DllImport("user32.dll")] private static extern bool GetWindowDisplayAffinity(IntPtr window, out uint affinity);
-        [DllImport("user32.dll")] private static extern bool GetClientRect(IntPtr window, out NativeRect area);
-        [DllImport("user32.dll")] private static extern bool ClientToScreen(IntPtr window, ref Point point);
-        [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(IntPtr window, uint affinity);
-        [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int key);
-        [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr window, out uint process);
-        [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr window, int command);
-        [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr window, out NativeRect area);
-        [DllImport("user32.dll")] private static extern bool SetWindowPos(IntPtr window, IntPtr insertAfter, int x, int y, int width, int height, uint flags);
         private static RitualRow<Rectangle, string, string, long?, long?, string> CreateSlotRecord(ItemReading by)
         {
             return new RitualRow<Rectangle, string, string, long?, long?, string>(by.SourceCell, by.RitualName, by.ItemKey, by.Count, by.DisplayCount, by.Status);

@@ -111,7 +111,6 @@ namespace Automation {
         /// false.
         /// </summary>
         public bool IntegratedClean { get { return !this.Controls.Cast<Control>().SelectMany(WalkControls).Any(IsActionControl); } }
-        static IEnumerable<Control> WalkControls(Control c) { yield return c; foreach (Control child in c.Controls) foreach (Control n in WalkControls(child)) yield return n; }
 
         private void BuildLayout(TableLayoutPanel root) {
             Control top = root.GetControlFromPosition(0, 2);

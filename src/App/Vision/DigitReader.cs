@@ -1,0 +1,8 @@
+namespace App.Vision;
+
+internal sealed class DigitReader
+{
+    internal sealed class GlyphSample
+    {
+    }
+}

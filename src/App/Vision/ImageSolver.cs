@@ -1,0 +1,6 @@
+namespace App.Vision;
+
+internal sealed class ImageSolver
+{
+    internal sealed class Match2 { }
+}

@@ -1,0 +1,9 @@
+namespace App.Vision;
+
+internal sealed class PriceBook
+{
+}
+
+internal sealed class Label2
+{
+}
