@@ -14,7 +14,7 @@ namespace Automation
         /// Drives the overlay through five fixture frames in order; each stage depends on the
         /// layout state the previous one left, so stages cannot be reordered or skipped.
         /// </summary>
-        private async Task RunUniqueGuideTestAsync(string directory)
+        internal async Task RunUniqueGuideTestAsync(string directory)
         {
             using (Bitmap baseBitmap = new Bitmap(Path.Combine(directory, "image(20261030-155845).png")))
             using (Bitmap overlayBitmap = new Bitmap(Path.Combine(directory, "image(20261030-155859).png")))

@@ -24,7 +24,7 @@ internal sealed partial class CraftingChecks : W::UserControl {
             currency.Items.AddRange(items);
             // Items are new objects, so the old choice is found again by name. If no name matches,
             // FindIndex gives -1 and the selection is cleared.
-            if (prior != null) currency.SelectedIndex = Array.FindIndex(items, item => item.Name.MatchesLine(prior.Name));
+            if (prior != null) currency.SelectedIndex = Array.FindIndex(items, new PriorNameMatcher { prior = prior }.Matches);
             else if (entered.Length > 0) currency.Text = entered;
             else if (!storedVersion) currency.SelectedIndex = 0;
         } finally { currency.EndUpdate(); }
@@ -99,7 +99,7 @@ internal sealed partial class CraftingChecks : W::UserControl {
         start.ForeColor = buttonColor;
         start.BackColor = panel.BackColor;
         SetAccessibleText(start, active ? "Остановить учёт" : "Начать учёт");
-        start.Click += (_, _) => RaiseRecordClick(record.Id);
+        start.Click += new RecordRowHandlers { active = active, owner = this, record = record }.OnPrimaryClick;
         // Add throws on a duplicate key, so record ids must be unique within a group.
         recordButtons.Add(record.Id, start);
         var remove = CreateActionButton("×");
@@ -119,12 +119,13 @@ internal sealed partial class CraftingChecks : W::UserControl {
         // Выбор — по нажатию, сделанному над меткой; кнопки выбором не перехватываются.
         name.MouseClick += (_, e) => { if (e.Button == W::MouseButtons.Left) SelectRecord(record.Id); };
         // The menu opens at the cursor on button release.
-        name.MouseUp += (_, e) => { if (e.Button == W::MouseButtons.Right) recordMenu.Show(W::Cursor.Position); };
+        name.MouseUp += (_, e) => { if (e.Button == W::MouseButtons.Right) { contextRecord = record.Id; recordMenu.Show(W::Cursor.Position); } };
         name.DoubleClick += (_, _) => RenameRecord(record.Id);
         // The context-menu key on the start button opens the same record menu at the button's
         // top-left corner.
         start.KeyDown += (_, e) => {
             if (e.KeyCode != W::Keys.Apps) return;
+            contextRecord = record.Id;
             recordMenu.Show(start, new Point(0, 0));
             e.Handled = true;
         };
@@ -201,8 +202,8 @@ internal sealed partial class CraftingChecks : W::UserControl {
         int area = W::TextRenderer.MeasureText(count, e.Font!).Width + 8;
         // The name gets what is left after the count area and 18 pixels of spacing, clamped to at
         // least 1 so the rectangle width is never zero or negative.
-        W::TextRenderer.DrawText(e.Graphics, group.Name, e.Font!, new(e.Bounds.X + 11, e.Bounds.Y, Math.Max(1, e.Bounds.Width - area - 18), e.Bounds.Height), selected ? Theme.Gold : Theme.Text, W::TextFormatFlags.EndEllipsis | W::TextFormatFlags.SingleLine | W::TextFormatFlags.VerticalCenter);
-        W::TextRenderer.DrawText(e.Graphics, count, e.Font!, new(e.Bounds.Right - area - 6, e.Bounds.Y, area, e.Bounds.Height), selected ? Theme.Gold : Theme.Muted, W::TextFormatFlags.EndEllipsis | W::TextFormatFlags.Right | W::TextFormatFlags.SingleLine | W::TextFormatFlags.VerticalCenter);
+        W::TextRenderer.DrawText(e.Graphics, group.Name, e.Font!, new Rectangle(e.Bounds.X + 11, e.Bounds.Y, Math.Max(1, e.Bounds.Width - area - 18), e.Bounds.Height), selected ? Theme.Gold : Theme.Text, W::TextFormatFlags.EndEllipsis | W::TextFormatFlags.SingleLine | W::TextFormatFlags.VerticalCenter);
+        W::TextRenderer.DrawText(e.Graphics, count, e.Font!, new Rectangle(e.Bounds.Right - area - 6, e.Bounds.Y, area, e.Bounds.Height), selected ? Theme.Gold : Theme.Muted, W::TextFormatFlags.EndEllipsis | W::TextFormatFlags.Right | W::TextFormatFlags.SingleLine | W::TextFormatFlags.VerticalCenter);
         e.DrawFocusRectangle();
     }
     private static KeyValuePair<string, long>[] SortExpenses(Dictionary<string, long> values) =>
@@ -240,7 +241,7 @@ internal sealed partial class CraftingChecks : W::UserControl {
             int x = e.Bounds.X + margin + i / ExpensesPerColumn * column;
             int y = e.Bounds.Y + margin - 2 + i % ExpensesPerColumn * ExpenseHeight;
             DrawExpenseIcon(e.Graphics, items[i].Key, new(x, y + (ExpenseHeight - icon) / 2, icon, icon));
-            W::TextRenderer.DrawText(e.Graphics, FormatExpense(items[i]), Font, new(x + icon + gap, y, column - icon - gap - 2, ExpenseHeight), Theme.Text, W::TextFormatFlags.EndEllipsis | W::TextFormatFlags.SingleLine | W::TextFormatFlags.VerticalCenter);
+            W::TextRenderer.DrawText(e.Graphics, FormatExpense(items[i]), Font, new Rectangle(x + icon + gap, y, column - icon - gap - 2, ExpenseHeight), Theme.Text, W::TextFormatFlags.EndEllipsis | W::TextFormatFlags.SingleLine | W::TextFormatFlags.VerticalCenter);
         }
     }
     private static string FormatExpense(KeyValuePair<string, long> item) =>
@@ -264,7 +265,7 @@ internal sealed partial class CraftingChecks : W::UserControl {
     }
     private void AddGroup() {
         var name = PromptText("Добавить группу", "");
-        if (name != null) QueueLoad(() => PoEHubProgram.Current.AddGroupAsync(name), false, true);
+        if (name != null) QueueLoad(() => storage.AddGroupAsync(name), false, true);
     }
     private void AddRecord() {
         // Copied before the modal prompt; the queued call uses this copy rather than reading the
@@ -273,7 +274,7 @@ internal sealed partial class CraftingChecks : W::UserControl {
         var name = PromptText("Добавить запись", "");
         if (name == null) return;
         collapsed = false;
-        QueueLoad(() => PoEHubProgram.Current.AddRecordAsync(groupId, name), false, false);
+        QueueLoad(() => storage.InsertRecordAsync(groupId, name), false, false);
     }
     private void RenameGroup(long id) {
         var group = data.Groups.FirstOrDefault(item => item.Id == id);
@@ -281,7 +282,7 @@ internal sealed partial class CraftingChecks : W::UserControl {
         var name = PromptText("Переименовать группу", group.Name);
         // Name is already trimmed by PromptText, so trailing spaces alone do not count as a
         // rename.
-        if (name != null && name != group.Name) QueueLoad(() => PoEHubProgram.Current.RenameGroupAsync(id, name), false, false);
+        if (name != null && name != group.Name) QueueLoad(() => storage.RenameGroupAsync(id, name), false, false);
     }
     private void RenameRecord(long id) {
         // Records are only clickable in the selected group, which is why SelectedGroup is assumed
@@ -289,22 +290,22 @@ internal sealed partial class CraftingChecks : W::UserControl {
         var record = SelectedGroup!.Records.FirstOrDefault(item => item.Id == id);
         if (record == null) return;
         var name = PromptText("Переименовать запись", record.Name);
-        if (name != null && name != record.Name) QueueLoad(() => PoEHubProgram.Current.RenameRecordAsync(id, name), false, false);
+        if (name != null && name != record.Name) QueueLoad(() => storage.RenameRecordAsync(id, name), false, false);
     }
     private void DeleteGroup(long id) {
         var group = data.Groups.FirstOrDefault(item => item.Id == id);
-        if (group != null && ConfirmDelete("Удалить группу", "Записи группы и их расходы будут удалены.", group.Name)) QueueLoad(() => PoEHubProgram.Current.RemoveGroupAsync(id), false, false);
+        if (group != null && ConfirmDelete("Удалить группу", "Записи группы и их расходы будут удалены.", group.Name)) QueueLoad(() => storage.DeleteGroupAsync(id), false, false);
     }
     private void DeleteRecord(long id) {
         var record = SelectedGroup!.Records.FirstOrDefault(item => item.Id == id);
-        if (record != null && ConfirmDelete("Удалить запись", "Расходы записи будут удалены.", record.Name)) QueueLoad(() => PoEHubProgram.Current.RemoveRecordAsync(id), false, false);
+        if (record != null && ConfirmDelete("Удалить запись", "Расходы записи будут удалены.", record.Name)) QueueLoad(() => storage.DeleteRecordAsync(id), false, false);
     }
     private bool ConfirmDelete(string title, string detail, string name) =>
         W::MessageBox.Show(this, name + Environment.NewLine + Environment.NewLine + Localizer.Translate(detail), Localizer.Translate(title), W::MessageBoxButtons.YesNo, W::MessageBoxIcon.Warning, W::MessageBoxDefaultButton.Button2) == W::DialogResult.Yes;
     private string? PromptText(string title, string value) {
         using var form = new W::Form { Text = Localizer.Translate(title), StartPosition = W::FormStartPosition.CenterParent, FormBorderStyle = W::FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, AutoScaleMode = W::AutoScaleMode.Dpi, BackColor = Theme.Panel, Font = Font, ClientSize = new(390, 118), Padding = new(14) };
         var field = new W::TextBox { Text = value, MaxLength = 160, Dock = W::DockStyle.Top, BackColor = Theme.Surface, ForeColor = Theme.Text, BorderStyle = W::BorderStyle.FixedSingle, AccessibleName = Localizer.Translate("Название") };
-        var accept = CreateActionButton(Localizer.Translate("Сохранить")), cancel = CreateActionButton(Localizer.Translate("Отмена"));
+        W::Button accept = CreateActionButton(Localizer.Translate("Сохранить")), cancel = CreateActionButton(Localizer.Translate("Отмена"));
         // Blank or whitespace-only names cannot be accepted; the returned text is trimmed and at
         // most 160 characters.
         accept.Width = 144; accept.DialogResult = W::DialogResult.OK; accept.Enabled = !string.IsNullOrWhiteSpace(field.Text);
@@ -325,7 +326,7 @@ internal sealed partial class CraftingChecks : W::UserControl {
     private static W::Label CreateMutedLabel() => new() { Dock = W::DockStyle.Fill, ForeColor = Theme.Muted, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, AutoEllipsis = true, Padding = new(5) };
     private static W::Panel CreateCardPanel() {
         var panel = new W::Panel { Dock = W::DockStyle.Fill, BackColor = Theme.Panel, Padding = new(8) };
-        panel.Paint += (_, e) => { using var pen = new Pen(Theme.Border); e.Graphics.DrawRectangle(pen, 0, 0, panel.Width - 1, panel.Height - 1); };
+        panel.Paint += (_, e) => { using var pen = new Pen(Theme.Line); e.Graphics.DrawRectangle(pen, 0, 0, panel.Width - 1, panel.Height - 1); };
         // Without this, a resize repaints only the newly exposed area and the old border stays
         // visible.
         panel.Resize += (_, _) => panel.Invalidate();

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Web.Script.Serialization;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using DigitReader = App.Vision.DigitReader;
 
 namespace Automation {
     internal sealed partial class CraftingChecks : UserControl {

@@ -149,17 +149,28 @@ namespace Automation
 
 		private async void OnSaveClick(object sender, EventArgs e)
 		{
-			await RenameGroupAsync();
+			await manual.PublishSpend(CurrencyCatalog.FindName(data, currency.Text), (int)quantity.Value);
 		}
 
 		private void OnCurrencyKeyDown(object sender, KeyEventArgs e)
 		{
-			OnGroupsKeyDown(e);
+			OnExpenseKeyDown(e);
 		}
 
 		private void OnAddExpenseKeyDown(object sender, KeyEventArgs e)
 		{
-			OnGroupsKeyDown(e);
+			OnExpenseKeyDown(e);
+		}
+
+		/// <summary>
+		/// Enter in the currency or quantity box adds the expense, as the button would.
+		/// </summary>
+		private void OnExpenseKeyDown(KeyEventArgs e)
+		{
+			if (e.KeyCode != Keys.Enter || !addExpense.Enabled)
+				return;
+			e.SuppressKeyPress = true;
+			addExpense.PerformClick();
 		}
 
 		private static bool SameGroupContents(Group left, Group right)
@@ -242,6 +253,10 @@ namespace Automation
 			// example, 80 pixels of text gives 116.
 			return TextRenderer.MeasureText(FormatExpense(pair), Font).Width + 36;
 		}
+
+		private static Func<GlyphMatcher.MatchResult, string> ItemNameSelector, ItemNameSelector2;
+		private static Func<ItemLocator.ItemMatch, Rectangle> AreaSelector;
+		private static Func<string, bool> FamilyFilter;
 
 		private static string FormatCapture(GlyphMatcher.MatchResult result)
 		{

@@ -112,6 +112,41 @@ namespace Automation
             public DisplayName prior;
             public bool Matches(DisplayName candidate) => candidate.Name == prior.Name;
         }
+        private sealed class CaptureUpdate
+        {
+            public long record;
+            public string message, name;
+            public long? count;
+            public CraftingChecks page7;
+            /// <summary>
+            /// Runs on the UI thread. Status from a session of another record is stale and ignored.
+            /// </summary>
+            public void ApplyCapture()
+            {
+                if (page7.IsDisposed || page7.data == null || page7.data.ActiveRecord != record)
+                    return;
+                page7.captureStatus = message;
+                page7.captureCurrency = name;
+                page7.captureCount = count;
+                page7.RefreshState();
+            }
+        }
+        private sealed class ExpenseRequest
+        {
+            public Expense expense;
+            public bool fromClick;
+            public CraftingChecks page8;
+            public TaskCompletionSource<bool> completion;
+            public Task<Snapshot2> StoreExpense() => page8.storage.AddExpenseAsync(expense, fromClick);
+            /// <summary>
+            /// Posted to the UI thread; the caller on the other thread waits on completion.
+            /// </summary>
+            public async void RunAsync()
+            {
+                await page8.QueueLoad(StoreExpense, true, false);
+                completion.TrySetResult(true);
+            }
+        }
         private sealed class RecordRowHandlers
         {
             /// <summary>

@@ -357,6 +357,17 @@ namespace Automation
             return closing;
         }
 
+        /// <summary>
+        /// Stops click capture, lets the tracker publish what it still holds, then waits until no
+        /// queued change is left.
+        /// </summary>
+        private async Task RunCloseAsync()
+        {
+            manual.Refresh();
+            if (clickTracker != null) await clickTracker.Drain();
+            for (Task last = null; last != Pending;) await (last = Pending);
+        }
+
         private Task QueueLoad(Func<Task<Snapshot2>> change, bool expenseOnly = false, bool selectNewGroup = false)
         {
             // The counter rises before RefreshState, so editing is disabled and "saving" is shown

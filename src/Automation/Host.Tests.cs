@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using App.Tracking;
 namespace Automation {
 	internal sealed partial class CraftingChecks : UserControl {
-		private async Task RunAllChecksAsync(string database, string directory) {
+		internal async Task RunAllChecksAsync(string database, string directory) {
 			var seeder = new SampleDataSeeder { owner = this };
 			// Each UI action queues asynchronous work, so every check waits on Pending before
 			// reading state.

@@ -716,7 +716,7 @@ namespace Automation
                 {
                     var probe = new Rectangle(left, top, area.Width, area.Height);
                     attempts++;
-                    var read = quantities.ReadCountWithFallbacks(image, DigitCell, DigitReference, probe, true);
+                    var read = quantities.ReadCurrency(image, DigitCell, DigitReference, probe, true);
                     if (!read.HasValue)
                     {
                         continue;

@@ -13,7 +13,7 @@ internal partial class MainForm : Form
     private void UpdateUi()
     {
         // The whole update is skipped while closing or while any page reports it blocks updates.
-        if (closing || Array.Exists(pages, BlocksUpdate)) return;
+        if (closing || Array.Exists(pages, IsMissingPage)) return;
         try
         {
             UpdateOverlayNavigation();
@@ -90,7 +90,7 @@ internal partial class MainForm : Form
                 {
                     // Enabling starts once. The test then waits on later updates and fails after
                     // tick 180.
-                    if (!extensionEnableTestStarted) { extensionEnableTestStarted = true; EnableYouTubeExtensionAsync(); }
+                    if (!extensionEnableTestStarted) { extensionEnableTestStarted = true; EnableAdblock(); }
                     if (ticks > 180) throw new Exception("YouTube extension did not enable");
                     return;
                 }
@@ -158,7 +158,7 @@ internal partial class MainForm : Form
                 // from here on.
                 Environment.CurrentDirectory = repository;
                 RewardFrameTests.RunFrameTests(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(repository, "PoEHub/tests/ritual/friend-frames.json"));
-                ExpeditionCropTests.RunAsync(AppDomain.CurrentDomain.BaseDirectory).GetAwaiter().GetResult();
+                ExpeditionOcrTests.RunExpeditionTestsAsync(AppDomain.CurrentDomain.BaseDirectory).GetAwaiter().GetResult();
                 File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "recognition-check.txt"), "PASS: seven native 2K Ritual frames and seven FHD Expedition crops, identities, counts, price binding and cache");
                 return;
             }
@@ -205,7 +205,7 @@ internal partial class MainForm : Form
                 var runner = new CraftTestRunner { Storage = setup, Arguments = command, app = new MainForm(true, true, setup.database) };
                 // The form is disposed once App returns, before the pass file is written.
                 using (runner.app)
-                    App(runner.app, runner.RunOverlayToggle);
+                    RunWithWindow(runner.app, runner.RunOverlayToggle);
                 File.WriteAllText(Path.Combine(setup.directory, "craft-test.txt"), "PASS: craft loaded from overlay, add group/record, play/stop, click hook lifecycle, expense attribution, tooltip, group totals, persistence, cascade deletion, shell and overlay");
                 return;
             }
@@ -220,14 +220,14 @@ internal partial class MainForm : Form
             {
                 var startup = new StartupCommand { Arguments = command, app = new MainForm(true, true, null) };
                 using (startup.app)
-                    App(startup.app, startup.RunInitialize);
+                    RunWithWindow(startup.app, startup.RunInitialize);
                 return;
             }
             if (args.Length > 2 && args[0] == "--expedition-test")
             {
                 var expedition = new ExpeditionTestRunner { Arguments = command, app = new MainForm(true, true, null) };
                 using (expedition.app)
-                    App(expedition.app, expedition.ImportStash);
+                    RunWithWindow(expedition.app, expedition.ImportStash);
                 File.WriteAllText(Path.Combine(args[2], "expedition-ui-check.txt"), "PASS: stable-frame confirmation, scene cache, cached reopen, closing during OCR, native first-frame size, currency invalidation and stop");
                 return;
             }
@@ -240,7 +240,7 @@ internal partial class MainForm : Form
             {
                 var capture = new CaptureTestCommand { Arguments = command, app = new MainForm(true, true, null) };
                 using (capture.app)
-                    App(capture.app, capture.CaptureTest);
+                    RunWithWindow(capture.app, capture.CaptureTest);
                 return;
             }
             if (args.Length > 2 && args[0] == "--four-cases-test") { File.WriteAllText("four-cases-test.txt", BootsCalibration.RunBootsCalibration(args[1], args[2])); return; }
@@ -248,7 +248,7 @@ internal partial class MainForm : Form
             {
                 var refresh = new RefreshCommand { Arguments = command, app = new MainForm(true, true, null) };
                 using (refresh.app)
-                    App(refresh.app, refresh.Refresh);
+                    RunWithWindow(refresh.app, refresh.Refresh);
                 File.WriteAllText("runtime-check.txt", "PASS: standalone clean bundle, embedded translations, eight tabs, settings, templates, models, digits, watcher gating and totals");
                 return;
             }
@@ -258,14 +258,14 @@ internal partial class MainForm : Form
                 File.WriteAllText("browser-test.txt", "RUNNING");
                 var browser = new BrowserTestRunner { Arguments = command, app = new MainForm(true, true, null) };
                 using (browser.app)
-                    App(browser.app, browser.Reset);
+                    RunWithWindow(browser.app, browser.Reset);
                 return;
             }
             if (args.Length > 0 && args[0] == "--localization-test")
             {
                 var localization = new LocalizationTestRunner { Arguments = command, app = new MainForm(true, true, null) };
                 using (localization.app)
-                    App(localization.app, localization.Show);
+                    RunWithWindow(localization.app, localization.Show);
                 File.WriteAllText("localization-test.txt", "PASS: six languages, all categories, headers, units, exchange text, dynamic statuses, live language changes, stable item keys and filters");
                 return;
             }
@@ -279,7 +279,7 @@ internal partial class MainForm : Form
             {
                 var integration = new IntegrationTestRunner { Arguments = command, app = new MainForm(true, true, null) };
                 using (integration.app)
-                    App(integration.app, integration.Open);
+                    RunWithWindow(integration.app, integration.Open);
                 File.WriteAllText("integration-test.txt", "PASS: integrated stash tab, clean controls, three settings, tab/overlay switching, hidden-tab tracking, close cleanup, partial totals, hourly profit and shared background scans");
                 return;
             }
@@ -324,7 +324,7 @@ internal partial class MainForm : Form
             capture.diagnostic.ApplyShortcut(true, 3, 120);
             stashTracker.FormClosed += capture.OnFormClosed;
         }
-        Shown += OnShown;
+        Shown += HandleShown;
     }
 
     private void AddStashControls(FlowLayoutPanel panel)
@@ -336,18 +336,18 @@ internal partial class MainForm : Form
         panel.Controls.Add(stashBackgroundProfit);
         stashRitual = new SwitchCheckBox { Text = Localizer.Translate("Отслеживать Ритуал"), AutoSize = true, Margin = new Padding(0, 0, 0, 12) };
         panel.Controls.Add(stashRitual);
-        stashRitual.CheckedChanged += IconArea;
+        stashRitual.CheckedChanged += settingsControlChanged;
         panel.Controls.Add(new Label { Text = Localizer.Translate("Язык подсказок Ритуала"), AutoSize = true, Margin = new Padding(0, 0, 0, 6) });
         ritualTooltipLanguages = new RoundedComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 330, Margin = new Padding(0, 0, 0, 12) };
         ritualTooltipLanguages.Items.AddRange(new object[] { Localizer.Translate("Авто (язык игры)"), "English", "Русский", "Deutsch", "Français", "Español" });
         panel.Controls.Add(ritualTooltipLanguages);
-        ritualTooltipLanguages.SelectedIndexChanged += TemplateStore;
+        ritualTooltipLanguages.SelectedIndexChanged += HandleTooltipLanguageChanged;
         stashExpedition = new SwitchCheckBox { Text = Localizer.Translate("Отслеживать ревнанты экспедиции"), AutoSize = true, Margin = new Padding(0, 0, 0, 12) };
         panel.Controls.Add(stashExpedition);
-        stashExpedition.CheckedChanged += OnExpeditionChanged;
+        stashExpedition.CheckedChanged += settingsControlChanged;
         stashTablets = new SwitchCheckBox { Text = Localizer.Translate("Опознавать Плитки Предтеч"), AutoSize = true, Margin = new Padding(0, 0, 0, 12) };
         panel.Controls.Add(stashTablets);
-        stashTablets.CheckedChanged += OnTabletsChanged;
+        stashTablets.CheckedChanged += HandleTabletsChanged;
         panel.Controls.Add(new Label { Text = Localizer.Translate("Лига"), AutoSize = true, Margin = new Padding(0, 0, 0, 6) });
         stashLeague = new RoundedComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 330, Margin = new Padding(0, 0, 0, 12) };
         panel.Controls.Add(stashLeague);
@@ -357,10 +357,10 @@ internal partial class MainForm : Form
         panel.Controls.Add(stashCurrency);
         // SyncStashSettings runs after these handlers are attached. It sets updatingStashSettings
         // while it writes the controls.
-        stashAutomatic.CheckedChanged += OnStashAutomaticChanged;
-        stashBackgroundProfit.CheckedChanged += DataLoader;
-        stashLeague.SelectedIndexChanged += OnLoadAsync;
-        stashCurrency.SelectedIndexChanged += OnHandleCreatedAsync;
+        stashAutomatic.CheckedChanged += settingsControlChanged;
+        stashBackgroundProfit.CheckedChanged += settingsControlChanged;
+        stashLeague.SelectedIndexChanged += settingsControlChanged;
+        stashCurrency.SelectedIndexChanged += settingsControlChanged;
         SyncStashSettings();
     }
 

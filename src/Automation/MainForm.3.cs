@@ -203,7 +203,7 @@ internal partial class MainForm : global::System.Windows.Forms.Form
     {
         string templateDirectory = global::System.IO.Path.Combine(global::System.AppDomain.CurrentDomain.BaseDirectory, "Templates");
         StashReader templates = new(templateDirectory);
-        var overlapScanner = new DigitReader(null);
+        var overlapScanner = new Widgets.DigitReader(null);
         foreach (string file in global::System.IO.Directory.GetFiles(templateDirectory, "*.png"))
         {
             string templateName = global::System.IO.Path.GetFileNameWithoutExtension(file);
@@ -442,7 +442,7 @@ internal partial class MainForm : global::System.Windows.Forms.Form
 
     private void HandleShown(object _, global::System.EventArgs __)
     {
-        FinishShellAnimation();
+        FinishShellAnimation2();
         UpdatePageVisibility();
         QueueBrowserLayout();
         UpdateOverlayNavigation();

@@ -317,7 +317,7 @@ namespace Automation {
             }
             // The close is cancelled while craft tasks are still running. Once they finish, Close
             // is posted again and this handler re-enters with a completed wait.
-            var craftWait = craftTracker.WaitForAllAsync();
+            var craftWait = craftTracker.CloseAsync();
             if (!craftWait.IsCompleted) {
                 e.Cancel = true;
                 // The flag keeps repeated close attempts during the wait from stacking up several

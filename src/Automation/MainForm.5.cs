@@ -257,9 +257,9 @@ namespace Automation
                 await app.craftTracker.Pending;
                 app.overlayToggle.Checked = false;
                 if (!app.craftTracker.Visible || app.browserTools.Visible) throw new Exception("Craft tab visibility after closing overlay");
-                await app.craftTracker.b(Storage.database, Storage.directory);
+                await app.craftTracker.RunAllChecksAsync(Storage.database, Storage.directory);
                 app.RunSelfChecks();
-                app.T();
+                app.RunOverlayIconChecks();
             }
         }
 
@@ -270,7 +270,7 @@ namespace Automation
 
             public Task RunInitialize()
             {
-                return app.AppVersion();
+                return app.RunTwitchHomeTest();
             }
         }
 
@@ -282,7 +282,7 @@ namespace Automation
             public Task ImportStash()
             {
                 // This needs at least three arguments. With fewer, the index access throws.
-                return app.stashTracker.A(Arguments.args[1], Arguments.args[2]);
+                return app.stashTracker.RunExpeditionTestAsync(Arguments.args[1], Arguments.args[2]);
             }
         }
 
@@ -297,7 +297,7 @@ namespace Automation
                 // directory, replacing any earlier report.
                 string path = "capture-test.txt";
                 string output = await CaptureTests.RunCaptureReportAsync(app);
-                File.WriteAllText(path, output + Environment.NewLine + app.stashTracker.a());
+                File.WriteAllText(path, output + Environment.NewLine + app.stashTracker.RunNativeAffinityTest());
             }
         }
 
@@ -308,7 +308,7 @@ namespace Automation
 
             public Task Refresh()
             {
-                app.u();
+                app.RunRuntimeChecks();
                 return Task.FromResult(0);
             }
         }
@@ -320,7 +320,7 @@ namespace Automation
 
             public Task Reset()
             {
-                return app.Bootstrapper();
+                return app.RunBrowserTestAsync();
             }
         }
 
@@ -344,7 +344,7 @@ namespace Automation
             public Task Open()
             {
                 // The second argument is optional and is passed as null when it is absent.
-                return app.A(Arguments.args.Length > 1 ? Arguments.args[1] : null);
+                return app.RunStashIntegrationTest(Arguments.args.Length > 1 ? Arguments.args[1] : null);
             }
         }
 

@@ -17,8 +17,8 @@ namespace Automation
 			ProfitScenarios.RunProfitScenarios();
 			OverlayForm.RunOverlayResizeTest();
 			RunSelfChecks();
-			T();
-			await CatalogIconModels();
+			RunOverlayIconChecks();
+			await TestNavigationMotionAsync();
 			// Every language except ru must translate the Russian source text, and the current
 			// code is restored after the loop.
 			string fileName = Localizer.Code;

@@ -24,7 +24,7 @@ internal partial class MainForm : Form
         // Saving may start only the first page; every other remote tab stays unallocated until it
         // is visited.
         if(pages.Skip(1).Where(IsNotLocalTab).Any(IsReadyOrCreatingTab)) throw new Exception("Unvisited page allocated a browser");
-        await stashTracker.A(true,stashTracker.IntegratedLeagueName,"Adaptive",false);
+        await stashTracker.ApplyModeAsync(true,stashTracker.IntegratedLeagueName,"Adaptive",false);
         var expected=new List<string>();
         for(int i=0;i<6;i++) {
             NavigateToPage(i);
@@ -40,7 +40,7 @@ internal partial class MainForm : Form
             page.NavigationResult="pending";
             // The known input value, the 4000px block that makes a 700px scroll possible, the
             // looping video and the 50ms tick counter are what the resume checks compare.
-            page.NavigateToHtml("<!doctype html><input value='kept-"+i+"'><video muted autoplay loop src='"+W()+"'></video><div style='height:4000px'></div><script>window.tag='page-"+i+"';window.ticks=0;setInterval(()=>window.ticks++,50);document.querySelector('video').play();</script>");
+            page.NavigateToHtml("<!doctype html><input value='kept-"+i+"'><video muted autoplay loop src='"+CreateSilentAudioUri()+"'></video><div style='height:4000px'></div><script>window.tag='page-"+i+"';window.ticks=0;setInterval(()=>window.ticks++,50);document.querySelector('video').play();</script>");
             await PollUntil(()=>page.NavigationResult=="ok","Local test navigation "+i,15000);
             page.UpdateBounds();
             if(page.ManagedController!=null) {
@@ -69,7 +69,7 @@ internal partial class MainForm : Form
             page.UpdateBounds();
             page.UpdateVisibility(true);
             if(page.BoundsWrites!=boundsWrites+1||page.VisibilityWrites!=visibilityWrites+1) throw new Exception("Explicit viewport invalidation failed");
-            var before=await LoadPageState(page);
+            var before=await LoadPageStateAsync(page);
             if((string)before["tag"]!="page-"+i) throw new Exception("Local page not ready");
             NavigateToPage(6);
             try {
@@ -79,16 +79,16 @@ internal partial class MainForm : Form
             }
             // The page must already be asleep and its video paused when the first sleeping probe
             // runs.
-            var whileAsleep=await LoadPageState(page);if(!page.Suspended||!Convert.ToBoolean(whileAsleep["paused"])) throw new Exception("Media not paused while asleep "+i);
+            var whileAsleep=await LoadPageStateAsync(page);if(!page.Suspended||!Convert.ToBoolean(whileAsleep["paused"])) throw new Exception("Media not paused while asleep "+i);
             await Task.Delay(650);
-            var unchanged=await LoadPageState(page);
+            var unchanged=await LoadPageStateAsync(page);
             // Reading state must not wake a suspended page.
             if(!page.Suspended) throw new Exception("Read-only probe woke browser "+i);
             if(stashTracker.IntegratedTracking==false) throw new Exception("Suspension stopped tracker");
             NavigateToPage(i);
             await PollUntil(()=>!page.Suspended,"Page did not resume "+i,15000);
             await Task.Delay(70);
-            var after=await LoadPageState(page);
+            var after=await LoadPageStateAsync(page);
             // Scroll position may drift by up to 2px.
             if((string)after["tag"]!=(string)before["tag"]||(string)after["text"]!=(string)before["text"]||Math.Abs(Convert.ToInt32(after["y"])-Convert.ToInt32(before["y"]))>2) throw new Exception("Page state reset "+i);
             // At 50ms per tick, a timer still running across the 650ms gap would add about 13;
@@ -147,8 +147,8 @@ internal partial class MainForm : Form
         await PollUntil(AreAllLocalSuspended,"Settings did not suspend browsers",15000);
         if(stashTracker.IntegratedTracking==false) throw new Exception("Tracker interrupted");
         // Stops the tracking started at the beginning, so the test leaves it off.
-        await stashTracker.A(false,stashTracker.IntegratedLeagueName,"Adaptive",false);
-        FinishShellAnimation();
+        await stashTracker.ApplyModeAsync(false,stashTracker.IntegratedLeagueName,"Adaptive",false);
+        FinishShellAnimation2();
         allowShellMotionForTest=false;
         expected.Add("PASS lazy initialization, native WebView2 tabs, managed YouTube/Twitch, ad filter, active overlay, hide/restore, minimize/restore, settings and independent tracker");
         File.WriteAllText("browser-test.txt",string.Join(Environment.NewLine,expected));

@@ -493,7 +493,7 @@ namespace Automation
 
         void SetOverlayEnabled(bool value)
         {
-            FinishShellAnimation();
+            FinishShellAnimation2();
             // FinishShellAnimation runs before this check, so even a no-op call ends a running
             // animation.
             if (value == overlayEnabled) return;
@@ -646,90 +646,7 @@ namespace Automation
         void ConfigureResourceFilter(WebViewPane page)
         {
             long token;
-            page.Resource = new ResourceRequested { Callback = delegate(IntPtr args)
-            {
-                try
-                {
-                    IntPtr request = WebView2Native.GetComDelegate<WebView2Native.O>(args, 3).Invoke(args);
-                    var sourceValue = new WebResourceRequest { pointer = request, Inspect = true };
-                    var headers = sourceValue.Headers();
-                    string accept = headers == null ? "" : (headers.GetHeader("Accept") ?? "").ToLowerInvariant();
-                    // A request counts as a page navigation when it accepts text/html, or XHTML
-                    // without also accepting CSS or images, or when it has resource context 8
-                    // without accepting images. Such requests to origins that are not private are
-                    // cancelled.
-                    bool windowRequest = accept.Contains("text/html") || (accept.Contains("application/xhtml+xml") && !accept.Contains("text/css") && !accept.Contains("image/")) || ((int)sourceValue.ResourceContext() == 8 && !accept.Contains("image/"));
-                    // Private origins are let through with extra allowances. The first flag
-                    // applies only to the "auction" page; the second applies only to "trade" and
-                    // only when the URI is not a public trade URL.
-                    if (PrivateOrigins(page.Key, sourceValue.Uri()))
-                    {
-                        AllowCitadel(args, page.Key == "auction",
-                            page.Key == "trade" && !TradePublicUrl(sourceValue.Uri()));
-                    }
-                    else if (windowRequest)
-                    {
-                        sourceValue.Dispose();
-                        CancelResource(args);
-                        return;
-                    }
-                    sourceValue.Dispose();
-                    if (IsHostReadOnlyOrigin(page.Key, sourceValue.Uri())) { page.UpdateVisibility(false); return; }
-                    if (PublicPage(page.Key, sourceValue.Uri())) { page.UpdateVisibility(false); return; }
-                    if (IsLabOrigin(sourceValue.Uri()))
-                    {
-                        if (!IsLabRequest(page, CommandUrl(args), sourceValue.Uri())) { CancelResource(args); return; }
-                        AllowPoeProfile(args);
-                        AllowCitadel(args, false, false);
-                        page.UpdateVisibility(false);
-                        return;
-                    }
-                    if (page.Key == "settings")
-                    {
-                        if (sourceValue.Uri() == ChronicleLayoutScript)
-                        {
-                            byte[] script = ChronicleLayoutContent;
-                            IntPtr scriptRequest = WebView2Native.GetComDelegate<WebView2Native.d>(page.Env, 27).Invoke(page.Env, "PoE Chronicle Layout", script, "application/javascript");
-                            WebView2Native.ThrowIfFailed(WebView2Native.GetComDelegate<WebView2Native.Field>(args, 5).Invoke(args, scriptRequest));
-                            page.UpdateVisibility(false);
-                            return;
-                        }
-                        if ((int)sourceValue.ResourceContext() == 1 && !TrustedImage(sourceValue.Uri())) { CancelResource(args); return; }
-                        AllowBareModelImages(args);
-                        page.UpdateVisibility(TrustedImage(sourceValue.Uri()));
-                        return;
-                    }
-                    if (page.Key == "satumba")
-                    {
-                        if (ExternalResource(sourceValue.Uri()) || ExternalWindow(sourceValue.Uri())) { CancelResource(args); return; }
-                        if (AppAsset(sourceValue.Uri())) { page.UpdateVisibility(false); return; }
-                        CancelResource(args);
-                        return;
-                    }
-                    bool local = AppPage(sourceValue.Uri());
-                    if (local)
-                    {
-                        page.UpdateVisibility(false);
-                        return;
-                    }
-                    if (page.Key == "sanctum" && SanctumAsset(sourceValue.Uri()))
-                    {
-                        bool second = sourceValue.Uri().IndexOf("sugar-skull", StringComparison.OrdinalIgnoreCase) >= 0;
-                        page.UpdateVisibility(second && lastSource == "sanctum-sugar");
-                        return;
-                    }
-                    bool allowed = PoSOrigin(sourceValue.Uri())
-                        || SteamAsset(sourceValue.Uri())
-                        || SteamAssetOrigin(sourceValue.Uri())
-                        || SatumbaOrigin(sourceValue.Uri())
-                        || SatumbaAvatarOrigin(sourceValue.Uri())
-                        || SacredGroundAsset(sourceValue.Uri())
-                        || (page.Key == "sacredground" && FilterLabImage(sourceValue.Uri()));
-                    if (!allowed) { CancelResource(args); return; }
-                    page.UpdateVisibility(false);
-                }
-                catch { CancelResource(args); }
-            } };
+            page.Resource = new ResourceRequested { Callback = new ResourceBlocker { shell = this, page = page }.BlockResources };
             WebView2Native.ThrowIfFailed(WebView2Native.GetComDelegate<WebView2Native.AddResourceRequested>(page.Web, 55).Invoke(page.Web, page.Resource, out token));
             // The filter pattern "*" routes every request through the callback above. FilterReady
             // is set only after both the handler and the filter calls succeed, because

@@ -36,7 +36,7 @@ namespace Automation {
     using(Bitmap b=new Bitmap(Path.Combine(bn,s.File)))
     using(Bitmap t=new Bitmap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Templates",s.Name+".png"))){
      DrawingRectangle jh=new DrawingRectangle(s.X,s.Y,s.Width,s.Height);
-     List<ItemReading> v=new DigitReader(null).ReadCellCounts(b,new LayoutMatch{Name=s.Name,Area=jh},t,ji.GetInteriors(s.Name),false,null).Result;
+     List<ItemReading> v=new Widgets.DigitReader(null).ReadCellCounts(b,new LayoutMatch{Name=s.Name,Area=jh},t,ji.GetInteriors(s.Name),false,null).Result;
      // Expected indexes are 1-based, so index 0 or one past the reading count throws instead of
      // failing the comparison.
      foreach(ExpectedCount c in s.expected) {ItemReading k=v[c.index-1];
@@ -87,7 +87,7 @@ namespace Automation {
      var layout=ji.ReadStash(b,false);
      if(!layout.Accepted)throw new Exception("4K calibration layout not found: "+file.Key);
      using(Bitmap t=new Bitmap(Path.Combine(fs,"Templates",layout.Name+".png"))){
-      List<ItemReading> found=new DigitReader(null).ReadCellCounts(b,layout,t,ji.GetInteriors(layout.Name),false,null).GetAwaiter().GetResult();
+      List<ItemReading> found=new Widgets.DigitReader(null).ReadCellCounts(b,layout,t,ji.GetInteriors(layout.Name),false,null).GetAwaiter().GetResult();
       foreach(CalibrationSample k in file){
        // The nearest reading by Manhattan distance is taken; First throws if the frame gave no
        // readings.

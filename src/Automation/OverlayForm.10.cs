@@ -56,7 +56,7 @@ namespace Automation
                         throw new Exception("Background-only settings or hidden tracker");
                     }
                     await this.WaitUntilAsync(new Func<bool>(this.HasConfirmedStash), "initial confirmed scan");
-                    check.record = this.overviewCache.A(leagueName, false);
+                    check.record = this.overviewCache.GetLeague(leagueName, false);
                     // The first confirmed scan must set its baseline at the fake clock's current
                     // ticks, with no preview, HUD or visible overlay.
                     if ((check.record.Total.BaselineUtc != clock.now.Ticks) || (this.templatePreview != null) || (this.totalHud != null) || this.overlay.Visible)
@@ -100,7 +100,7 @@ namespace Automation
                     await this.WaitUntilAsync(new Func<bool>(check.ScanMatchesNow), "checkpoint after market refresh");
                     int refreshStatus;
                     long refreshedAtTicks;
-                    if ((this.overviewCache.A(check.record, "template-07", out refreshStatus, out refreshedAtTicks) != 180M) || (refreshStatus != 0) || (check.record.Rates["Chaos Orb"] != 2M) || (check.reads != this.testStashRecognitionRuns) || (this.templatePreview != null) || (this.totalHud != null))
+                    if ((this.overviewCache.GetTotalValue(check.record, "template-07", out refreshStatus, out refreshedAtTicks) != 180M) || (refreshStatus != 0) || (check.record.Rates["Chaos Orb"] != 2M) || (check.reads != this.testStashRecognitionRuns) || (this.templatePreview != null) || (this.totalHud != null))
                     {
                         throw new Exception("Background market refresh did not use the confirmed reading");
                     }
@@ -183,6 +183,78 @@ namespace Automation
             if (this.IntegratedTracking)
             {
                 throw new Exception("Both stash settings off should stop the scanner");
+            }
+        }
+
+        private bool HasConfirmedStash()
+        {
+            return this.confirmedStashRead != null;
+        }
+
+        private bool IsTemplatePreviewShown()
+        {
+            return this.templatePreview != null && this.templatePreview.Visible;
+        }
+
+        private bool AreWatchersRunning()
+        {
+            // Back to waiting for the stash: only watcher 1 runs.
+            return this.watcher1.Enabled && !this.watcher2.Enabled && !this.watcher3.Enabled;
+        }
+
+        private sealed class TimestampHolder
+        {
+            public OverlayForm owner;
+            public DateTime now;
+
+            public DateTime GetNow()
+            {
+                return this.now;
+            }
+        }
+
+        private sealed class RecordCheckContext
+        {
+            public TimestampHolder context;
+            public LeagueLedger record;
+            public int reads;
+
+            public bool ProfitMatchesNow()
+            {
+                return this.record.Total.ProfitUtc == this.context.now.Ticks;
+            }
+
+            public bool ProfitMatchesWithStash()
+            {
+                return this.record.Total.ProfitUtc == this.context.now.Ticks && this.record.Total.Profit != 0M;
+            }
+
+            public bool ScanMatchesNow()
+            {
+                return this.record.LastScanUtc == this.context.now.Ticks;
+            }
+
+            public bool ScanMatchesAfterRuns()
+            {
+                return this.record.LastScanUtc == this.context.now.Ticks && this.context.owner.testStashRecognitionRuns > this.reads;
+            }
+
+            public bool HasTemplate12Tab()
+            {
+                return this.record.Tabs.ContainsKey("template-12") && this.record.Tabs["template-12"].Latest.AtUtc == this.context.now.Ticks;
+            }
+        }
+
+        private sealed class GridLayoutContext
+        {
+            public RecordCheckContext recordContext;
+            public TimestampHolder timeContext;
+            public Tuple<Bitmap, string> grid;
+
+            public bool LayoutMatchesGrid()
+            {
+                LayoutMatch layout = this.timeContext.owner.activeLayout;
+                return layout != null && layout.Name == this.grid.Item2;
             }
         }
 

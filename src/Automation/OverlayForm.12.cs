@@ -34,7 +34,7 @@ namespace Automation
 
                     // The panel scan shares this frame, so every normal return awaits it before
                     // the finally block disposes the frame.
-                    Task ocr = ScanPanelAsync(frame, bounds);
+                    Task ocr = ReadAtlasRumoursAsync(frame, bounds);
                     // A new frame size makes the search throttle stale, so the next search runs at
                     // once.
                     if (expeditionSearchSize != frame.Size)
@@ -42,7 +42,7 @@ namespace Automation
                         expeditionSearchSize = frame.Size;
                         expeditionSearchAt = DateTime.MinValue;
                     }
-                    Rectangle panel = expeditionReader == null ? Rectangle.Empty : expeditionReader.FindPanel(frame);
+                    Rectangle panel = expeditionReader == null ? Rectangle.Empty : expeditionReader.LocatePanel(frame);
                     if (panel.IsEmpty)
                     {
                         ResetExpeditionPresentation();
@@ -57,7 +57,7 @@ namespace Automation
                     }
                     else
                     {
-                        string key = HashPixels(frame, panel);
+                        ulong key = HashPixels(frame, panel);
                         // A cache hit needs the same frame size, panel rectangle and pixel hash.
                         ExpeditionEntry cached = expeditionCache.FirstOrDefault(by => by.FrameSize == frame.Size && by.Panel == panel && by.Key == key);
                         if (cached != null)
@@ -69,7 +69,7 @@ namespace Automation
                                 || expeditionShownKey != key || !ReferenceEquals(expeditionShownMarket, market)
                                 || expeditionShownMode != mode)
                             {
-                                ShowExpeditionScan(cached.Scan, bounds, market, mode);
+                                ShowExpeditionOverlay(cached.Scan, bounds, market, mode);
                                 expeditionShownKey = key; expeditionShownMarket = market;
                                 expeditionShownMode = mode; expeditionShownBounds = bounds;
                                 expeditionShownLanguage = StashText.Code;
@@ -90,7 +90,7 @@ namespace Automation
                     expeditionBusy = true;
                     startedRead = true;
                     ExpeditionReads++;
-                    OverlayState scan = await Task.Run(() => expeditionReader.Parse(frame));
+                    OverlayState scan = await Task.Run(new FrameReadContext { frame = frame, Owner = this }.ReadAsync);
                     await ocr;
                     // The state may have changed during the awaits, so the result is dropped
                     // rather than shown.
@@ -99,14 +99,14 @@ namespace Automation
                         return;
                     if (scan.Panel.IsEmpty) { ResetExpeditionPresentation(); return; }
                     if (scan.Rows.Count == 0 && scan.Runes.Count == 0) { ResetExpeditionPresentation(); return; }
-                    string sourceKey = HashPixels(frame, scan.Panel);
+                    ulong sourceKey = HashPixels(frame, scan.Panel);
                     Rectangle currentBounds;
                     // The screen is captured again, and the panel must sit in the same place with
                     // the same pixel hash as the frame that was parsed.
                     using (Bitmap now = CaptureGameFrame(out currentBounds, 0))
                     {
                         if (now == null || currentBounds != bounds
-                            || expeditionReader.FindPanel(now) != scan.Panel
+                            || expeditionReader.LocatePanel(now) != scan.Panel
                             || HashPixels(now, scan.Panel) != sourceKey)
                         { ResetExpeditionPresentation(); return; }
                     }
@@ -118,7 +118,7 @@ namespace Automation
                     expeditionCache.Insert(0, new ExpeditionEntry { Key = sourceKey,
                         FrameSize = frame.Size, Panel = scan.Panel, Scan = scan });
                     if (expeditionCache.Count > 3) expeditionCache.RemoveAt(3);
-                    ShowExpeditionScan(scan, bounds, market, mode);
+                    ShowExpeditionOverlay(scan, bounds, market, mode);
                     expeditionShownKey = sourceKey; expeditionShownMarket = market;
                     expeditionShownMode = mode; expeditionShownBounds = bounds;
                     expeditionShownLanguage = StashText.Code;
@@ -181,7 +181,7 @@ namespace Automation
                 {
                     atlasPanel = found; atlasGameBounds = bounds; atlasLanguage = language;
                 }
-                if (changed || languageChanged || restack) UpdateAtlasRumourOverlay(frame.Size, bounds);
+                if (changed || languageChanged || restack) ShowAtlasRumours(frame.Size, bounds);
 
                 List<int> changedRows = new List<int>();
                 // A row is read only after the same new sample is seen on two scans in a row. A
@@ -240,7 +240,7 @@ namespace Automation
                         }
                         if (row0 != null) row0.AddRumours(atlasRumourIds);
                         atlasPanel = panelNow;
-                        UpdateAtlasRumourOverlay(now.Size, boundsNow);
+                        ShowAtlasRumours(now.Size, boundsNow);
                     }
                 }
                 finally { atlasReading = false; }

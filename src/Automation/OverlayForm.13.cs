@@ -16,7 +16,7 @@ namespace Automation
     {
         private async Task RunExpeditionTestAsync(string screenshots, string output)
         {
-            D(output);
+            Directory.CreateDirectory(output);
             PriceBook priceBook = new PriceBook();
             priceBook.League = IntegratedLeagueName;
             // Every item is given the same value of 100, so the checks depend only on recognition
@@ -38,13 +38,13 @@ namespace Automation
                 // below run and no tick can change the counters between checks.
                 expeditionTimer.Stop();
                 Stopwatch timer = Stopwatch.StartNew();
-                await ScanAtlasAsync();
+                await ScanExpeditionAsync();
                 long firstOpenMs = timer.ElapsedMilliseconds;
                 // A second scan of the same frame must reuse the cached reading, so the read
                 // counter has to stay unchanged.
                 int reads = ExpeditionReads;
                 timer.Restart();
-                await ScanAtlasAsync();
+                await ScanExpeditionAsync();
                 if (ExpeditionReads != reads)
                 {
                     throw new Exception("Unchanged scene was read again");
@@ -61,11 +61,11 @@ namespace Automation
                     throw new Exception("Expedition overlay position");
                 }
 
-                expeditionOverlay.A(Path.Combine(output, "expedition-price-preview.png"));
+                expeditionOverlay.SaveImage(Path.Combine(output, "expedition-price-preview.png"));
                 testFrame.Dispose();
                 testFrame = new Bitmap(1920, 1080);
                 timer.Restart();
-                await ScanAtlasAsync();
+                await ScanExpeditionAsync();
                 long closeMs = timer.ElapsedMilliseconds;
                 if (expeditionOverlay != null)
                 {
@@ -78,7 +78,7 @@ namespace Automation
                 testFrame.Dispose();
                 testFrame = new Bitmap(Path.Combine(screenshots, "expedition-fhd-02.png"));
                 timer.Restart();
-                await ScanAtlasAsync();
+                await ScanExpeditionAsync();
                 long reopenMs = timer.ElapsedMilliseconds;
                 if (expeditionOverlay == null || ExpeditionReads != readsBeforeReopen)
                 {
@@ -95,8 +95,8 @@ namespace Automation
                 }
 
                 valuation = "Chaos";
-                await ScanAtlasAsync();
-                await ScanAtlasAsync();
+                await ScanExpeditionAsync();
+                await ScanExpeditionAsync();
                 if (expeditionOverlay == null)
                 {
                     throw new Exception("Updated expedition currency missing");
@@ -112,15 +112,15 @@ namespace Automation
                     priceBook.Items.Add(new MarketItem { Category = "Currency", Name = name, Value = 100m });
                 }
 
-                await ScanAtlasAsync();
-                await ScanAtlasAsync();
+                await ScanExpeditionAsync();
+                await ScanExpeditionAsync();
                 if (expeditionOverlay == null)
                 {
                     throw new Exception("Native 4K expedition overlay missing: " + status.Text);
                 }
 
                 string previewPath = Path.Combine(output, "expedition-4k-price-preview.png");
-                expeditionOverlay.A(previewPath);
+                expeditionOverlay.SaveImage(previewPath);
                 using (Bitmap preview = new Bitmap(previewPath))
                 {
                     // A 4K frame must produce a price surface at least 300 by 1000 pixels.
@@ -148,8 +148,8 @@ namespace Automation
                     testFrame.Dispose();
                     testFrame = new Bitmap(Path.Combine(screenshots, file));
                     BumpExpeditionGeneration();
-                    await ScanAtlasAsync();
-                    await ScanAtlasAsync();
+                    await ScanExpeditionAsync();
+                    await ScanExpeditionAsync();
                     if (expeditionOverlay == null)
                     {
                         throw new Exception("Russian expedition overlay missing: " + file);
@@ -162,7 +162,7 @@ namespace Automation
                 // Left unawaited so the scan is still in flight; expeditionBusy must already be
                 // true when the call returns, or the close-during-OCR check below would test
                 // nothing.
-                Task pendingScan = ScanAtlasAsync();
+                Task pendingScan = ScanExpeditionAsync();
                 if (!expeditionBusy)
                 {
                     throw new Exception("Pending OCR test did not start");
@@ -173,7 +173,7 @@ namespace Automation
                 // not wait for that OCR.
                 testFrame = new Bitmap(2560, 1440);
                 timer.Restart();
-                await ScanAtlasAsync();
+                await ScanExpeditionAsync();
                 long closeDuringOcrMs = timer.ElapsedMilliseconds;
                 if (expeditionOverlay != null)
                 {
@@ -197,7 +197,7 @@ namespace Automation
                     testFrame = new Bitmap(blank);
                 }
 
-                await ScanAtlasAsync();
+                await ScanExpeditionAsync();
                 if (expeditionOverlay != null)
                 {
                     throw new Exception("Closed panel retained prices");
@@ -265,7 +265,7 @@ namespace Automation
                         return;
                     }
 
-                    A(key, bitmap);
+                    StoreImage(key, bitmap);
                     // A successful load clears any earlier back-off for this key.
                     imageRetryAfter.Remove(key);
                     grid.InvalidateColumn(4);
@@ -296,7 +296,7 @@ namespace Automation
                 // and the gate slot is returned.
                 pendingImages.Remove(key);
                 imageGate.Release();
-                M();
+                ScheduleImageWork();
             }
         }
 
@@ -312,7 +312,7 @@ namespace Automation
 
             public void LoadUniqueItems()
             {
-                unique = form.uniqueReader.A(frame, layout, reference, market, default(CancellationToken));
+                unique = form.uniqueReader.Recognise(frame, layout, reference, market, default(CancellationToken));
             }
 
             public bool OverlapsUniqueOrIgnored(ItemReading reading)
@@ -369,7 +369,7 @@ namespace Automation
             public System.Drawing.Bitmap gemFrame;
             public void LoadGems()
             {
-                collection.gems = collection.form.gemReader.A(gemFrame, collection.layout, collection.reference);
+                collection.gems = collection.form.gemReader.ScanGrid(gemFrame, collection.layout, collection.reference);
             }
         }
 
@@ -392,7 +392,7 @@ namespace Automation
         {
             public byte[] data;
 
-            public Bitmap Decode() => OverlayForm.A(data);
+            public Bitmap Decode() => OverlayForm.DecodeIcon(data);
         }
 
         private sealed class SlotMatchFilter

@@ -41,13 +41,13 @@ namespace Automation
                     {
                         ToolLog.LogPipeline("watcher1.ritual", "score", ritual.Score, "area", ritual.Area);
                         ApplyCapture(frame, stashBounds, ritual, frameVersion);
-                        watcher1.Stop(); watcher2.Start(); if (!testMode) ProcessRitualLoopAsync();
+                        watcher1.Stop(); watcher2.Start(); if (!testMode) _ = ReadCycle();
                     }
                     else if (stashHeaderVisible)
                     {
                         if (!watcher2.Enabled) ToolLog.LogPipeline("stash.opened", "generation", generation);
                         lastStashVisibleUtc = DateTime.UtcNow;
-                        watchState.A(); watcher1.Stop(); watcher2.Start();
+                        watchState.EnterTrackPhase(); watcher1.Stop(); watcher2.Start();
                         status.Text = "Вотчер 2: тайник открыт, определение вкладки";
                         resolve = !testMode;
                     }
@@ -63,7 +63,7 @@ namespace Automation
             finally { layoutBusy = false; layoutResolving = false; }
             // This runs after finally has cleared layoutBusy, and exceptions from it are not
             // caught by the handler above.
-            if (resolve) await RunPriceRefreshAsync().ConfigureAwait(true);
+            if (resolve) await Watcher2PassAsync().ConfigureAwait(true);
         }
         private async Task Watcher2PassAsync()
         {
@@ -100,7 +100,7 @@ namespace Automation
                     if (currentDynamicTab)
                     {
                         Rectangle area = activeLayout.Area;
-                        current = matcher.A(frame, area, 0);
+                        current = matcher.MatchRegion(frame, area, 0);
                         current.HeaderVerified = stashHeaderVisible;
                         bool stillVisible = current.Accepted && current.Name == activeLayout.Name;
                         // The lower-area check is skipped while navigating, when another tab was
@@ -112,11 +112,11 @@ namespace Automation
                             // The match is repeated starting 5/8 of the way down the area, e.g.
                             // Top 100 and Height 800 give 600. Multiplying before dividing keeps
                             // the integer result exact.
-                            LayoutMatch lowered = matcher.A(frame, area, area.Top + area.Height * 5 / 8);
+                            LayoutMatch lowered = matcher.MatchRegion(frame, area, area.Top + area.Height * 5 / 8);
                             // With the header visible and a full-area match accepted, the lower
                             // match also needs the slot check to pass and at least one slot cell.
                             bool loweredStillVisible = lowered.Accepted && lowered.Name == activeLayout.Name
-                                && (!stashHeaderVisible || !current.Accepted || (stashSlots.A(area)
+                                && (!stashHeaderVisible || !current.Accepted || (stashSlots.MatchesPanel(area)
                                     && GetSlotCells(new PixelBuffer(frame, area), activeLayout).Count > 0));
                             // If the lower part still matches the current tab, the tab is kept and
                             // tooltip scanning paused instead of re-resolving the layout.
@@ -131,7 +131,7 @@ namespace Automation
                         && IsCursorOverGridCell())
                     {
                         Rectangle area = activeLayout.Area;
-                        if (stashSlots.A(area) && stashSlots.a(new PixelBuffer(frame, area), area))
+                        if (stashSlots.MatchesPanel(area) && stashSlots.HasPanelSignature(new PixelBuffer(frame, area), area))
                         {
                             PauseTooltipScanning();
                             return;
@@ -144,13 +144,13 @@ namespace Automation
                         && activeLayout.Name == "ritual-rewards"
                         && this.gameBounds == frameBounds
                         && IsCursorOverTrackedCell()
-                        && (ritualLocator.a(frame, activeLayout.Area) || ScanStashSlotsIfVisible(frame));
+                        && (ritualLocator.IsPresent(frame, activeLayout.Area) || ScanStashSlotsIfVisible(frame));
                     LayoutMatch ritual = stashHeaderVisible ? new LayoutMatch()
                         : ritualConfirmed ? activeLayout : LocateRitualItems(frame);
                     if (ritual.Accepted)
                     {
                         ApplyCapture(frame, frameBounds, ritual, frameVersion);
-                        if (!testMode) ProcessRitualLoopAsync();
+                        if (!testMode) _ = ReadCycle();
                         return;
                     }
                     // A ritual layout that was not confirmed ends tracking, because nothing below
@@ -191,7 +191,7 @@ namespace Automation
                     // to the full lookup below.
                     LayoutMatch stable = activeLayout == null || this.gameBounds.Size != frameBounds.Size
                         ? null
-                        : current != null && current.Accepted ? current : matcher.A(frame, activeLayout.Area, true, current);
+                        : current != null && current.Accepted ? current : matcher.ReadRegion(frame, activeLayout.Area, true, current);
                     if (stable != null && !stable.Accepted)
                     {
                         // MinValue means no miss is pending. The first miss is timestamped and
@@ -210,7 +210,7 @@ namespace Automation
                         {
                             if (!testMode && this.gameBounds == frameBounds && IsLayoutActive(activeLayout.Name)
                                 && TryFindHoveredCell(out Rectangle quantityBounds, out ItemReading quantityCell)
-                                && (countBusy || await ProcessFrameAsync(frame).ConfigureAwait(true)))
+                                && (countBusy || await PollStashTooltipAsync(frame).ConfigureAwait(true)))
                             {
                                 status.Text = "Подсказка: читаю имя нераспознанной ячейки.";
                                 return;
@@ -231,7 +231,7 @@ namespace Automation
                         generation = captureGeneration;
                         if (templatePreview != null)
                             using (Bitmap placeholder = new Bitmap(referenceFrame.Width, referenceFrame.Height))
-                                templatePreview.A(placeholder);
+                                templatePreview.ReplaceImage(placeholder);
                         overlay.Hide();
                         stable = await LocateRitualAsync(frame).ConfigureAwait(true);
                     }
@@ -265,7 +265,7 @@ namespace Automation
                             }
 
                             bool verifiedHeader = stashHeader.IsStashOpen(verifyFrame);
-                            LayoutMatch verified = matcher.A(verifyFrame, stable.Area, verifiedHeader, null);
+                            LayoutMatch verified = matcher.ReadRegion(verifyFrame, stable.Area, verifiedHeader, null);
                             if (verifiedBounds != frameBounds || !verifiedHeader || !verified.Accepted
                                 || verified.Name != stable.Name)
                             {
@@ -287,15 +287,15 @@ namespace Automation
                         watcher3.Stop(); layoutResolving = true; captureGeneration++;
                         generation = captureGeneration;
                     }
-                    if (!watchState.A(stable))
+                    if (!watchState.Apply(stable))
                     {
                         ToolLog.LogThrottled("tab.reject", "reject", 1500, "name", stable.Name, "score", stable.Score,
                             "accepted", stable.Accepted, "phase", watchState.Phase);
                         CloseTemplatePreview(); overlay.Hide();
-                        // Only a return to WaitStash hands control back to watcher 1. Other phases
+                        // Only a return to FindStash hands control back to watcher 1. Other phases
                         // keep waiting for further confirmation.
-                        if (watchState.Phase == StashAction.WaitStash) ResetWatchers();
-                        status.Text = watchState.Phase == StashAction.WaitStash
+                        if (watchState.Phase == StashAction.FindStash) ResetWatchers();
+                        status.Text = watchState.Phase == StashAction.FindStash
                             ? "Вотчер 1: подходящая вкладка не найдена"
                             : "Вотчер 2: подтверждение сходства " + stable.Score.ToString("P0");
                         return;
@@ -305,8 +305,8 @@ namespace Automation
                         ToolLog.LogPipeline("tab.changed", "from", activeLayout == null ? "none" : activeLayout.Name,
                             "to", stable.Name, "score", stable.Score, "area", stable.Area);
                         captureGeneration++;
-                        countStabilizer.A();
-                        stashSlots.A();
+                        countStabilizer.Reset();
+                        stashSlots.Reset();
                         uniqueHits.Clear();
                         slotReadings.Clear();
                         confirmedStashRead = null;
@@ -363,7 +363,7 @@ namespace Automation
             finally { layoutBusy = false; layoutResolving = false; }
             // This runs after finally has cleared layoutBusy, and exceptions from it are not
             // caught by the handler above.
-            if (resolveStash) await ProcessAsync().ConfigureAwait(true);
+            if (resolveStash) await ReadCycle().ConfigureAwait(true);
         }
 
         private async Task<LayoutMatch> LocateRitualAsync(Bitmap frame)
@@ -389,14 +389,14 @@ namespace Automation
                         rendered.Add(reading.Area, pixels);
                     }
                     if (!pixels.SamePixels(reading.TabStrip)) continue;
-                    LayoutMatch match = matcher.A(frame, reading.Area, 0);
+                    LayoutMatch match = matcher.MatchRegion(frame, reading.Area, 0);
                     match.HeaderVerified = true;
                     // Only a match whose name equals the recorded template is returned. Otherwise
                     // the full search on the thread pool decides.
                     if (match.Accepted && match.Name == reading.Template) return match;
                 }
             }
-            return await Task.Run(() => matcher.A(frame, true)).ConfigureAwait(true);
+            return await Task.Run(() => matcher.ReadStash(frame, true)).ConfigureAwait(true);
         }
     }
 }

@@ -13,12 +13,12 @@ namespace Automation
     {
         private async void TrackingRefresh()
         {
-            await this.ClosePreviewAsync();
+            await this.Watcher1PassAsync();
         }
 
         private async void LayoutRefresh()
         {
-            await this.LoadStateAsync();
+            await this.Watcher2PassAsync();
         }
 
         private async void StateSync()
@@ -36,6 +36,12 @@ namespace Automation
 
         private sealed partial class ReadWorker
         {
+            public ReferenceHolder Reference;
+            public FrameHolder Frame;
+            public ScanCandidateFilter Context;
+            public ItemCountFilter State;
+            public Size referenceSize;
+
             public List<ItemReading> Build()
             {
                 // This runs on a thread-pool thread through Task.Run. It uses only the holders
@@ -43,7 +49,7 @@ namespace Automation
                 if (State.ritual)
                     return State.owner.ReadRitualSlots(Frame.frame, State.layout, Context.market, Context.token, Context.deferring);
                 else if (State.grid)
-                    return State.owner.PlaceCatalogIcons(Frame.frame, State.layout, referenceSize, Context.market);
+                    return State.owner.ReadStashItems(Frame.frame, State.layout, referenceSize, Context.market);
                 else if (State.gems)
                 {
                     Context.gemBands = GemScanner.Instance.ScanBands(Frame.frame, State.layout, State.owner.gemReader, Context.market);
@@ -103,10 +109,10 @@ namespace Automation
             if (!this.testMode && !state.ritual && !state.gems)
             {
                 // A true result means the frame was handled elsewhere, so no count read follows.
-                if (await this.ProcessFrameAsync(this.trackingFrame))
+                if (await this.PollStashTooltipAsync(this.trackingFrame))
                     return;
             }
-            if (state.gems && this.ShouldSkipGemRead())
+            if (state.gems && this.IsCursorOverGem())
                 return;
             // These values are taken before any await. The check after the worker compares against
             // them to drop results from a frame, capture session, ritual revision or binding set
@@ -140,14 +146,14 @@ namespace Automation
                     bool hovering = this.IsCursorOverGridCell();
                     // Returning here still runs the finally, so countBusy and the interval are
                     // restored.
-                    if (hovering && !this.stashSlots.Contains(state.layout.Area))
+                    if (hovering && !this.stashSlots.MatchesPanel(state.layout.Area))
                         return;
                     if (state.currency || hovering)
                         context.covered = this.GetSlotCells(context.pixels, state.layout);
                     // Pixels are remembered only from an unobstructed view, so a hovered or
                     // covered slot never becomes the stored image.
                     if (!hovering && (context.covered == null || context.covered.Count == 0))
-                        this.stashSlots.Remember(context.pixels, state.layout.Area);
+                        this.stashSlots.SetPanel(context.pixels, state.layout.Area);
                     // Only plain templates can fill covered cells from stored slots. Other
                     // templates give up on this frame instead.
                     if (!isPlainTemplate && context.covered != null && context.covered.Count > 0)
@@ -182,7 +188,7 @@ namespace Automation
                             foreach (ItemReading copy in copies)
                             {
                                 if (copy.Count.HasValue)
-                                    this.stashSlots.Store(copy);
+                                    this.stashSlots.Confirm(copy);
                             }
                             // The recent read is promoted to the confirmed read, so the next
                             // unchanged frame takes the faster path above.
@@ -205,7 +211,7 @@ namespace Automation
                 // The worker gets its own list of the market items, or an empty one when there are
                 // no prices. Later changes to this.prices do not reach the running read.
                 context.market = this.prices == null ? new List<MarketItem>() : new List<MarketItem>(this.prices.Items);
-                context.cells = this.matcher.GetCells(templateName);
+                context.cells = this.matcher.GetInteriors(templateName);
                 context.fixedKeys = new Dictionary<Rectangle, string>();
                 if (!state.grid && !state.ritual && !state.gems)
                     foreach (Rectangle cell in context.cells)
@@ -257,12 +263,12 @@ namespace Automation
                                 {
                                     // A covered cell is not observed. Its stabilizer history is
                                     // dropped and the stored reading stands in for it.
-                                    this.countStabilizer.Forget(slotKey);
-                                    readings[i] = this.stashSlots.Restore(reading);
+                                    this.countStabilizer.ClearKey(slotKey);
+                                    readings[i] = this.stashSlots.GetConfirmed(reading);
                                 }
                                 else
                                 {
-                                    this.countStabilizer.Observe(slotKey, reading, DateTime.UtcNow);
+                                    this.countStabilizer.ApplyReading(slotKey, reading, DateTime.UtcNow);
                                     // Key precedence is slot binding, then the fixed key found for
                                     // the cell, then the key the reader produced.
                                     reading.ItemKey = this.slotBindings.TryGetValue(slotKey, out string slotBinding) ? slotBinding : context.fixedKeys[reading.SourceCell] ?? reading.ItemKey;
@@ -280,10 +286,10 @@ namespace Automation
                                     if (isPlainTemplate)
                                     {
                                         if (reading.Count.HasValue)
-                                            this.stashSlots.Store(reading);
+                                            this.stashSlots.Confirm(reading);
                                         else if (reading.DisplayCount.HasValue)
                                         {
-                                            readings[i] = this.stashSlots.Restore(reading);
+                                            readings[i] = this.stashSlots.GetConfirmed(reading);
                                             if (!object.ReferenceEquals(readings[i], reading))
                                                 noCoveredSlots = false;
                                         }
@@ -302,7 +308,7 @@ namespace Automation
                                 Rectangle firstCell = unresolved[0].SourceCell;
                                 // Only the first unresolved cell is saved, scaled from reference
                                 // coordinates into the layout area of the live frame.
-                                ToolLog.SaveFrameArea("unresolved-" + templateName, this.trackingFrame, DigitReader.ScaleRegion(firstCell, this.referenceFrame.Size, state.layout.Area));
+                                ToolLog.SaveFrameArea("unresolved-" + templateName, this.trackingFrame, global::Widgets.DigitReader.ScaleRegion(firstCell, this.referenceFrame.Size, state.layout.Area));
                             }
                             if (!hasEverySlot)
                                 ToolLog.LogThrottled("read.incomplete", "incomplete", 4000, new object[] { "tab", templateName, "cells", context.cells.Count, "readings", readings.Count });
@@ -363,6 +369,54 @@ namespace Automation
                 this.countBusy = false;
                 this.watcher2.Interval = 100;
             }
+        }
+
+        private sealed class ItemCountFilter
+        {
+            public OverlayForm owner;
+            public LayoutMatch layout;
+            public bool currency, ritual, gems, grid;
+            public PixelBuffer readStrip;
+
+            // A reading the profit ledger can count without an unknown: zero, empty, or a
+            // positive count with an item key.
+            public bool IsCountedItem(ItemReading reading)
+            {
+                return reading.Count == 0 || reading.Empty && !reading.Count.HasValue || reading.Count > 0 && !string.IsNullOrEmpty(reading.ItemKey);
+            }
+        }
+
+        private sealed class ScanCandidateFilter
+        {
+            public ItemCountFilter layoutFilter;
+            public PixelBuffer pixels;
+            public HashSet<Rectangle> covered;
+            public System.Threading.CancellationToken token;
+            public bool deferring;
+            public List<MarketItem> market;
+            public IList<Rectangle> cells;
+            public Dictionary<Rectangle, string> fixedKeys;
+            public List<GemScanner.GemBand> gemBands;
+
+            public bool IsCandidateRead(ScanContext read)
+            {
+                return read.MatchesLayout(layoutFilter.layout, layoutFilter.readStrip) && pixels.SamePixels(read.Pixels) && read.UpdateMarket(layoutFilter.owner.prices);
+            }
+
+            public bool IsUncoveredCell(ItemReading reading)
+            {
+                return !reading.Empty && string.IsNullOrEmpty(reading.ItemKey) && (covered == null || !covered.Contains(reading.SourceCell));
+            }
+        }
+
+        private sealed class FrameHolder
+        {
+            public Bitmap frame;
+        }
+
+        private sealed class ReferenceHolder
+        {
+            public Bitmap reference;
         }
 
         private sealed class NameMatcher

@@ -87,7 +87,7 @@ namespace Automation
 						{
 							await Task.Run(delegate
 							{
-								priceCache.A(market, true);
+								priceCache.Save(market, true);
 							});
 						}
 					}
@@ -144,6 +144,20 @@ namespace Automation
 			{
 				DeferredAction();
 			}
+		}
+
+		private void LoadTabletSetting()
+		{
+			// A missing file keeps tablets on, the field's default. A read error keeps the current
+			// value.
+			try
+			{
+				tabletTracking = !File.Exists(TabletAutoPath) || File.ReadAllText(TabletAutoPath).Trim() == "on";
+			}
+			catch
+			{
+			}
+			tabletTimer.Enabled = tabletTracking;
 		}
 
 		private async Task ApplyModeAsync(bool automatic, string leagueName, string mode, bool countInBackground)
@@ -264,7 +278,7 @@ namespace Automation
 			OverlaySettings options = ritualGameOptions ?? (ritualGameOptions = OverlaySettings.LoadUserSettings());
 			string language = ((!(ritualTooltipLanguage == "auto")) ? ritualTooltipLanguage : options.Language);
 			LayoutMatch layout = activeLayout;
-			Rectangle actual = DigitReader.ScaleRegion(cell, referenceFrame.Size, layout.Area);
+			Rectangle actual = global::Widgets.DigitReader.ScaleRegion(cell, referenceFrame.Size, layout.Area);
 			// For example, a layout area 1440 px high over a 1080 px reference frame gives a UI
 			// scale of about 1.33.
 			double gameUiScale = (double)layout.Area.Height / (double)referenceFrame.Height;
@@ -388,6 +402,78 @@ namespace Automation
 				countBusy = false;
 			}
 			return true;
+		}
+
+		/// <summary>
+		/// The ritual counterpart of PollStashTooltipAsync: at most two reads per hovered cell, and
+		/// a resolved tooltip binds the cell's reward to its quote.
+		/// </summary>
+		private async Task ScanRitualTooltipAsync()
+		{
+			Rectangle cell = GetHoveredRitualCell();
+			ItemReading reading = slotReadings.FirstOrDefault(by => by.SourceCell == cell);
+			PriceBook snapshot = prices;
+			if (cell.IsEmpty || reading == null || snapshot == null)
+			{
+				ResetRitualTooltipState();
+				return;
+			}
+			if (ritualTooltipCell != cell || !object.ReferenceEquals(ritualTooltipMarket, snapshot))
+			{
+				ResetRitualTooltipState();
+				ritualTooltipCell = cell;
+				ritualTooltipMarket = snapshot;
+				retryRitualTooltipUtc = DateTime.UtcNow.AddMilliseconds(120.0);
+				return;
+			}
+			if (DateTime.UtcNow < retryRitualTooltipUtc || ritualTooltipAttempts >= 2)
+			{
+				return;
+			}
+			retryRitualTooltipUtc = DateTime.UtcNow.AddMilliseconds(350.0);
+			ritualTooltipAttempts++;
+			int generation = captureGeneration;
+			OverlaySettings options = ritualGameOptions ?? (ritualGameOptions = OverlaySettings.LoadUserSettings());
+			string language = ritualTooltipLanguage != "auto" ? ritualTooltipLanguage : options.Language;
+			LayoutMatch layout = activeLayout;
+			Rectangle actual = global::Widgets.DigitReader.ScaleRegion(cell, referenceFrame.Size, layout.Area);
+			double gameUiScale = (double)layout.Area.Height / (double)referenceFrame.Height;
+			countBusy = true;
+			try
+			{
+				using (Bitmap frame = new Bitmap(trackingFrame))
+				{
+					if (ritualTooltipReader == null)
+					{
+						ritualTooltipReader = new TooltipResolver(AppDomain.CurrentDomain.BaseDirectory);
+					}
+					ItemSnapshot attempt = await Task.Run(() => ritualTooltipReader.RecognizeAsync(frame, actual, options.PopupScale, language, snapshot.Items, null, gameUiScale));
+					if (closing || generation != captureGeneration || activeLayout == null || activeLayout.Area != layout.Area || !object.ReferenceEquals(snapshot, prices) || !slotReadings.Contains(reading) || GetHoveredRitualCell() != cell)
+					{
+						return;
+					}
+					attempt.Cell = actual;
+					attempt.League = snapshot.League;
+					attempt.PriceLoadedUtc = snapshot.Loaded.ToUniversalTime();
+					attempt.Quantity = reading.Count;
+					if (attempt.QuoteKey != null)
+					{
+						reading.RitualTooltipKey = attempt.QuoteKey;
+						ApplyRitualReadings();
+						UpdateSlotTotals();
+						RefreshTemplatePreview();
+					}
+					CaptureRitualTooltip(attempt, frame);
+				}
+			}
+			catch (Exception ex)
+			{
+				ToolLog.LogError("ritual.tooltip", ex, new object[] { "cell", actual, "attempt", ritualTooltipAttempts });
+			}
+			finally
+			{
+				countBusy = false;
+			}
 		}
 
 		private sealed class ItemKeyFilter

@@ -113,7 +113,7 @@ namespace Automation
                         if (integratedRefreshPending)
                         {
                             integratedRefreshPending = false;
-                            RunInitialization();
+                            ReloadPrices();
                         }
                     }
                 }

@@ -36,7 +36,7 @@ namespace Automation
             {
                 // Stone rumours already listed from the panel are excluded. These entries get no
                 // SourceBounds here.
-                rumours.AddRange(atlasStone.GetRumoursExcluding(rumourIds).Select(id => LookupAtlas(id)));
+                rumours.AddRange(atlasStone.GetRumoursExcluding(rumourIds).Select(id => atlasReader.GetRumourInfo(id, atlasLanguage, false)));
             }
             Bitmap overlay = RumourOverlayRenderer.RenderOverlay(rumours.ToArray(), AtlasDetector.ScaleRectangle(atlasPanel, size), reference, size, out Rectangle bounds);
             // A using block with a null bitmap is allowed, so the null check can sit inside it.
@@ -319,7 +319,7 @@ namespace Automation
             using (Bitmap gemFrame = (Bitmap)frame.Clone())
             {
                 Parallel.Invoke(
-                    () => gems = GemRecognizer.ScanGrid(gemFrame, layout, reference),
+                    () => gems = gemReader.ScanGrid(gemFrame, layout, reference),
                     () => unique = uniqueReader.Recognise(frame, layout, reference, market, CancellationToken.None));
             }
             // Where a gem cell overlaps a unique reading or an ignored base cell, the unique
@@ -471,6 +471,62 @@ namespace Automation
             }
         }
 
+        private void QueueVisibleImages()
+        {
+            imageWorkQueued = false;
+            if (closing || IsDisposed) return;
+            // Only rows inside the viewport are wanted; loads for rows scrolled away are dropped.
+            wantedImages.Clear();
+            int first = grid.FirstDisplayedScrollingRowIndex, left = grid.DisplayedRowCount(true);
+            for (int index = Math.Max(0, first); first >= 0 && index < grid.Rows.Count && left > 0; index++)
+            {
+                DataGridViewRow row = grid.Rows[index];
+                if (!row.Visible) continue;
+                left--;
+                if (!(row.Tag is MarketItem item) || string.IsNullOrEmpty(item.Image)) continue;
+                wantedImages.Add(item.Image);
+                if (GetCachedImage(item.Image) == null) LoadMarketImage(item.Image);
+            }
+        }
+
+        private void FormatChangeCell(object sender, DataGridViewCellFormattingEventArgs e)
+        {
+            // Column 5 holds the seven-day change in percent, coloured like the sparkline.
+            if (e.RowIndex < 0 || e.ColumnIndex != 5) return;
+            if (e.Value is decimal change)
+            {
+                e.Value = (change > 0m ? "+" : "") + change.ToString("0.#", StashText.Culture) + "%";
+                e.CellStyle.ForeColor = change >= 0m ? Color.FromArgb(113, 194, 142) : Color.FromArgb(222, 125, 112);
+            }
+            else e.Value = "—";
+            e.FormattingApplied = true;
+        }
+
+        private void DrawCategoryItem(object sender, DrawItemEventArgs e)
+        {
+            if (e.Index < 0) return;
+            bool selected = (e.State & DrawItemState.Selected) != 0;
+            using (SolidBrush back = new SolidBrush(selected ? Theme.Surface : Theme.Panel))
+                e.Graphics.FillRectangle(back, e.Bounds);
+            if (selected)
+                using (SolidBrush mark = new SolidBrush(Gold))
+                    e.Graphics.FillRectangle(mark, e.Bounds.Left, e.Bounds.Top + 6, 3, e.Bounds.Height - 12);
+            Rectangle text = new Rectangle(e.Bounds.Left + 12, e.Bounds.Top, e.Bounds.Width - 14, e.Bounds.Height);
+            TextRenderer.DrawText(e.Graphics, Convert.ToString(categories.Items[e.Index]), categories.Font, text, selected ? Gold : Theme.Text,
+                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+        }
+
+        private void RefreshCategories(object sender, EventArgs e)
+        {
+            // RebuildMarketUi reselects the group while changingGroupLanguage is set; that is no switch.
+            if (changingGroupLanguage || marketGroup.SelectedIndex < 0) return;
+            // The item group starts at category 14.
+            categoryOffset = marketGroup.SelectedIndex == 0 ? 0 : 14;
+            RebuildMarketUi();
+            categories.SelectedIndex = 0;
+            RefreshVisibleRows();
+        }
+
         private void BuildMarketLayout(TableLayoutPanel layout)
         {
             grid.RowTemplate.Height = 46;
@@ -522,12 +578,12 @@ namespace Automation
             grid.Columns[8].ToolTipText = "Наиболее используемая пара обмена: 1 базовая валюта за указанное число предметов.";
             grid.CellFormatting += new DataGridViewCellFormattingEventHandler(FormatChangeCell);
             grid.CellPainting += new DataGridViewCellPaintingEventHandler(PaintPriceHistory);
-            grid.CellEndEdit += new DataGridViewCellEventHandler(OnGridCellClick);
+            grid.CellEndEdit += (sender, e) => SaveQuantities();
             grid.CellFormatting += new DataGridViewCellFormattingEventHandler(FormatIconCell);
-            grid.Scroll += new ScrollEventHandler(OnGridScrolled);
-            grid.SizeChanged += new EventHandler(OnResizeRefresh);
-            grid.VisibleChanged += new EventHandler(OnLayoutChangedRefresh);
-            grid.Layout += new LayoutEventHandler(OnCategoryLayout);
+            grid.Scroll += (sender, e) => ScheduleImageWork();
+            grid.SizeChanged += (sender, e) => ScheduleImageWork();
+            grid.VisibleChanged += (sender, e) => ScheduleImageWork();
+            grid.Layout += (sender, e) => ScheduleImageWork();
             Panel panel = new Panel
             {
                 Dock = System.Windows.Forms.DockStyle.Fill,
@@ -625,12 +681,12 @@ namespace Automation
             grid.Columns[2].MinimumWidth = 82;
             grid.Columns[3].MinimumWidth = 74;
             marketGroup.SelectedIndexChanged += new EventHandler(RefreshCategories);
-            search.TextChanged += new EventHandler(OnSearchChanged);
-            categories.SelectedIndexChanged += new EventHandler(OnFilterChanged);
+            search.TextChanged += (sender, e) => RefreshVisibleRows();
+            categories.SelectedIndexChanged += (sender, e) => RefreshVisibleRows();
             base.Size = new System.Drawing.Size(1420, 850);
             MinimumSize = new System.Drawing.Size(1100, 760);
             // Cached images are disposed when the form closes.
-            FormClosed += new FormClosedEventHandler(DisposeImages);
+            FormClosed += (sender, e) => { foreach (Image image in images.Values) image.Dispose(); images.Clear(); };
         }
 
         private void SaveQuantities()

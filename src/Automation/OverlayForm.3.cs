@@ -37,7 +37,7 @@ namespace Automation
 				// no cell on a row being removed.
 				grid.CurrentCell = null;
 				grid.Rows.Clear();
-				foreach (MarketItem id in by.Items.OrderBy<MarketItem, string>(GetItemName, StringComparer.OrdinalIgnoreCase))
+				foreach (MarketItem id in by.Items.OrderBy<MarketItem, string>(GetName, StringComparer.OrdinalIgnoreCase))
 				{
 					DataGridViewRow @in = (DataGridViewRow)grid.RowTemplate.Clone();
 					DataGridViewRow ys = @in;
@@ -237,7 +237,7 @@ namespace Automation
 				Rectangle en = new Rectangle(@do.Cell[0], @do.Cell[1], @do.Cell[2], @do.Cell[3]);
 				// Each cell must pass the template's Contains check, and no template and rectangle
 				// pair may repeat.
-				if (!matcher.A(@do.template).Contains(en) || !db.Add(FormatLayoutKey(@do.template, en))) throw new Exception("Invalid slot map");
+				if (!matcher.GetInteriors(@do.template).Contains(en) || !db.Add(FormatLayoutKey(@do.template, en))) throw new Exception("Invalid slot map");
 			}
 			if (by.Count < 470 || !by.Exists(IsMirrorOfKalandra) || !by.Exists(IsPerfectRegalOrb)) throw new Exception("Incomplete slot map");
 			PriceBook id = prices;
@@ -253,11 +253,11 @@ namespace Automation
 					Category = "Currency",
 					Value = 100m
 				});
-				Rectangle @if = matcher.A("template-07")[51];
+				Rectangle @if = matcher.GetInteriors("template-07")[51];
 				// This expects keys of the form Category:Id.
 				if (FindQuoteForSlot("template-07", @if) != "Currency:mirror") throw new Exception("Mirror binding");
-				if (FindQuoteForSlot("template-07", matcher.A("template-07")[36]) != null) throw new Exception("Free slot bound");
-				if (!FindQuoteForSlot("template-07", matcher.A("template-07")[50]).StartsWith("unquoted:")) throw new Exception("Unquoted slot guessed");
+				if (FindQuoteForSlot("template-07", matcher.GetInteriors("template-07")[36]) != null) throw new Exception("Free slot bound");
+				if (!FindQuoteForSlot("template-07", matcher.GetInteriors("template-07")[50]).StartsWith("unquoted:")) throw new Exception("Unquoted slot guessed");
 			}
 			finally
 			{
@@ -293,7 +293,7 @@ namespace Automation
 					Name = "template-07"
 				};
 				referenceFrame = new Bitmap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates", "template-07.png"));
-				Rectangle @if = matcher.A("template-07")[0];
+				Rectangle @if = matcher.GetInteriors("template-07")[0];
 				slotReadings = new List<ItemReading>
 				{
 					new ItemReading
@@ -476,7 +476,7 @@ namespace Automation
 		{
 			foreach (DataGridViewRow @by in grid.Rows)
 			{
-				if (@by.Tag is MarketItem { Category: "Currency" } @do && (@do.Name == "Divine Orb" || @do.Name == "Chaos Orb" || @do.Name == "Exalted Orb")) DrawCurrencyOverlay(@by, @do);
+				if (@by.Tag is MarketItem { Category: "Currency" } @do && (@do.Name == "Divine Orb" || @do.Name == "Chaos Orb" || @do.Name == "Exalted Orb")) RequestRowImage(@by, @do);
 			}
 		}
 
@@ -626,12 +626,12 @@ namespace Automation
 		private void ClearSlotReadings()
 		{
 			slotReadings.Clear();
-			countStabilizer.A();
+			countStabilizer.Reset();
 			uniqueHits.Clear();
 			if (templatePreview != null)
 			{
 				using Bitmap bitmap = new Bitmap(638, 532);
-				templatePreview.A(bitmap);
+				templatePreview.ReplaceImage(bitmap);
 			}
 			overlay.Hide();
 			if (totalHud != null)
@@ -657,7 +657,7 @@ namespace Automation
 				return;
 			}
 			ritualObservedVersion = db;
-			BoardSnapshot scene = new BoardSnapshot(by, activeLayout.Area, ritualLocator.B(by, activeLayout.Area));
+			BoardSnapshot scene = new BoardSnapshot(by, activeLayout.Area, ritualLocator.IsRedVariant(by, activeLayout.Area));
 			if (ritualScene == null)
 			{
 				ScanStashSlots(by);
@@ -698,7 +698,7 @@ namespace Automation
 				else
 				{
 					slotReadings = new List<ItemReading>(ritualRetainedPrices);
-					countStabilizer.A();
+					countStabilizer.Reset();
 					uniqueHits.Clear();
 					RefreshTemplatePreview();
 				}
@@ -717,16 +717,16 @@ namespace Automation
 			// The scan is skipped when the layout area does not fit inside the captured bitmap.
 			if (new Rectangle(Point.Empty, by.Size).Contains(db))
 			{
-				stashSlots.A(new PixelBuffer(by, db), db);
+				stashSlots.SetPanel(new PixelBuffer(by, db), db);
 			}
 		}
 
 		private bool ScanStashSlotsIfVisible(Bitmap by)
 		{
 			Rectangle db = activeLayout.Area;
-			if (stashSlots.A(db) && new Rectangle(Point.Empty, by.Size).Contains(db))
+			if (stashSlots.MatchesPanel(db) && new Rectangle(Point.Empty, by.Size).Contains(db))
 			{
-				return stashSlots.a(new PixelBuffer(by, db), db);
+				return stashSlots.HasPanelSignature(new PixelBuffer(by, db), db);
 			}
 			return false;
 		}

@@ -97,14 +97,14 @@ namespace Automation {
         private void ApplyCapture(Bitmap frame, Rectangle bounds, global::App.Vision.LayoutMatch match, long version = 0L) {
             bool reset = activeLayout == null || activeLayout.Name != "ritual-rewards" || gameBounds.Size != bounds.Size || global::Widgets.LayoutScale.DiffersSignificantly(activeLayout.Area, match.Area);
             if (reset) {
-                ResetRitualSession(); ClearSlotReadings(); stashSlots.A(); captureGeneration++; countStabilizer.Reset(); uniqueHits.Clear(); slotReadings.Clear();
+                ResetRitualSession(); ClearSlotReadings(); stashSlots.Reset(); captureGeneration++; countStabilizer.Reset(); uniqueHits.Clear(); slotReadings.Clear();
                 if (referenceFrame != null) { referenceFrame.Dispose(); }
                 // The blank 638x532 bitmap sets the reference size that cell rectangles are scaled
                 // from in IsCursorOverGridCell and RenderTemplatePreview.
                 referenceFrame = new Bitmap(638, 532);
             }
-            watchState.A();
-            watchState.A(match);
+            watchState.EnterTrackPhase();
+            watchState.Apply(match);
             activeLayout = match;
             gameBounds = bounds;
             unmatchedSinceUtc = DateTime.MinValue;
@@ -210,7 +210,7 @@ namespace Automation {
                 HideOverlays();
                 // A layout that is neither tracked nor feeding the background overview also loses
                 // its stash state and stops the timer.
-                if (!IsLayoutActive(activeLayout.Name)) { watcher3.Stop(); captureGeneration++; confirmedStashRead = null; stashSlots.A(); countStabilizer.Reset(); }
+                if (!IsLayoutActive(activeLayout.Name)) { watcher3.Stop(); captureGeneration++; confirmedStashRead = null; stashSlots.Reset(); countStabilizer.Reset(); }
             }
         }
         private void InitializeServices() {
@@ -221,7 +221,7 @@ namespace Automation {
             uniqueReader = new global::Widgets.GridRecognizer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UniqueModels.json"), null, false);
             LoadSlotBindings();
             watch.Text = "Автоматически: тайник 2 раза/с • вкладка 10 раз/с • количество 2 раза/с";
-            watcher1.Tick += OnRefreshRequestedAsync; watcher2.Tick += OnStartupAsync; watcher3.Tick += OnTimerTickAsync;
+            watcher1.Tick += async (sender, e) => await Watcher1PassAsync(); watcher2.Tick += async (sender, e) => await Watcher2PassAsync(); watcher3.Tick += async (sender, e) => await ReadCycle();
             FormClosing += HandleFormClosing;
         }
         /// <summary>
@@ -230,9 +230,9 @@ namespace Automation {
         /// </summary>
         public void RunSelfAudit() {
             global::Widgets.DigitReader.ValidateAssets(); global::Widgets.CountConfirmer.RunSelfTest();
-            if (matcher.A("template-07").Count != 52) { throw new Exception("Currency slots incomplete"); }
-            if (matcher.Count != 13 || matcher.A("template-13").Count != 70 || matcher.A("template-10").Count != 0) { throw new Exception("Template audit"); }
-            if (matcher.A("template-12").Count != 86) { throw new Exception("Essence grid incomplete"); }
+            if (matcher.GetInteriors("template-07").Count != 52) { throw new Exception("Currency slots incomplete"); }
+            if (matcher.Count != 13 || matcher.GetInteriors("template-13").Count != 70 || matcher.GetInteriors("template-10").Count != 0) { throw new Exception("Template audit"); }
+            if (matcher.GetInteriors("template-12").Count != 86) { throw new Exception("Essence grid incomplete"); }
             if (watcher1.Interval != 500 || watcher2.Interval != 100 || watcher3.Interval != 500) { throw new Exception("Watcher cadence"); }
             watch.Checked = true;
             if (!watcher1.Enabled || watcher2.Enabled || watcher3.Enabled) { throw new Exception("Initial watcher gating"); }
@@ -256,13 +256,13 @@ namespace Automation {
             hoverTooltipBindings.Clear();
             // While ritual tracking stays on, a stop becomes a reset, which restarts watcher1.
             if (ritualTracking && !closing) { ResetWatchers(); return; }
-            if (gameCapture != null) { gameCapture.a(); }
+            if (gameCapture != null) { gameCapture.Reset(); }
             unmatchedSinceUtc = DateTime.MinValue;
             countStabilizer.Reset();
-            stashSlots.A();
+            stashSlots.Reset();
             stashTooltipPaused = false;
             uniqueHits.Clear();
-            watcher1.Stop(); watcher2.Stop(); watcher3.Stop(); watchState.a(); captureGeneration++;
+            watcher1.Stop(); watcher2.Stop(); watcher3.Stop(); watchState.Reset(); captureGeneration++;
             activeLayout = null; confirmedStashRead = null;
             CloseTemplatePreview(); overlay.Hide();
         }
@@ -271,10 +271,10 @@ namespace Automation {
             ResetRitualSession(); ResetStashTooltip();
             hoverTooltipBindings.Clear();
             watcher1.Stop(); unmatchedSinceUtc = DateTime.MinValue;
-            watcher2.Stop(); watcher3.Stop(); watchState.a(); captureGeneration++;
+            watcher2.Stop(); watcher3.Stop(); watchState.Reset(); captureGeneration++;
             activeLayout = null; confirmedStashRead = null;
             countStabilizer.Reset();
-            stashSlots.A();
+            stashSlots.Reset();
             stashTooltipPaused = false;
             uniqueHits.Clear();
             CloseTemplatePreview(); overlay.Hide();
@@ -293,26 +293,26 @@ namespace Automation {
                 return new Bitmap(testFrame);
             }
             IntPtr handle = GetForegroundWindow();
-            if (handle == IntPtr.Zero) { gameCapture.a(); return null; }
+            if (handle == IntPtr.Zero) { gameCapture.Reset(); return null; }
             uint processId;
             GetWindowThreadProcessId(handle, out processId);
             // Capture proceeds only when the foreground window belongs to a process whose name
             // contains the game name, compared case-insensitively.
             if (Process.GetProcessById((int)processId).ProcessName.IndexOf("PathOfExile", StringComparison.OrdinalIgnoreCase) < 0) {
-                gameCapture.a(); global::App.Vision.ToolLog.LogThrottled("capture.noWindow", "window", 5000, "pid", processId); return null;
+                gameCapture.Reset(); global::App.Vision.ToolLog.LogThrottled("capture.noWindow", "window", 5000, "pid", processId); return null;
             }
             NativeRect clientRect; Point origin = Point.Empty;
             if (!GetClientRect(handle, out clientRect) || !ClientToScreen(handle, ref origin)) {
-                gameCapture.a(); global::App.Vision.ToolLog.LogThrottled("capture.noClientRect", "rect", 5000, "hwnd", handle.ToInt64()); return null;
+                gameCapture.Reset(); global::App.Vision.ToolLog.LogThrottled("capture.noClientRect", "rect", 5000, "hwnd", handle.ToInt64()); return null;
             }
             bounds = new Rectangle(origin, new Size(clientRect.Right - clientRect.Left, clientRect.Bottom - clientRect.Top));
             // Client areas smaller than 960x540 are rejected before any capture is attempted.
-            if (bounds.Width < 960 || bounds.Height < 540) { gameCapture.a(); global::App.Vision.ToolLog.LogThrottled("capture.tooSmall", "size", 5000, "bounds", bounds); return null; }
+            if (bounds.Width < 960 || bounds.Height < 540) { gameCapture.Reset(); global::App.Vision.ToolLog.LogThrottled("capture.tooSmall", "size", 5000, "bounds", bounds); return null; }
             // The requested frame age follows the fastest active watcher. The tablet interval can
             // only shorten it, and maxAge can only tighten it further, never loosen it.
             int interval = watchState.Phase == global::Widgets.StashAction.TrackTab ? 100 : expeditionTracking ? 150 : ritualTracking ? 200 : 500;
             if (shownTablet != null) { interval = Math.Min(interval, TabletVisibleInterval); }
-            Bitmap frame = gameCapture.A(handle, bounds, maxAge > 0 ? Math.Min(maxAge, interval) : interval);
+            Bitmap frame = gameCapture.CaptureFrame(handle, bounds, maxAge > 0 ? Math.Min(maxAge, interval) : interval);
             version = gameCapture.FrameVersion;
             return frame;
         }
@@ -453,7 +453,7 @@ namespace Automation {
                 if (showSlotIds) {
                     using (Font idFont = new Font("Segoe UI", 7f)) {
                         int number = 0;
-                        foreach (Rectangle cell in matcher.A(activeLayout.Name)) {
+                        foreach (Rectangle cell in matcher.GetInteriors(activeLayout.Name)) {
                             graphics.DrawString("#" + (++number), idFont, Brushes.DarkGoldenrod, cell.Left + 2, cell.Top + 2);
                         }
                     }
@@ -582,9 +582,13 @@ namespace Automation {
             }
         }
         private IList<Rectangle> GetLayoutCells(string layoutName) {
-            if (layoutName != "stash-gems") { return matcher.A(layoutName); }
+            if (layoutName != "stash-gems") { return matcher.GetInteriors(layoutName); }
             // Gem cells are returned as a copy, so callers cannot change gemHoverCells.
             return new List<Rectangle>(gemHoverCells);
+        }
+        sealed class CurrencyItemFilter {
+            internal string unit;
+            internal bool Matches(global::App.Vision.MarketItem item) { return item.Category == "Currency" && item.Name == unit; }
         }
     }
 }

@@ -155,6 +155,7 @@ namespace Automation
             layout.Controls.Add(actions, 0, 4);
             layout.Controls.Add(watch, 0, 5);
             actions.Controls.Add(CreateButton("Найти и наложить (3 сек)", RunMarketScanAsync));
+            previewExpiry.Tick += OnPreviewExpiryTick;
             actions.Controls.Add(CreateButton("Скрыть трафарет", RestoreWatchAfterPreview));
             actions.Controls.Add(CreateButton("Количества и привязка", ShowSlotBindingDialog));
             watch.Text = "Проверять экран каждые 10 секунд (только активная PoE)";
@@ -187,8 +188,8 @@ namespace Automation
             UpdateTotals();
 
             var footer = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 84, Padding = new Padding(16, 4, 16, 4) };
-            settingsButton = CreateButton("Настройки: лига", ReloadPricesAsync);
-            refreshButton = CreateButton("Обновить цены", RefreshOverviewAsync);
+            settingsButton = CreateButton("Настройки: лига", () => _ = ShowSettingsAsync());
+            refreshButton = CreateButton("Обновить цены", StateSync);
             Button openSite = CreateButton("Открыть цены на сайте", OpenMarketPage);
             footer.Controls.Add(settingsButton);
             footer.Controls.Add(refreshButton);
@@ -203,11 +204,11 @@ namespace Automation
             // its bottom strip before the fill layout at index 0 claims the rest.
             Controls.SetChildIndex(footer, 1);
 
-            WalkControls(layout);
+            BuildMarketLayout(layout);
             LoadTemplates();
             if (integrated) BuildLayout(layout);
             Text = "PoE Hub Experimental 0.31";
-            Shown += OnOverviewTickAsync;
+            Shown += async (sender, e) => { if (integrated) await StartIntegratedAsync(); else CaptureReadiness(); };
             FormClosing += MarkClosing;
             FormClosed += DisposeResources;
         }
@@ -288,7 +289,7 @@ namespace Automation
                 UpdateSlotTotals();
                 // The rendered bitmap is disposed as soon as Present returns, so Present must not
                 // keep a reference to it.
-                if (templatePreview != null) using (Bitmap current = RenderTemplatePreview()) templatePreview.Present(current);
+                if (templatePreview != null) using (Bitmap current = RenderTemplatePreview()) templatePreview.ReplaceImage(current);
             }
         }
 
@@ -374,7 +375,7 @@ namespace Automation
                     }
                     decimal value = count * rate;
                     sum += value;
-                    row.Cells[3].Value = MarketData.FormatValuation(value, prices, valuation);
+                    row.Cells[3].Value = MarketData.FormatPrice(value, prices, valuation);
                     row.ErrorText = "";
                 }
                 catch
@@ -386,7 +387,7 @@ namespace Automation
             }
             grid.InvalidateColumn(2);
             grid.InvalidateColumn(7);
-            string formatted = MarketData.FormatValuation(sum, prices, valuation);
+            string formatted = MarketData.FormatPrice(sum, prices, valuation);
             total.Text = "Итого: " + formatted + (hasErrors ? " • проверьте строки с ошибкой" : "");
             overlayTotal.Text = "ОЦЕНКА ВАЛЮТЫ\n\n" + formatted + "\n" + prices.League + " • poe.ninja" + (hasErrors ? " • есть ошибки" : "");
             return sum;

@@ -80,7 +80,7 @@ namespace Automation
             if (!activeLayout.Area.Contains(cursor)) return false;
             foreach (var source in matcher.GetInteriors(layoutName))
             {
-                var bounds = DigitReader.ScaleRegion(source, referenceFrame.Size, activeLayout.Area);
+                var bounds = Widgets.DigitReader.ScaleRegion(source, referenceFrame.Size, activeLayout.Area);
                 if (!bounds.Contains(cursor)) continue;
                 reading = slotReadings.FirstOrDefault(candidate => candidate.SourceCell == source);
                 // The first cell containing the cursor decides. A missing reading ends the search
@@ -293,6 +293,55 @@ namespace Automation
                     return;
                 }
             }
+        }
+
+        private async void OnPriceSyncAsync(object sender, EventArgs e)
+        {
+            status.Text = "Кадр будет сохранён через 3 секунды.";
+            await System.Threading.Tasks.Task.Delay(3000);
+            if (closing) return;
+            using (Bitmap frame = CaptureGameFrame(out Rectangle bounds))
+            {
+                if (frame == null) { status.Text = "Ожидание активного окна PoE."; return; }
+                string path = Path.Combine(Path.GetDirectoryName(RitualTooltipLanguagePath), "Diagnostics", "frame-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".png");
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                frame.Save(path, ImageFormat.Png);
+                status.Text = "Кадр сохранён: " + path;
+            }
+        }
+
+        private async void RunMarketScanAsync()
+        {
+            if (previewBusy) return;
+            previewBusy = true;
+            try
+            {
+                // Watching pauses while the found stencil is shown; hiding it or its expiry turns it back on.
+                restoreWatchAfterPreview |= watch.Checked;
+                watch.Checked = false;
+                CloseTemplatePreview();
+                status.Text = "Переключитесь в игру: поиск через 3 секунды.";
+                await System.Threading.Tasks.Task.Delay(3000);
+                if (closing) return;
+                using (Bitmap frame = CaptureGameFrame(out Rectangle bounds))
+                {
+                    if (frame == null) { status.Text = "Ожидание активного окна PoE."; return; }
+                    using (Bitmap stencil = DetectRitualPanel(frame, matcher, stashHeader, out Rectangle area, out string caption))
+                    {
+                        status.Text = caption;
+                        if (stencil == null) return;
+                        area.Offset(bounds.Location);
+                        templatePreview = new global::Widgets.OverlayForm(stencil, false);
+                        templatePreview.MoveTo(area);
+                        if (!ApplyWindowAffinity(templatePreview.Handle)) { CloseTemplatePreview(); return; }
+                        templatePreview.Show();
+                        previewExpiry.Interval = 15000;
+                        previewExpiry.Start();
+                    }
+                }
+            }
+            catch (Exception ex) { status.Text = "Поиск трафарета: " + ex.Message; }
+            finally { previewBusy = false; }
         }
 
         public void RunOverlaySelfTest()
@@ -592,6 +641,57 @@ namespace Automation
             tab.FlatAppearance.CheckedBackColor = Color.FromArgb(58, 50, 36);
             tab.FlatAppearance.MouseOverBackColor = Color.FromArgb(47, 44, 36);
             return tab;
+        }
+
+        private void ApplyTabLocalization()
+        {
+            if (stashTotalsTab == null) return;
+            stashTotalsTab.Text = StashText.Translate("TrackerTotals");
+            stashHourlyTab.Text = StashText.Translate("TrackerHourly");
+        }
+
+        private void StopSectionAnimation()
+        {
+            if (sectionAnimation != null && sectionAnimation.Running) sectionAnimation.Finish();
+        }
+
+        private void AnimateSectionSwitch()
+        {
+            bool hourly = stashHourlyTab.Checked;
+            RectangleF from = stashSectionStrip.Highlight, to = stashSectionStrip.GetSlotBounds(hourly ? stashHourlyTab : stashTotalsTab);
+            Control pages = stashTotalsPage.Parent;
+            StopSectionAnimation();
+            // The first check, test runs and an unchanged section switch at once without motion.
+            if (!sectionReady || hourly == sectionWasHourly || testMode && !allowSectionMotionForTest || pages.ClientSize.Width < 1)
+            {
+                ShowSection(hourly);
+                stashSectionStrip.SetHighlight(to);
+                return;
+            }
+            if (sectionAnimation == null) sectionAnimation = new Animator();
+            sectionCanvas = new CrossfadeView(stashTotalsPage, stashHourlyPage, pages.ClientSize) { Amount = hourly ? 0f : 1f };
+            pages.Controls.Add(sectionCanvas);
+            sectionCanvas.BringToFront();
+            sectionAnimation.Start(p =>
+            {
+                sectionCanvas.Amount = hourly ? p : 1f - p;
+                sectionCanvas.Invalidate();
+                stashSectionStrip.SetHighlight(from.IsEmpty ? to : Animator.BlendRectangle(from, to, p));
+            }, () =>
+            {
+                ShowSection(hourly);
+                pages.Controls.Remove(sectionCanvas);
+                sectionCanvas.Dispose();
+                sectionCanvas = null;
+            });
+        }
+
+        private void ShowSection(bool hourly)
+        {
+            sectionWasHourly = hourly;
+            stashHourlyPage.Visible = hourly;
+            stashTotalsPage.Visible = !hourly;
+            if (hourly) RefreshOverview();
         }
     }
 }

@@ -194,6 +194,14 @@ internal partial class OverlayForm : Form
         private static string GetKey(MarketItem by) { return by.Key; }
         private static MarketItem FirstOfGroup(IGrouping<string, MarketItem> by) { return by.First(); }
         private static string GetName(MarketItem by) { return by.Name; }
+        private static bool IsExaltedOrb(MarketItem by) { return by.Category == "Currency" && by.Name == "Exalted Orb"; }
+        private static bool HasPopularRate(MarketItem by) { return by.PopularRate.HasValue && by.PopularCurrency != null; }
+        private static bool IsLineageSupportGem(MarketItem by) { return by.Category == "LineageSupportGems"; }
+        private static string FormatItemRecord(MarketItem by) { return by.Key + "|" + by.Name + "|" + by.BaseType + "|" + by.Variant; }
+        private static bool IsMirrorOfKalandra(SlotMap.SlotEntry by) { return by.Name == "Mirror of Kalandra"; }
+        private static bool IsPerfectRegalOrb(SlotMap.SlotEntry by) { return by.Name == "Perfect Regal Orb"; }
+        private static Rectangle GetSourceCellBounds(ItemReading by) { return by.SourceCell; }
+        private static string GetSourceCellLabel(ItemReading by) { return by.ItemKey; }
         /// <summary>
         /// For example, a name "A" with base type "B" and variant "C" shows as "A - B (C)". The
         /// base and variant parts are dropped when they are empty.

@@ -13,7 +13,7 @@ namespace Automation
         /// waits a fixed time, then checks the watcher, layout and guide state. The first failed
         /// check throws, and the message names the step.
         /// </summary>
-        private async Task ProcessDirectoryAsync(string directory)
+        internal async Task ProcessDirectoryAsync(string directory)
         {
             try
             {

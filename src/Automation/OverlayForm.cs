@@ -64,7 +64,7 @@ namespace Automation
         DateTime expeditionSearchAt;
         Size expeditionSearchSize;
         internal int ExpeditionReads;
-        static readonly string ExpeditionAutoPath;
+        static readonly string ExpeditionAutoPath = LocalFile("expedition-auto.txt");
         AtlasDetector atlasDetector;
         RumourReader atlasReader;
         global::Widgets.OverlayForm atlasRumourOverlay;
@@ -82,7 +82,7 @@ namespace Automation
         internal Func<string, Task<byte[]>> marketImageLoader;
         int categoryOffset;
         string marketLeague;
-        static readonly string RitualTooltipLanguagePath;
+        static readonly string RitualTooltipLanguagePath = LocalFile("ritual-tooltip-language.txt");
         OverlaySettings ritualGameOptions;
         TooltipResolver ritualTooltipReader;
         Rectangle ritualTooltipCell;
@@ -102,7 +102,7 @@ namespace Automation
         int ritualSuccessfulReads;
         volatile int ritualRevision;
         long ritualObservedVersion;
-        static readonly string RitualAutoPath;
+        static readonly string RitualAutoPath = LocalFile("ritual-auto.txt");
         bool changingGroupLanguage;
         GridRecognizer uniqueReader;
         StashLayoutMatcher stashHeader;
@@ -133,8 +133,8 @@ namespace Automation
         bool testNavigation;
         bool testHover;
         bool showSlotIds;
-        static readonly Color DarkBackground;
-        static readonly Color Gold;
+        static readonly Color DarkBackground = Theme.Background;
+        static readonly Color Gold = Theme.Gold;
         Form overlay;
         Label overlayTotal;
         Rectangle sampleArea;
@@ -147,11 +147,11 @@ namespace Automation
         Button settingsButton;
         Button refreshButton;
         int requestVersion;
-        static readonly string SettingsPath;
-        static readonly string[] OverviewSocketMembers;
-        static readonly string[][] OverviewTabs;
-        static readonly HashSet<string> OverviewSources;
-        static readonly Color[] OverviewColors;
+        static readonly string SettingsPath = LocalFile("tracker-settings.txt");
+        static readonly string[] OverviewSocketMembers = { "template-01", "template-11", "template-13", "template-14" };
+        static readonly string[][] OverviewTabs = { new[] { "template-07", "Cat.Currency" }, new[] { "template-12", "Cat.Essences" }, new[] { "stash-gems", "Cat.UncutGems" }, new[] { "socketables", "OverviewSocketables" } };
+        static readonly HashSet<string> OverviewSources = new HashSet<string>(OverviewTabs.Select(GetTabKey).Where(IsNotSocketTab).Concat(OverviewSocketMembers));
+        static readonly Color[] OverviewColors = { Color.FromArgb(214, 170, 84), Color.FromArgb(112, 170, 214), Color.FromArgb(120, 190, 110), Color.FromArgb(196, 108, 160) };
         string overviewLeague;
         string overviewSignature;
         decimal? overviewProfit;
@@ -170,17 +170,17 @@ namespace Automation
         bool integratedStarted;
         bool integratedRefreshPending;
         bool backgroundProfit;
-        static readonly string MarketCachePath;
-        internal static readonly TimeSpan OmenRefreshInterval;
+        static readonly string MarketCachePath = LocalFile("market-cache.db");
+        internal static readonly TimeSpan OmenRefreshInterval = TimeSpan.FromHours(1);
         PriceBook ritualMarketPart;
         string omenRefreshLeague;
         DateTime nextOmenRefreshUtc;
-        static readonly string AutoPath;
-        static readonly string BackgroundProfitPath;
+        static readonly string AutoPath = LocalFile("tracker-auto.txt");
+        static readonly string BackgroundProfitPath = LocalFile("background-profit.txt");
         Action DeferredAction;
         Font scaledTotalFont;
         float scaledTotalPixels;
-        static readonly string BindingsPath;
+        static readonly string BindingsPath = LocalFile("slot-bindings.json");
         string lastReadingTemplate;
         IconMatcher catalogIcons;
         Rectangle stashTooltipCell;
@@ -209,7 +209,7 @@ namespace Automation
         Action<int, float> SectionProgressAction;
         RadioButton stashTotalsTab;
         RadioButton stashHourlyTab;
-        static readonly string TabletAutoPath;
+        static readonly string TabletAutoPath = LocalFile("tablet-auto.txt");
         System.Windows.Forms.Timer tabletTimer;
         System.Windows.Forms.Timer tabletBadgeTimer;
         TabletReader tabletReader;
@@ -222,6 +222,10 @@ namespace Automation
         DateTime nextTabletScan;
         bool tabletReading;
         int tabletGeneration;
+
+        static string LocalFile(string name) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PoEHub", name);
+
+        static IWindowCapture CreateDefaultState() => new global::Capture.WindowCapture();
 
         void InitializeGameCapture()
         {
@@ -488,9 +492,9 @@ namespace Automation
             int x = area.Left + 2;
             foreach (char c in icon)
             {
-                // Every character needs a sample whose Value starts with it. Otherwise First
+                // Every character needs a sample whose digit starts with it. Otherwise First
                 // throws InvalidOperationException.
-                var digit = samples.First(p => p.Value[0] == c);
+                var digit = samples.First(p => p.digit[0] == c);
                 for (int y = 0; y < digit.Height; y++)
                     for (int dx = 0; dx < digit.Width; dx++)
                         if (digit.Bits[y * digit.Width + dx] == '1') image.SetPixel(x + dx, area.Top + 3 + y, Color.White);

@@ -306,6 +306,12 @@ namespace Automation
 		}
 
 		private static bool SameGeometry(LayoutScale a, LayoutScale b) { return a.XScale == b.XScale && a.YScale == b.YScale && a.OffsetX == b.OffsetX && a.OffsetY == b.OffsetY; }
+		/// <summary>The previous frame's geometry is tried first, then the layouts of the frame size.</summary>
+		private static IEnumerable<LayoutScale> EnumerateGeometries(Size frame, AnchorState previous)
+		{
+			if (previous != null) yield return previous.Geometry;
+			foreach (var layout in LayoutScale.ComputeLayouts(frame)) if (previous == null || !SameGeometry(layout, previous.Geometry)) yield return layout;
+		}
 
 		private Bitmap NormalizeFrame(Bitmap frame, out Rectangle area, out LayoutScale geometry)
 		{

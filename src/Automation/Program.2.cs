@@ -131,7 +131,7 @@ namespace Automation {
                     if (File.Exists(SettingsPath)) { string[] saved = File.ReadAllLines(SettingsPath); if (saved.Length > 0) savedIntegratedLeague = saved[0]; if (saved.Length > 1 && new string[] { "Divine", "Exalted", "Chaos", "Adaptive" }.Contains(saved[1])) valuation = saved[1]; }
                 } catch {}
             }
-            integratedRefresh.Tick += OnMarketChangedAsync;
+            integratedRefresh.Tick += OnTimerTickAsync;
             SubscribeEvents();
             CreateTabletTimers();
             RebuildMarketUi();

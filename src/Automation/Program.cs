@@ -129,7 +129,7 @@ namespace Automation
             string previousCode = Localizer.Code;
             gameBounds = new Rectangle(0, 0, 1920, 1080);
             activeLayout = new LayoutMatch { Name = "template-07", Area = new Rectangle(14, 124, 637, 637), Score = 0.95 };
-            watchState.A();
+            watchState.EnterTrackPhase();
             watchState.Template = activeLayout.Name;
             slotReadings = new List<ItemReading>
             {
@@ -203,7 +203,7 @@ namespace Automation
                     search.Text = "";
                     // Recognition keys are built once before the language loop and must match in
                     // every language.
-                    if (!recognitionKeys.SequenceEqual(book.Items.Select(FormatItemSummary)))
+                    if (!recognitionKeys.SequenceEqual(book.Items.Select(FormatItemRecord)))
                     {
                         throw new Exception("Localized recognition keys " + code);
                     }
@@ -305,7 +305,7 @@ namespace Automation
                     throw new Exception("Hourly UI should display a signed common result");
                 }
 
-                LeagueLedger ledger = overviewCache.A(prices.League, false);
+                LeagueLedger ledger = overviewCache.GetLeague(prices.League, false);
                 long lastScan = ledger.LastScanUtc;
                 gameBounds = new Rectangle(0, 0, 1920, 1080);
                 slotReadings = snapshot.rows;
@@ -431,7 +431,7 @@ namespace Automation
                 prices = new PriceBook { League = "HUD fixture" };
                 prices.Prices["Divine Orb"] = 100m;
                 prices.Prices["Chaos Orb"] = 10m;
-                watchState.A();
+                watchState.EnterTrackPhase();
                 watchState.Template = "stash-12";
                 Size[] screens =
                 {
@@ -507,7 +507,7 @@ namespace Automation
             finally
             {
                 CloseTotalHud();
-                watchState.a();
+                watchState.Reset();
                 activeLayout = null;
                 prices = previousPrices;
                 valuation = previousValuation;

@@ -46,7 +46,7 @@ namespace Widgets
             List<RewardFrameTests.FrameSpec> frames = ac.Deserialize<List<RewardFrameTests.FrameSpec>>(File.ReadAllText(Path.Combine(aa, "PoEHub/tests/rewards/nov10-frames.json")));
             foreach (var frame in frames)
             {
-                using (Bitmap original = new Bitmap(Path.Combine(aa, frame.ImagePath)))
+                using (Bitmap original = new Bitmap(Path.Combine(aa, frame.file)))
                 {
                     // Every frame spec is authored against a native 2560x1440 capture; a different
                     // size would invalidate the expected cells.
@@ -59,19 +59,19 @@ namespace Widgets
                         {
                             using (Graphics g = Graphics.FromImage(full)) { g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic; g.DrawImage(original, new Rectangle(Point.Empty, full.Size)); }
                             var panel = new RewardMatcher(ab).Match(full, null);
-                            Require(panel.Accepted, "Ritual panel missing " + frame.ImagePath + " height " + h);
+                            Require(panel.Accepted, "Ritual panel missing " + frame.file + " height " + h);
                             var scanner = new OmenScanner(ab, null);
                             List<ItemReading> found = scanner.Scan(full, panel, d, default(CancellationToken), false);
                             // Expected bounds use a fixed 638x638, 12-cell grid that ignores h, so
                             // the scanner must report cells in that space at every resolution. The
                             // unique prefix ends in " /" so a longer name sharing the same start
                             // does not match.
-                            foreach (var e2 in frame.rewards) { var area = StashDetector.GetCellBounds(new Size(638, 638), 12, e2.Column, e2.Row, e2.Width, e2.Height); string prefix = e2.RewardKind == "stack" ? "Ritual stack: " + e2.RewardName : "Unique: " + e2.RewardName + " /"; Require(found.Any(q => q.SourceCell == area && q.Status.StartsWith(prefix, StringComparison.Ordinal) && q.Count == 1 && q.ItemKey != null), "Reward missing " + frame.ImagePath + " height " + h + ": " + e2.RewardName + " " + area + "; " + string.Join(";", found.Select(q => q.Status + " " + q.SourceCell))); }
-                            Require(found.Count == frame.rewards.Count, "Extra/unavailable Ritual reward " + frame.ImagePath + " height " + h);
+                            foreach (var e2 in frame.rewards) { var area = StashDetector.GetCellBounds(new Size(638, 638), 12, e2.col, e2.row, e2.w, e2.h); string prefix = e2.kind == "stack" ? "Ritual stack: " + e2.name : "Unique: " + e2.name + " /"; Require(found.Any(q => q.SourceCell == area && q.Status.StartsWith(prefix, StringComparison.Ordinal) && q.Count == 1 && q.ItemKey != null), "Reward missing " + frame.file + " height " + h + ": " + e2.name + " " + area + "; " + string.Join(";", found.Select(q => q.Status + " " + q.SourceCell))); }
+                            Require(found.Count == frame.rewards.Count, "Extra/unavailable Ritual reward " + frame.file + " height " + h);
                             // A second scan must serialize identically, so cached results cannot
                             // differ from a fresh scan.
                             Require(ac.Serialize(found) == ac.Serialize(scanner.Scan(full, panel, d, default(CancellationToken), false)), "Ritual cache changed");
-                            e.AppendLine("PASS " + Path.GetFileName(frame.ImagePath) + " " + full.Size + ": " + found.Count + " exact rewards, quantities, quote keys, grey rewards skipped, cache");
+                            e.AppendLine("PASS " + Path.GetFileName(frame.file) + " " + full.Size + ": " + found.Count + " exact rewards, quantities, quote keys, grey rewards skipped, cache");
                         }
                     }
                 }
@@ -101,7 +101,7 @@ namespace Widgets
                             // stay unidentified and unpriced ("?").
                             if (h == 720 && i > 0 && s.Rows[i].Name != names[i])
                             {
-                                Require(!d.Any(aaa => aaa.Name == s.Rows[i].Name) && s.Rows[i].QuoteName == null && OverlayForm.FormatRowQuote(s.Rows[i], quotes, "Divine", out string none) == "?" && none == null, "Unreadable resampled gem was priced");
+                                Require(!d.Any(aaa => aaa.Name == s.Rows[i].Name) && s.Rows[i].QuoteName == null && Automation.OverlayForm.FormatRowPrice(s.Rows[i], quotes, "Divine", out string none) == "?" && none == null, "Unreadable resampled gem was priced");
                                 e.AppendLine("PASS 720p downsample: unreadable label remains unpriced; no identity or quote invented");
                                 continue;
                             }
@@ -110,7 +110,7 @@ namespace Widgets
                             // one unit is worth one Divine, so the quote text equals the count,
                             // e.g. "3" for three Augmentations.
                             quotes.Items.Add(new MarketItem() { Name = names[i], Category = i == 1 ? "UncutGems" : "Currency", Value = (decimal)100 });
-                            Require(OverlayForm.FormatRowQuote(s.Rows[i], quotes, "Divine", out string total) == counts[i].ToString() && total == "Divine Orb", "Expedition quote/count binding");
+                            Require(Automation.OverlayForm.FormatRowPrice(s.Rows[i], quotes, "Divine", out string total) == counts[i].ToString() && total == "Divine Orb", "Expedition quote/count binding");
                         }
                         e.AppendLine("PASS Expedition " + full.Size + (h == 720 ? ": Augmentation x3 and conservative rejection of unreadable labels" : ": five rows, exact quantities and synthetic quote binding"));
                     }

@@ -405,32 +405,7 @@ namespace Widgets
             return features;
         }
 
-        /// <summary>
-        /// Pearson correlation over the masked channel values. minimum counts channel samples, so
-        /// 72 means 24 visible boxes. Only the default of 180 is passed to CorrelationMath.
-        /// </summary>
-        private static double Correlate(float[] features, byte[] pixels, bool[] mask, int minimum = 180)
-        {
-            if (minimum == 180) return CorrelationMath.MaskedCorrelation(features, pixels, mask, minimum);
-            double sumSample = 0, sumReference = 0, sumSampleSquared = 0, sumReferenceSquared = 0, sumProduct = 0;
-            int count = 0;
-            for (int i = 0; i < 256; i++)
-                if (mask[i])
-                    for (int c = 0; c < 3; c++)
-                    {
-                        double sample = features[i * 3 + c], reference = pixels[i * 3 + c];
-                        sumSample += sample; sumReference += reference;
-                        sumSampleSquared += sample * sample; sumReferenceSquared += reference * reference;
-                        sumProduct += sample * reference;
-                        count++;
-                    }
-            // Too few samples, or a flat sample or model (a variance product not above 1, NaN
-            // included), scores 0.
-            if (count < minimum) return 0;
-            double variance = (sumSampleSquared - sumSample * sumSample / count) * (sumReferenceSquared - sumReference * sumReference / count);
-            if (!(variance > 1)) return 0;
-            return (sumProduct - sumSample * sumReference / count) / Math.Sqrt(variance);
-        }
+        private static double Correlate(float[] features, byte[] pixels, bool[] mask, int minimum = 180) => CorrelationMath.MaskedCorrelation(features, pixels, mask, minimum);
 
         public List<ItemReading> Recognise(Bitmap screenshot, LayoutMatch layout, Size reference, List<MarketItem> prices, CancellationToken token = default(CancellationToken)) { return RecogniseWithExclusions(screenshot, layout, reference, prices, token, null); }
 

@@ -120,7 +120,7 @@ namespace Widgets
                             Check(row.Name == expectedNames[crop][index] && row.Quantity == expectedCounts[crop][index], "Wrong name/count in crop " + cropNumbers[crop] + ": " + row.Name + " / " + row.Quantity);
                             Check(result.Panel.Contains(row.Bounds), "Label outside panel");
                             string item;
-                            string value = OverlayForm.A(row, prices, "Divine", out item);
+                            string value = Automation.OverlayForm.FormatRowPrice(row, prices, "Divine", out item);
                             bool known = prices.Items.Any(p => p.Name == row.Name);
                             // A priced row must bind to Divine Orb with its own quantity. An
                             // unpriced row must give "?" and no item.

@@ -156,7 +156,7 @@ namespace App.Vision
             return f;
         }
 
-        private static float[] Glyph(Bitmap bmp)
+        internal static float[] Glyph(Bitmap bmp)
         {
             return Glyph(new PixelBuffer(bmp));
         }
@@ -175,7 +175,7 @@ namespace App.Vision
         }
 
         private static double IconScore(float[] a, float[] b) { return CorrelationMath.PearsonCorrelation(a, b); }
-        private static double GlyphScore(float[] a, float[] b) { return CorrelationMath.CosineSimilarity(a, b, 2000, 0); }
+        internal static double GlyphScore(float[] a, float[] b) { return CorrelationMath.CosineSimilarity(a, b, 2000, 0); }
 
         internal GemMatch Recognize(Bitmap art, Rectangle rect, bool scan, bool readLevel = true)
         {

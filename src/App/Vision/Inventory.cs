@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Web.Script.Serialization;
 
 namespace App.Vision {
@@ -57,5 +58,14 @@ public static bool IsMediumScale(Size baseSize,Rectangle window){double scale=(d
 /// Same rules as LargeDigitReader, but without threshold 245.
 /// </summary>
 public static long? ReadDigits(Bitmap bitmap,Rectangle region,Size baseSize,Rectangle window){if(!IsMediumScale(baseSize,window))return null;foreach(var source in new[]{reader,tight}){if(source==null)continue;long? primary=null;int exactMatches=0;bool conflict=false;foreach(int threshold in new[]{170,190,210,230}){var candidate=source.ReadNumberWithOptions(bitmap,region,baseSize,window,threshold,null,.84);if(candidate.HasValue){if(primary.HasValue&&primary.Value!=candidate.Value){conflict=true;break;}primary=candidate;exactMatches++;}}if(conflict)return null;if(exactMatches>=2)return primary;}return null;}
+}
+internal static class ReaderCatalog {
+static readonly DigitReader[] readers=new[]{"ExtraDigitSamples.json","DigitSamples2k.json","DigitSamples4k.json","FourDigitSamples.json"}.Select(CreateReader).Where(r=>r!=null).ToArray();
+static DigitReader CreateReader(string samples){try{var reader=new DigitReader(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"DigitSamples.json"));reader.LoadExtraSamples(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,samples));reader.RegionHeight=28;reader.Chroma=40;reader.RoundBaselineTolerance=true;return reader;}catch{return null;}}
+/// <summary>
+/// Last resort at any scale: each catalogue reader needs two equal readings out of four thresholds, and
+/// readers that succeed must agree.
+/// </summary>
+public static long? ReadDigits(Bitmap bitmap,Rectangle region,Size baseSize,Rectangle window){long? result=null;foreach(var source in readers){long? primary=null;int exactMatches=0;foreach(int threshold in new[]{170,190,210,230}){var candidate=source.ReadNumberWithOptions(bitmap,region,baseSize,window,threshold,null,.84);if(candidate.HasValue){if(primary.HasValue&&primary.Value!=candidate.Value)return null;primary=candidate;exactMatches++;}}if(exactMatches>=2){if(result.HasValue&&result.Value!=primary.Value)return null;result=primary;}}return result;}
 }
 }

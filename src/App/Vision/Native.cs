@@ -72,7 +72,7 @@ namespace App.Vision
                                 if (!result.Accepted || result.Name != expectedNames[index])
                                     throw new Exception(caseName + " wrong layout " + result.Name + " score=" + result.Score);
 
-                                Rectangle expectedArea = BitmapTools.MapRectangle(nativeMatch.Area, capture.Size, areaFraction);
+                                Rectangle expectedArea = Widgets.DigitReader.ScaleRegion(nativeMatch.Area, capture.Size, areaFraction);
                                 // The tolerance grows with the scale factor and never drops below
                                 // 5 px. A 1080-high capture fitted to 2160 allows 12 px, while one
                                 // fitted to 720 computes 4 and is raised to 5.

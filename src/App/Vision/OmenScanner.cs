@@ -24,7 +24,7 @@ namespace App.Vision {
         private readonly ModelMatcher native;
         private readonly GridRecognizer unique;
         private readonly IconMatcher icons;
-        private readonly DigitReader quantities;
+        private readonly Widgets.DigitReader quantities;
         private readonly Lazy<ImageSolver> currencyTiers;
         private static List<ItemReading> CloneRows(List<ItemReading> source) { return source.Select(CopyRow).ToList(); }
         internal static void ApplyMarketMatches(List<ItemReading> rows, List<MarketItem> market) {
@@ -67,7 +67,7 @@ namespace App.Vision {
             currencyTiers = new Lazy<ImageSolver>(() => new ImageSolver(Path.Combine(root, "GemModels.json")));
             dim = new RitualMatcher(root);
             native = new ModelMatcher(root);
-            quantities = new DigitReader(Path.Combine(root, "Ritual/Digits.json"));
+            quantities = new Widgets.DigitReader(Path.Combine(root, "Ritual/Digits.json"));
             unique = new GridRecognizer(Path.Combine(root, "UniqueModels.json"), Path.Combine(root, "Ritual/UniqueSupplements.json"), true);
             icons = new IconMatcher(Path.Combine(root, "Ritual/Catalog.json"), true, true);
         }

@@ -165,33 +165,7 @@ namespace App.Vision
         /// Pearson correlation over the three channels of masked cells, ranging from -1 to 1. Fewer
         /// than 72 values (24 cells), or a near-flat sample or reference, returns 0.
         /// </summary>
-        private static double Correlate(float[] sample, byte[] reference, bool[] mask)
-        {
-            double sumSample = 0;
-            double sumReference = 0;
-            double sumSampleSquared = 0;
-            double sumReferenceSquared = 0;
-            double sumProduct = 0;
-            int count = 0;
-            for (int cell = 0; cell < 256; cell++)
-            {
-                if (!mask[cell]) continue;
-                for (int channel = 0; channel < 3; channel++)
-                {
-                    double value = sample[cell * 3 + channel];
-                    double expected = reference[cell * 3 + channel];
-                    sumSample += value;
-                    sumReference += expected;
-                    sumSampleSquared += value * value;
-                    sumReferenceSquared += expected * expected;
-                    sumProduct += value * expected;
-                    count++;
-                }
-            }
-            double variance = count < 72 ? 0 : (sumSampleSquared - sumSample * sumSample / count) * (sumReferenceSquared - sumReference * sumReference / count);
-            if (variance <= 1) return 0;
-            return (sumProduct - sumSample * sumReference / count) / Math.Sqrt(variance);
-        }
+        private static double Correlate(float[] sample, byte[] reference, bool[] mask) => CorrelationMath.MaskedCorrelation(sample, reference, mask, 72);
 
         /// <summary>
         /// Adds a reading for each unclaimed window that matches a dim model strongly and clearly

@@ -105,6 +105,7 @@ public string template{get;set;}
 public int[] Cell{get;set;}
 public string category{get;set;}
 public string Name{get;set;}
+public string variant{get;set;}
 }
 /// <summary>
 /// Cell holds x, y, width, height.

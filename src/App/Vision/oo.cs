@@ -289,14 +289,35 @@ namespace App.Vision {
     static bool IsEdgeColor(System.Drawing.Color color) {
       return color.R >= 110 && color.G >= 75 && color.R >= color.G && color.R < color.G * 2.5 && color.B < color.G * 0.68;
     }
+    static bool Footprint(System.Drawing.Rectangle cell, out int column, out int row, out int width, out int height) {
+      column = (int)Math.Round((cell.X - 2) * 12 / 634.0);
+      row = (int)Math.Round((cell.Y - 2) * 12 / 634.0);
+      width = (int)Math.Round(cell.Width * 12 / 634.0) * CellPixels;
+      height = (int)Math.Round(cell.Height * 12 / 634.0) * CellPixels;
+      return column >= 0 && row >= 0 && width >= CellPixels && height >= CellPixels
+        && column * CellPixels + width <= 288 && row * CellPixels + height <= 240;
+    }
+
+    /// <summary>
+    /// True when the cell's footprint lies on the board and holds an item, that is a tone variance of at
+    /// least 16 per pixel inside its 3-pixel frame, the rule IsSameCell applies to both sides.
+    /// </summary>
+    internal bool Contains(System.Drawing.Rectangle cell) {
+      if (!Footprint(cell, out int column, out int row, out int width, out int height)) return false;
+      double sum = 0, squares = 0;
+      int count = 0;
+      for (int py = 3; py < height - 3; py++)
+        for (int px = 3; px < width - 3; px++) {
+          System.Drawing.Color color = pixels.GetColor(column * CellPixels + px, row * CellPixels + py);
+          double tone = (color.R + color.G + color.B) / 3.0;
+          sum += tone; squares += tone * tone; ++count;
+        }
+      return squares - sum * sum / count >= count * 16;
+    }
+
     internal bool IsSameCell(BoardSnapshot other, System.Drawing.Rectangle cell, bool checkCorner) {
-      int column = (int)Math.Round((cell.X - 2) * 12 / 634.0);
-      int row = (int)Math.Round((cell.Y - 2) * 12 / 634.0);
-      int width = (int)Math.Round(cell.Width * 12 / 634.0) * CellPixels;
-      int height = (int)Math.Round(cell.Height * 12 / 634.0) * CellPixels;
       // Footprints that fall outside the 288x240 buffer are never the same cell.
-      if (column < 0 || row < 0 || width < CellPixels || height < CellPixels
-        || column * CellPixels + width > 288 || row * CellPixels + height > 240) return false;
+      if (!Footprint(cell, out int column, out int row, out int width, out int height)) return false;
 
       double fx = 0, fy = 0, fxx = 0, fyy = 0, fxy = 0;
       int count = 0, regions = 0;
