@@ -183,6 +183,14 @@ namespace Automation
             }
         }
 
+        private void ValidateUniqueQuantities()
+        {
+            // Uniques never stack, so every slot read as a unique must count exactly one.
+            foreach (var reading in slotReadings)
+                if (reading.ItemKey != null && MarketData.IsUniqueCategory(reading.ItemKey.Split(':')[0]) && reading.Count != 1L)
+                    throw new Exception("Unique quantity " + reading.ItemKey + ": " + reading.Count);
+        }
+
         /// <summary>
         /// Field order matches the Win32 RECT layout; reordering the fields changes how the struct
         /// marshals.

@@ -34,6 +34,8 @@ internal sealed partial class CraftingChecks : W::UserControl {
         rebuilding = true;
         groups.BeginUpdate();
         try {
+            // Mono's ListBox throws when Items.Clear meets a selected item, so the selection goes first.
+            groups.SelectedIndex = -1;
             groups.Items.Clear();
             groups.Items.AddRange([.. data.Groups]);
             selected = data.Groups.FindIndex(group => group.Id == selectedGroup);

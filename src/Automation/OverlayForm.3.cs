@@ -72,6 +72,13 @@ namespace Automation
 			}
 		}
 
+		private void ResetMarketView()
+		{
+			// The rows are rebuilt, so no icon stays pinned or wanted for the old ones.
+			pinnedMarketImages.Clear();
+			wantedImages.Clear();
+		}
+
 		private void RefreshVisibleRows()
 		{
 			if (categories.SelectedIndex < 0) return;
@@ -86,7 +93,7 @@ namespace Automation
 					@do.Visible = id;
 				}
 			}
-			UpdateEmptyState();
+			ScheduleImageWork();
 			// The category name gets an unavailable suffix when its load failed and is listed in
 			// prices.Errors.
 			if (prices != null) status.Text = MarketData.Categories[categoryOffset + categories.SelectedIndex][0] + (prices.Errors.Contains(MarketData.Categories[categoryOffset + categories.SelectedIndex][0]) ? " — категория недоступна" : "");
@@ -759,6 +766,13 @@ namespace Automation
 			{
 				ritualSettled = true;
 			}
+		}
+
+		private void ClearRitualOverlays()
+		{
+			// Prices read under the old book are not carried into the next ritual scene.
+			ritualRetainedPrices.Clear();
+			ClearRitualTooltipCache();
 		}
 
 		private void ApplyRitualReadings()

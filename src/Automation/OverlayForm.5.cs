@@ -272,7 +272,7 @@ namespace Automation
                 // on every read.
                 if (!diagnosticsOnly)
                     gemHoverCells = gemCandidates.SelectMany(GetGemCellRects).ToList();
-                UpdateGemOrbs(gemCandidates, read);
+                ApplyGemOverview(gemCandidates, read);
             }
             else if (updateOverlays)
                 ApplyOverviewData(tab, readings, read, default(DateTime?), complete);

@@ -503,5 +503,69 @@ namespace Automation
                 x += digit.Width + 2;
             }
         }
+
+        public bool IntegratedTabletTracking { get { return tabletTracking; } }
+
+        bool TabletOverlayVisible { get { return tabletOverlay != null && tabletOverlay.Visible || tabletGradeOverlay != null && tabletGradeOverlay.Visible; } }
+
+        void CreateTabletTimers()
+        {
+            tabletTimer = new System.Windows.Forms.Timer { Interval = TabletIdleInterval };
+            tabletBadgeTimer = new System.Windows.Forms.Timer { Interval = TabletIdleInterval };
+            tabletTimer.Tick += OnTabletTick;
+            FormClosing += OnTabletClosing;
+            FormClosed += DisposeTabletTimers;
+        }
+
+        public void SetTabletTracking(bool enabled)
+        {
+            if (closing) return;
+            tabletTracking = enabled;
+            if (tabletTimer != null) tabletTimer.Enabled = enabled;
+            if (!enabled) ResetTabletOverlays();
+            if (testMode) return;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(TabletAutoPath));
+                File.WriteAllText(TabletAutoPath, enabled ? "on" : "off");
+            }
+            catch { SetPriceStatus("SaveFailed", new object[0]); }
+        }
+
+        void UpdateGradeOverlay()
+        {
+            if (closing || !tabletTracking || shownTablet == null) return;
+            using (Bitmap frame = CaptureGameFrame(out Rectangle bounds, TabletVisibleInterval))
+            {
+                // A shown tablet stays only while its pixels are still on screen in the same game window.
+                if (frame == null || bounds != shownTabletBounds || !TabletReader.IsValidTablet(shownTablet, frame))
+                    ResetTabletOverlays();
+            }
+            tabletTimer.Interval = shownTablet != null ? TabletVisibleInterval : TabletIdleInterval;
+        }
+
+        /// <summary>
+        /// Same rule as ApplyCaptureAffinity: a tablet overlay whose affinity Windows refuses is removed.
+        /// </summary>
+        bool ValidateTabletOverlays(bool exclude)
+        {
+            foreach (var overlay in new[] { tabletOverlay, tabletGradeOverlay })
+                if (overlay != null && !overlay.IsDisposed && !SetWindowDisplayAffinity(overlay.Handle, exclude ? (uint)0x11 : 0))
+                {
+                    ResetTabletOverlays();
+                    return false;
+                }
+            return true;
+        }
+
+        void ResetTabletOverlays()
+        {
+            tabletGeneration++;
+            shownTablet = null;
+            shownTabletBounds = Rectangle.Empty;
+            if (tabletBadgeTimer != null) tabletBadgeTimer.Stop();
+            if (tabletOverlay != null) { tabletOverlay.Dispose(); tabletOverlay = null; }
+            if (tabletGradeOverlay != null) { tabletGradeOverlay.Dispose(); tabletGradeOverlay = null; }
+        }
     }
 }

@@ -263,7 +263,7 @@ namespace Automation {
                 if (item != null && counts.TryGetValue(item.Key, out count)) row.Cells[1].Value = count;
                 else if (item != null && slotReadings.Exists(x => x.ItemKey == item.Key && !x.Count.HasValue)) row.Cells[1].Value = null;
             }
-            ProcessGemCalculator(); UpdateTotals();
+            SaveQuantities(); UpdateTotals();
             }
             overlay.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None; overlay.MinimumSize = new Size(0,0); overlay.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             overlay.BackColor = Color.Black;

@@ -555,9 +555,9 @@ namespace Automation
 
         private void SubscribeEvents()
         {
-            expeditionTimer.Tick += OnFormShownAsync;
-            FormClosing += OnExpeditionFormClosing;
-            FormClosed += OnExpeditionFormClosed;
+            expeditionTimer.Tick += (sender, e) => ScanAtlasInBackground();
+            FormClosing += (sender, e) => { expeditionTimer.Stop(); ResetExpeditionPresentation(); ResetAtlasState(); };
+            FormClosed += (sender, e) => expeditionTimer.Dispose();
         }
 
         private void ResetExpeditionPresentation()

@@ -58,7 +58,9 @@ static uint32_t release(Obj *o) {
   if (!r) { if (o->drop) o->drop(o); free(o->vt); free(o); }
   return r;
 }
-static void rel(void *o) { if (o) release(o); }
+#define CALL(obj, slot, ...) ((Fn)((Obj *)(obj))->vt[slot])((obj), ##__VA_ARGS__)
+static void *keep(void *o) { if (o) CALL(o, 1); return o; }
+static void rel(void *o) { if (o) CALL(o, 2); }
 static void *make(size_t size, int slots, const char *const *iids, void (*drop)(void *)) {
   Obj *o = calloc(1, size);
   o->vt = malloc(slots * sizeof(void *));
@@ -67,7 +69,6 @@ static void *make(size_t size, int slots, const char *const *iids, void (*drop)(
   o->refs = 1; o->iids = iids; o->drop = drop;
   return o;
 }
-#define CALL(obj, slot, ...) ((Fn)((obj)->vt[slot]))((obj), __VA_ARGS__)
 
 static size_t len(const ch *s) { size_t n = 0; while (s && s[n]) n++; return n; }
 static ch *dup(const ch *s) { size_t n = len(s); ch *d = malloc((n + 1) * 2); memcpy(d, s ? s : (const ch *)u"", n * 2); d[n] = 0; return d; }
@@ -96,9 +97,9 @@ static void drop_resp(void *p) { free(((Resp *)p)->reason); }
 static HR resp_status(Resp *r, int *out) { return get_int(r->status, out); }
 static HR resp_reason(Resp *r, ch **out) { return give(r->reason, out); }
 static void drop_res(void *p) { ResArgs *a = p; rel(a->req); rel(a->resp); }
-static HR res_request(ResArgs *a, Obj **out) { if (!out) return E_POINTER; addref(&a->req->o); *out = &a->req->o; return 0; }
-static HR res_response(ResArgs *a, Obj **out) { if (!out) return E_POINTER; if (a->resp) addref(&a->resp->o); *out = (Obj *)a->resp; return 0; }
-static HR res_set_response(ResArgs *a, Resp *r) { if (r) addref(&r->o); rel(a->resp); a->resp = r; return 0; }
+static HR res_request(ResArgs *a, Obj **out) { if (!out) return E_POINTER; *out = keep(a->req); return 0; }
+static HR res_response(ResArgs *a, Obj **out) { if (!out) return E_POINTER; *out = keep(a->resp); return 0; }
+static HR res_set_response(ResArgs *a, Resp *r) { keep(r); rel(a->resp); a->resp = r; return 0; }
 static HR res_context(ResArgs *a, int *out) { return get_int(a->context, out); }
 
 static void raise(Web *w, int kind, Obj *args) {
@@ -186,7 +187,7 @@ static HR web_html(Web *w, const ch *html) { return html ? go(w, u"about:blank",
 static HR add_event(Web *w, int kind, Obj *handler, int64_t *token) {
   if (!handler || !token) return E_POINTER;
   Ev *e = calloc(1, sizeof(Ev));
-  e->kind = kind; e->token = *token = ++w->tokens; e->handler = handler; addref(handler);
+  e->kind = kind; e->token = *token = ++w->tokens; e->handler = keep(handler);
   Ev **end = &w->events;
   while (*end) end = &(*end)->next;
   *end = e;
@@ -236,7 +237,7 @@ static HR ctl_set_bounds(Ctl *c, Rect r) { memcpy(c->bounds, r.r, 16); return 0;
 static HR ctl_parent(Ctl *c, void **out) { if (!out) return E_POINTER; *out = c->parent; return 0; }
 static HR ctl_set_parent(Ctl *c, void *hwnd) { c->parent = hwnd; return 0; }
 static HR ctl_close(Ctl *c) { rel(c->web); c->web = 0; return 0; }
-static HR ctl_web(Ctl *c, Obj **out) { if (!out) return E_POINTER; if (!c->web) return E_POINTER; addref(&c->web->o); *out = &c->web->o; return 0; }
+static HR ctl_web(Ctl *c, Obj **out) { if (!out) return E_POINTER; if (!c->web) return E_POINTER; *out = keep(c->web); return 0; }
 static HR ctl_color(Ctl *c, uint32_t *out) { if (!out) return E_POINTER; *out = c->color; return 0; }
 static HR ctl_set_color(Ctl *c, uint32_t v) { c->color = v; return 0; }
 

@@ -247,7 +247,7 @@ BOOL UpdateLayeredWindow(H w, H screen, POINT *pos, SIZE *size, H mem, POINT *sr
     int (*lock)(H, int *, unsigned, int, BitmapData *) = gdip("GdipBitmapLockBits"), (*unlock)(H, BitmapData *) = gdip("GdipBitmapUnlockBits");
     Display *d = X(); Window t = d ? top(d, w) : 0; BitmapData b; BOOL ok = 0;
     int area[4] = { src->x, src->y, size->cx, size->cy };
-    if (t && mem && lock && unlock && lock(((DC *)mem)->selected, area, 1, 0x26200A, &b) == 0) {
+    if (t && mem && lock && unlock && lock(((DC *)mem)->selected, area, 1, 0xE200B, &b) == 0) {
         XWindowChanges c = { .x = pos->x, .y = pos->y, .width = size->cx, .height = size->cy };
         XConfigureWindow(d, t, CWX | CWY | CWWidth | CWHeight, &c);
         XImage *img = XCreateImage(d, DefaultVisual(d, DefaultScreen(d)), 24, ZPixmap, 0, b.scan0, b.w, b.h, 32, b.stride);
