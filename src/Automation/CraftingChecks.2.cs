@@ -34,19 +34,18 @@ internal sealed partial class CraftingChecks : W::UserControl {
         rebuilding = true;
         groups.BeginUpdate();
         try {
-            // Mono's ListBox throws when Items.Clear meets a selected item, so the selection goes first.
-            groups.SelectedIndex = -1;
             groups.Items.Clear();
             groups.Items.AddRange([.. data.Groups]);
             selected = data.Groups.FindIndex(group => group.Id == selectedGroup);
             // If the remembered group id is gone, the first group is chosen; with ids 5 and 9 and
             // selectedGroup 7, this selects 5.
             if (selected < 0 && data.Groups.Count > 0) selected = 0;
+            // Shown before selecting: Mono's ListBox keeps a stale top index for a selection made while hidden.
+            emptyGroups.Visible = data.Groups.Count == 0;
+            groups.Visible = data.Groups.Count > 0;
             groups.SelectedIndex = selected;
             // 0 stands for "no group" when the list is empty.
             selectedGroup = selected < 0 ? 0 : data.Groups[selected].Id;
-            emptyGroups.Visible = data.Groups.Count == 0;
-            groups.Visible = data.Groups.Count > 0;
         } finally { rebuilding = false; groups.EndUpdate(); }
         // Runs after the finally block, so rebuilding is already false and SelectedGroup reflects
         // the refilled list.

@@ -12,7 +12,7 @@ namespace Automation
 
     internal partial class OverlayForm : Form
     {
-        private async Task RunBackgroundProfitTestAsync()
+        internal async Task RunBackgroundProfitTestAsync()
         {
             // The form reads time through OverviewUtcNow, so pointing it at this holder lets each
             // step move time forward exactly and compare stored ticks to clock.now.

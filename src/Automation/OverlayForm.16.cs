@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using App.Vision;
+using Widgets;
 
 namespace Automation
 {
@@ -161,6 +163,107 @@ namespace Automation
             }
             // Runs after the dialog is disposed. A forced refresh skips the freshness check.
             if (!unchanged) await RefreshAsync(true);
+        }
+
+        /// <summary>
+        /// Looks for a tablet tooltip while none is shown: at most every 500 ms while the pointer
+        /// rests, at once when it moves. One read runs at a time, off the UI thread.
+        /// </summary>
+        private async void ScanTablet()
+        {
+            Point pointer = Cursor.Position;
+            if (tabletReading || pointer == tabletPointer && DateTime.UtcNow < nextTabletScan) return;
+            Bitmap frame = CaptureGameFrame(out Rectangle bounds, TabletIdleInterval);
+            if (frame == null) return;
+            tabletReading = true;
+            tabletPointer = pointer;
+            nextTabletScan = DateTime.UtcNow.AddMilliseconds(500);
+            int generation = tabletGeneration;
+            OverlaySettings options = ritualGameOptions ?? (ritualGameOptions = OverlaySettings.LoadUserSettings());
+            string language = ritualTooltipLanguage != "auto" ? ritualTooltipLanguage : options.Language;
+            TabletReader.TabletReading[] cache = tabletScanCache.ToArray();
+            try
+            {
+                TabletReader.TabletReading reading = await Task.Run(() =>
+                {
+                    if (tabletReader == null) tabletReader = new TabletReader(AppDomain.CurrentDomain.BaseDirectory);
+                    // Tooltips scale with the client height (1080 p is 1) and the game's popup scale.
+                    return tabletReader.ReadAsync(frame, language, bounds.Height / 1080d * options.PopupScale, cache);
+                });
+                if (reading == null || closing || !tabletTracking || generation != tabletGeneration || shownTablet != null) return;
+                tabletScanCache.RemoveAll(known => known.Pixels.SamePixels(reading.Pixels));
+                tabletScanCache.Insert(0, reading);
+                if (tabletScanCache.Count > 8) tabletScanCache.RemoveAt(8);
+                ShowTablet(reading, bounds);
+            }
+            catch (Exception ex)
+            {
+                ToolLog.LogError("tablet", ex, new object[0]);
+                nextTabletScan = DateTime.UtcNow.AddSeconds(5);
+            }
+            finally
+            {
+                frame.Dispose();
+                tabletReading = false;
+            }
+        }
+
+        /// <summary>
+        /// Tier letters go right of each tiered row; the grade badge sits in the header.
+        /// </summary>
+        private void ShowTablet(TabletReader.TabletReading reading, Rectangle client)
+        {
+            List<TabletReader.TextBlock> tiered = reading.Rows.Where(HasTier).ToList();
+            if (reading.Grade == null && tiered.Count == 0) return;
+            if (tiered.Count > 0)
+            {
+                int width = HeaderLocator.ScaleValue(36, reading.Header.Scale);
+                Rectangle area = Rectangle.FromLTRB(tiered.Max(row => row.Area.Right), reading.Body.Top, tiered.Max(row => row.Area.Right) + width, reading.Body.Bottom);
+                using (Bitmap image = new Bitmap(area.Width, area.Height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb))
+                {
+                    using (Graphics graphics = Graphics.FromImage(image))
+                    using (FontFamily family = new FontFamily("Segoe UI"))
+                    {
+                        graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                        foreach (TabletReader.TextBlock row in tiered)
+                            using (Brush brush = new SolidBrush(BadgeRenderer.GradeColor(row.Tier)))
+                                BadgeRenderer.DrawLabel(graphics, family, row.Tier, brush, new Rectangle(0, row.Area.Top - area.Top, width, row.Area.Height), row.Area.Height * 0.9f);
+                    }
+                    area.Offset(client.Location);
+                    tabletOverlay = OpenTabletLayer(image, area);
+                }
+            }
+            if (reading.Grade != null)
+            {
+                Rectangle badge = BadgeRenderer.ComputeBadgeBounds(reading.Header);
+                using (Bitmap image = BadgeRenderer.RenderBadge(reading.Grade, badge.Size, 0f))
+                {
+                    badge.Offset(client.Location);
+                    tabletGradeOverlay = OpenTabletLayer(image, badge);
+                }
+                tabletBadgeTimer.Start();
+            }
+            shownTablet = reading;
+            shownTabletBounds = client;
+            tabletTimer.Interval = TabletVisibleInterval;
+        }
+
+        private global::Widgets.OverlayForm OpenTabletLayer(Bitmap image, Rectangle screen)
+        {
+            var layer = new global::Widgets.OverlayForm(image, true);
+            layer.MoveTo(screen);
+            // A layer that cannot be kept out of captures is never shown.
+            if (!ApplyWindowAffinity(layer.Handle)) { layer.Dispose(); return null; }
+            layer.Show();
+            return layer;
+        }
+
+        private void OnTabletBadgeTick(object sender, EventArgs e)
+        {
+            if (tabletGradeOverlay == null || shownTablet == null) return;
+            // One shimmer wave every 2.4 s.
+            using (Bitmap image = BadgeRenderer.RenderBadge(shownTablet.Grade, BadgeRenderer.ComputeBadgeBounds(shownTablet.Header).Size, (float)(DateTime.UtcNow.TimeOfDay.TotalMilliseconds % 2400 / 2400)))
+                tabletGradeOverlay.ReplaceImage(image);
         }
     }
 }

@@ -512,7 +512,7 @@ namespace Automation
         {
             tabletTimer = new System.Windows.Forms.Timer { Interval = TabletIdleInterval };
             tabletBadgeTimer = new System.Windows.Forms.Timer { Interval = TabletIdleInterval };
-            tabletTimer.Tick += OnTabletTick;
+            tabletTimer.Tick += OnTabletTick; tabletBadgeTimer.Tick += OnTabletBadgeTick;
             FormClosing += OnTabletClosing;
             FormClosed += DisposeTabletTimers;
         }
@@ -534,7 +534,7 @@ namespace Automation
 
         void UpdateGradeOverlay()
         {
-            if (closing || !tabletTracking || shownTablet == null) return;
+            if (closing || !tabletTracking) return; if (shownTablet == null) { ScanTablet(); return; }
             using (Bitmap frame = CaptureGameFrame(out Rectangle bounds, TabletVisibleInterval))
             {
                 // A shown tablet stays only while its pixels are still on screen in the same game window.

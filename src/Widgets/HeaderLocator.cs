@@ -1,6 +1,8 @@
 namespace Widgets
 {
     using System;
+    using System.Collections.Generic;
+    using System.Drawing;
     using System.IO;
     using System.Linq;
     using System.Web.Script.Serialization;
@@ -13,6 +15,36 @@ namespace Widgets
         {
             // Throws if the file is missing or malformed.
             templates = new JavaScriptSerializer().Deserialize<HeaderTemplate[]>(File.ReadAllText(Path.Combine(directory, "TabletHeaders.json")));
+        }
+        /// <summary>
+        /// Tooltip headers at this scale, best first: the left end matched forward, the nearest
+        /// right end to its right matched mirrored. Overlapping hits keep only the best.
+        /// </summary>
+        internal List<ScanCandidate> Locate(PixelBuffer pixels, double scale)
+        {
+            var hits = new List<KeyValuePair<double, ScanCandidate>>();
+            foreach (HeaderTemplate template in templates)
+            {
+                SamplePoint[] left = ScaleSamples(template.LeftSamples, scale), right = ScaleSamples(template.right, scale);
+                int height = ScaleValue(template.height, scale), minimum = ScaleValue(200, scale);
+                int reach = left.Concat(right).Max(sample => Math.Max(sample.X, sample.Y)) + 1;
+                for (int y = 0; y + Math.Max(reach, height) < pixels.Height; y++)
+                    for (int x = 0; x + minimum + reach < pixels.Width; x++)
+                    {
+                        if (!MatchesSamples(pixels, left, x, y, 1)) continue;
+                        for (int end = x + minimum; end < pixels.Width; end++)
+                            if (MatchesSamples(pixels, right, end, y, -1))
+                            {
+                                hits.Add(new KeyValuePair<double, ScanCandidate>(AverageDistance(pixels, left, x, y, 1) + AverageDistance(pixels, right, end, y, -1),
+                                    new ScanCandidate(Rectangle.FromLTRB(x, y, end + 1, y + height), scale, template.Rare)));
+                                break;
+                            }
+                    }
+            }
+            var kept = new List<ScanCandidate>();
+            foreach (var hit in hits.OrderBy(hit => hit.Key))
+                if (!kept.Any(other => other.Area.IntersectsWith(hit.Value.Area))) kept.Add(hit.Value);
+            return kept;
         }
         internal static int ScaleValue(int value, double scale)
         {

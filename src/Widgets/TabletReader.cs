@@ -29,6 +29,71 @@ internal sealed class TabletReader {
 		catalog = new JavaScriptSerializer().Deserialize<TabletCatalog>(File.ReadAllText(Path.Combine(folder, "TabletTiers.json")));
 	}
 
+	/// <summary>
+	/// Reads the first tablet tooltip found in the frame, or null. A cached reading whose pixels
+	/// stand at a found header, moved there, is returned without OCR.
+	/// </summary>
+	internal async Task<TabletReading> ReadAsync(Bitmap frame, string language, double scale, IEnumerable<TabletReading> cache)
+	{
+		PixelBuffer pixels = new PixelBuffer(frame);
+		foreach (ScanCandidate header in locator.Locate(pixels, scale))
+		{
+			foreach (TabletReading known in cache)
+			{
+				if (known.Header.Rare != header.Rare || known.Header.Area.Size != header.Area.Size)
+					continue;
+				TabletReading moved = known.Translate(new Point(header.Area.X - known.Header.Area.X, header.Area.Y - known.Header.Area.Y));
+				if (IsValidTablet(moved, frame))
+					return moved;
+			}
+			int upper = FindSeparator(pixels, header, 77, 100), lower = FindSeparator(pixels, header, 112, 300);
+			OcrEngine engine = GetEngine(language);
+			if (upper == 0 || lower == 0 || engine == null)
+				continue;
+			string locale = BaseLanguage(MapOcrLanguage(language));
+			// A Latin-script recogniser reads every Latin locale's names; the last locale found goes first.
+			string[] locales = LatinLocales.Contains(locale) ? LatinLocales.OrderBy(name => name == (lastLanguage ?? locale) ? 0 : 1).ToArray() : new[] { locale };
+			List<TextBlock> title = await RecognizeRegionAsync(frame, header.Area, engine, 0).ConfigureAwait(false);
+			string found;
+			KeyValuePair<string, TabletType> type = FindTabletType(string.Join(" ", title.Select(row => row.Text)), title.LastOrDefault(), locales, header.Rare, out found);
+			if (type.Value == null)
+				continue;
+			lastLanguage = found;
+			Rectangle body = Rectangle.FromLTRB(header.Area.Left, upper + 1, header.Area.Right, lower);
+			List<TextBlock> rows = null;
+			// The body is read by the recogniser of the title's locale, the dim mask first.
+			foreach (int mask in new[] { 1, 2 })
+			{
+				rows = await RecognizeRegionAsync(frame, body, GetEngine(found) ?? engine, mask).ConfigureAwait(false);
+				foreach (TextBlock row in rows)
+					row.Area = ExpandToText(pixels, body, row.Area);
+				if (!HasMissedRows(pixels, body, rows, header.Scale))
+					break;
+				rows = null;
+			}
+			if (rows == null)
+				continue;
+			rows = AssignTiers(rows, type.Key, type.Value, found);
+			Rectangle area = Rectangle.FromLTRB(header.Area.Left, header.Area.Top, header.Area.Right, lower + 1);
+			return new TabletReading { Type = type.Key, Grade = ResolveGrade(rows), Header = header, Area = area, TitleArea = header.Area, Body = body, Pixels = new PixelBuffer(frame, area), Rows = rows };
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// One engine per language, made on first use; a language without a recogniser is kept as null.
+	/// </summary>
+	private OcrEngine GetEngine(string language)
+	{
+		OcrEngine engine;
+		if (!engines.TryGetValue(language, out engine))
+		{
+			string tag = MapOcrLanguage(language);
+			engines[language] = engine = tag == null ? null : OcrEngine.TryCreateFromLanguage(new Windows.Globalization.Language(tag));
+		}
+		return engine;
+	}
+
 	private static string MapOcrLanguage(string language)
 	{
 		switch (language)

@@ -21,12 +21,12 @@ typedef struct { Obj o; ch *uri; } Req;
 typedef struct { Obj o; Req *req; Resp *resp; int context; } ResArgs;
 typedef struct { Obj o; ch *uri; int cancel, ok, error; uint64_t id; } NavArgs;
 typedef struct { Obj o; ch **hist; int count, at, suspended, visible; Ev *events; Flt *filters; uint64_t navs; int64_t tokens; } Web;
-typedef struct { Obj o; Web *web; int32_t bounds[4]; void *parent; uint32_t color; } Ctl;
+typedef struct { Obj o; Web *web; int32_t bounds[4]; void *parent; } Ctl;
 
 static const char *const IUNK = "00000000-0000-0000-C000-000000000046";
 static const char *const ENV_IIDS[] = {"B96D755E-0319-4E92-A296-23436F46A1FC", 0};
-static const char *const CTL_IIDS[] = {"4D00C0D1-9434-4EB6-8078-8697A560334F", "C979903E-D4CA-4228-92EB-47EE3FA96EAB", 0};
-static const char *const WEB_IIDS[] = {"76ECEACB-0462-4D94-AC83-423A6793775E", "9E8F0CF8-E670-4B5E-B2BC-73E061E3184C", "A0D6DF20-3B92-416D-AA0C-437A9C727857", 0};
+static const char *const CTL_IIDS[] = {"4D00C0D1-9434-4EB6-8078-8697A560334F", 0};
+static const char *const WEB_IIDS[] = {"76ECEACB-0462-4D94-AC83-423A6793775E", "A0D6DF20-3B92-416D-AA0C-437A9C727857", 0};
 static const char *const NAVDONE_IIDS[] = {"30D68B7D-20D9-4752-A9CA-EC8448FBB5C1", 0};
 static const char *const NAVSTART_IIDS[] = {"5B495469-E119-438A-9B18-7604F25F2E49", 0};
 static const char *const RESARGS_IIDS[] = {"453E667F-12C7-49D4-BE6D-DDBE7956F57A", 0};
@@ -173,7 +173,7 @@ static HR go(Web *w, const ch *uri, int to, const ch *html) {
   return 0;
 }
 
-/* ICoreWebView2 (with _2 and _3 for suspension) */
+/* ICoreWebView2, and ICoreWebView2_3 (slots 68-70) for suspension */
 static void drop_web(void *p) {
   Web *w = p;
   for (int i = 0; i < w->count; i++) free(w->hist[i]);
@@ -227,7 +227,7 @@ static HR web_suspend(Web *w, Obj *handler) {
 static HR web_resume(Web *w) { w->suspended = 0; return 0; }
 static HR web_suspended(Web *w, int *out) { return get_int(w->suspended, out); }
 
-/* ICoreWebView2Controller (and 2 for the background colour) */
+/* ICoreWebView2Controller */
 static void drop_ctl(void *p) { rel(((Ctl *)p)->web); }
 static HR ctl_visible(Ctl *c, int *out) { return get_int(c->web->visible, out); }
 static HR ctl_set_visible(Ctl *c, int v) { c->web->visible = v != 0; if (v) c->web->suspended = 0; return 0; }
@@ -238,8 +238,6 @@ static HR ctl_parent(Ctl *c, void **out) { if (!out) return E_POINTER; *out = c-
 static HR ctl_set_parent(Ctl *c, void *hwnd) { c->parent = hwnd; return 0; }
 static HR ctl_close(Ctl *c) { rel(c->web); c->web = 0; return 0; }
 static HR ctl_web(Ctl *c, Obj **out) { if (!out) return E_POINTER; if (!c->web) return E_POINTER; *out = keep(c->web); return 0; }
-static HR ctl_color(Ctl *c, uint32_t *out) { if (!out) return E_POINTER; *out = c->color; return 0; }
-static HR ctl_set_color(Ctl *c, uint32_t v) { c->color = v; return 0; }
 
 /* ICoreWebView2Environment */
 static HR env_controller(Env *e, void *hwnd, Obj *handler) {
@@ -250,13 +248,13 @@ static HR env_controller(Env *e, void *hwnd, Obj *handler) {
   v[4] = web_source; v[5] = web_navigate; v[6] = web_html; v[7] = add_starting; v[8] = remove_event;
   v[15] = add_completed; v[16] = remove_event; v[29] = web_script; v[31] = web_reload;
   v[38] = web_back; v[39] = web_forward; v[40] = web_goback; v[41] = web_goforward;
-  v[44] = add_window; v[45] = remove_event; v[52] = add_fullscreen; v[53] = remove_event; v[54] = web_zero;
+  v[49] = ok; v[44] = add_window; v[45] = remove_event; v[52] = add_fullscreen; v[53] = remove_event; v[54] = web_zero;
   v[55] = add_resource; v[56] = remove_event; v[57] = web_filter;
   v[68] = web_suspend; v[69] = web_resume; v[70] = web_suspended;
-  Ctl *c = make(sizeof(Ctl), 28, CTL_IIDS, drop_ctl);
-  c->web = w; c->parent = hwnd; c->color = 0xFFFFFFFF; v = c->o.vt;
+  Ctl *c = make(sizeof(Ctl), 26, CTL_IIDS, drop_ctl);
+  c->web = w; c->parent = hwnd; v = c->o.vt;
   v[3] = ctl_visible; v[4] = ctl_set_visible; v[5] = ctl_bounds; v[6] = ctl_set_bounds; v[21] = ctl_parent;
-  v[22] = ctl_set_parent; v[23] = ok; v[24] = ctl_close; v[25] = ctl_web; v[26] = ctl_color; v[27] = ctl_set_color;
+  v[22] = ctl_set_parent; v[23] = ok; v[24] = ctl_close; v[25] = ctl_web;
   CALL(handler, 3, 0, c);
   release(&c->o);
   return 0;
