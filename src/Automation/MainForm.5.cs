@@ -360,7 +360,7 @@ namespace Automation
 
         private async void RefreshStashBounds()
         {
-            await stashTracker.aQ();
+            await stashTracker.Watcher1PassAsync();
         }
 
         private async void OnOverlayChecked()

@@ -105,7 +105,7 @@ namespace Automation
 			Hide();
 			try
 			{
-				await stashTracker.RunWorkerAsync();
+				await stashTracker.RunBackgroundProfitTestAsync();
 			}
 			finally
 			{
@@ -114,7 +114,7 @@ namespace Automation
 			}
 			if (directory != null)
 			{
-				await stashTracker.LoadFromDirectoryAsync(directory);
+				await stashTracker.RunUniqueGuideTestAsync(directory);
 			}
 			stashTracker.RunSelfCheck();
 			stashTracker.RunHourlyProfitTest();

@@ -82,6 +82,18 @@ namespace Automation
             Size = new Size(1220, 820);
             MinimumSize = normalMinimum = new Size(900, 600);
             KeyPreview = true;
+            HandleCreated += RefreshWindowChrome;
+            HandleDestroyed += UnregisterShortcuts;
+            if (!testing)
+            {
+                shortcut = new HotkeyListener();
+                shortcut.Pressed += ShowOrHideOverlay;
+                cycleShortcut = new HotkeyListener();
+                cycleShortcut.Pressed += CycleOverlayPage;
+                watchShortcut = new HotkeyListener();
+                watchShortcut.Pressed += ToggleWatchMode;
+                HandleCreated += QueueShortcutRegistration;
+            }
             shellTips = new ToolTip();
             shellAnimation = new Animator();
             BuildShell(version);
@@ -100,13 +112,6 @@ namespace Automation
             BuildSettingsPage();
             if (!testing)
             {
-                shortcut = new HotkeyListener();
-                shortcut.Pressed += ShowOrHideOverlay;
-                cycleShortcut = new HotkeyListener();
-                cycleShortcut.Pressed += CycleOverlayPage;
-                watchShortcut = new HotkeyListener();
-                watchShortcut.Pressed += ToggleWatchMode;
-                HandleCreated += QueueShortcutRegistration;
                 var menu = new ContextMenuStrip();
                 menu.Items.Add(Localizer.Translate("Открыть"), null, OnTrayOpen);
                 menu.Items.Add(Localizer.Translate("Настройки"), null, OnTraySettings);
@@ -115,8 +120,6 @@ namespace Automation
                     Text = "PoE Hub — " + (shortcutEnabled ? GetShortcutText() : Localizer.Translate("горячая клавиша выкл")) };
                 tray.DoubleClick += OnTrayDoubleClick;
             }
-            HandleCreated += RefreshWindowChrome;
-            HandleDestroyed += UnregisterShortcuts;
             KeyDown += HandleKeyDown;
             Move += OnWindowMoved;
             VisibleChanged += HandleVisibilityChanged;
@@ -437,10 +440,10 @@ namespace Automation
                 return;
             }
             slidingPage = settingsOpen ? settingsPage : Current.Host;
-            slidingBounds = content.DisplayRectangle;
-            slidingPage.Dock = DockStyle.None;
-            slidingPage.Bounds = slidingBounds;
+            content.PerformLayout();
+            slidingBounds = slidingPage.Bounds;
             slidingPage.BringToFront();
+            content.SuspendLayout();
             var frame = new ShellSlideFrame { owner = this, start = shellStartHighlight, gear = settingsButton, title = shellTitle,
                 target = settingsOpen ? RectangleF.Empty : shellLinks.GetSlotBounds(tabs[selected]), gearTarget = settingsOpen ? 1f : 0f };
             shellAnimation.Start(frame.Animate, FinishShellAnimation2);
@@ -449,7 +452,7 @@ namespace Automation
         void ClearSlideAnimation()
         {
             if (shellAnimation != null) shellAnimation.Cancel();
-            if (slidingPage != null && !slidingPage.IsDisposed) slidingPage.Dock = DockStyle.Fill;
+            if (slidingPage != null) content.ResumeLayout(true);
             slidingPage = null;
             if (shellBackdrop != null) { shellBackdrop.Dispose(); shellBackdrop = null; }
             if (pages == null) return;

@@ -16,7 +16,7 @@ namespace Automation {
   /// Every fake fetch returns this 80x40 crimson PNG, so the checks below can recognise a loaded
   /// icon by its colour and size.
   /// </summary>
-  async Task RunImageGridTestAsync(){var counters=new LoaderCounters();stashTotalsTab.Checked=true;StopSectionAnimation();using(Bitmap i=new Bitmap(80,40)){using(Graphics g=Graphics.FromImage(i))g.Clear(Color.Crimson);using(MemoryStream m=new MemoryStream()){i.Save(m,ImageFormat.Png);counters.bytes=m.ToArray();}}
+  internal async Task RunImageGridTestAsync(){var counters=new LoaderCounters();stashTotalsTab.Checked=true;StopSectionAnimation();using(Bitmap i=new Bitmap(80,40)){using(Graphics g=Graphics.FromImage(i))g.Clear(Color.Crimson);using(MemoryStream m=new MemoryStream()){i.Save(m,ImageFormat.Png);counters.bytes=m.ToArray();}}
    counters.requests=0;counters.active=0;counters.peak=0;marketImageLoader=counters.FetchBytesAsync;
    try{var catalog=new PriceBook{League="ImageResourceTest"};for(int i0=0;i0<240;i0++)catalog.Items.Add(new MarketItem{Id="image-"+i0,Name="Image "+i0.ToString("D3"),Category=MarketData.Categories[0][1],Value=1,Image="https://web.poecdn.com/resource-test-"+i0});ApplyPriceList(catalog);ScheduleImageWork(); await WaitForImageWorkAsync();
    // With 240 rows, fewer than 120 requests shows only the viewport was fetched, and a peak above
@@ -32,7 +32,7 @@ namespace Automation {
    // The cache may hold at most MarketImageLimit plus one slot per pinned key, and the pinned icon
    // must survive 414 later stores.
    if(images.Count>MarketImageLimit+pinnedMarketImages.Count||GetCachedImage(pinned)==null)throw new Exception("Image budget or pinned currency icon failed");}finally{ApplyPriceList(new PriceBook{League="Fixture"});ScheduleImageWork();marketImageLoader=null;}await WaitForImageWorkAsync();}
-  async Task WaitForImageWorkAsync(){var deadline=DateTime.UtcNow.AddSeconds(6);while((imageWorkQueued||pendingImages.Count>0)&&DateTime.UtcNow<deadline)await Task.Delay(20);
+  internal async Task WaitForImageWorkAsync(){var deadline=DateTime.UtcNow.AddSeconds(6);while((imageWorkQueued||pendingImages.Count>0)&&DateTime.UtcNow<deadline)await Task.Delay(20);
    if(imageWorkQueued||pendingImages.Count>0)throw new Exception("Image work did not settle");}
   internal async Task RunTimerSwitch2KTestAsync(string directory){var d2=new List<Bitmap>();
    // Fixed prices of 100 and 10 keep the layout checks independent of the live market.

@@ -14,7 +14,7 @@ namespace Automation
 {
     internal partial class OverlayForm : Form
     {
-        private async Task RunExpeditionTestAsync(string screenshots, string output)
+        internal async Task RunExpeditionTestAsync(string screenshots, string output)
         {
             Directory.CreateDirectory(output);
             PriceBook priceBook = new PriceBook();

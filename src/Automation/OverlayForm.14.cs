@@ -11,7 +11,7 @@ namespace Automation
 {
     internal partial class OverlayForm : Form
     {
-        private async Task Watcher1PassAsync()
+        internal async Task Watcher1PassAsync()
         {
             if (layoutBusy || closing || !TrackingEnabled) return;
             // This flag stops timer ticks from overlapping with an awaited pass. finally clears it

@@ -160,7 +160,7 @@ namespace Automation
 			tabletTimer.Enabled = tabletTracking;
 		}
 
-		private async Task ApplyModeAsync(bool automatic, string leagueName, string mode, bool countInBackground)
+		internal async Task ApplyModeAsync(bool automatic, string leagueName, string mode, bool countInBackground)
 		{
 			if (!closing)
 			{

@@ -411,7 +411,7 @@ namespace Automation
             }
         }
 
-        private void ScheduleImageWork()
+        internal void ScheduleImageWork()
         {
             // The flag merges repeated requests into one queued call. BeginInvoke needs a live
             // handle, hence the handle and disposal checks.

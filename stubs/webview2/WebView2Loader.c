@@ -12,7 +12,6 @@ typedef HR (*Fn)();
 #define E_POINTER ((HR)0x80004003)
 #define E_INVALIDARG ((HR)0x80070057)
 typedef struct { void **vt; int refs; void (*drop)(void *); const char *const *iids; } Obj;
-typedef struct { Obj o; Fn *h; } Handler;
 typedef struct Ev { struct Ev *next; int kind; int64_t token; Obj *handler; } Ev;
 typedef struct Flt { struct Flt *next; ch *uri; int context; } Flt;
 typedef struct { Obj o; } Env;
@@ -103,8 +102,10 @@ static HR res_set_response(ResArgs *a, Resp *r) { keep(r); rel(a->resp); a->resp
 static HR res_context(ResArgs *a, int *out) { return get_int(a->context, out); }
 
 static void raise(Web *w, int kind, Obj *args) {
-  for (Ev *e = w->events; e; e = e->next)
+  for (Ev *e = w->events, *next; e; e = next) {
+    next = e->next;
     if (e->kind == kind) CALL(e->handler, 3, w, args);
+  }
 }
 /* Asks the resource handlers about one request; answers the status of the response they set, 0 for none. */
 static int request(Web *w, const ch *uri, int context) {
@@ -236,8 +237,8 @@ typedef struct { int32_t r[4]; } Rect;
 static HR ctl_set_bounds(Ctl *c, Rect r) { memcpy(c->bounds, r.r, 16); return 0; }
 static HR ctl_parent(Ctl *c, void **out) { if (!out) return E_POINTER; *out = c->parent; return 0; }
 static HR ctl_set_parent(Ctl *c, void *hwnd) { c->parent = hwnd; return 0; }
-static HR ctl_close(Ctl *c) { rel(c->web); c->web = 0; return 0; }
-static HR ctl_web(Ctl *c, Obj **out) { if (!out) return E_POINTER; if (!c->web) return E_POINTER; *out = keep(c->web); return 0; }
+static HR ctl_close(Ctl *c) { c->web->visible = 0; c->parent = 0; return 0; }
+static HR ctl_web(Ctl *c, Obj **out) { if (!out) return E_POINTER; *out = keep(c->web); return 0; }
 
 /* ICoreWebView2Environment */
 static HR env_controller(Env *e, void *hwnd, Obj *handler) {
