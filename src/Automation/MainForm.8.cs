@@ -36,12 +36,12 @@ internal partial class MainForm : Form
             }
             if(i==5&&(page.ManagedController==null||!page.FilterReady||page.Extension!=null)) throw new Exception("Twitch managed media profile/filter configuration");
             // Reset first so the poll waits for this navigation's own result rather than a stale
-            // "ok".
+            // "success".
             page.NavigationResult="pending";
             // The known input value, the 4000px block that makes a 700px scroll possible, the
             // looping video and the 50ms tick counter are what the resume checks compare.
             page.NavigateToHtml("<!doctype html><input value='kept-"+i+"'><video muted autoplay loop src='"+CreateSilentAudioUri()+"'></video><div style='height:4000px'></div><script>window.tag='page-"+i+"';window.ticks=0;setInterval(()=>window.ticks++,50);document.querySelector('video').play();</script>");
-            await PollUntil(()=>page.NavigationResult=="ok","Local test navigation "+i,15000);
+            await PollUntil(()=>page.NavigationResult=="success","Local test navigation "+i,15000);
             page.UpdateBounds();
             if(page.ManagedController!=null) {
                 if(page.ManagedController.Bounds!=page.ViewHost.ClientRectangle) throw new Exception("Managed framed bounds "+i);
@@ -107,7 +107,7 @@ internal partial class MainForm : Form
         // fall asleep.
         var p=pages[0];p.NavigationResult="pending";
         p.NavigateToHtml("<input value='background-navigation'><script>window.tag='background-navigation';</script>");
-        await PollUntil(()=>p.NavigationResult=="ok","Hidden document navigation",15000);
+        await PollUntil(()=>p.NavigationResult=="success","Hidden document navigation",15000);
         await PollUntil(()=>p.Suspended,"Navigated background page did not suspend",15000);
         NavigateToPage(0);
         await PollUntil(()=>!p.Suspended,"Navigated background page did not resume",15000);

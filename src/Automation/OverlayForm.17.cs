@@ -35,9 +35,9 @@ namespace Automation
 				if (leagues.Count == 0)
 				{
 					await SaveStateAsync();
-					if (!closing && DeferredAction != null)
+					if (!closing && IntegratedSettingsChanged != null)
 					{
-						DeferredAction();
+						IntegratedSettingsChanged();
 					}
 				}
 				else
@@ -133,16 +133,16 @@ namespace Automation
 				{
 				}
 				UpdateWatcherState();
-				if (DeferredAction != null)
+				if (IntegratedSettingsChanged != null)
 				{
-					DeferredAction();
+					IntegratedSettingsChanged();
 				}
 				await SaveStateAsync();
 				ScheduleRefresh();
 			}
-			if (!closing && DeferredAction != null)
+			if (!closing && IntegratedSettingsChanged != null)
 			{
-				DeferredAction();
+				IntegratedSettingsChanged();
 			}
 		}
 

@@ -227,7 +227,7 @@ namespace Automation
 			if (en == null) return null;
 			if (prices == null) return "unquoted:" + en.Name;
 			// A slot whose variant is "Normal" also matches a quote with no variant.
-			MarketItem @do = prices.Items.Find((MarketItem id) => StashText.MatchesSearch(id.Name, en.Name) && (StashText.MatchesSearch(id.Variant, en.variant) || (en.variant == "Normal" && string.IsNullOrEmpty(id.Variant))));
+			MarketItem @do = prices.Items.Find((MarketItem id) => id.Name == en.Name && (StashText.MatchesSearch(id.Variant ?? "", en.variant ?? "") || (en.variant == "Normal" && string.IsNullOrEmpty(id.Variant))));
 			if (@do != null)
 			{
 				return @do.Key;

@@ -177,7 +177,6 @@ namespace Automation
         DateTime nextOmenRefreshUtc;
         static readonly string AutoPath = LocalFile("tracker-auto.txt");
         static readonly string BackgroundProfitPath = LocalFile("background-profit.txt");
-        Action DeferredAction;
         Font scaledTotalFont;
         float scaledTotalPixels;
         static readonly string BindingsPath = LocalFile("slot-bindings.json");
@@ -206,7 +205,6 @@ namespace Automation
         bool sectionReady;
         bool sectionWasHourly;
         bool allowSectionMotionForTest;
-        Action<int, float> SectionProgressAction;
         RadioButton stashTotalsTab;
         RadioButton stashHourlyTab;
         static readonly string TabletAutoPath = LocalFile("tablet-auto.txt");

@@ -517,10 +517,10 @@ namespace Automation
         // FNV-1a über die Pixel des Bereichs
         private static ulong HashPixels(Bitmap bitmap, Rectangle area)
         {
-            // LockBits throws if the area is not inside the bitmap. Asking for Format32bppArgb
-            // gives four bytes per pixel whatever the source format is, which is what the int row
-            // buffer relies on.
-            BitmapData data = bitmap.LockBits(area, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            // Asking for Format32bppArgb gives four bytes per pixel whatever the source format is,
+            // which is what the int row buffer relies on. The whole bitmap is locked: Mono writes a
+            // locked sub-rectangle back at the top-left corner.
+            BitmapData data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             try
             {
                 // These are the 64-bit FNV offset basis and prime. Each 32-bit ARGB pixel is
@@ -530,9 +530,9 @@ namespace Automation
                 int[] row = new int[area.Width];
                 for (int y = 0; y < area.Height; y++)
                 {
-                    // Rows are copied one at a time from Scan0 plus y times Stride, so stride
+                    // Rows are copied one at a time from the area's row in Scan0, so stride
                     // padding never enters the hash. Only Width pixels per row are read.
-                    Marshal.Copy(IntPtr.Add(data.Scan0, y * data.Stride), row, 0, row.Length);
+                    Marshal.Copy(IntPtr.Add(data.Scan0, (area.Y + y) * data.Stride + area.X * 4), row, 0, row.Length);
                     foreach (int pixel in row)
                     {
                         hash ^= (uint)pixel;

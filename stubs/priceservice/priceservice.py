@@ -8,12 +8,13 @@
 #   <data>/<League>/items/<type>.json    lines of a stash item overview type
 #   <data>/<League>/scout/<apiId>.json   a currency quote; PriceLogs carry HoursAgo, turned into times
 #   <data>/icons/<file>.png              icons, by file name
-# The league list is the folders holding core.json. A type without a file is an empty overview.
+# The league list is the folders holding core.json. A type without a file is an empty overview;
+# a file that is not valid JSON is answered with 500.
 # Usage: python3 priceservice.py <data> <seconds> [port=18443] [workdir]
 #   It prints "ca=<workdir>/ca.crt port=<port>" and stops by itself after <seconds>.
 # Trust the CA for Mono under a scratch HOME, then point the program at the proxy:
 #   export HOME=/tmp/scratch-home; mkdir -p $HOME; cert-sync --user <workdir>/ca.crt
-#   HTTPS_PROXY=http://127.0.0.1:18443 mono PoEHub.exe ...
+#   HTTPS_PROXY=http://127.0.0.1:18443 mono Program.exe ...
 # Check by hand: curl --proxy http://127.0.0.1:18443 --cacert <workdir>/ca.crt https://poe.ninja/poe2/api/data/index-state
 import datetime, http.server, json, os, re, socketserver, ssl, subprocess, sys, tempfile, threading, urllib.parse
 
@@ -97,7 +98,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
             if os.path.isfile(path):
                 with open(path, "rb") as f: body, kind = f.read(), "image/png"
         else:
-            reply = answer(host, url.path, url.query)
+            try: reply = answer(host, url.path, url.query)
+            except ValueError: self.send_error(500); return
             if reply is not None: body = json.dumps(reply).encode()
         if body is None: self.send_error(404); return
         self.send_response(200); self.send_header("Content-Type", kind); self.send_header("Content-Length", str(len(body))); self.end_headers(); self.wfile.write(body)

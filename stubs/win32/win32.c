@@ -1,4 +1,4 @@
-/* Stands in for the Win32 user32, gdi32, kernel32 and dwmapi calls the program P/Invokes, on Linux
+/* Stands in for the Win32 user32, gdi32, kernel32, dwmapi and d3d11 calls the program P/Invokes, on Linux
    under Mono (mapped by App.config). A window handle is an X11 window id, as Mono's WinForms gives. */
 #define _GNU_SOURCE
 #include <X11/Xlib.h>
@@ -367,3 +367,7 @@ int DwmGetWindowAttribute(H w, int attr, RECT *value, int size)
 {
     return attr != 9 || size < (int)sizeof(RECT) ? 0x80070057 : GetWindowRect(w, value) ? 0 : 0x80070006;
 }
+
+/* No Direct3D here: device creation fails with DXGI_ERROR_UNSUPPORTED and clears its outputs. */
+int D3D11CreateDevice(H a, unsigned t, H s, unsigned f, H l, unsigned n, unsigned v, H *dev, unsigned *lvl, H *ctx) { *dev = *ctx = 0; *lvl = 0; return 0x887A0004; }
+int CreateDirect3D11DeviceFromDXGIDevice(H dxgi, H *out) { *out = 0; return 0x887A0004; }

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using App.Vision;
+using Automation;
+using Xunit;
+
+public class TrackerTests
+{
+    static T Field<T>(object form, string name) => (T)typeof(OverlayForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+    static string Base(string file) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
+    static int Visible(DataGridView grid) => grid.Rows.GetRowCount(DataGridViewElementStates.Visible);
+
+    static void Type(DataGridView grid, DataGridViewRow row, string text)
+    {
+        string err = null; grid.DataError += (s, e) => err = e.Exception + "";
+        grid.CurrentCell = row.Cells[1];
+        Assert.True(grid.BeginEdit(true), grid.CurrentCell + " ro=" + grid.CurrentCell?.ReadOnly + " edit=" + grid.IsCurrentCellInEditMode + " mode=" + grid.EditMode + " gro=" + grid.ReadOnly);
+        grid.EditingControl.Text = text;
+        grid.NotifyCurrentCellDirty(true);
+        bool ok = grid.EndEdit();
+        Assert.True(ok, "v=" + row.Cells[1].Value + " t=" + row.Cells[1].ValueType + " edit=" + grid.IsCurrentCellInEditMode + err);
+    }
+
+    [Fact]
+    public void TestModeTrackerLoadsTemplatesAndModelsAndTellsItsHostAfterStart()
+    {
+        using (var tracker = new OverlayForm(true, true))
+        {
+            tracker.RunSelfAudit();
+            Assert.True(Field<Widgets.GridRecognizer>(tracker, "uniqueReader").ModelCount > 0);
+            Assert.True(Field<GemRecognizer>(tracker, "gemReader").Count > 0);
+            bool told = false;
+            tracker.IntegratedSettingsChanged += () => told = true;
+            tracker.Show();
+            for (DateTime end = DateTime.Now.AddSeconds(5); !told && DateTime.Now < end;) Application.DoEvents();
+            Assert.True(told);
+        }
+    }
+
+    [Fact]
+    public void CountsTypedIntoTheGridGiveTheTotalInTheChosenCurrency()
+    {
+        using (var tracker = new OverlayForm(true))
+        {
+            tracker.Show();
+            tracker.LoadFixturePrices();
+            var grid = All(tracker).OfType<DataGridView>().First();
+            Label total = All(tracker).OfType<Label>().First(l => l.Text.StartsWith("Итого"));
+            DataGridViewRow divine = grid.Rows.Cast<DataGridViewRow>().First(r => ((MarketItem)r.Tag).Name == "Divine Orb");
+            DataGridViewRow chaos = grid.Rows.Cast<DataGridViewRow>().First(r => ((MarketItem)r.Tag).Name == "Chaos Orb");
+            tracker.ApplyModeAsync(false, "Fixture", "Divine", false).Wait();
+            Type(grid, divine, "2");
+            Type(grid, chaos, "0");
+            Assert.Equal("Итого: 2 " + StashText.CurrencyCode("Divine Orb"), total.Text);
+            tracker.ApplyModeAsync(false, "Fixture", "Chaos", false).Wait();
+            PriceBook book = Field<PriceBook>(tracker, "prices");
+            Assert.Equal("Итого: " + MarketData.FormatCompactPrice(2 * book.Prices["Divine Orb"] / book.Prices["Chaos Orb"]) + " " + StashText.CurrencyCode("Chaos Orb"), total.Text);
+            Type(grid, chaos, "много");
+            Assert.EndsWith("проверьте строки с ошибкой", total.Text);
+            Assert.Equal(StashText.Translate("BadCount"), chaos.ErrorText);
+        }
+    }
+
+    [Fact]
+    public void LeagueAndValuationSurviveARestart()
+    {
+        string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PoEHub", "tracker-settings.txt");
+        using (var first = new OverlayForm(false, true))
+        {
+            Field<List<Label2>>(first, "leagues").AddRange(new[] { new Label2 { Name = "Standard" }, new Label2 { Name = "Hardcore" } });
+            first.ApplyModeAsync(false, "Hardcore", "Chaos", false);
+            Assert.Throws<ArgumentException>(() => first.ApplyModeAsync(false, "Hardcore", "Gold", false).GetAwaiter().GetResult());
+        }
+        using (var second = new OverlayForm(false, true))
+        {
+            Assert.Equal("Hardcore", second.IntegratedLeagueName);
+            Assert.Equal("Chaos", second.IntegratedCurrency);
+        }
+        File.WriteAllLines(settings, new[] { "Standard", "Gold" });
+        using (var third = new OverlayForm(false, true))
+        {
+            Assert.Equal("Standard", third.IntegratedLeagueName);
+            Assert.Equal("Adaptive", third.IntegratedCurrency);
+        }
+    }
+
+    [Fact]
+    public void MarketBrowserFiltersByGroupCategoryAndSearch()
+    {
+        using (var tracker = new OverlayForm(true))
+        {
+            tracker.Show();
+            PriceBook book = MarketData.ParseCategoryOverview(File.ReadAllText(Base("price-fixture.json")), "Fixture", MarketData.Categories[0]);
+            book.Items.AddRange(MarketData.ParseItemOverview(File.ReadAllText(Base("items-fixture.json")), "Fixture", MarketData.Categories[14]).Items);
+            typeof(OverlayForm).GetMethod("ApplyPriceList", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tracker, new object[] { book });
+            var grid = All(tracker).OfType<DataGridView>().First();
+            var search = All(tracker).OfType<Widgets.PlaceholderTextBox>().Single();
+            var categories = All(tracker).OfType<ListBox>().Single();
+            var group = All(tracker).OfType<RoundedComboBox>().Single();
+            int currency = book.Items.Count(i => i.Category == "Currency"), weapons = book.Items.Count(i => i.Category == "UniqueWeapons");
+            Assert.True(currency > 3 && weapons > 0);
+            Assert.Equal(currency, Visible(grid));
+            search.Text = "divine";
+            Assert.Equal(book.Items.Count(i => i.Category == "Currency" && i.Name.IndexOf("Divine", StringComparison.OrdinalIgnoreCase) >= 0), Visible(grid));
+            search.Text = "";
+            categories.SelectedIndex = 1;
+            Assert.Equal(0, Visible(grid));
+            group.SelectedIndex = 1;
+            Assert.Equal(7, categories.Items.Count);
+            Assert.Equal(weapons, Visible(grid));
+            Assert.False(grid.Columns[7].Visible);
+            group.SelectedIndex = 0;
+            Assert.Equal(14, categories.Items.Count);
+            Assert.Equal(currency, Visible(grid));
+            Assert.True(grid.Columns[7].Visible);
+        }
+    }
+}
