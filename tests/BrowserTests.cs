@@ -7,6 +7,8 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Automation;
+using Controls;
+using Widgets;
 using Xunit;
 
 public class BrowserTests
@@ -122,7 +124,8 @@ public class BrowserTests
             Assert.Equal(0, page.Blocked);
 
             ads.PerformClick();
-            Assert.Equal("Без рекламы: вкл", Refresh(form) == null ? "" : ads.Text);
+            Refresh(form);
+            Assert.Equal("Без рекламы: вкл", ads.Text);
             form.Close();
         }
     }

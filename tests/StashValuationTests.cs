@@ -21,14 +21,24 @@ public class StashValuationTests
         (31, 109, "Chaos Orb", "chaos", 25), (145, 109, "Exalted Orb", "exalted", 3), (202, 109, "Divine Orb", "divine", 2),
     };
 
-    // The tracker's timers post their continuations back to the UI thread, so each test runs on its own STA thread.
+    // The tracker's awaits post back to the thread's context; this one runs them while a test waits (Mono's
+    // WinForms context posts to the first thread that ever used it, which another test may have ended, so forms
+    // must not install it here).
+    sealed class Pump : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>> queue = new System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
+        public override void Post(SendOrPostCallback d, object state) => queue.Enqueue(Tuple.Create(d, state));
+        public void Run() { while (queue.TryDequeue(out var work)) work.Item1(work.Item2); }
+    }
+
     static void OnUiThread(Action body)
     {
         Exception error = null;
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try { body(); } catch (Exception e) { error = e; }
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(new Pump());
+            try { body(); } catch (Exception e) { error = e; } finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start(); thread.Join();
@@ -41,7 +51,7 @@ public class StashValuationTests
     static bool WaitFor(Func<bool> ready, int ms = 8000)
     {
         var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!ready() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
+        while (!ready() && DateTime.UtcNow < end) { Application.DoEvents(); ((Pump)SynchronizationContext.Current).Run(); Thread.Sleep(20); }
         return ready();
     }
 
@@ -117,11 +127,31 @@ public class StashValuationTests
                 string saved = Path.GetTempFileName();
                 ((Widgets.OverlayForm)guide).SaveImage(saved);
                 using (var labels = new Bitmap(saved))
-                    foreach (var s in Stacks) Assert.True(Enumerable.Range(0, 53 * 53).Any(p => labels.GetPixel(s.x + p % 53, s.y + p / 53).A > 0), s.name + " label");
+                    foreach (var (x, y) in Stacks.Select(s => (s.x, s.y)).Concat(new[] { (88, 52) }))
+                        Assert.True(Enumerable.Range(0, 53 * 53).Any(p => labels.GetPixel(x + p % 53, y + p / 53).A > 0) == (x != 88), "label at " + x + "," + y);
                 File.Delete(saved);
 
                 SetField(tracker, "testFrame", closed);
                 Assert.True(WaitFor(() => Field(tracker, "templatePreview") == null && Field(tracker, "totalHud") == null && !((Form)Field(tracker, "overlay")).Visible), status.Text);
+            }
+        });
+    }
+
+    [Fact]
+    public void UnknownTabHidesGuide()
+    {
+        OnUiThread(() =>
+        {
+            using (var open = StashFrame("Templates/template-07.png", true))
+            using (var unknown = StashFrame("Templates/template-07.png", false))
+            using (var tracker = StartTracker(open))
+            {
+                var status = (Label)Field(tracker, "status");
+                Assert.True(WaitFor(() => Field(tracker, "templatePreview") != null), status.Text);
+                // Another tab: its label lights up in the tab strip above the grid, and no template fits its contents.
+                using (var g = Graphics.FromImage(unknown)) { g.FillRectangle(Brushes.Magenta, 14, 121, 636, 640); g.FillRectangle(Brushes.Khaki, 120, 98, 90, 18); }
+                SetField(tracker, "testFrame", unknown);
+                Assert.True(WaitFor(() => Field(tracker, "templatePreview") == null && Field(tracker, "totalHud") == null && !((System.Windows.Forms.Timer)Field(tracker, "watcher3")).Enabled), status.Text);
             }
         });
     }

@@ -17,13 +17,10 @@ public class TrackerTests
 
     static void Type(DataGridView grid, DataGridViewRow row, string text)
     {
-        string err = null; grid.DataError += (s, e) => err = e.Exception + "";
         grid.CurrentCell = row.Cells[1];
-        Assert.True(grid.BeginEdit(true), grid.CurrentCell + " ro=" + grid.CurrentCell?.ReadOnly + " edit=" + grid.IsCurrentCellInEditMode + " mode=" + grid.EditMode + " gro=" + grid.ReadOnly);
+        Assert.True(grid.BeginEdit(true));
         grid.EditingControl.Text = text;
-        grid.NotifyCurrentCellDirty(true);
-        bool ok = grid.EndEdit();
-        Assert.True(ok, "v=" + row.Cells[1].Value + " t=" + row.Cells[1].ValueType + " edit=" + grid.IsCurrentCellInEditMode + err);
+        Assert.True(grid.EndEdit());
     }
 
     [Fact]
@@ -60,7 +57,7 @@ public class TrackerTests
             tracker.ApplyModeAsync(false, "Fixture", "Chaos", false).Wait();
             PriceBook book = Field<PriceBook>(tracker, "prices");
             Assert.Equal("Итого: " + MarketData.FormatCompactPrice(2 * book.Prices["Divine Orb"] / book.Prices["Chaos Orb"]) + " " + StashText.CurrencyCode("Chaos Orb"), total.Text);
-            Type(grid, chaos, "много");
+            Type(grid, chaos, "-1");
             Assert.EndsWith("проверьте строки с ошибкой", total.Text);
             Assert.Equal(StashText.Translate("BadCount"), chaos.ErrorText);
         }

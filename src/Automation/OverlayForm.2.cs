@@ -522,6 +522,7 @@ namespace Automation
             if (changingGroupLanguage || marketGroup.SelectedIndex < 0) return;
             // The item group starts at category 14.
             categoryOffset = marketGroup.SelectedIndex == 0 ? 0 : 14;
+            grid.Columns[7].Visible = categoryOffset == 0;
             RebuildMarketUi();
             categories.SelectedIndex = 0;
             RefreshVisibleRows();

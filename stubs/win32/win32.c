@@ -1,10 +1,13 @@
 /* Stands in for the Win32 user32, gdi32, kernel32, dwmapi and d3d11 calls the program P/Invokes, on Linux
-   under Mono (mapped by App.config). A window handle is an X11 window id, as Mono's WinForms gives. */
+   under Mono (mapped by App.config). A window handle is an X11 window id, as Mono's WinForms gives.
+   Global hotkeys are X key grabs on the root window; their presses reach the window as WM_HOTKEY. */
 #define _GNU_SOURCE
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/Xutil.h>
 #include <X11/keysym.h>
+#include <X11/XKBlib.h>
+#include <errno.h>
 #include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -25,8 +28,8 @@ typedef H (*HOOKPROC)(int, uintptr_t, void *);
 
 static pthread_mutex_t xl = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
 static Display *dpy;
-static int (*prev_handler)(Display *, XErrorEvent *);
-static int on_error(Display *d, XErrorEvent *e) { return d == dpy || !prev_handler ? 0 : prev_handler(d, e); }
+static int (*prev_handler)(Display *, XErrorEvent *), x_error;
+static int on_error(Display *d, XErrorEvent *e) { if (d == dpy) x_error = e->error_code; return d == dpy || !prev_handler ? 0 : prev_handler(d, e); }
 static Display *X(void)
 {
     pthread_mutex_lock(&xl);
@@ -140,8 +143,11 @@ static KeySym vk_sym(int vk)
 {
     static const struct { int vk; KeySym s; } t[] = { {8, XK_BackSpace}, {9, XK_Tab}, {13, XK_Return}, {0x10, XK_Shift_L},
         {0x11, XK_Control_L}, {0x12, XK_Alt_L}, {27, XK_Escape}, {32, XK_space}, {0x21, XK_Prior}, {0x22, XK_Next}, {0x23, XK_End},
-        {0x24, XK_Home}, {0x25, XK_Left}, {0x26, XK_Up}, {0x27, XK_Right}, {0x28, XK_Down}, {0x2E, XK_Delete} };
+        {0x24, XK_Home}, {0x25, XK_Left}, {0x26, XK_Up}, {0x27, XK_Right}, {0x28, XK_Down}, {0x2D, XK_Insert}, {0x2E, XK_Delete},
+        {0xBA, XK_semicolon}, {0xBB, XK_equal}, {0xBC, XK_comma}, {0xBD, XK_minus}, {0xBE, XK_period}, {0xBF, XK_slash},
+        {0xC0, XK_grave}, {0xDB, XK_bracketleft}, {0xDC, XK_backslash}, {0xDD, XK_bracketright}, {0xDE, XK_apostrophe} };
     if ((vk >= '0' && vk <= '9') || (vk >= 'A' && vk <= 'Z')) return vk | 0x20 * (vk >= 'A');
+    if (vk >= 0x60 && vk <= 0x6F) return vk < 0x6A ? XK_KP_0 + vk - 0x60 : XK_KP_Multiply + vk - 0x6A;
     if (vk >= 0x70 && vk <= 0x7B) return XK_F1 + vk - 0x70;
     for (unsigned i = 0; i < sizeof t / sizeof *t; i++) if (t[i].vk == vk) return t[i].s;
     return 0;
@@ -191,8 +197,59 @@ BOOL SetForegroundWindow(H w)
 H SetActiveWindow(H w) { H old = GetForegroundWindow(); return w && !SetForegroundWindow(w) ? 0 : old; }
 BOOL ReleaseCapture(void) { Display *d = X(); if (d) { XUngrabPointer(d, CurrentTime); XFlush(d); } UNX(); return 1; }
 H SendMessage(H w, unsigned msg, uintptr_t wp, uintptr_t lp) { return 0; }
-BOOL RegisterHotKey(H w, int id, unsigned mods, unsigned vk) { return 1; }
-BOOL UnregisterHotKey(H w, int id) { return 1; }
+
+/* Each hotkey is grabbed with and without CapsLock and NumLock; a thread takes the presses off the connection and
+   posts WM_HOTKEY (wParam id, lParam mods | vk << 16) to the window as Mono's WinForms posts messages. */
+static struct { H w; int id, down; unsigned mods, vk; } hot[16];
+static unsigned x_mods(unsigned m) { return (m & 1 ? Mod1Mask : 0) | (m & 2 ? ControlMask : 0) | (m & 4 ? ShiftMask : 0) | (m & 8 ? Mod4Mask : 0); }
+static void grab(Display *d, int i, int on)
+{
+    static const unsigned locks[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };
+    KeyCode c = XKeysymToKeycode(d, vk_sym(hot[i].vk));
+    for (int k = 0; k < 4; k++)
+        if (on) XGrabKey(d, c, x_mods(hot[i].mods) | locks[k], DefaultRootWindow(d), False, GrabModeAsync, GrabModeAsync);
+        else XUngrabKey(d, c, x_mods(hot[i].mods) | locks[k], DefaultRootWindow(d));
+}
+static void *hotkey_loop(void *arg)
+{
+    for (XEvent e;; usleep(10000)) {
+        Display *d = X();
+        while (XPending(d) && !XNextEvent(d, &e))
+            for (int i = 0; i < 16; i++) {
+                if (!hot[i].w || (e.type != KeyPress && e.type != KeyRelease) || e.xkey.keycode != XKeysymToKeycode(d, vk_sym(hot[i].vk))) continue;
+                if (e.type == KeyPress && (e.xkey.state & x_mods(15)) == x_mods(hot[i].mods) && !(hot[i].down && hot[i].mods & 0x4000)) {
+                    XClientMessageEvent m = { ClientMessage, .window = hot[i].w, .message_type = XInternAtom(d, "_SWF_PostMessageAtom", False),
+                        .format = 32, .data.l = { hot[i].w, 0x312, hot[i].id, (hot[i].mods & 15) | hot[i].vk << 16 } };
+                    XSendEvent(d, hot[i].w, False, 0, (XEvent *)&m); XFlush(d);
+                }
+                hot[i].down = e.type == KeyPress; /* a held key repeats as presses alone (detectable auto-repeat) */
+            }
+        UNX();
+    }
+}
+BOOL RegisterHotKey(H w, int id, unsigned mods, unsigned vk)
+{
+    static pthread_t t; Display *d = X(); int slot = -1, taken = !d || !vk_sym(vk);
+    for (int i = 0; i < 16; i++)
+        if (!hot[i].w) { if (slot < 0) slot = i; }
+        else taken |= (hot[i].vk == vk && !((hot[i].mods ^ mods) & 15)) || (hot[i].w == w && hot[i].id == id);
+    if (!taken && slot >= 0) {
+        hot[slot] = (typeof(hot[0])){ w, id, 0, mods, vk };
+        x_error = 0; grab(d, slot, 1); XSync(d, False);
+        if (x_error) { grab(d, slot, 0); hot[slot].w = 0; }
+        else if (!t) { XkbSetDetectableAutoRepeat(d, True, NULL); pthread_create(&t, NULL, hotkey_loop, NULL); }
+    }
+    BOOL ok = !taken && slot >= 0 && hot[slot].w;
+    UNX(); if (!ok) errno = 1409; /* ERROR_HOTKEY_ALREADY_REGISTERED */
+    return ok;
+}
+BOOL UnregisterHotKey(H w, int id)
+{
+    Display *d = X(); BOOL ok = 0;
+    for (int i = 0; d && i < 16; i++)
+        if (hot[i].w && hot[i].w == w && hot[i].id == id) { grab(d, i, 0); XFlush(d); hot[i].w = 0; ok = 1; }
+    UNX(); return ok;
+}
 
 /* Window longs and display affinity are kept as properties on the window. */
 H GetWindowLongPtrW(H w, int index)

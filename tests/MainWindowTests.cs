@@ -1,0 +1,197 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using App.Vision;
+using Automation;
+using Hotkeys;
+using Controls;
+using Widgets;
+using Xunit;
+
+public class MainWindowTests
+{
+    static T Get<T>(object owner, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(owner);
+
+    static void Pump(Func<bool> done = null)
+    {
+        var deadline = DateTime.Now.AddSeconds(10);
+        do { Application.DoEvents(); Thread.Sleep(20); } while (done != null && !done() && DateTime.Now < deadline);
+    }
+
+    static Button SaveButton(Control parent) => parent.Controls.OfType<Button>().FirstOrDefault(b => b.Text == Localizer.Translate("Сохранить"))
+        ?? parent.Controls.Cast<Control>().Select(SaveButton).FirstOrDefault(b => b != null);
+
+    // A normal start has a tray: a user close only hides the window, the tray's Open shows it, Exit ends it.
+    static void ExitThroughTray(MainForm form)
+    {
+        var menu = Get<NotifyIcon>(form, "tray").ContextMenuStrip.Items;
+        form.Close(); Pump();
+        Console.WriteLine("after close visible=" + form.Visible + " disposed=" + form.IsDisposed + " closing=" + Get<bool>(form, "closing"));
+        Assert.False(form.Visible || form.IsDisposed);
+        menu[0].PerformClick(); Pump();
+        Assert.True(form.Visible);
+        var st0 = Get<Automation.OverlayForm>(form, "stashTracker");
+        Console.WriteLine("tracker handle=" + st0.IsHandleCreated + " visible=" + st0.Visible);
+        st0.FormClosing += (s, e) => Console.WriteLine("tracker closing " + e.Cancel);
+        st0.FormClosed += (s, e) => Console.WriteLine("tracker closed");
+        Application.ThreadException += (s, e) => Console.WriteLine("THREAD EX " + e.Exception);
+        AppDomain.CurrentDomain.UnhandledException += (s, e) => Console.WriteLine("UNHANDLED " + e.ExceptionObject);
+        menu[2].PerformClick(); Pump(() => form.IsDisposed);
+        Console.WriteLine("main closing=" + Get<bool>(form, "closing"));
+        Assert.True(form.IsDisposed);
+        var st = Get<Automation.OverlayForm>(form, "stashTracker");
+        Console.WriteLine("tracker disposed=" + st.IsDisposed + " clock=" + ((System.Windows.Forms.Timer)typeof(Automation.OverlayForm).GetField("overviewClock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(st)).Enabled);
+    }
+
+    [Fact]
+    public void CheckWindowHasEightPagesAndTheRailOpensTrackerAndCraft()
+    {
+        string db = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sqlite3");
+        using (var form = new MainForm(true, true, db))
+        {
+            form.Show(); Pump();
+            var pages = Get<WebViewPane[]>(form, "pages");
+            Assert.Equal(new[] { false, false, false, false, false, false, true, true }, pages.Select(p => p.IsLocal));
+            var tabs = Get<IconButton[]>(form, "tabs");
+            Assert.Equal(8, tabs.Length);
+            tabs[6].PerformClick(); Pump();
+            Assert.True(pages[6].Host.Visible && !pages[0].Host.Visible);
+            Assert.Same(pages[6].Host, Get<Automation.OverlayForm>(form, "stashTracker").Parent);
+            tabs[7].PerformClick(); Pump();
+            Assert.True(pages[7].Host.Visible && !pages[6].Host.Visible);
+            Assert.Same(pages[7].Host, Get<CraftingChecks>(form, "craftTracker").Parent);
+            Assert.Equal("Калькулятор крафта", Get<Label>(form, "shellTitle").Text);
+            form.Close(); Pump();
+        }
+        File.Delete(db);
+    }
+
+    [Fact]
+    public void OverlayModeDocksBorderlessOnTopAndLeavingRestoresTheBounds()
+    {
+        using (var form = new MainForm(true, true, null))
+        {
+            form.Show();
+            form.Bounds = new Rectangle(120, 90, 1000, 700); Pump();
+            Rectangle before = form.Bounds;
+            var toggle = Get<ToggleSwitch>(form, "overlayToggle");
+            toggle.Checked = true; Pump();
+            Assert.True(form.TopMost && form.FormBorderStyle == FormBorderStyle.None);
+            Assert.NotEqual(before, form.Bounds);
+            Assert.Equal(Screen.FromControl(form).WorkingArea.Right - 10 - 40 - 8, form.Bounds.Right);
+            toggle.Checked = false; Pump();
+            Assert.False(form.TopMost);
+            Assert.Equal(FormBorderStyle.Sizable, form.FormBorderStyle);
+            Assert.Equal(before, form.Bounds);
+            form.Close(); Pump();
+        }
+    }
+
+    [Fact]
+    public void LanguageChangeRetitlesTheWindowAndTrayAndIsReadAtNextStart()
+    {
+        try
+        {
+            var form = new MainForm(false);
+            form.Show(); Pump();
+            Get<IconButton[]>(form, "tabs")[6].PerformClick(); Pump();
+            Get<RoundedComboBox>(form, "languageChoice").SelectedIndex = Array.IndexOf(Localizer.Codes, "en");
+            Assert.Equal("en", Localizer.Code);
+            Assert.Equal("en", File.ReadAllText(Localizer.FilePath));
+            string title = Get<Label>(form, "shellTitle").Text;
+            Assert.NotEqual("Торговля PoE 2", title);
+            Assert.Equal(Localizer.Translate("Торговля PoE 2"), title);
+            Assert.Equal("Exit", Get<NotifyIcon>(form, "tray").ContextMenuStrip.Items[2].Text);
+            ExitThroughTray(form);
+            Localizer.Code = "ru";
+            form = new MainForm(false);
+            form.Show(); Pump();
+            Assert.Equal("en", Localizer.Code);
+            Assert.Equal(title, Get<Label>(form, "shellTitle").Text);
+            ExitThroughTray(form);
+        }
+        finally { File.Delete(Localizer.FilePath); Localizer.Code = "ru"; }
+    }
+
+    [Fact]
+    public void ShortcutSaveRefusesEqualCombinationsAndPersistsTheRest()
+    {
+        string path = Get<string>(null, "ShortcutPath");
+        try
+        {
+            var form = new MainForm(false);
+            form.Show(); Pump();
+            Func<string, HotkeyBox> box = name => Get<HotkeyBox>(form, name);
+            var message = Get<Label>(form, "settingsMessage");
+            Get<IconButton[]>(form, "tabs")[6].PerformClick(); Pump();
+            Get<IconButton>(form, "settingsButton").PerformClick(); Pump();
+            Button save = SaveButton(form);
+            box("showModifiers").HandleKeyPress(Keys.Control | Keys.Shift | Keys.ShiftKey);
+            box("showKey").HandleKeyPress(Keys.F2);
+            box("cycleModifiersField").HandleKeyPress(Keys.Control | Keys.Shift);
+            box("cycleKeyField").HandleKeyPress(Keys.F2);
+            box("watchModifiersField").HandleKeyPress(Keys.Alt);
+            box("watchKeyField").HandleKeyPress(Keys.F4);
+            save.PerformClick();
+            Assert.Equal(Localizer.Translate("Для вызова и переключения выберите разные сочетания."), message.Text);
+            box("cycleKeyField").HandleKeyPress(Keys.F3);
+            box("watchModifiersField").HandleKeyPress(Keys.Control | Keys.Shift);
+            box("watchKeyField").HandleKeyPress(Keys.F3);
+            save.PerformClick();
+            Assert.Equal(Localizer.Translate("Для вызова и переключения выберите разные сочетания."), message.Text);
+            Assert.False(File.Exists(path));
+            box("watchKeyField").HandleKeyPress(Keys.F4);
+            Get<TrackBar>(form, "opacityChoice").Value = 40;
+            Get<RoundedComboBox>(form, "overlayPageChoice").SelectedIndex = 7;
+            save.PerformClick();
+            Assert.StartsWith(Localizer.Translate("Сохранено: "), message.Text);
+            ExitThroughTray(form);
+            form = new MainForm(false);
+            form.Show(); Pump();
+            Assert.Equal(new uint[] { 6, (uint)Keys.F2, 6, (uint)Keys.F3, 6, (uint)Keys.F4 },
+                new[] { "showModifiers", "showKey", "cycleModifiersField", "cycleKeyField", "watchModifiersField", "watchKeyField" }.Select(n => box(n).Value));
+            Assert.Equal(40, Get<TrackBar>(form, "opacityChoice").Value);
+            Assert.Equal(7, Get<RoundedComboBox>(form, "overlayPageChoice").SelectedIndex);
+            ExitThroughTray(form);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void StartRefusesAProgramFolderWithAChangedFile()
+    {
+        string source = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        string[] manifest = File.ReadAllLines(Path.Combine(source, "integrity.manifest"));
+        try
+        {
+            foreach (string name in manifest.Select(line => line.Substring(66)).Concat(new[] { "integrity.manifest" }))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, name)));
+                File.Copy(Path.Combine(source, name), Path.Combine(folder, name));
+            }
+            Func<int> check = () =>
+            {
+                using (var run = Process.Start(new ProcessStartInfo("mono", "Program.exe --integrity-check") { WorkingDirectory = folder, UseShellExecute = false }))
+                {
+                    Assert.True(run.WaitForExit(60000));
+                    return run.ExitCode;
+                }
+            };
+            Assert.Equal(0, check());
+            string own = manifest.Single(line => line.EndsWith("  Program.exe")).Substring(0, 64).ToLowerInvariant();
+            Assert.Equal(own, File.ReadAllText(Path.Combine(folder, "integrity-check.txt")));
+            File.AppendAllText(Path.Combine(folder, "SlotMap.json"), " ");
+            File.Delete(Path.Combine(folder, "integrity-check.txt"));
+            Assert.Equal(1, check());
+            Assert.False(File.Exists(Path.Combine(folder, "integrity-check.txt")));
+            Assert.Contains("Integrity check failed: SlotMap.json", File.ReadAllText(Path.Combine(folder, "startup-error.txt")));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+}

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using App.Vision;
+using Xunit;
+
+public class ReadersTests
+{
+    static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+    // Two rewards on the Ritual panel: grid cell, name, count (the art matches Ritual/NativeModels.json).
+    internal static readonly (int col, int row, string name, int count)[] Rewards = { (3, 2, "Hinekora's Lock", 2), (7, 4, "Gemcutter's Prism", 5) };
+
+    static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+    static void SetField(object o, string name, object value) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, value);
+    static bool WaitFor(Func<bool> ready, int ms = 15000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!ready() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
+        return ready();
+    }
+    static void OnUiThread(Action body)
+    {
+        Exception error = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try { body(); } catch (Exception e) { error = e; }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start(); thread.Join();
+        if (error != null) throw new Exception(error.Message, error);
+    }
+
+    // A reward cell of the 638-wide panel grid, in the 1920x1080 frame (panel at 306,267, 634x530).
+    internal static Rectangle RewardCell(int col, int row)
+    {
+        Rectangle c = OmenScanner.GridCellBounds(col, row);
+        return Rectangle.FromLTRB(306 + c.Left * 634 / 638, 267 + c.Top * 530 / 532, 306 + c.Right * 634 / 638, 267 + c.Bottom * 530 / 532);
+    }
+
+    internal static Bitmap RitualFrame()
+    {
+        var frame = new Bitmap(1920, 1080);
+        var glyphs = new JavaScriptSerializer().Deserialize<List<DigitReader.GlyphSample>>(File.ReadAllText(Path.Combine(Dir, "Ritual/Digits.json")));
+        using (var g = Graphics.FromImage(frame))
+        using (var left = new Bitmap(Path.Combine(Dir, "Ritual/left.png")))
+        using (var right = new Bitmap(Path.Combine(Dir, "Ritual/right.png")))
+        {
+            g.Clear(Color.Black);
+            g.DrawImageUnscaled(left, 358, 197);
+            g.DrawImageUnscaled(right, 832, 197);
+            using (var panel = new SolidBrush(Color.FromArgb(24, 24, 24))) g.FillRectangle(panel, 306, 267, 634, 530);
+            foreach (var r in Rewards)
+            {
+                Rectangle cell = RewardCell(r.col, r.row);
+                using (var tint = new SolidBrush(Color.FromArgb(20, 28, 72))) g.FillRectangle(tint, cell);
+                if (r.row == 2)
+                {
+                    g.FillEllipse(Brushes.Goldenrod, cell.X + 8, cell.Y + 14, 30, 30);
+                    g.FillRectangle(Brushes.SaddleBrown, cell.X + 20, cell.Y + 22, 7, 16);
+                }
+                else g.FillPolygon(Brushes.Aquamarine, new[] { new Point(cell.X + 26, cell.Y + 10), new Point(cell.X + 44, cell.Y + 30), new Point(cell.X + 26, cell.Y + 48), new Point(cell.X + 10, cell.Y + 30) });
+                var glyph = glyphs.First(p => p.digit == r.count.ToString());
+                for (int p = 0; p < glyph.Width * glyph.Height; p++)
+                    if (glyph.Bits[p] == '1') frame.SetPixel(cell.X + 2 + p % glyph.Width, cell.Y + 3 + p / glyph.Width, Color.White);
+            }
+        }
+        return frame;
+    }
+
+    [Fact]
+    public void RitualPanelWithTwoRewardsGivesTwoPricedLabels()
+    {
+        OnUiThread(() =>
+        {
+            using (var frame = RitualFrame())
+            using (var tracker = new Automation.OverlayForm(true, false))
+            {
+                tracker.Show();
+                var book = MarketData.ParseCategoryOverview(File.ReadAllText(Path.Combine(Dir, "price-fixture.json")), "Fixture", MarketData.Categories[0]);
+                tracker.GetType().GetMethod("ApplyPriceList", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tracker, new object[] { book });
+                SetField(tracker, "testFrame", frame);
+                tracker.SetRitualTracking(true);
+                var status = (Label)Field(tracker, "status");
+                Func<List<Widgets.ItemReading>> readings = () => (List<Widgets.ItemReading>)Field(tracker, "slotReadings");
+                Assert.True(WaitFor(() => readings().Count(r => r.ItemKey != null) == 2 && Field(tracker, "templatePreview") != null), status.Text + " " + string.Join("; ", readings().Select(r => r.Status)));
+                var guide = (Widgets.OverlayForm)Field(tracker, "templatePreview");
+                string saved = Path.GetTempFileName();
+                guide.SaveImage(saved);
+                using (var labels = new Bitmap(saved))
+                    foreach (var r in Rewards)
+                    {
+                        var reading = readings().Single(x => x.RitualName == r.name);
+                        Assert.Equal(r.count, reading.Count);
+                        Assert.Equal(book.Items.Single(i => i.Name == r.name).Key, reading.ItemKey);
+                        Rectangle cell = OmenScanner.GridCellBounds(r.col, r.row);
+                        Assert.True(Enumerable.Range(0, cell.Width * cell.Height).Any(p => labels.GetPixel(cell.X + p % cell.Width, cell.Y + p / cell.Width).A > 0), r.name + " label");
+                    }
+                File.Delete(saved);
+            }
+        });
+    }
+}
