@@ -27,25 +27,18 @@ public class MainWindowTests
         ?? parent.Controls.Cast<Control>().Select(SaveButton).FirstOrDefault(b => b != null);
 
     // A normal start has a tray: a user close only hides the window, the tray's Open shows it, Exit ends it.
+    // The tracker page is shown first: a never-shown tracker is disposed without FormClosed and its clock would tick on.
     static void ExitThroughTray(MainForm form)
     {
-        var menu = Get<NotifyIcon>(form, "tray").ContextMenuStrip.Items;
+        Get<IconButton[]>(form, "tabs")[6].PerformClick();
+        var tray = Get<NotifyIcon>(form, "tray");
+        var menu = tray.ContextMenuStrip.Items;
         form.Close(); Pump();
-        Console.WriteLine("after close visible=" + form.Visible + " disposed=" + form.IsDisposed + " closing=" + Get<bool>(form, "closing"));
         Assert.False(form.Visible || form.IsDisposed);
         menu[0].PerformClick(); Pump();
         Assert.True(form.Visible);
-        var st0 = Get<Automation.OverlayForm>(form, "stashTracker");
-        Console.WriteLine("tracker handle=" + st0.IsHandleCreated + " visible=" + st0.Visible);
-        st0.FormClosing += (s, e) => Console.WriteLine("tracker closing " + e.Cancel);
-        st0.FormClosed += (s, e) => Console.WriteLine("tracker closed");
-        Application.ThreadException += (s, e) => Console.WriteLine("THREAD EX " + e.Exception);
-        AppDomain.CurrentDomain.UnhandledException += (s, e) => Console.WriteLine("UNHANDLED " + e.ExceptionObject);
         menu[2].PerformClick(); Pump(() => form.IsDisposed);
-        Console.WriteLine("main closing=" + Get<bool>(form, "closing"));
-        Assert.True(form.IsDisposed);
-        var st = Get<Automation.OverlayForm>(form, "stashTracker");
-        Console.WriteLine("tracker disposed=" + st.IsDisposed + " clock=" + ((System.Windows.Forms.Timer)typeof(Automation.OverlayForm).GetField("overviewClock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(st)).Enabled);
+        Assert.True(form.IsDisposed && !tray.Visible);
     }
 
     [Fact]
@@ -103,16 +96,15 @@ public class MainWindowTests
             Get<RoundedComboBox>(form, "languageChoice").SelectedIndex = Array.IndexOf(Localizer.Codes, "en");
             Assert.Equal("en", Localizer.Code);
             Assert.Equal("en", File.ReadAllText(Localizer.FilePath));
-            string title = Get<Label>(form, "shellTitle").Text;
-            Assert.NotEqual("Торговля PoE 2", title);
-            Assert.Equal(Localizer.Translate("Торговля PoE 2"), title);
+            Assert.Equal("Stash tracker", Get<Label>(form, "shellTitle").Text);
+            Assert.Equal("PoE 2 Trade", Get<IconButton[]>(form, "tabs")[0].AccessibleName);
             Assert.Equal("Exit", Get<NotifyIcon>(form, "tray").ContextMenuStrip.Items[2].Text);
             ExitThroughTray(form);
             Localizer.Code = "ru";
             form = new MainForm(false);
             form.Show(); Pump();
             Assert.Equal("en", Localizer.Code);
-            Assert.Equal(title, Get<Label>(form, "shellTitle").Text);
+            Assert.Equal("PoE 2 Trade", Get<Label>(form, "shellTitle").Text);
             ExitThroughTray(form);
         }
         finally { File.Delete(Localizer.FilePath); Localizer.Code = "ru"; }
@@ -128,7 +120,6 @@ public class MainWindowTests
             form.Show(); Pump();
             Func<string, HotkeyBox> box = name => Get<HotkeyBox>(form, name);
             var message = Get<Label>(form, "settingsMessage");
-            Get<IconButton[]>(form, "tabs")[6].PerformClick(); Pump();
             Get<IconButton>(form, "settingsButton").PerformClick(); Pump();
             Button save = SaveButton(form);
             box("showModifiers").HandleKeyPress(Keys.Control | Keys.Shift | Keys.ShiftKey);

@@ -74,6 +74,38 @@ public class ReadersTests
         return frame;
     }
 
+    // An Expedition trade panel: its close button (Expedition/panel-close.png) at 600,100, the tan panel below-left, one offer line.
+    internal static Bitmap ExpeditionFrame()
+    {
+        var frame = new Bitmap(1920, 1080);
+        using (var g = Graphics.FromImage(frame))
+        using (var close = new Bitmap(Path.Combine(Dir, "Expedition/panel-close.png")))
+        using (var tan = new SolidBrush(Color.FromArgb(206, 184, 128)))
+        using (var font = new Font(FontFamily.GenericSansSerif, 22f, GraphicsUnit.Pixel))
+        {
+            g.Clear(Color.Black);
+            g.DrawImageUnscaled(close, 600, 100);
+            g.FillRectangle(tan, 104, 211, 500, 545);
+            g.DrawString("Hinekora's Lock x 3", font, Brushes.Black, 130, 240);
+        }
+        return frame;
+    }
+
+    [Fact]
+    public void ExpeditionPanelLineReadThroughOcrGivesItsItemAndCount()
+    {
+        using (var frame = ExpeditionFrame())
+        {
+            var scanner = new Automation.PanelScanner(null);
+            Assert.Equal(new Rectangle(104, 211, 500, 545), scanner.LocatePanel(frame));
+            var row = Assert.Single(scanner.ScanPanelAsync(frame).Result.Rows);
+            Assert.Equal("Hinekora's Lock", row.Name);
+            Assert.Equal(3, row.Quantity);
+            Assert.True(row.Verified);
+            using (var empty = new Bitmap(1920, 1080)) Assert.True(scanner.ScanPanelAsync(empty).Result.Panel.IsEmpty);
+        }
+    }
+
     [Fact]
     public void RitualPanelWithTwoRewardsGivesTwoPricedLabels()
     {
@@ -103,6 +135,32 @@ public class ReadersTests
                         Assert.True(Enumerable.Range(0, cell.Width * cell.Height).Any(p => labels.GetPixel(cell.X + p % cell.Width, cell.Y + p / cell.Width).A > 0), r.name + " label");
                     }
                 File.Delete(saved);
+            }
+        });
+    }
+
+    [Fact]
+    public void HourlyProfitOfTwoSnapshotsAnHourApart()
+    {
+        OnUiThread(() =>
+        {
+            using (var tracker = new Automation.OverlayForm(true, true))
+            {
+                tracker.Show();
+                var book = MarketData.ParseCategoryOverview(File.ReadAllText(Path.Combine(Dir, "price-fixture.json")), "Fixture", MarketData.Categories[0]);
+                tracker.GetType().GetMethod("ApplyPriceList", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tracker, new object[] { book });
+                tracker.ApplyModeAsync(false, "Fixture", "Divine", false).Wait();
+                ((RadioButton)Field(tracker, "stashHourlyTab")).Checked = true;
+                var apply = tracker.GetType().GetMethod("ApplyOverviewData", BindingFlags.Instance | BindingFlags.NonPublic);
+                var profit = (Label)Field(tracker, "overviewSummaryProfit");
+                DateTime now = DateTime.UtcNow;
+                Action<int, DateTime> scan = (divines, at) => apply.Invoke(tracker, new object[] { "template-07", new List<Widgets.ItemReading> { new Widgets.ItemReading { SourceCell = new Rectangle(2, 2, 53, 53), Count = divines, ItemKey = "Currency:divine" } }, at, null, true });
+                scan(2, now.AddHours(-1));
+                Assert.EndsWith(": —", profit.Text);
+                scan(4, now.AddMinutes(-30));
+                Assert.EndsWith(": —", profit.Text);
+                scan(5, now);
+                Assert.Equal(StashText.Translate("OverviewHourlyProfit") + ": " + MarketData.FormatCompactPrice(3) + " " + StashText.CurrencyCode("Divine Orb"), profit.Text);
             }
         });
     }

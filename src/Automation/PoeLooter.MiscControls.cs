@@ -115,7 +115,8 @@ class HotkeyListener : NativeWindow, IDisposable {
     // Unregistered before DestroyHandle because the hotkey is bound to this window handle.
     if(activeId != 0) UnregisterHotKey(Handle, activeId);
     activeId = 0;
-    DestroyHandle();
+    // Mono's X11 layer casts every destroyed handle to a control's window and throws for a plain NativeWindow.
+    try { DestroyHandle(); } catch(InvalidCastException) { }
   }
 }
 }

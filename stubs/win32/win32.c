@@ -298,7 +298,8 @@ BOOL DeleteObject(H obj)
     int (*dispose)(H) = gdip("GdipDisposeImage");
     return obj && dispose && dispose(obj) == 0;
 }
-/* Shows the DC's bitmap (premultiplied, so drawn over black) in the window at the given place. */
+/* Shows the DC's bitmap (premultiplied, so drawn over black) in the window at the given place; pixels
+   under half alpha are cut out of the window's shape (libXext's XShapeCombineMask), so what lies beneath shows. */
 BOOL UpdateLayeredWindow(H w, H screen, POINT *pos, SIZE *size, H mem, POINT *src, int key, void *blend, int flags)
 {
     int (*lock)(H, int *, unsigned, int, BitmapData *) = gdip("GdipBitmapLockBits"), (*unlock)(H, BitmapData *) = gdip("GdipBitmapUnlockBits");
@@ -310,7 +311,16 @@ BOOL UpdateLayeredWindow(H w, H screen, POINT *pos, SIZE *size, H mem, POINT *sr
         XImage *img = XCreateImage(d, DefaultVisual(d, DefaultScreen(d)), 24, ZPixmap, 0, b.scan0, b.w, b.h, 32, b.stride);
         GC gc = XCreateGC(d, w, 0, NULL);
         XPutImage(d, w, gc, img, 0, 0, 0, 0, b.w, b.h);
-        XFreeGC(d, gc); img->data = NULL; XDestroyImage(img); XSync(d, False);
+        XFreeGC(d, gc); img->data = NULL; XDestroyImage(img);
+        static void (*shape)(Display *, Window, int, int, int, Pixmap, int);
+        void *xext = shape ? NULL : dlopen("libXext.so.6", RTLD_LAZY);
+        if (xext) shape = dlsym(xext, "XShapeCombineMask");
+        unsigned row = (b.w + 7) / 8; char *bits = calloc(row, b.h);
+        for (unsigned y = 0; bits && y < b.h; y++)
+            for (unsigned x = 0; x < b.w; x++)
+                if (((unsigned char *)b.scan0)[y * b.stride + x * 4 + 3] > 127) bits[y * row + x / 8] |= 1 << (x % 8);
+        if (shape && bits) { Pixmap m = XCreateBitmapFromData(d, t, bits, b.w, b.h); shape(d, t, 0, 0, 0, m, 0); XFreePixmap(d, m); }
+        free(bits); XSync(d, False);
         unlock(((DC *)mem)->selected, &b); ok = 1;
     }
     UNX(); return ok;
