@@ -106,7 +106,7 @@ namespace Automation
                 ledger = Path.Combine(Path.GetDirectoryName(ShortcutPath), "craft.sqlite3");
                 Directory.CreateDirectory(Path.GetDirectoryName(ledger));
             }
-            craftTracker = new CraftingChecks(ledger, new StackTracker()) { Dock = DockStyle.Fill };
+            craftTracker = new CraftingChecks(ledger, new StackTracker()) { Dock = DockStyle.Fill, Size = Size };
             pages[7].Host.Controls.Add(craftTracker);
             InitializeStashTracker();
             BuildSettingsPage();

@@ -309,9 +309,10 @@ BOOL UpdateLayeredWindow(H w, H screen, POINT *pos, SIZE *size, H mem, POINT *sr
         XWindowChanges c = { .x = pos->x, .y = pos->y, .width = size->cx, .height = size->cy };
         XConfigureWindow(d, t, CWX | CWY | CWWidth | CWHeight, &c);
         XImage *img = XCreateImage(d, DefaultVisual(d, DefaultScreen(d)), 24, ZPixmap, 0, b.scan0, b.w, b.h, 32, b.stride);
-        GC gc = XCreateGC(d, w, 0, NULL);
-        XPutImage(d, w, gc, img, 0, 0, 0, 0, b.w, b.h);
-        XFreeGC(d, gc); img->data = NULL; XDestroyImage(img);
+        /* The image becomes the window background, so the X server keeps it across maps and exposes. */
+        Pixmap p = XCreatePixmap(d, w, b.w, b.h, 24); GC gc = XCreateGC(d, p, 0, NULL);
+        XPutImage(d, p, gc, img, 0, 0, 0, 0, b.w, b.h); XSetWindowBackgroundPixmap(d, w, p); XClearWindow(d, w);
+        XFreeGC(d, gc); XFreePixmap(d, p); img->data = NULL; XDestroyImage(img);
         static void (*shape)(Display *, Window, int, int, int, Pixmap, int);
         void *xext = shape ? NULL : dlopen("libXext.so.6", RTLD_LAZY);
         if (xext) shape = dlsym(xext, "XShapeCombineMask");
