@@ -191,6 +191,8 @@ namespace Windows.Media.Ocr
         static string Run(string arguments, CancellationToken token)
         {
             var start = new ProcessStartInfo("tesseract", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 };
+            // One thread: for the small images read here tesseract's thread start-up costs more than it saves.
+            start.EnvironmentVariables["OMP_THREAD_LIMIT"] = "1";
             using (var process = Process.Start(start))
             using (token.Register(() => { try { process.Kill(); } catch (InvalidOperationException) { } }))
             {

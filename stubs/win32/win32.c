@@ -300,6 +300,11 @@ BOOL DeleteObject(H obj)
 }
 /* Shows the DC's bitmap (premultiplied, so drawn over black) in the window at the given place; pixels
    under half alpha are cut out of the window's shape (libXext's XShapeCombineMask), so what lies beneath shows. */
+static void *reshow(void *w)
+{
+    for (int i = 1; i <= 3; i++) { usleep(i * 150000); Display *d = X(); if (d) { XClearWindow(d, (Window)w); XFlush(d); } UNX(); }
+    return NULL;
+}
 BOOL UpdateLayeredWindow(H w, H screen, POINT *pos, SIZE *size, H mem, POINT *src, int key, void *blend, int flags)
 {
     int (*lock)(H, int *, unsigned, int, BitmapData *) = gdip("GdipBitmapLockBits"), (*unlock)(H, BitmapData *) = gdip("GdipBitmapUnlockBits");
@@ -309,10 +314,12 @@ BOOL UpdateLayeredWindow(H w, H screen, POINT *pos, SIZE *size, H mem, POINT *sr
         XWindowChanges c = { .x = pos->x, .y = pos->y, .width = size->cx, .height = size->cy };
         XConfigureWindow(d, t, CWX | CWY | CWWidth | CWHeight, &c);
         XImage *img = XCreateImage(d, DefaultVisual(d, DefaultScreen(d)), 24, ZPixmap, 0, b.scan0, b.w, b.h, 32, b.stride);
-        /* The image becomes the window background, so the X server keeps it across maps and exposes. */
-        Pixmap p = XCreatePixmap(d, w, b.w, b.h, 24); GC gc = XCreateGC(d, p, 0, NULL);
+        /* The image becomes the window background, which the X server keeps; Mono paints its empty
+           form over it after a map or expose, so the background is shown again a little later. */
+        Pixmap p = XCreatePixmap(d, w, b.w, b.h, 24); GC gc = XCreateGC(d, p, 0, NULL); pthread_t r;
         XPutImage(d, p, gc, img, 0, 0, 0, 0, b.w, b.h); XSetWindowBackgroundPixmap(d, w, p); XClearWindow(d, w);
         XFreeGC(d, gc); XFreePixmap(d, p); img->data = NULL; XDestroyImage(img);
+        if (!pthread_create(&r, NULL, reshow, (void *)w)) pthread_detach(r);
         static void (*shape)(Display *, Window, int, int, int, Pixmap, int);
         void *xext = shape ? NULL : dlopen("libXext.so.6", RTLD_LAZY);
         if (xext) shape = dlsym(xext, "XShapeCombineMask");
