@@ -30,7 +30,6 @@ public class BrowserTests
     // The window as the program's check modes make it; the browser starts the way its browser check starts it.
     static MainForm Open()
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var form = new MainForm(true, true, null);
         form.Show();
         Call(form, "OnSaveClicked");
@@ -41,7 +40,7 @@ public class BrowserTests
     static TextBox Refresh(MainForm form) { Call(form, "UpdateUi"); Application.DoEvents(); return Field<TextBox>(form, "address"); }
 
     [Fact]
-    public void TabsOpenTheirPagesInTheRuntimeAndTheBarShowsTheUrl()
+    public void TabsOpenTheirPagesInTheRuntimeAndTheBarShowsTheUrl() => UiThread.Run(() =>
     {
         using (var form = Open())
         {
@@ -56,10 +55,10 @@ public class BrowserTests
             Assert.True(pages[1].Host.Visible && !pages[0].Host.Visible);
             form.Close();
         }
-    }
+    });
 
     [Fact]
-    public void BackForwardAndHomeFollowThePageHistory()
+    public void BackForwardAndHomeFollowThePageHistory() => UiThread.Run(() =>
     {
         using (var form = Open())
         {
@@ -82,10 +81,10 @@ public class BrowserTests
             Assert.True(back.Enabled && !forward.Enabled);
             form.Close();
         }
-    }
+    });
 
     [Fact]
-    public void AdFilterAnswersBlockedHostsWith204AndTheButtonTurnsItOff()
+    public void AdFilterAnswersBlockedHostsWith204AndTheButtonTurnsItOff() => UiThread.Run(() =>
     {
         using (var form = Open())
         {
@@ -128,5 +127,5 @@ public class BrowserTests
             Assert.Equal("Без рекламы: вкл", ads.Text);
             form.Close();
         }
-    }
+    });
 }

@@ -106,7 +106,7 @@ public class CraftTests
     static string Ledger() => Path.Combine(Path.GetTempPath(), "craft-" + Guid.NewGuid().ToString("N"), "craft.sqlite3");
 
     [Fact]
-    public void GroupsAndRecordsAddedRenamedAndDeletedSurviveReload()
+    public void GroupsAndRecordsAddedRenamedAndDeletedSurviveReload() => UiThread.Run(() =>
     {
         string ledger = Ledger();
         using (var form = new Form())
@@ -137,10 +137,10 @@ public class CraftTests
             Assert.NotNull(Record(page, "Первая+"));
             page.CloseAsync().Wait(5000);
         }
-    }
+    });
 
     [Fact]
-    public void ManualExpenseShowsInRecordAndGrandTotal()
+    public void ManualExpenseShowsInRecordAndGrandTotal() => UiThread.Run(() =>
     {
         using (var form = new Form())
         {
@@ -159,7 +159,7 @@ public class CraftTests
             Assert.Equal(new[] { chaos + " ×5", divine + " ×1" }, Chips(page, "ВСЕГО ПОТРАЧЕНО"));
             page.CloseAsync().Wait(5000);
         }
-    }
+    });
 
     // A 1920x1080 game frame: the stash header, the Currency tab, a Chaos Orb stack of the given count in its slot.
     static void DrawFrame(string path, int count)
@@ -210,7 +210,7 @@ public class CraftTests
     static void Click(int x, int y, int button) => Xdotool($"mousemove {x} {y} sleep 0.1 mousedown {button} sleep 0.1 mouseup {button} sleep 0.1");
 
     [Fact]
-    public void StackCountDropInTheGameFrameIsOneExpenseOfTheDifference()
+    public void StackCountDropInTheGameFrameIsOneExpenseOfTheDifference() => UiThread.Run(() =>
     {
         string folder = Path.Combine(Path.GetTempPath(), "craft-" + Guid.NewGuid().ToString("N")), frame = Path.Combine(folder, "frame.png");
         Directory.CreateDirectory(folder);
@@ -237,5 +237,5 @@ public class CraftTests
             }
             finally { game.Kill(); page.CloseAsync().Wait(5000); }
         }
-    }
+    });
 }

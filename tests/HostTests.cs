@@ -29,7 +29,7 @@ public class HostTests
     }
 
     [Fact]
-    public void FrameCaptureFallsBackToTheFormsScreenPixelsAndKeepsTheBackendError()
+    public void FrameCaptureFallsBackToTheFormsScreenPixelsAndKeepsTheBackendError() => UiThread.Run(() =>
     {
         // The tracker's own pieces: its backend factory and its screen copy.
         var screen = (Func<Rectangle, Bitmap>)Delegate.CreateDelegate(typeof(Func<Rectangle, Bitmap>),
@@ -65,5 +65,5 @@ public class HostTests
             Assert.Equal(0, capture.FrameVersion);
             Assert.Equal(new[] { true }, protect);
         }
-    }
+    });
 }

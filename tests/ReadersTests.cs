@@ -24,19 +24,6 @@ public class ReadersTests
         while (!ready() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
         return ready();
     }
-    static void OnUiThread(Action body)
-    {
-        Exception error = null;
-        var thread = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try { body(); } catch (Exception e) { error = e; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start(); thread.Join();
-        if (error != null) throw new Exception(error.Message, error);
-    }
-
     // A reward cell of the 638-wide panel grid, in the 1920x1080 frame (panel at 306,267, 634x530).
     internal static Rectangle RewardCell(int col, int row)
     {
@@ -109,7 +96,7 @@ public class ReadersTests
     [Fact]
     public void RitualPanelWithTwoRewardsGivesTwoPricedLabels()
     {
-        OnUiThread(() =>
+        UiThread.Run(() =>
         {
             using (var frame = RitualFrame())
             using (var tracker = new Automation.OverlayForm(true, false))
@@ -142,7 +129,7 @@ public class ReadersTests
     [Fact]
     public void HourlyProfitOfTwoSnapshotsAnHourApart()
     {
-        OnUiThread(() =>
+        UiThread.Run(() =>
         {
             using (var tracker = new Automation.OverlayForm(true, true))
             {

@@ -21,37 +21,13 @@ public class StashValuationTests
         (31, 109, "Chaos Orb", "chaos", 25), (145, 109, "Exalted Orb", "exalted", 3), (202, 109, "Divine Orb", "divine", 2),
     };
 
-    // The tracker's awaits post back to the thread's context; this one runs them while a test waits (Mono's
-    // WinForms context posts to the first thread that ever used it, which another test may have ended, so forms
-    // must not install it here).
-    sealed class Pump : SynchronizationContext
-    {
-        readonly System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>> queue = new System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
-        public override void Post(SendOrPostCallback d, object state) => queue.Enqueue(Tuple.Create(d, state));
-        public void Run() { while (queue.TryDequeue(out var work)) work.Item1(work.Item2); }
-    }
-
-    static void OnUiThread(Action body)
-    {
-        Exception error = null;
-        var thread = new Thread(() =>
-        {
-            WindowsFormsSynchronizationContext.AutoInstall = false;
-            SynchronizationContext.SetSynchronizationContext(new Pump());
-            try { body(); } catch (Exception e) { error = e; } finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start(); thread.Join();
-        if (error != null) throw new Exception(error.Message, error);
-    }
-
     static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
     static void SetField(object o, string name, object value) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, value);
 
     static bool WaitFor(Func<bool> ready, int ms = 8000)
     {
         var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!ready() && DateTime.UtcNow < end) { Application.DoEvents(); ((Pump)SynchronizationContext.Current).Run(); Thread.Sleep(20); }
+        while (!ready() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
         return ready();
     }
 
@@ -102,7 +78,7 @@ public class StashValuationTests
     [Fact]
     public void OpenCurrencyTabShowsCountsPricesAndTotalAndClosedStashClearsThem()
     {
-        OnUiThread(() =>
+        UiThread.Run(() =>
         {
             using (var open = StashFrame("Templates/template-07.png", true))
             using (var closed = new Bitmap(1920, 1080))
@@ -140,7 +116,7 @@ public class StashValuationTests
     [Fact]
     public void UnknownTabHidesGuide()
     {
-        OnUiThread(() =>
+        UiThread.Run(() =>
         {
             using (var open = StashFrame("Templates/template-07.png", true))
             using (var unknown = StashFrame("Templates/template-07.png", false))

@@ -24,7 +24,7 @@ public class TrackerTests
     }
 
     [Fact]
-    public void TestModeTrackerLoadsTemplatesAndModelsAndTellsItsHostAfterStart()
+    public void TestModeTrackerLoadsTemplatesAndModelsAndTellsItsHostAfterStart() => UiThread.Run(() =>
     {
         using (var tracker = new OverlayForm(true, true))
         {
@@ -37,10 +37,10 @@ public class TrackerTests
             for (DateTime end = DateTime.Now.AddSeconds(5); !told && DateTime.Now < end;) Application.DoEvents();
             Assert.True(told);
         }
-    }
+    });
 
     [Fact]
-    public void CountsTypedIntoTheGridGiveTheTotalInTheChosenCurrency()
+    public void CountsTypedIntoTheGridGiveTheTotalInTheChosenCurrency() => UiThread.Run(() =>
     {
         using (var tracker = new OverlayForm(true))
         {
@@ -61,10 +61,10 @@ public class TrackerTests
             Assert.EndsWith("проверьте строки с ошибкой", total.Text);
             Assert.Equal(StashText.Translate("BadCount"), chaos.ErrorText);
         }
-    }
+    });
 
     [Fact]
-    public void LeagueAndValuationSurviveARestart()
+    public void LeagueAndValuationSurviveARestart() => UiThread.Run(() =>
     {
         string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PoEHub", "tracker-settings.txt");
         using (var first = new OverlayForm(false, true))
@@ -84,10 +84,10 @@ public class TrackerTests
             Assert.Equal("Standard", third.IntegratedLeagueName);
             Assert.Equal("Adaptive", third.IntegratedCurrency);
         }
-    }
+    });
 
     [Fact]
-    public void MarketBrowserFiltersByGroupCategoryAndSearch()
+    public void MarketBrowserFiltersByGroupCategoryAndSearch() => UiThread.Run(() =>
     {
         using (var tracker = new OverlayForm(true))
         {
@@ -116,5 +116,5 @@ public class TrackerTests
             Assert.Equal(currency, Visible(grid));
             Assert.True(grid.Columns[7].Visible);
         }
-    }
+    });
 }

@@ -106,7 +106,8 @@ namespace Automation
                 ledger = Path.Combine(Path.GetDirectoryName(ShortcutPath), "craft.sqlite3");
                 Directory.CreateDirectory(Path.GetDirectoryName(ledger));
             }
-            craftTracker = new CraftingChecks(ledger, new StackTracker()) { Dock = DockStyle.Fill, Size = Size };
+            craftTracker = new CraftingChecks(ledger, new StackTracker()) { Dock = DockStyle.Fill };
+            pages[7].Host.Bounds = content.DisplayRectangle;
             pages[7].Host.Controls.Add(craftTracker);
             InitializeStashTracker();
             BuildSettingsPage();

@@ -298,13 +298,13 @@ BOOL DeleteObject(H obj)
     int (*dispose)(H) = gdip("GdipDisposeImage");
     return obj && dispose && dispose(obj) == 0;
 }
-/* Shows the DC's bitmap (premultiplied, so drawn over black) in the window at the given place; pixels
-   under half alpha are cut out of the window's shape (libXext's XShapeCombineMask), so what lies beneath shows. */
 static void *reshow(void *w)
 {
-    for (int i = 1; i <= 3; i++) { usleep(i * 150000); Display *d = X(); if (d) { XClearWindow(d, (Window)w); XFlush(d); } UNX(); }
+    for (int i = 1; i <= 3; i++) { usleep(i * 150000); Display *d = X(); if (d) { XClearWindow(d, (Window)w); XSync(d, False); x_error = 0; } UNX(); }
     return NULL;
 }
+/* Shows the DC's bitmap (premultiplied, so drawn over black) in the window at the given place; pixels
+   under half alpha are cut out of the window's shape (libXext's XShapeCombineMask), so what lies beneath shows. */
 BOOL UpdateLayeredWindow(H w, H screen, POINT *pos, SIZE *size, H mem, POINT *src, int key, void *blend, int flags)
 {
     int (*lock)(H, int *, unsigned, int, BitmapData *) = gdip("GdipBitmapLockBits"), (*unlock)(H, BitmapData *) = gdip("GdipBitmapUnlockBits");
