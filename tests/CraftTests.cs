@@ -125,7 +125,7 @@ public class CraftTests
             AddRecord(page, "Вторая");
             Answer(page, () => Raise(Record(page, "Первая"), "OnDoubleClick", EventArgs.Empty), "Первая+");
             Answer(page, Named(Record(page, "Вторая").Parent, "Удалить запись").PerformClick);
-            page.CloseAsync().Wait(5000);
+            UiThread.Wait(page.CloseAsync(), 5000);
         }
         using (var form = new Form())
         {
@@ -135,7 +135,7 @@ public class CraftTests
             Assert.Equal(new[] { "Первая+" }, Groups(page)[1].Records.Select(r => r.Name));
             SelectGroup(page, "Кольца 2");
             Assert.NotNull(Record(page, "Первая+"));
-            page.CloseAsync().Wait(5000);
+            UiThread.Wait(page.CloseAsync(), 5000);
         }
     });
 
@@ -157,7 +157,7 @@ public class CraftTests
             string chaos = CurrencyCatalog.Describe("Chaos Orb"), divine = CurrencyCatalog.Describe("Divine Orb");
             Assert.Equal(new[] { chaos + " ×3", divine + " ×1" }, Chips(page, "ПОТРАЧЕНО НА ЗАПИСЬ"));
             Assert.Equal(new[] { chaos + " ×5", divine + " ×1" }, Chips(page, "ВСЕГО ПОТРАЧЕНО"));
-            page.CloseAsync().Wait(5000);
+            UiThread.Wait(page.CloseAsync(), 5000);
         }
     });
 
@@ -235,7 +235,7 @@ public class CraftTests
                 Settle(page);
                 Assert.Equal(new[] { CurrencyCatalog.Describe("Chaos Orb") + " ×1" }, Chips(page, "ПОТРАЧЕНО НА ЗАПИСЬ"));
             }
-            finally { game.Kill(); page.CloseAsync().Wait(5000); }
+            finally { game.Kill(); UiThread.Wait(page.CloseAsync(), 5000); }
         }
     });
 }

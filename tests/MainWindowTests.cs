@@ -42,7 +42,7 @@ public class MainWindowTests
     }
 
     [Fact]
-    public void CheckWindowHasEightPagesAndTheRailOpensTrackerAndCraft()
+    public void CheckWindowHasEightPagesAndTheRailOpensTrackerAndCraft() => UiThread.Run(() =>
     {
         string db = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sqlite3");
         using (var form = new MainForm(true, true, db))
@@ -62,10 +62,10 @@ public class MainWindowTests
             form.Close(); Pump();
         }
         File.Delete(db);
-    }
+    });
 
     [Fact]
-    public void OverlayModeDocksBorderlessOnTopAndLeavingRestoresTheBounds()
+    public void OverlayModeDocksBorderlessOnTopAndLeavingRestoresTheBounds() => UiThread.Run(() =>
     {
         using (var form = new MainForm(true, true, null))
         {
@@ -83,10 +83,10 @@ public class MainWindowTests
             Assert.Equal(before, form.Bounds);
             form.Close(); Pump();
         }
-    }
+    });
 
     [Fact]
-    public void LanguageChangeRetitlesTheWindowAndTrayAndIsReadAtNextStart()
+    public void LanguageChangeRetitlesTheWindowAndTrayAndIsReadAtNextStart() => UiThread.Run(() =>
     {
         try
         {
@@ -108,10 +108,10 @@ public class MainWindowTests
             ExitThroughTray(form);
         }
         finally { File.Delete(Localizer.FilePath); Localizer.Code = "ru"; }
-    }
+    });
 
     [Fact]
-    public void ShortcutSaveRefusesEqualCombinationsAndPersistsTheRest()
+    public void ShortcutSaveRefusesEqualCombinationsAndPersistsTheRest() => UiThread.Run(() =>
     {
         string path = Get<string>(null, "ShortcutPath");
         try
@@ -151,7 +151,7 @@ public class MainWindowTests
             ExitThroughTray(form);
         }
         finally { File.Delete(path); }
-    }
+    });
 
     [Fact]
     public void StartRefusesAProgramFolderWithAChangedFile()

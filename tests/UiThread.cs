@@ -46,6 +46,13 @@ static class UiThread
         error?.Throw();
     }
 
+    // Task.Wait(ms) for the UI thread: awaits inside the task post back here, so it pumps them while it waits.
+    public static bool Wait(System.Threading.Tasks.Task task, int ms)
+    {
+        for (var end = DateTime.UtcNow.AddMilliseconds(ms); !task.IsCompleted && DateTime.UtcNow < end; Thread.Sleep(5)) Application.DoEvents();
+        return task.Wait(0);
+    }
+
     // What a test leaves must not act in the next: open forms are closed, and timers of forms disposed without a close stopped.
     static void CleanUp()
     {
