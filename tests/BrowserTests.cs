@@ -2,38 +2,23 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows.Forms;
 using Automation;
 using Controls;
 using Widgets;
 using Xunit;
+using static TestSupport;
 
 public class BrowserTests
 {
-    const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-
-    static T Field<T>(MainForm form, string name) { return (T)typeof(MainForm).GetField(name, Own).GetValue(form); }
-    static object Call(MainForm form, string name, params object[] args) { return typeof(MainForm).GetMethod(name, Own).Invoke(form, args); }
-
-    static void Until(Func<bool> done)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(10); !done(); Thread.Sleep(10))
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            Application.DoEvents();
-        }
-    }
-
     // The window as the program's check modes make it; the browser starts the way its browser check starts it.
     static MainForm Open()
     {
         var form = new MainForm(true, true, null);
         form.Show();
         Call(form, "OnSaveClicked");
-        Until(() => Field<WebViewPane[]>(form, "pages")[0].NavigationResult == "success");
+        Until(() => Field<WebViewPane[]>(form, "pages")[0].NavigationResult == "success", 10000);
         return form;
     }
 
@@ -49,7 +34,7 @@ public class BrowserTests
             Assert.Equal("Неофициальное приложение • Торговля PoE 2", Field<Label>(form, "status").Text);
             Assert.False(pages[1].IsReady || pages[1].Creating);
             Field<IconButton[]>(form, "tabs")[1].PerformClick();
-            Until(() => pages[1].NavigationResult == "success");
+            Until(() => pages[1].NavigationResult == "success", 10000);
             Assert.Equal("https://poe.ninja/poe2/builds", Refresh(form).Text);
             Assert.Equal("Неофициальное приложение • Билды PoE 2", Field<Label>(form, "status").Text);
             Assert.True(pages[1].Host.Visible && !pages[0].Host.Visible);

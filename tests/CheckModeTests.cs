@@ -1,25 +1,15 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Web.Script.Serialization;
 using App.Vision;
 using Automation;
 using Xunit;
+using static TestSupport;
 
 public class CheckModeTests
 {
-    static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
-
-    static string Scratch()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "modes-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     // --tracker-test --self-test: the market part, on the fixtures shipped beside the exe.
     [Fact]
     public void MarketSelfCheckPassesOnTheShippedFixturesAndRejectsChangedOnes()
@@ -39,20 +29,9 @@ public class CheckModeTests
     {
         string folder = Scratch(), cases = Path.Combine(Dir, "ProblemCounterCases.json");
         var cells = new StashReader(Path.Combine(Dir, "Templates")).GetInteriors("template-07");
-        var glyphs = new JavaScriptSerializer().Deserialize<List<DigitReader.GlyphSample>>(File.ReadAllText(Path.Combine(Dir, "DigitSamples.json")));
         using (var crop = new Bitmap(Path.Combine(Dir, "Templates", "template-07.png")))
         {
-            foreach (var (cell, text) in new[] { (cells[10], "37"), (cells[20], "5") })
-            {
-                using (var g = Graphics.FromImage(crop)) using (var orb = new SolidBrush(Color.FromArgb(200, 120, 40))) g.FillEllipse(orb, cell);
-                int left = cell.X + 2;
-                foreach (char c in text)
-                {
-                    var s = glyphs.First(x => x.digit == c.ToString());
-                    for (int i = 0; i < s.Bits.Length; i++) if (s.Bits[i] == '1') crop.SetPixel(left + i % s.Width, cell.Y + 3 + i / s.Width, Color.White);
-                    left += s.Width + 2;
-                }
-            }
+            foreach (var (cell, text) in new[] { (cells[10], "37"), (cells[20], "5") }) DrawCount(crop, cell, text);
             crop.Save(Path.Combine(folder, "crop.png"));
         }
         Func<int, string> json = first => "[{\"file\":\"crop.png\",\"name\":\"template-07\",\"x\":0,\"y\":0,\"w\":636,\"h\":640,\"samples\":["

@@ -1,16 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using App.Tracking;
 using Automation;
 using Xunit;
+using static TestSupport;
 
 public class CraftTests
 {
@@ -26,18 +23,7 @@ public class CraftTests
         return page;
     }
 
-    static void Until(Func<bool> done, int ms = 20000)
-    {
-        for (var clock = Stopwatch.StartNew(); !done(); Thread.Sleep(5))
-        {
-            Assert.True(clock.ElapsedMilliseconds < ms, "timed out");
-            Application.DoEvents();
-        }
-    }
-
-    static void Settle(CraftingChecks page) { Until(() => page.Pending.IsCompleted); Application.DoEvents(); }
-
-    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+    static void Settle(CraftingChecks page) { Until(() => page.Pending.IsCompleted, 20000); Application.DoEvents(); }
 
     static T Find<T>(Control root, Func<T, bool> match) where T : Control => All(root).OfType<T>().First(match);
 
@@ -64,9 +50,6 @@ public class CraftTests
         Assert.True(answered);
         Settle(page);
     }
-
-    static void Raise(Control control, string handler, EventArgs e) =>
-        typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
 
     static Group[] Groups(CraftingChecks page) => Find<ListBox>(page, l => true).Items.Cast<Group>().ToArray();
 
@@ -118,12 +101,12 @@ public class CraftTests
             AddRecord(page, "Попытка");
             AddRecord(page, "Черновик");
             var list = Find<ListBox>(page, l => true);
-            Answer(page, () => Raise(list, "OnKeyDown", new KeyEventArgs(Keys.Delete)));
+            Answer(page, () => Call(list, "OnKeyDown", new KeyEventArgs(Keys.Delete)));
             SelectGroup(page, "Кольца");
-            Answer(page, () => Raise(list, "OnKeyDown", new KeyEventArgs(Keys.F2)), "Кольца 2");
+            Answer(page, () => Call(list, "OnKeyDown", new KeyEventArgs(Keys.F2)), "Кольца 2");
             AddRecord(page, "Первая");
             AddRecord(page, "Вторая");
-            Answer(page, () => Raise(Record(page, "Первая"), "OnDoubleClick", EventArgs.Empty), "Первая+");
+            Answer(page, () => Call(Record(page, "Первая"), "OnDoubleClick", EventArgs.Empty), "Первая+");
             Answer(page, Named(Record(page, "Вторая").Parent, "Удалить запись").PerformClick);
             UiThread.Wait(page.CloseAsync(), 5000);
         }
@@ -153,7 +136,7 @@ public class CraftTests
             Spend(page, "Divine Orb", 1);
             Start(page, "Вторая");
             Spend(page, "chaos orb", 2);
-            Raise(Record(page, "Первая"), "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+            Call(Record(page, "Первая"), "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
             string chaos = CurrencyCatalog.Describe("Chaos Orb"), divine = CurrencyCatalog.Describe("Divine Orb");
             Assert.Equal(new[] { chaos + " ×3", divine + " ×1" }, Chips(page, "ПОТРАЧЕНО НА ЗАПИСЬ"));
             Assert.Equal(new[] { chaos + " ×5", divine + " ×1" }, Chips(page, "ВСЕГО ПОТРАЧЕНО"));
@@ -164,28 +147,13 @@ public class CraftTests
     // A 1920x1080 game frame: the stash header, the Currency tab, a Chaos Orb stack of the given count in its slot.
     static void DrawFrame(string path, int count)
     {
-        string data = AppDomain.CurrentDomain.BaseDirectory;
-        var glyphs = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(File.ReadAllText(Path.Combine(data, "DigitSamples.json")));
-        using (var frame = new Bitmap(1920, 1080))
+        using (var frame = StashFrame("template-07"))
         using (var g = Graphics.FromImage(frame))
-        using (var header = new Bitmap(Path.Combine(data, "stash-header.png")))
-        using (var tab = new Bitmap(Path.Combine(data, "Templates", "template-07.png")))
-        using (var icon = new Bitmap(Path.Combine(data, "CurrencyIcons", "chaos.png")))
+        using (var icon = new Bitmap(Path.Combine(Dir, "CurrencyIcons", "chaos.png")))
         {
-            g.Clear(Color.Black);
-            g.DrawImage(header, 180, 20, header.Width, header.Height);
-            g.DrawImage(tab, 14, 121, tab.Width, tab.Height);
             var cell = new Rectangle(14 + 31, 121 + 109, 53, 53);
             g.DrawImage(icon, Rectangle.Inflate(cell, -4, -4));
-            int x = cell.X + 2;
-            foreach (char digit in count.ToString())
-            {
-                var glyph = glyphs.Single(s => (string)s["digit"] == digit.ToString());
-                int width = (int)glyph["Width"], height = (int)glyph["Height"];
-                string bits = (string)glyph["Bits"];
-                for (int i = 0; i < bits.Length; i++) if (bits[i] == '1') frame.SetPixel(x + i % width, cell.Y + 3 + i / width, Color.White);
-                x += width + 2;
-            }
+            DrawDigits(frame, count.ToString(), cell.X + 2, cell.Y + 3);
             string temporary = path + ".tmp.png";
             frame.Save(temporary);
             if (File.Exists(path)) File.Delete(path);
@@ -212,8 +180,7 @@ public class CraftTests
     [Fact]
     public void StackCountDropInTheGameFrameIsOneExpenseOfTheDifference() => UiThread.Run(() =>
     {
-        string folder = Path.Combine(Path.GetTempPath(), "craft-" + Guid.NewGuid().ToString("N")), frame = Path.Combine(folder, "frame.png");
-        Directory.CreateDirectory(folder);
+        string folder = Scratch(), frame = Path.Combine(folder, "frame.png");
         DrawFrame(frame, 5);
         using (var form = new Form())
         {
@@ -222,16 +189,16 @@ public class CraftTests
             AddRecord(page, "Хаос");
             Start(page, "Хаос");
             var status = Find<Label>(page, l => l.AutoEllipsis && l.Dock == DockStyle.Fill && l.Parent.Height == 29);
-            var game = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PathOfExile"), $"\"{frame}\" 0 0") { UseShellExecute = false });
+            var game = Process.Start(new ProcessStartInfo(Path.Combine(Dir, "PathOfExile"), $"\"{frame}\" 0 0") { UseShellExecute = false });
             try
             {
-                Until(() => Showing(frame));
+                Until(() => Showing(frame), 20000);
                 Click(71, 256, 3);
-                Until(() => status.Text.Contains("Считан исходный стак") && status.Text.EndsWith("×5"));
+                Until(() => status.Text.Contains("Считан исходный стак") && status.Text.EndsWith("×5"), 20000);
                 DrawFrame(frame, 4);
-                Until(() => Showing(frame));
+                Until(() => Showing(frame), 20000);
                 Click(1000, 800, 1);
-                Until(() => status.Text.Contains("Учтён расход"));
+                Until(() => status.Text.Contains("Учтён расход"), 20000);
                 Settle(page);
                 Assert.Equal(new[] { CurrencyCatalog.Describe("Chaos Orb") + " ×1" }, Chips(page, "ПОТРАЧЕНО НА ЗАПИСЬ"));
             }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using App.Vision;
@@ -12,16 +11,11 @@ using Hotkeys;
 using Controls;
 using Widgets;
 using Xunit;
+using static TestSupport;
 
 public class MainWindowTests
 {
-    static T Get<T>(object owner, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(owner);
-
-    static void Pump(Func<bool> done = null)
-    {
-        var deadline = DateTime.Now.AddSeconds(10);
-        do { Application.DoEvents(); Thread.Sleep(20); } while (done != null && !done() && DateTime.Now < deadline);
-    }
+    static void Pump() { Application.DoEvents(); Thread.Sleep(20); }
 
     static Button SaveButton(Control parent) => parent.Controls.OfType<Button>().FirstOrDefault(b => b.Text == Localizer.Translate("Сохранить"))
         ?? parent.Controls.Cast<Control>().Select(SaveButton).FirstOrDefault(b => b != null);
@@ -30,14 +24,14 @@ public class MainWindowTests
     // The tracker page is shown first: a never-shown tracker is disposed without FormClosed and its clock would tick on.
     static void ExitThroughTray(MainForm form)
     {
-        Get<IconButton[]>(form, "tabs")[6].PerformClick();
-        var tray = Get<NotifyIcon>(form, "tray");
+        Field<IconButton[]>(form, "tabs")[6].PerformClick();
+        var tray = Field<NotifyIcon>(form, "tray");
         var menu = tray.ContextMenuStrip.Items;
         form.Close(); Pump();
         Assert.False(form.Visible || form.IsDisposed);
         menu[0].PerformClick(); Pump();
         Assert.True(form.Visible);
-        menu[2].PerformClick(); Pump(() => form.IsDisposed);
+        menu[2].PerformClick(); WaitFor(() => form.IsDisposed, 10000);
         Assert.True(form.IsDisposed && !tray.Visible);
     }
 
@@ -48,17 +42,17 @@ public class MainWindowTests
         using (var form = new MainForm(true, true, db))
         {
             form.Show(); Pump();
-            var pages = Get<WebViewPane[]>(form, "pages");
+            var pages = Field<WebViewPane[]>(form, "pages");
             Assert.Equal(new[] { false, false, false, false, false, false, true, true }, pages.Select(p => p.IsLocal));
-            var tabs = Get<IconButton[]>(form, "tabs");
+            var tabs = Field<IconButton[]>(form, "tabs");
             Assert.Equal(8, tabs.Length);
             tabs[6].PerformClick(); Pump();
             Assert.True(pages[6].Host.Visible && !pages[0].Host.Visible);
-            Assert.Same(pages[6].Host, Get<Automation.OverlayForm>(form, "stashTracker").Parent);
+            Assert.Same(pages[6].Host, Field<Automation.OverlayForm>(form, "stashTracker").Parent);
             tabs[7].PerformClick(); Pump();
             Assert.True(pages[7].Host.Visible && !pages[6].Host.Visible);
-            Assert.Same(pages[7].Host, Get<CraftingChecks>(form, "craftTracker").Parent);
-            Assert.Equal("Калькулятор крафта", Get<Label>(form, "shellTitle").Text);
+            Assert.Same(pages[7].Host, Field<CraftingChecks>(form, "craftTracker").Parent);
+            Assert.Equal("Калькулятор крафта", Field<Label>(form, "shellTitle").Text);
             form.Close(); Pump();
         }
         File.Delete(db);
@@ -72,7 +66,7 @@ public class MainWindowTests
             form.Show();
             form.Bounds = new Rectangle(120, 90, 1000, 700); Pump();
             Rectangle before = form.Bounds;
-            var toggle = Get<ToggleSwitch>(form, "overlayToggle");
+            var toggle = Field<ToggleSwitch>(form, "overlayToggle");
             toggle.Checked = true; Pump();
             Assert.True(form.TopMost && form.FormBorderStyle == FormBorderStyle.None);
             Assert.NotEqual(before, form.Bounds);
@@ -92,19 +86,19 @@ public class MainWindowTests
         {
             var form = new MainForm(false);
             form.Show(); Pump();
-            Get<IconButton[]>(form, "tabs")[6].PerformClick(); Pump();
-            Get<RoundedComboBox>(form, "languageChoice").SelectedIndex = Array.IndexOf(Localizer.Codes, "en");
+            Field<IconButton[]>(form, "tabs")[6].PerformClick(); Pump();
+            Field<RoundedComboBox>(form, "languageChoice").SelectedIndex = Array.IndexOf(Localizer.Codes, "en");
             Assert.Equal("en", Localizer.Code);
             Assert.Equal("en", File.ReadAllText(Localizer.FilePath));
-            Assert.Equal("Stash tracker", Get<Label>(form, "shellTitle").Text);
-            Assert.Equal("PoE 2 Trade", Get<IconButton[]>(form, "tabs")[0].AccessibleName);
-            Assert.Equal("Exit", Get<NotifyIcon>(form, "tray").ContextMenuStrip.Items[2].Text);
+            Assert.Equal("Stash tracker", Field<Label>(form, "shellTitle").Text);
+            Assert.Equal("PoE 2 Trade", Field<IconButton[]>(form, "tabs")[0].AccessibleName);
+            Assert.Equal("Exit", Field<NotifyIcon>(form, "tray").ContextMenuStrip.Items[2].Text);
             ExitThroughTray(form);
             Localizer.Code = "ru";
             form = new MainForm(false);
             form.Show(); Pump();
             Assert.Equal("en", Localizer.Code);
-            Assert.Equal("PoE 2 Trade", Get<Label>(form, "shellTitle").Text);
+            Assert.Equal("PoE 2 Trade", Field<Label>(form, "shellTitle").Text);
             ExitThroughTray(form);
         }
         finally { File.Delete(Localizer.FilePath); Localizer.Code = "ru"; }
@@ -113,14 +107,14 @@ public class MainWindowTests
     [Fact]
     public void ShortcutSaveRefusesEqualCombinationsAndPersistsTheRest() => UiThread.Run(() =>
     {
-        string path = Get<string>(null, "ShortcutPath");
+        string path = Field<string>(null, "ShortcutPath", typeof(MainForm));
         try
         {
             var form = new MainForm(false);
             form.Show(); Pump();
-            Func<string, HotkeyBox> box = name => Get<HotkeyBox>(form, name);
-            var message = Get<Label>(form, "settingsMessage");
-            Get<IconButton>(form, "settingsButton").PerformClick(); Pump();
+            Func<string, HotkeyBox> box = name => Field<HotkeyBox>(form, name);
+            var message = Field<Label>(form, "settingsMessage");
+            Field<IconButton>(form, "settingsButton").PerformClick(); Pump();
             Button save = SaveButton(form);
             box("showModifiers").HandleKeyPress(Keys.Control | Keys.Shift | Keys.ShiftKey);
             box("showKey").HandleKeyPress(Keys.F2);
@@ -137,8 +131,8 @@ public class MainWindowTests
             Assert.Equal(Localizer.Translate("Для вызова и переключения выберите разные сочетания."), message.Text);
             Assert.False(File.Exists(path));
             box("watchKeyField").HandleKeyPress(Keys.F4);
-            Get<TrackBar>(form, "opacityChoice").Value = 40;
-            Get<RoundedComboBox>(form, "overlayPageChoice").SelectedIndex = 7;
+            Field<TrackBar>(form, "opacityChoice").Value = 40;
+            Field<RoundedComboBox>(form, "overlayPageChoice").SelectedIndex = 7;
             save.PerformClick();
             Assert.StartsWith(Localizer.Translate("Сохранено: "), message.Text);
             ExitThroughTray(form);
@@ -146,8 +140,8 @@ public class MainWindowTests
             form.Show(); Pump();
             Assert.Equal(new uint[] { 6, (uint)Keys.F2, 6, (uint)Keys.F3, 6, (uint)Keys.F4 },
                 new[] { "showModifiers", "showKey", "cycleModifiersField", "cycleKeyField", "watchModifiersField", "watchKeyField" }.Select(n => box(n).Value));
-            Assert.Equal(40, Get<TrackBar>(form, "opacityChoice").Value);
-            Assert.Equal(7, Get<RoundedComboBox>(form, "overlayPageChoice").SelectedIndex);
+            Assert.Equal(40, Field<TrackBar>(form, "opacityChoice").Value);
+            Assert.Equal(7, Field<RoundedComboBox>(form, "overlayPageChoice").SelectedIndex);
             ExitThroughTray(form);
         }
         finally { File.Delete(path); }

@@ -8,8 +8,6 @@ using System.Net.Sockets;
 using App.Vision;
 using Xunit;
 
-namespace System.Runtime.CompilerServices { [AttributeUsage(AttributeTargets.Method)] internal sealed class ModuleInitializerAttribute : Attribute { } }
-
 // The price-service stand-in on the repo's data folder, its CA trusted for Mono under the test's HOME.
 public sealed class PriceServiceStandIn : IDisposable
 {

@@ -3,27 +3,16 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using App.Vision;
 using Xunit;
+using static TestSupport;
 
 public class ReadersTests
 {
-    static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
     // Two rewards on the Ritual panel: grid cell, name, count (the art matches Ritual/NativeModels.json).
     internal static readonly (int col, int row, string name, int count)[] Rewards = { (3, 2, "Hinekora's Lock", 2), (7, 4, "Gemcutter's Prism", 5) };
 
-    static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-    static void SetField(object o, string name, object value) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, value);
-    static bool WaitFor(Func<bool> ready, int ms = 15000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!ready() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
-        return ready();
-    }
     // A reward cell of the 638-wide panel grid, in the 1920x1080 frame (panel at 306,267, 634x530).
     internal static Rectangle RewardCell(int col, int row)
     {
@@ -34,7 +23,6 @@ public class ReadersTests
     internal static Bitmap RitualFrame()
     {
         var frame = new Bitmap(1920, 1080);
-        var glyphs = new JavaScriptSerializer().Deserialize<List<DigitReader.GlyphSample>>(File.ReadAllText(Path.Combine(Dir, "Ritual/Digits.json")));
         using (var g = Graphics.FromImage(frame))
         using (var left = new Bitmap(Path.Combine(Dir, "Ritual/left.png")))
         using (var right = new Bitmap(Path.Combine(Dir, "Ritual/right.png")))
@@ -53,9 +41,7 @@ public class ReadersTests
                     g.FillRectangle(Brushes.SaddleBrown, cell.X + 20, cell.Y + 22, 7, 16);
                 }
                 else g.FillPolygon(Brushes.Aquamarine, new[] { new Point(cell.X + 26, cell.Y + 10), new Point(cell.X + 44, cell.Y + 30), new Point(cell.X + 26, cell.Y + 48), new Point(cell.X + 10, cell.Y + 30) });
-                var glyph = glyphs.First(p => p.digit == r.count.ToString());
-                for (int p = 0; p < glyph.Width * glyph.Height; p++)
-                    if (glyph.Bits[p] == '1') frame.SetPixel(cell.X + 2 + p % glyph.Width, cell.Y + 3 + p / glyph.Width, Color.White);
+                DrawDigits(frame, r.count.ToString(), cell.X + 2, cell.Y + 3, "Ritual/Digits.json");
             }
         }
         return frame;
@@ -102,13 +88,12 @@ public class ReadersTests
             using (var tracker = new Automation.OverlayForm(true, false))
             {
                 tracker.Show();
-                var book = MarketData.ParseCategoryOverview(File.ReadAllText(Path.Combine(Dir, "price-fixture.json")), "Fixture", MarketData.Categories[0]);
-                tracker.GetType().GetMethod("ApplyPriceList", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tracker, new object[] { book });
+                var book = ApplyFixturePrices(tracker);
                 SetField(tracker, "testFrame", frame);
                 tracker.SetRitualTracking(true);
                 var status = (Label)Field(tracker, "status");
                 Func<List<Widgets.ItemReading>> readings = () => (List<Widgets.ItemReading>)Field(tracker, "slotReadings");
-                Assert.True(WaitFor(() => readings().Count(r => r.ItemKey != null) == 2 && Field(tracker, "templatePreview") != null), status.Text + " " + string.Join("; ", readings().Select(r => r.Status)));
+                Assert.True(WaitFor(() => readings().Count(r => r.ItemKey != null) == 2 && Field(tracker, "templatePreview") != null, 15000), status.Text + " " + string.Join("; ", readings().Select(r => r.Status)));
                 var guide = (Widgets.OverlayForm)Field(tracker, "templatePreview");
                 string saved = Path.GetTempFileName();
                 guide.SaveImage(saved);
@@ -134,14 +119,12 @@ public class ReadersTests
             using (var tracker = new Automation.OverlayForm(true, true))
             {
                 tracker.Show();
-                var book = MarketData.ParseCategoryOverview(File.ReadAllText(Path.Combine(Dir, "price-fixture.json")), "Fixture", MarketData.Categories[0]);
-                tracker.GetType().GetMethod("ApplyPriceList", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tracker, new object[] { book });
+                ApplyFixturePrices(tracker);
                 tracker.ApplyModeAsync(false, "Fixture", "Divine", false).Wait();
                 ((RadioButton)Field(tracker, "stashHourlyTab")).Checked = true;
-                var apply = tracker.GetType().GetMethod("ApplyOverviewData", BindingFlags.Instance | BindingFlags.NonPublic);
                 var profit = (Label)Field(tracker, "overviewSummaryProfit");
                 DateTime now = DateTime.UtcNow;
-                Action<int, DateTime> scan = (divines, at) => apply.Invoke(tracker, new object[] { "template-07", new List<Widgets.ItemReading> { new Widgets.ItemReading { SourceCell = new Rectangle(2, 2, 53, 53), Count = divines, ItemKey = "Currency:divine" } }, at, null, true });
+                Action<int, DateTime> scan = (divines, at) => Call(tracker, "ApplyOverviewData", "template-07", new List<Widgets.ItemReading> { new Widgets.ItemReading { SourceCell = new Rectangle(2, 2, 53, 53), Count = divines, ItemKey = "Currency:divine" } }, at, null, true);
                 scan(2, now.AddHours(-1));
                 Assert.EndsWith(": —", profit.Text);
                 scan(4, now.AddMinutes(-30));

@@ -4,16 +4,13 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using App.Vision;
 using Xunit;
+using static TestSupport;
 
 public class StashValuationTests
 {
-    static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
     // Template-07 cells (template pixels) with the stack drawn in each: name, fixture id, count.
     static readonly (int x, int y, string name, string id, int count)[] Stacks =
     {
@@ -21,45 +18,17 @@ public class StashValuationTests
         (31, 109, "Chaos Orb", "chaos", 25), (145, 109, "Exalted Orb", "exalted", 3), (202, 109, "Divine Orb", "divine", 2),
     };
 
-    static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-    static void SetField(object o, string name, object value) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, value);
-
-    static bool WaitFor(Func<bool> ready, int ms = 8000)
+    // The Currency tab as the tracker sees an open stash, with the stacks drawn in it.
+    static Bitmap StockedFrame()
     {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!ready() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
-        return ready();
-    }
-
-    // A 1920x1080 frame: the stash header at (180,20) and the tab image at (14,121), as the tracker sees an open stash.
-    static Bitmap StashFrame(string tab, bool stacks)
-    {
-        var frame = new Bitmap(1920, 1080);
-        var glyphs = new JavaScriptSerializer().Deserialize<List<DigitReader.GlyphSample>>(File.ReadAllText(Path.Combine(Dir, "DigitSamples.json")));
+        var frame = StashFrame("template-07");
         using (var g = Graphics.FromImage(frame))
-        using (var header = new Bitmap(Path.Combine(Dir, "stash-header.png")))
-        using (var page = new Bitmap(Path.Combine(Dir, tab)))
         using (var orb = new SolidBrush(Color.FromArgb(200, 120, 40)))
-        {
-            g.Clear(Color.Black);
-            g.DrawImageUnscaled(header, 180, 20);
-            g.DrawImageUnscaled(page, 14, 121);
-            if (stacks)
-                foreach (var s in Stacks)
-                {
-                    int x = 14 + s.x, y = 121 + s.y;
-                    g.FillEllipse(orb, x + 12, y + 16, 30, 30);
-                    int left = x + 2;
-                    foreach (char c in s.count.ToString(CultureInfo.InvariantCulture))
-                    {
-                        var glyph = glyphs.First(p => p.digit[0] == c);
-                        for (int gy = 0; gy < glyph.Height; gy++)
-                            for (int gx = 0; gx < glyph.Width; gx++)
-                                if (glyph.Bits[gy * glyph.Width + gx] == '1') frame.SetPixel(left + gx, y + 3 + gy, Color.White);
-                        left += glyph.Width + 2;
-                    }
-                }
-        }
+            foreach (var s in Stacks)
+            {
+                g.FillEllipse(orb, 14 + s.x + 12, 121 + s.y + 16, 30, 30);
+                DrawDigits(frame, s.count.ToString(CultureInfo.InvariantCulture), 14 + s.x + 2, 121 + s.y + 3);
+            }
         return frame;
     }
 
@@ -68,8 +37,7 @@ public class StashValuationTests
         var tracker = new Automation.OverlayForm(true, false);
         tracker.Show();
         Application.DoEvents();
-        var book = MarketData.ParseCategoryOverview(File.ReadAllText(Path.Combine(Dir, "price-fixture.json")), "Fixture", MarketData.Categories[0]);
-        tracker.GetType().GetMethod("ApplyPriceList", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tracker, new object[] { book });
+        ApplyFixturePrices(tracker);
         SetField(tracker, "testFrame", frame);
         ((CheckBox)Field(tracker, "watch")).Checked = true;
         return tracker;
@@ -80,13 +48,13 @@ public class StashValuationTests
     {
         UiThread.Run(() =>
         {
-            using (var open = StashFrame("Templates/template-07.png", true))
+            using (var open = StockedFrame())
             using (var closed = new Bitmap(1920, 1080))
             using (var tracker = StartTracker(open))
             {
                 var status = (Label)Field(tracker, "status");
                 Func<List<Widgets.ItemReading>> readings = () => (List<Widgets.ItemReading>)Field(tracker, "slotReadings");
-                Assert.True(WaitFor(() => readings().Count(r => r.Count > 0) == Stacks.Length && Field(tracker, "totalHud") != null), status.Text + " " + readings().Count);
+                Assert.True(WaitFor(() => readings().Count(r => r.Count > 0) == Stacks.Length && Field(tracker, "totalHud") != null, 8000), status.Text + " " + readings().Count);
                 var prices = (PriceBook)Field(tracker, "prices");
                 decimal total = 0;
                 foreach (var s in Stacks)
@@ -108,7 +76,7 @@ public class StashValuationTests
                 File.Delete(saved);
 
                 SetField(tracker, "testFrame", closed);
-                Assert.True(WaitFor(() => Field(tracker, "templatePreview") == null && Field(tracker, "totalHud") == null && !((Form)Field(tracker, "overlay")).Visible), status.Text);
+                Assert.True(WaitFor(() => Field(tracker, "templatePreview") == null && Field(tracker, "totalHud") == null && !((Form)Field(tracker, "overlay")).Visible, 8000), status.Text);
             }
         });
     }
@@ -118,16 +86,16 @@ public class StashValuationTests
     {
         UiThread.Run(() =>
         {
-            using (var open = StashFrame("Templates/template-07.png", true))
-            using (var unknown = StashFrame("Templates/template-07.png", false))
+            using (var open = StockedFrame())
+            using (var unknown = StashFrame("template-07"))
             using (var tracker = StartTracker(open))
             {
                 var status = (Label)Field(tracker, "status");
-                Assert.True(WaitFor(() => Field(tracker, "templatePreview") != null), status.Text);
+                Assert.True(WaitFor(() => Field(tracker, "templatePreview") != null, 8000), status.Text);
                 // Another tab: its label lights up in the tab strip above the grid, and no template fits its contents.
                 using (var g = Graphics.FromImage(unknown)) { g.FillRectangle(Brushes.Magenta, 14, 121, 636, 640); g.FillRectangle(Brushes.Khaki, 120, 98, 90, 18); }
                 SetField(tracker, "testFrame", unknown);
-                Assert.True(WaitFor(() => Field(tracker, "templatePreview") == null && Field(tracker, "totalHud") == null && !((System.Windows.Forms.Timer)Field(tracker, "watcher3")).Enabled), status.Text);
+                Assert.True(WaitFor(() => Field(tracker, "templatePreview") == null && Field(tracker, "totalHud") == null && !((System.Windows.Forms.Timer)Field(tracker, "watcher3")).Enabled, 8000), status.Text);
             }
         });
     }

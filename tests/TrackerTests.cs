@@ -2,17 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using App.Vision;
 using Automation;
 using Xunit;
+using static TestSupport;
 
 public class TrackerTests
 {
-    static T Field<T>(object form, string name) => (T)typeof(OverlayForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-    static string Base(string file) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
     static int Visible(DataGridView grid) => grid.Rows.GetRowCount(DataGridViewElementStates.Visible);
 
     static void Type(DataGridView grid, DataGridViewRow row, string text)
@@ -34,8 +31,7 @@ public class TrackerTests
             bool told = false;
             tracker.IntegratedSettingsChanged += () => told = true;
             tracker.Show();
-            for (DateTime end = DateTime.Now.AddSeconds(5); !told && DateTime.Now < end;) Application.DoEvents();
-            Assert.True(told);
+            Assert.True(WaitFor(() => told, 5000));
         }
     });
 
@@ -92,9 +88,9 @@ public class TrackerTests
         using (var tracker = new OverlayForm(true))
         {
             tracker.Show();
-            PriceBook book = MarketData.ParseCategoryOverview(File.ReadAllText(Base("price-fixture.json")), "Fixture", MarketData.Categories[0]);
-            book.Items.AddRange(MarketData.ParseItemOverview(File.ReadAllText(Base("items-fixture.json")), "Fixture", MarketData.Categories[14]).Items);
-            typeof(OverlayForm).GetMethod("ApplyPriceList", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tracker, new object[] { book });
+            PriceBook book = MarketData.ParseCategoryOverview(File.ReadAllText(Path.Combine(Dir, "price-fixture.json")), "Fixture", MarketData.Categories[0]);
+            book.Items.AddRange(MarketData.ParseItemOverview(File.ReadAllText(Path.Combine(Dir, "items-fixture.json")), "Fixture", MarketData.Categories[14]).Items);
+            Call(tracker, "ApplyPriceList", book);
             var grid = All(tracker).OfType<DataGridView>().First();
             var search = All(tracker).OfType<Widgets.PlaceholderTextBox>().Single();
             var categories = All(tracker).OfType<ListBox>().Single();

@@ -49,7 +49,7 @@ static class UiThread
     // Task.Wait(ms) for the UI thread: awaits inside the task post back here, so it pumps them while it waits.
     public static bool Wait(System.Threading.Tasks.Task task, int ms)
     {
-        for (var end = DateTime.UtcNow.AddMilliseconds(ms); !task.IsCompleted && DateTime.UtcNow < end; Thread.Sleep(5)) Application.DoEvents();
+        TestSupport.WaitFor(() => task.IsCompleted, ms);
         return task.Wait(0);
     }
 

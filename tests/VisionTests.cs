@@ -9,65 +9,36 @@ using System.Web.Script.Serialization;
 using App.Vision;
 using Widgets;
 using Xunit;
+using static TestSupport;
 
 public class VisionTests
 {
-    static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
-
-    // A Full HD frame with the stash header and a tab template where the game draws them.
-    static Bitmap Frame(string template)
-    {
-        var frame = new Bitmap(1920, 1080);
-        using (var g = Graphics.FromImage(frame))
-        using (var header = new Bitmap(Path.Combine(Dir, "stash-header.png")))
-        {
-            g.Clear(Color.Black);
-            g.DrawImage(header, 180, 20, header.Width, header.Height);
-            if (template != null) using (var tab = new Bitmap(Path.Combine(Dir, "Templates", template + ".png"))) g.DrawImage(tab, 14, 121, tab.Width, tab.Height);
-        }
-        return frame;
-    }
-
-    // Sets the white pixels of the DigitSamples.json glyphs at the cell's top-left corner, 2 px apart.
-    static void DrawCount(Bitmap frame, Rectangle cell, string digits)
-    {
-        var glyphs = new JavaScriptSerializer().Deserialize<List<App.Vision.DigitReader.GlyphSample>>(File.ReadAllText(Path.Combine(Dir, "DigitSamples.json")));
-        using (var g = Graphics.FromImage(frame)) using (var brush = new SolidBrush(Color.FromArgb(200, 120, 40))) g.FillEllipse(brush, cell);
-        int left = cell.X + 2;
-        foreach (char c in digits)
-        {
-            var s = glyphs.First(x => x.digit == c.ToString());
-            for (int y = 0; y < s.Height; y++) for (int x = 0; x < s.Width; x++) if (s.Bits[y * s.Width + x] == '1') frame.SetPixel(left + x, cell.Y + 3 + y, Color.White);
-            left += s.Width + 2;
-        }
-    }
-
     [Fact]
     public void StashReaderTellsTabsApart()
     {
         var reader = new StashReader(Path.Combine(Dir, "Templates"));
         foreach (var name in new[] { "template-07", "template-13" })
-            using (var frame = Frame(name))
+            using (var frame = StashFrame(name))
             {
                 var match = reader.ReadStash(frame);
                 Assert.True(match.Accepted, name + " " + match.Score + "/" + match.RunnerUp);
                 Assert.Equal(name, match.Name);
             }
-        using (var frame = Frame(null)) Assert.False(reader.ReadStash(frame).Accepted);
+        using (var frame = StashFrame(null)) Assert.False(reader.ReadStash(frame).Accepted);
     }
 
     [Fact]
     public void DigitReaderReadsStackCountAndDeclinesEmptyCell()
     {
         var stash = new StashReader(Path.Combine(Dir, "Templates"));
-        using (var frame = Frame("template-07"))
+        using (var frame = StashFrame("template-07"))
         using (var reference = new Bitmap(Path.Combine(Dir, "Templates", "template-07.png")))
         {
             var layout = stash.ReadStash(frame);
             var cells = stash.GetInteriors("template-07");
             Rectangle At(int i) => Widgets.DigitReader.ScaleRegion(cells[i], reference.Size, layout.Area);
             DrawCount(frame, At(10), "37");
-            using (var g = Graphics.FromImage(frame)) using (var brush = new SolidBrush(Color.FromArgb(200, 120, 40))) g.FillEllipse(brush, At(12));
+            DrawCount(frame, At(12), "");
             var readings = new Widgets.DigitReader(null).ReadCellCounts(frame, layout, reference, cells).Result;
             Assert.Equal(cells.Count, readings.Count);
             Assert.Equal(37L, readings[10].Count);
@@ -104,7 +75,7 @@ public class VisionTests
     {
         var hash = typeof(Automation.OverlayForm).GetMethod("HashPixels", BindingFlags.NonPublic | BindingFlags.Static);
         var panel = new Rectangle(14, 121, 636, 640);
-        using (var frame = Frame("template-07"))
+        using (var frame = StashFrame("template-07"))
         {
             var before = new PixelBuffer(frame);
             var key = (ulong)hash.Invoke(null, new object[] { frame, panel });
