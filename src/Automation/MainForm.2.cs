@@ -203,7 +203,7 @@ internal partial class MainForm : Form
                 // A fresh database file per run keeps runs from sharing stored data.
                 setup.database = Path.Combine(setup.directory, Guid.NewGuid().ToString("N") + ".sqlite3");
                 var runner = new CraftTestRunner { Storage = setup, Arguments = command, app = new MainForm(true, true, setup.database) };
-                // The form is disposed once App returns, before the pass file is written.
+                // The form is disposed once RunWithWindow returns, before the pass file is written.
                 using (runner.app)
                     RunWithWindow(runner.app, runner.RunOverlayToggle);
                 File.WriteAllText(Path.Combine(setup.directory, "craft-test.txt"), "PASS: craft loaded from overlay, add group/record, play/stop, click hook lifecycle, expense attribution, tooltip, group totals, persistence, cascade deletion, shell and overlay");

@@ -287,7 +287,7 @@ namespace Automation
                 presentedStashMarket = prices;
                 presentedStashCurrency = valuation;
                 UpdateSlotTotals();
-                // The rendered bitmap is disposed as soon as Present returns, so Present must not
+                // The rendered bitmap is disposed as soon as ReplaceImage returns, so ReplaceImage must not
                 // keep a reference to it.
                 if (templatePreview != null) using (Bitmap current = RenderTemplatePreview()) templatePreview.ReplaceImage(current);
             }
