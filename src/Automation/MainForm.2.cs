@@ -12,7 +12,7 @@ internal partial class MainForm : Form
 {
     private void UpdateUi()
     {
-        // The whole update is skipped while closing or while any page reports it blocks updates.
+        // The whole update is skipped while closing or while any page is still missing (not yet created).
         if (closing || Array.Exists(pages, IsMissingPage)) return;
         try
         {

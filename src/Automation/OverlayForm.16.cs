@@ -199,7 +199,6 @@ namespace Automation
             catch (Exception ex)
             {
                 ToolLog.LogError("tablet", ex, new object[0]);
-                nextTabletScan = DateTime.UtcNow.AddSeconds(5);
             }
             finally
             {

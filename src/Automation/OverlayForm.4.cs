@@ -221,7 +221,7 @@ namespace Automation {
             uniqueReader = new global::Widgets.GridRecognizer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UniqueModels.json"), null, false);
             LoadSlotBindings();
             watch.Text = "Автоматически: тайник 2 раза/с • вкладка 10 раз/с • количество 2 раза/с";
-            watcher1.Tick += async (sender, e) => await Watcher1PassAsync(); watcher2.Tick += async (sender, e) => await Watcher2PassAsync(); watcher3.Tick += async (sender, e) => await ReadCycle();
+            watcher1.Tick += (sender, e) => TrackingRefresh(); watcher2.Tick += (sender, e) => LayoutRefresh(); watcher3.Tick += async (sender, e) => await ReadCycle();
             FormClosing += HandleFormClosing;
         }
         /// <summary>

@@ -520,6 +520,7 @@ namespace Automation
             // Asking for Format32bppArgb gives four bytes per pixel whatever the source format is,
             // which is what the int row buffer relies on. The whole bitmap is locked: Mono writes a
             // locked sub-rectangle back at the top-left corner.
+            if (!new Rectangle(Point.Empty, bitmap.Size).Contains(area)) throw new ArgumentException("Parameter is not valid.");
             BitmapData data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             try
             {
