@@ -24,6 +24,8 @@ typedef struct { Obj o; Web *web; int32_t bounds[4]; void *parent; } Ctl;
 
 static const char *const IUNK = "00000000-0000-0000-C000-000000000046";
 static const char *const ENV_IIDS[] = {"B96D755E-0319-4E92-A296-23436F46A1FC", 0};
+/* The controller answers no derived interface: Mono's cast of the package's object to one throws on the interface's
+   _VtblGap placeholder method and leaves the object broken, so the program's next call into it crashes (README). */
 static const char *const CTL_IIDS[] = {"4D00C0D1-9434-4EB6-8078-8697A560334F", 0};
 static const char *const WEB_IIDS[] = {"76ECEACB-0462-4D94-AC83-423A6793775E", "A0D6DF20-3B92-416D-AA0C-437A9C727857", 0};
 static const char *const NAVDONE_IIDS[] = {"30D68B7D-20D9-4752-A9CA-EC8448FBB5C1", 0};
