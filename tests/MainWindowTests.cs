@@ -58,6 +58,21 @@ public class MainWindowTests
         File.Delete(db);
     });
 
+    // Leaving the settings for a page slides twice in one click (settings out, page in); the page must still fill the content.
+    [Fact]
+    public void TrackerPageOpenedFromTheSettingsFillsTheContent() => UiThread.Run(() =>
+    {
+        using (var form = new MainForm(true, true, null))
+        {
+            SetField(form, "allowShellMotionForTest", true);
+            form.Show(); Pump();
+            Field<IconButton>(form, "settingsButton").PerformClick(); Until(() => !Field<bool>(form, "shellAnimating"), 2000);
+            Field<IconButton[]>(form, "tabs")[6].PerformClick(); Until(() => !Field<bool>(form, "shellAnimating"), 2000);
+            Assert.Equal(Field<Panel>(form, "content").DisplayRectangle, Field<WebViewPane[]>(form, "pages")[6].Host.Bounds);
+            form.Close(); Pump();
+        }
+    });
+
     [Fact]
     public void OverlayModeDocksBorderlessOnTopAndLeavingRestoresTheBounds() => UiThread.Run(() =>
     {

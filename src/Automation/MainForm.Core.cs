@@ -440,6 +440,7 @@ namespace Automation
                 ClearSlideAnimation();
                 return;
             }
+            if (slidingPage != null) content.ResumeLayout(false);
             slidingPage = settingsOpen ? settingsPage : Current.Host;
             content.PerformLayout();
             slidingBounds = slidingPage.Bounds;
