@@ -177,6 +177,7 @@ namespace Automation
         DateTime nextOmenRefreshUtc;
         static readonly string AutoPath = LocalFile("tracker-auto.txt");
         static readonly string BackgroundProfitPath = LocalFile("background-profit.txt");
+        Action DeferredAction;
         Font scaledTotalFont;
         float scaledTotalPixels;
         static readonly string BindingsPath = LocalFile("slot-bindings.json");
@@ -207,6 +208,7 @@ namespace Automation
         bool allowSectionMotionForTest;
         RadioButton stashTotalsTab;
         RadioButton stashHourlyTab;
+        Action<int, float> SectionProgressAction;
         static readonly string TabletAutoPath = LocalFile("tablet-auto.txt");
         System.Windows.Forms.Timer tabletTimer;
         System.Windows.Forms.Timer tabletBadgeTimer;
