@@ -173,8 +173,6 @@ public class CraftTests
         }
     }
 
-    static void Xdotool(string arguments) => Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false }).WaitForExit();
-
     static void Click(int x, int y, int button) => Xdotool($"mousemove {x} {y} sleep 0.1 mousedown {button} sleep 0.1 mouseup {button} sleep 0.1");
 
     [Fact]

@@ -32,6 +32,9 @@ static class TestSupport
     }
     public static void Until(Func<bool> done, int ms) => Assert.True(WaitFor(done, ms), "timed out");
 
+    // Runs xdotool on the test display: input through the X server, as a user's.
+    public static void Xdotool(string arguments) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", arguments) { UseShellExecute = false }).WaitForExit();
+
     public static string Scratch() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 
     public static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
