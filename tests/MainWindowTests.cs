@@ -194,4 +194,73 @@ public class MainWindowTests
         }
         finally { Directory.Delete(folder, true); }
     }
+
+    [Fact]
+    public void GlobalHotkeysShowTheOverlayTurnItsPageStartWatchModeAndHideIt() => UiThread.Run(() =>
+    {
+        var form = new MainForm(false);
+        form.Show(); Pump();
+        Until(() => Field<HotkeyListener>(form, "watchShortcut").IsRegistered, 5000);
+        Xdotool("key ctrl+shift+space");
+        Until(() => Field<bool>(form, "overlayEnabled") && form.Visible, 5000);
+        int page = Field<int>(form, "overlayPage");
+        Xdotool("key ctrl+shift+Right");
+        Until(() => Field<int>(form, "overlayPage") == page + 1, 5000);
+        Xdotool("key ctrl+shift+w");
+        Until(() => Field<bool>(form, "watchMode"), 5000);
+        Xdotool("key ctrl+shift+space");
+        Until(() => !form.Visible, 5000);
+        Field<ToggleSwitch>(form, "overlayToggle").Checked = false;
+        ExitThroughTray(form);
+    });
+
+    [Fact]
+    public void AHiddenPageIsSuspendedAndResumedWhenShownAgain() => UiThread.Run(() =>
+    {
+        using (var form = new MainForm(true, true, null))
+        {
+            form.Show();
+            Call(form, "OnSaveClicked");
+            var page = Field<WebViewPane[]>(form, "pages")[0];
+            var tabs = Field<IconButton[]>(form, "tabs");
+            Until(() => page.NavigationResult == "success", 10000);
+            tabs[1].PerformClick();
+            Until(() => page.Suspended, 5000);
+            tabs[0].PerformClick();
+            Until(() => !page.Suspended, 5000);
+            form.Close();
+        }
+    });
+
+    [Fact]
+    public void QuickAccessIconOpensItsPageInOverlayMode() => UiThread.Run(() =>
+    {
+        using (var form = new MainForm(true, true, null))
+        {
+            form.Show(); Pump();
+            var strip = Field<PageStrip>(form, "overlayNavigation");
+            strip.Controls.OfType<IconButton>().Single(b => b.AccessibleName == "Калькулятор крафта").PerformClick(); Pump();
+            Assert.True(Field<bool>(form, "overlayEnabled") && form.TopMost && form.FormBorderStyle == FormBorderStyle.None);
+            var pages = Field<WebViewPane[]>(form, "pages");
+            Assert.True(pages[7].Host.Visible && !pages[0].Host.Visible);
+            form.Close(); Pump();
+        }
+    });
+
+    [Fact]
+    public void ValuationCurrencyOnTheSettingsPageReachesTheTracker() => UiThread.Run(() =>
+    {
+        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PoEHub");
+        try
+        {
+            var form = new MainForm(false);
+            form.Show(); Pump();
+            Field<IconButton>(form, "settingsButton").PerformClick(); Pump();
+            Field<RoundedComboBox>(form, "stashCurrency").SelectedIndex = 1;
+            Until(() => Field<Automation.OverlayForm>(form, "stashTracker").IntegratedCurrency == "Exalted", 5000);
+            Assert.Equal("Exalted", File.ReadAllLines(Path.Combine(folder, "tracker-settings.txt"))[1]);
+            ExitThroughTray(form);
+        }
+        finally { foreach (string name in new[] { "tracker-settings.txt", "tracker-auto.txt", "background-profit.txt" }) File.Delete(Path.Combine(folder, name)); }
+    });
 }
