@@ -81,6 +81,46 @@ public class StashValuationTests
         });
     }
 
+    // A currency item's tooltip as the game draws it on a 1080-line screen: the header caps at .9 x .75 of their size.
+    static void DrawTooltip(Bitmap frame, Rectangle area, string name)
+    {
+        string caps = Path.Combine(Dir, "Ritual", "Tooltip", "tooltip-header-currency-");
+        using (var g = Graphics.FromImage(frame))
+        using (var left = new Bitmap(caps + "left.png"))
+        using (var right = new Bitmap(caps + "right.png"))
+        using (var fill = new SolidBrush(left.GetPixel(left.Width - 1, 0)))
+        using (var font = new Font(FontFamily.GenericSansSerif, 15, GraphicsUnit.Pixel))
+        {
+            var cap = new Size((int)Math.Round(left.Width * .675), (int)Math.Round(left.Height * .675));
+            g.FillRectangle(Brushes.Black, area);
+            g.FillRectangle(fill, area.X, area.Y, area.Width, cap.Height);
+            g.DrawImage(left, new Rectangle(area.Location, cap));
+            g.DrawImage(right, new Rectangle(new Point(area.Right - cap.Width, area.Y), cap));
+            g.DrawString(name, font, Brushes.Wheat, new RectangleF(area.X, area.Y, area.Width, cap.Height), new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+        }
+    }
+
+    // A test-mode tracker leaves the tooltip poll out of its reads, so the test hands it the game frame as the watcher does.
+    [Fact]
+    public void TooltipOverAStackTheSlotMapDoesNotNameGivesItsCellThatItemsQuote()
+    {
+        UiThread.Run(() =>
+        {
+            var cell = new Rectangle(14 + 202, 121 + 394, 53, 53);
+            using (var open = StockedFrame())
+            using (var tracker = StartTracker(open))
+            {
+                DrawCount(open, cell, "6");
+                Func<Widgets.ItemReading> reading = () => ((List<Widgets.ItemReading>)Field(tracker, "slotReadings")).FirstOrDefault(r => r.SourceCell == new Rectangle(202, 394, 53, 53));
+                Until(() => reading()?.Count == 6, 8000);
+                Assert.Null(reading().ItemKey);
+                DrawTooltip(open, new Rectangle(92, cell.Y - 109, 300, 105), "Regal Orb");
+                Cursor.Position = new Point(cell.X + 26, cell.Y + 26);
+                Until(() => { if (!Field<bool>(tracker, "countBusy")) Call(tracker, "PollStashTooltipAsync", open); return reading()?.ItemKey == "Currency:regal"; }, 20000);
+            }
+        });
+    }
+
     [Fact]
     public void UnknownTabHidesGuide()
     {
