@@ -231,7 +231,7 @@ namespace Automation {
         /// </summary>
         private void LoadSlotBindings() { try { if (File.Exists(BindingsPath)) slotBindings = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(BindingsPath)) ?? new Dictionary<string, string>(); } catch { slotBindings = new Dictionary<string, string>(); } }
         private void UpdateSlotTotals() {
-            if (activeLayout != null && activeLayout.Name == "ritual-rewards") { CloseTotalHud(); overlay.Hide(); return; }
+            if (activeLayout == null || activeLayout.Name == "ritual-rewards") { CloseTotalHud(); overlay.Hide(); return; }
             var lookup = MarketData.BuildItemIndex(prices);
             decimal total = 0;
             int unknown = 0;
