@@ -326,6 +326,8 @@ namespace Automation {
                     }
                     // When the write fails, the bindings still apply in memory for this session.
                     try { File.WriteAllText(BindingsPath, new JavaScriptSerializer().Serialize(slotBindings)); } catch { }
+                    // Reads kept for reuse carry the old item keys.
+                    ResetStashReads();
                     UpdateSlotTotals();
                     dialog.Close();
                 });
