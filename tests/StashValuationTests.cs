@@ -122,6 +122,49 @@ public class StashValuationTests
     }
 
     [Fact]
+    public void SlotBoundAndSavedWhileTheStashIsClosedIsValuedByItsBindingAndKeptOverARestart()
+    {
+        UiThread.Run(() =>
+        {
+            using (var open = StockedFrame())
+            using (var closed = new Bitmap(1920, 1080))
+            using (var tracker = StartTracker(open))
+            {
+                var status = (Label)Field(tracker, "status");
+                Func<List<Widgets.ItemReading>> readings = () => (List<Widgets.ItemReading>)Field(tracker, "slotReadings");
+                Assert.True(WaitFor(() => readings().Count(r => r.Count > 0) == Stacks.Length, 8000), status.Text);
+                SetField(tracker, "testFrame", closed);
+                Assert.True(WaitFor(() => Field(tracker, "activeLayout") == null, 8000), status.Text);
+                string bindings = (string)Field(tracker, "BindingsPath"), slot = "template-07:31,52,53,53";
+                Directory.CreateDirectory(Path.GetDirectoryName(bindings)); // made by the league choice, which the fixture prices skip
+                // The modal dialog binds the transmutation slot to the alchemy key (set as the key: Mono's combo cell keeps the display text) and saves.
+                var bind = new Timer { Interval = 50 };
+                bind.Tick += delegate
+                {
+                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.StartsWith("Слоты"));
+                    if (dialog == null) return;
+                    bind.Stop();
+                    All(dialog).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Single(r => ((Widgets.ItemReading)r.Tag).SourceCell.Location == new Point(31, 52)).Cells[3].Value = "Currency:alch";
+                    All(dialog).OfType<Button>().Single(b => b.Text == "Сохранить привязки").PerformClick();
+                };
+                try
+                {
+                    bind.Start();
+                    All(tracker).OfType<Button>().Single(b => b.Text == "Количества и привязка").PerformClick();
+                    SetField(tracker, "testFrame", open);
+                    var prices = (PriceBook)Field(tracker, "prices");
+                    decimal total = Stacks.Sum(s => prices.Items.Single(i => i.Id == (s.x == 31 && s.y == 52 ? "alch" : s.id)).Value.Value * s.count);
+                    Assert.True(WaitFor(() => ((string)Field(tracker, "totalHudKey") ?? "").Contains(":" + total.ToString(CultureInfo.InvariantCulture) + ":0:"), 8000), status.Text);
+                    Assert.Equal("Currency:alch", readings().Single(r => r.SourceCell.Location == new Point(31, 52)).ItemKey);
+                    using (var restarted = new Automation.OverlayForm(true, false))
+                        Assert.Equal("Currency:alch", ((Dictionary<string, string>)Field(restarted, "slotBindings"))[slot]);
+                }
+                finally { bind.Dispose(); File.Delete(bindings); }
+            }
+        });
+    }
+
+    [Fact]
     public void UnknownTabHidesGuide()
     {
         UiThread.Run(() =>
