@@ -80,6 +80,42 @@ public class ReadersTests
     }
 
     [Fact]
+    public void ExpeditionPriceOverlayShowsItsFirstPictureOnScreen()
+    {
+        UiThread.Run(() =>
+        {
+            using (var frame = ExpeditionFrame())
+            using (var tracker = new Automation.OverlayForm(true, true))
+            {
+                tracker.Show();
+                Field<List<Label2>>(tracker, "leagues").Add(new Label2 { Name = "Fixture" });
+                Assert.True(UiThread.Wait(tracker.ApplyModeAsync(false, "Fixture", "Divine", false), 5000));
+                ApplyFixturePrices(tracker);
+                SetField(tracker, "testFrame", frame);
+                tracker.SetExpeditionTracking(true);
+                Func<Widgets.OverlayForm> overlay = () => (Widgets.OverlayForm)Field(tracker, "expeditionOverlay");
+                Until(() => overlay() != null, 15000);
+                // Mono paints its form again after an expose, seconds later where the UI thread is busy.
+                WaitFor(() => false, 2000);
+                overlay().Refresh();
+                WaitFor(() => false, 1000);
+                string saved = Path.GetTempFileName();
+                overlay().SaveImage(saved);
+                using (var picture = new Bitmap(saved))
+                using (var screen = new Bitmap(picture.Width, picture.Height))
+                {
+                    using (var g = Graphics.FromImage(screen)) g.CopyFromScreen(overlay().Location, Point.Empty, picture.Size);
+                    // Pixels over half alpha show the picture premultiplied over black; the rest show what lies beneath.
+                    var shown = Enumerable.Range(0, picture.Width * picture.Height).Select(p => (picture: picture.GetPixel(p % picture.Width, p / picture.Width), screen: screen.GetPixel(p % picture.Width, p / picture.Width))).Where(p => p.picture.A > 127).ToList();
+                    Assert.Contains(shown, p => p.picture.GetBrightness() > .5f);
+                    Assert.Equal(0, shown.Count(p => Math.Abs(p.picture.R * p.picture.A / 255 - p.screen.R) > 2 || Math.Abs(p.picture.G * p.picture.A / 255 - p.screen.G) > 2));
+                }
+                File.Delete(saved);
+            }
+        });
+    }
+
+    [Fact]
     public void RitualPanelWithTwoRewardsGivesTwoPricedLabels()
     {
         UiThread.Run(() =>

@@ -298,11 +298,6 @@ BOOL DeleteObject(H obj)
     int (*dispose)(H) = gdip("GdipDisposeImage");
     return obj && dispose && dispose(obj) == 0;
 }
-static void *reshow(void *w)
-{
-    for (int i = 1; i <= 3; i++) { usleep(i * 150000); Display *d = X(); if (d) { XClearWindow(d, (Window)w); XSync(d, False); x_error = 0; } UNX(); }
-    return NULL;
-}
 /* Shows the DC's bitmap (premultiplied, so drawn over black) in the window at the given place; pixels
    under half alpha are cut out of the window's shape (libXext's XShapeCombineMask), so what lies beneath shows. */
 BOOL UpdateLayeredWindow(H w, H screen, POINT *pos, SIZE *size, H mem, POINT *src, int key, void *blend, int flags)
@@ -314,12 +309,14 @@ BOOL UpdateLayeredWindow(H w, H screen, POINT *pos, SIZE *size, H mem, POINT *sr
         XWindowChanges c = { .x = pos->x, .y = pos->y, .width = size->cx, .height = size->cy };
         XConfigureWindow(d, t, CWX | CWY | CWWidth | CWHeight, &c);
         XImage *img = XCreateImage(d, DefaultVisual(d, DefaultScreen(d)), 24, ZPixmap, 0, b.scan0, b.w, b.h, 32, b.stride);
-        /* The image becomes the window background, which the X server keeps; Mono paints its empty
-           form over it after a map or expose, so the background is shown again a little later. */
-        Pixmap p = XCreatePixmap(d, w, b.w, b.h, 24); GC gc = XCreateGC(d, p, 0, NULL); pthread_t r;
-        XPutImage(d, p, gc, img, 0, 0, 0, 0, b.w, b.h); XSetWindowBackgroundPixmap(d, w, p); XClearWindow(d, w);
+        /* The image becomes the background of a child window over the form, which the X server shows on
+           every expose; Mono's painting of its empty form into the window is clipped by the child. */
+        long layer = prop(d, w, "_WIN32_LAYER", XA_CARDINAL, 0);
+        if (layer <= 0) { layer = XCreateSimpleWindow(d, w, 0, 0, b.w, b.h, 0, 0, 0); set_prop(d, w, "_WIN32_LAYER", layer); XMapWindow(d, layer); }
+        Pixmap p = XCreatePixmap(d, w, b.w, b.h, 24); GC gc = XCreateGC(d, p, 0, NULL);
+        XPutImage(d, p, gc, img, 0, 0, 0, 0, b.w, b.h); XResizeWindow(d, layer, b.w, b.h);
+        XSetWindowBackgroundPixmap(d, layer, p); XClearWindow(d, layer);
         XFreeGC(d, gc); XFreePixmap(d, p); img->data = NULL; XDestroyImage(img);
-        if (!pthread_create(&r, NULL, reshow, (void *)w)) pthread_detach(r);
         static void (*shape)(Display *, Window, int, int, int, Pixmap, int);
         void *xext = shape ? NULL : dlopen("libXext.so.6", RTLD_LAZY);
         if (xext) shape = dlsym(xext, "XShapeCombineMask");
