@@ -7,6 +7,7 @@
 #include <X11/Xutil.h>
 #include <X11/keysym.h>
 #include <X11/XKBlib.h>
+#include <X11/extensions/XRes.h>
 #include <errno.h>
 #include <dlfcn.h>
 #include <pthread.h>
@@ -52,17 +53,14 @@ static Window top(Display *d, Window w)
     for (Window p; w && (p = parent_of(d, w)); w = p) {}
     return w;
 }
-/* A CARDINAL/WINDOW property of w (or, with up, of its nearest ancestor that has it); -1 when absent. */
-static long prop(Display *d, Window w, const char *name, Atom type, int up)
+/* A CARDINAL/WINDOW property of w; -1 when absent. */
+static long prop(Display *d, Window w, const char *name, Atom type)
 {
-    for (; w; w = up ? parent_of(d, w) : 0) {
-        Atom t; int f; unsigned long n, rest; unsigned char *v = NULL; long r = -1;
-        if (XGetWindowProperty(d, w, XInternAtom(d, name, False), 0, 1, False, type, &t, &f, &n, &rest, &v) == Success && v && n)
-            r = f == 32 ? *(long *)v : 0;
-        if (v) XFree(v);
-        if (r >= 0) return r;
-    }
-    return -1;
+    Atom t; int f; unsigned long n, rest; unsigned char *v = NULL; long r = -1;
+    if (XGetWindowProperty(d, w, XInternAtom(d, name, False), 0, 1, False, type, &t, &f, &n, &rest, &v) == Success && v && n)
+        r = f == 32 ? *(long *)v : 0;
+    if (v) XFree(v);
+    return r;
 }
 static void set_prop(Display *d, Window w, const char *name, long value)
 {
@@ -105,17 +103,21 @@ H GetForegroundWindow(void)
 {
     Display *d = X(); Window w = 0; int rev;
     if (d) {
-        long a = prop(d, DefaultRootWindow(d), "_NET_ACTIVE_WINDOW", XA_WINDOW, 0);
+        long a = prop(d, DefaultRootWindow(d), "_NET_ACTIVE_WINDOW", XA_WINDOW);
         if (a > 0) w = a;
         else { XGetInputFocus(d, &w, &rev); w = w > PointerRoot ? top(d, w) : 0; }
     }
     UNX(); return w;
 }
+/* The process of the X client that made the window, from the X-Resource extension's client ids. */
 uint32_t GetWindowThreadProcessId(H w, uint32_t *pid)
 {
-    Display *d = X(); long p = d && w ? prop(d, w, "_NET_WM_PID", XA_CARDINAL, 1) : -1;
-    UNX(); if (pid) *pid = p > 0 ? p : 0;
-    return p > 0 ? p : 0; /* the main thread's id equals the process id */
+    Display *d = X(); XResClientIdSpec spec = { w, XRES_CLIENT_ID_PID_MASK }; XResClientIdValue *ids = NULL; long n = 0; pid_t p = 0;
+    if (d && w && XResQueryClientIds(d, 1, &spec, &n, &ids) == Success)
+        for (long i = 0; i < n && p <= 0; i++) p = XResGetClientPid(&ids[i]);
+    if (ids) XResClientIdsDestroy(n, ids);
+    UNX(); if (p < 0) p = 0; if (pid) *pid = p;
+    return p; /* the main thread's id equals the process id */
 }
 int GetWindowTextW(H w, uint16_t *out, int max)
 {
@@ -256,7 +258,7 @@ H GetWindowLongPtrW(H w, int index)
 {
     Display *d = X(); char name[32]; long v;
     snprintf(name, sizeof name, "_WIN32_LONG%d", index);
-    v = d ? prop(d, w, name, XA_CARDINAL, 0) : -1;
+    v = d ? prop(d, w, name, XA_CARDINAL) : -1;
     UNX(); return v < 0 ? 0 : v;
 }
 H SetWindowLongPtrW(H w, int index, H value)
@@ -274,7 +276,7 @@ BOOL SetWindowDisplayAffinity(H w, uint32_t a)
 }
 BOOL GetWindowDisplayAffinity(H w, uint32_t *a)
 {
-    Display *d = X(); BOOL ok = d && IsWindow(w); long v = ok ? prop(d, w, "_WIN32_AFFINITY", XA_CARDINAL, 0) : 0;
+    Display *d = X(); BOOL ok = d && IsWindow(w); long v = ok ? prop(d, w, "_WIN32_AFFINITY", XA_CARDINAL) : 0;
     UNX(); *a = v > 0 ? v : 0; return ok;
 }
 BOOL SetLayeredWindowAttributes(H w, uint32_t key, uint8_t alpha, uint32_t flags) { return IsWindow(w); }
@@ -311,7 +313,7 @@ BOOL UpdateLayeredWindow(H w, H screen, POINT *pos, SIZE *size, H mem, POINT *sr
         XImage *img = XCreateImage(d, DefaultVisual(d, DefaultScreen(d)), 24, ZPixmap, 0, b.scan0, b.w, b.h, 32, b.stride);
         /* The image becomes the background of a child window over the form, which the X server shows on
            every expose; Mono's painting of its empty form into the window is clipped by the child. */
-        long layer = prop(d, w, "_WIN32_LAYER", XA_CARDINAL, 0);
+        long layer = prop(d, w, "_WIN32_LAYER", XA_CARDINAL);
         if (layer <= 0) { layer = XCreateSimpleWindow(d, w, 0, 0, b.w, b.h, 0, 0, 0); set_prop(d, w, "_WIN32_LAYER", layer); XMapWindow(d, layer); }
         Pixmap p = XCreatePixmap(d, w, b.w, b.h, 24); GC gc = XCreateGC(d, p, 0, NULL);
         XPutImage(d, p, gc, img, 0, 0, 0, 0, b.w, b.h); XResizeWindow(d, layer, b.w, b.h);
