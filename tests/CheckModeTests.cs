@@ -81,4 +81,17 @@ public class CheckModeTests
         }
         Assert.StartsWith("PASS: six languages", File.ReadAllText(report));
     }
+
+    // A normal start with the tool-log variables set writes its events, the program's start and the tracker's watcher reset, to tool.log in the given folder.
+    [Fact]
+    public void ToolLogVariablesMakeARunWriteItsEventsToTheLogFile() => UiThread.Run(() =>
+    {
+        string folder = Scratch(), log = Path.Combine(folder, "tool.log");
+        using (var run = StartProgram("", ("POEHUB_TOOL_LOG_LEVEL", "1"), ("POEHUB_TOOL_LOG_DIR", folder)))
+            try { Until(() => File.Exists(log) && File.ReadAllText(log).Contains(" watchers.reset layout=none"), 60000); }
+            finally { run.Kill(); run.WaitForExit(); }
+        string text = File.ReadAllText(log);
+        Assert.Contains(" log.start version=1.0.0.0 level=1 frames=0 pid=", text);
+        Assert.Contains(" app.start exe=" + Path.Combine(Dir, "Program.exe"), text);
+    });
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -36,6 +37,16 @@ static class TestSupport
     public static void Xdotool(string arguments) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", arguments) { UseShellExecute = false }).WaitForExit();
 
     public static string Scratch() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+
+    // Program.exe started as a user starts it, under a scratch HOME, with the price service's proxy on a closed local port.
+    public static Process StartProgram(string arguments, params (string name, string value)[] variables)
+    {
+        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "Program.exe") + "\" " + arguments) { UseShellExecute = false };
+        start.EnvironmentVariables["HOME"] = Scratch();
+        start.EnvironmentVariables["HTTPS_PROXY"] = "http://127.0.0.1:9";
+        foreach (var variable in variables) start.EnvironmentVariables[variable.name] = variable.value;
+        return Process.Start(start);
+    }
 
     public static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
