@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -112,5 +114,74 @@ public class TrackerTests
             Assert.Equal(currency, Visible(grid));
             Assert.True(grid.Columns[7].Visible);
         }
+    });
+
+    // `Program.exe --tracker-test` without a mode: Widgets.Program opens the tracker as a window of its own.
+    [Fact]
+    public void TrackerTestWithoutAModeOpensTheTrackerWindowOnItsOwn() => UiThread.Run(() =>
+    {
+        Func<string> window = () =>
+        {
+            using (var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"^PoE Hub Experimental 0.31$\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+                return search.StandardOutput.ReadToEnd().Trim();
+        };
+        using (var run = StartProgram("--tracker-test"))
+            try { Until(() => window() != "", 60000); }
+            finally { run.Kill(); run.WaitForExit(); }
+    });
+
+    // "Проверить скриншот": the picked file goes through the open dialog into the preview window, titled with what it found.
+    // Mono's dialog loads thumbnails of the images it lists on a thread that deadlocks with its close, so it lists only folders:
+    // it opens in the working directory, then in the folder of the last pick, whose picture is gone by then.
+    [Fact]
+    public void CheckScreenshotPreviewsTheTemplateOnAStashFrameAndNothingOnAnotherImage() => UiThread.Run(() =>
+    {
+        string folder = Scratch(), working = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = folder;
+        try
+        {
+            var tracker = new OverlayForm(true);
+            tracker.Show();
+            var check = All(tracker).OfType<Button>().Single(b => b.Text == "Проверить скриншот");
+            Func<Bitmap, (string caption, Bitmap preview)> pick = frame =>
+            {
+                string file = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, Guid.NewGuid().ToString("N"))).FullName, "frame.png"), caption = null;
+                Bitmap preview = null;
+                frame.Save(file);
+                using (var timer = new Timer { Interval = 100 })
+                {
+                    timer.Tick += (sender, e) =>
+                    {
+                        foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                        {
+                            var name = All(form).OfType<ComboBox>().FirstOrDefault(box => box.DropDownStyle == ComboBoxStyle.DropDown);
+                            if (name != null && name.Text != file) { name.Text = file; form.BeginInvoke((Action)All(form).OfType<Button>().First(button => button.Text == "Open").PerformClick); continue; }
+                            caption = form.Text;
+                            preview = All(form).OfType<PictureBox>().Select(picture => new Bitmap(picture.Image)).FirstOrDefault();
+                            form.Close();
+                        }
+                    };
+                    timer.Start();
+                    check.PerformClick();
+                }
+                File.Delete(file);
+                return (caption, preview);
+            };
+            using (var stash = StashFrame("template-07"))
+            {
+                var (caption, preview) = pick(stash);
+                Assert.StartsWith("template-07 — ", caption);
+                Assert.Equal(Color.Gold.ToArgb(), preview.GetPixel(14, 121).ToArgb());
+                Assert.NotEqual(stash.GetPixel(100, 300), preview.GetPixel(100, 300));
+            }
+            using (var other = new Bitmap(1920, 1080))
+            {
+                using (var g = Graphics.FromImage(other)) { g.Clear(Color.SteelBlue); g.FillEllipse(Brushes.Khaki, 400, 200, 900, 600); }
+                var (caption, preview) = pick(other);
+                Assert.Equal("Панель не распознана", caption);
+                Assert.Equal(other.GetPixel(800, 500), preview.GetPixel(800, 500));
+            }
+        }
+        finally { Environment.CurrentDirectory = working; }
     });
 }
