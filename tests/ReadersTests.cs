@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using App.Vision;
 using Xunit;
@@ -60,6 +61,62 @@ public class ReadersTests
             g.DrawImageUnscaled(close, 600, 100);
             g.FillRectangle(tan, 104, 211, 500, 545);
             g.DrawString("Hinekora's Lock x 3", font, Brushes.Black, 130, 240);
+        }
+        return frame;
+    }
+
+    // An atlas frame: the map's info and points icons at the top left, the rumour panel's header at 700,300 and its rows
+    // below, the first ones inked with the shipped forms of the given rumours (Expedition/atlas-rumour-forms.json).
+    internal static Bitmap AtlasFrame(params string[] rumours)
+    {
+        string folder = Path.Combine(Dir, "Expedition");
+        var forms = new JavaScriptSerializer().Deserialize<Dictionary<string, string[]>>(File.ReadAllText(Path.Combine(folder, "atlas-rumour-forms.json")));
+        var frame = new Bitmap(1920, 1080);
+        using (var g = Graphics.FromImage(frame))
+        using (var icons = new Bitmap(Path.Combine(folder, "atlas-icons.png")))
+        using (var left = new Bitmap(Path.Combine(folder, "atlas-panel-left.png")))
+        using (var right = new Bitmap(Path.Combine(folder, "atlas-panel-right.png")))
+        using (var parchment = new SolidBrush(Color.FromArgb(196, 178, 140)))
+        {
+            g.Clear(Color.FromArgb(24, 20, 16));
+            g.DrawImageUnscaled(icons, 20, 20);
+            g.DrawImageUnscaled(left, 700, 300);
+            g.DrawImageUnscaled(right, 1018, 300);
+            g.FillRectangle(parchment, 749, 428, 270, 113);
+        }
+        for (int row = 0; row < rumours.Length; row++)
+        {
+            byte[] points = Convert.FromBase64String(forms[rumours[row]][0]);
+            for (int i = 0; i + 1 < points.Length; i += 2) frame.SetPixel(749 + points[i], 428 + 41 * row + points[i + 1], Color.Black);
+        }
+        return frame;
+    }
+
+    // The four modifiers of a Breach Precursor tablet (TabletTiers.json) and their tiers.
+    internal static readonly (string text, string tier)[] Modifiers = { ("Your Maps contain an additional Breach", "A"),
+        ("Breaches in your Maps spawn 20% more Monsters", "B"), ("Breach Splinters in your Maps are duplicated", "A"), ("Your Maps have 10% increased Item Rarity", "C") };
+
+    // A tablet tooltip at 600,200, 500 wide: its header's ends marked as TabletHeaders.json samples them, the name, the
+    // two separators 80 and 216 px below the header, and the modifier lines between them.
+    internal static Bitmap TabletFrame()
+    {
+        const int left = 600, top = 200, right = 1099, body = top + 34;
+        var frame = new Bitmap(1920, 1080);
+        using (var g = Graphics.FromImage(frame))
+        using (var font = new Font(FontFamily.GenericSansSerif, 18f, GraphicsUnit.Pixel))
+        using (var blue = new SolidBrush(Color.FromArgb(136, 136, 240)))
+        using (var separator = new Pen(Color.FromArgb(69, 64, 111)))
+        {
+            g.Clear(Color.FromArgb(12, 10, 14));
+            g.DrawString("Breach Precursor Tablet", font, Brushes.White, left + 140, top + 6);
+            for (int i = 0; i < Modifiers.Length; i++) g.DrawString(Modifiers[i].text, font, blue, left + 30, body + 92 + 30 * i);
+            foreach (int y in new[] { body + 80, body + 216 }) g.DrawLine(separator, left + 10, y, right - 10, y);
+        }
+        foreach (int y in new[] { body + 80, body + 216 }) frame.SetPixel((left + right + 1) / 2, y, Color.FromArgb(92, 68, 154));
+        foreach (var (x, y, color) in new[] { (1, 6, Color.FromArgb(224, 120, 40)), (3, 17, Color.FromArgb(40, 200, 90)), (1, 27, Color.FromArgb(220, 40, 160)) })
+        {
+            frame.SetPixel(left + x, top + y, color);
+            frame.SetPixel(right - x, top + y, color);
         }
         return frame;
     }
@@ -170,4 +227,40 @@ public class ReadersTests
             }
         });
     }
+
+    [Fact]
+    public void AtlasRumourPanelReadShowsItsRumours() => UiThread.Run(() =>
+    {
+        using (var frame = AtlasFrame("Somethin' fishy", "A good fellow"))
+        {
+            // Left to UiThread's clean-up, whose close stops the tracker's timers before they read the disposed frame.
+            var tracker = new Automation.OverlayForm(true, true);
+            tracker.Show();
+            SetField(tracker, "testFrame", frame);
+            tracker.SetExpeditionTracking(true);
+            var rumours = Field<string[]>(tracker, "atlasRumourIds");
+            Until(() => rumours[1] != null, 15000);
+            Assert.Equal(new[] { "Somethin' fishy", "A good fellow", null }, rumours);
+            Assert.True(Field<Widgets.OverlayForm>(tracker, "atlasRumourOverlay").Visible);
+        }
+    });
+
+    [Fact]
+    public void TabletTooltipGivesItsTierLettersAndGrade() => UiThread.Run(() =>
+    {
+        using (var frame = TabletFrame())
+        {
+            // Left to UiThread's clean-up, whose close stops the tracker's timers before they read the disposed frame.
+            var tracker = new Automation.OverlayForm(true, true);
+            tracker.Show();
+            SetField(tracker, "testFrame", frame);
+            tracker.SetTabletTracking(true);
+            Until(() => Field(tracker, "shownTablet") != null, 30000);
+            var tablet = Field<Widgets.TabletReader.TabletReading>(tracker, "shownTablet");
+            Assert.Equal("breach", tablet.Type);
+            Assert.Equal(Modifiers.Select(m => m.tier), tablet.Rows.Select(r => r.Tier));
+            Assert.Equal("S", tablet.Grade);
+            Assert.True(Field<Widgets.OverlayForm>(tracker, "tabletOverlay").Visible && Field<Widgets.OverlayForm>(tracker, "tabletGradeOverlay").Visible);
+        }
+    });
 }
