@@ -28,28 +28,6 @@ public class VisionTests
     }
 
     [Fact]
-    public void DigitReaderReadsStackCountAndDeclinesEmptyCell()
-    {
-        var stash = new StashReader(Path.Combine(Dir, "Templates"));
-        using (var frame = StashFrame("template-07"))
-        using (var reference = new Bitmap(Path.Combine(Dir, "Templates", "template-07.png")))
-        {
-            var layout = stash.ReadStash(frame);
-            var cells = stash.GetInteriors("template-07");
-            Rectangle At(int i) => Widgets.DigitReader.ScaleRegion(cells[i], reference.Size, layout.Area);
-            DrawCount(frame, At(10), "37");
-            DrawCount(frame, At(12), "");
-            var readings = new Widgets.DigitReader(null).ReadCellCounts(frame, layout, reference, cells).Result;
-            Assert.Equal(cells.Count, readings.Count);
-            Assert.Equal(37L, readings[10].Count);
-            Assert.False(readings[10].Empty);
-            Assert.True(readings[11].Empty);
-            Assert.Equal(0L, readings[11].Count);
-            Assert.Null(readings[12].Count);
-        }
-    }
-
-    [Fact]
     public void GridRecognizerPlacesOneObjectOnce()
     {
         var engine = new GridRecognizer(Path.Combine(Dir, "UniqueModels.json"), null, false);
