@@ -58,7 +58,9 @@ public class MainWindowTests
         File.Delete(db);
     });
 
-    // Leaving the settings for a page slides twice in one click (settings out, page in); the page must still fill the content.
+    // Leaving the settings for a page closes the settings inside the page's navigation; the page must still fill the content.
+    // By its key on the craft page's first visit, the page must take its full size before it slides: Mono can leave a page
+    // that is made and sized under a running slide's suspended layout short by the address bar.
     [Fact]
     public void TrackerPageOpenedFromTheSettingsFillsTheContent() => UiThread.Run(() =>
     {
@@ -66,9 +68,18 @@ public class MainWindowTests
         {
             SetField(form, "allowShellMotionForTest", true);
             form.Show(); Pump();
+            var content = Field<Panel>(form, "content");
+            var craft = Field<CraftingChecks>(form, "craftTracker");
+            bool fullWhileSliding = false;
+            craft.SizeChanged += (s, e) => fullWhileSliding = craft.Size == content.DisplayRectangle.Size && Field<Control>(form, "slidingPage") != null;
+            Field<IconButton>(form, "settingsButton").PerformClick(); Until(() => !Field<bool>(form, "shellAnimating"), 2000);
+            Call(form, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.D8)); Until(() => !Field<bool>(form, "shellAnimating"), 2000);
+            Assert.False(fullWhileSliding);
+            Assert.Equal(content.DisplayRectangle, Field<WebViewPane[]>(form, "pages")[7].Host.Bounds);
+            Assert.Equal(content.DisplayRectangle.Size, craft.Size);
             Field<IconButton>(form, "settingsButton").PerformClick(); Until(() => !Field<bool>(form, "shellAnimating"), 2000);
             Field<IconButton[]>(form, "tabs")[6].PerformClick(); Until(() => !Field<bool>(form, "shellAnimating"), 2000);
-            Assert.Equal(Field<Panel>(form, "content").DisplayRectangle, Field<WebViewPane[]>(form, "pages")[6].Host.Bounds);
+            Assert.Equal(content.DisplayRectangle, Field<WebViewPane[]>(form, "pages")[6].Host.Bounds);
             form.Close(); Pump();
         }
     });

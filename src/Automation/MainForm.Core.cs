@@ -435,12 +435,12 @@ namespace Automation
 
         void StartSlideAnimation(bool animate)
         {
+            if (shellNavigating) return;
             if (!animate || !shellAnimating)
             {
                 ClearSlideAnimation();
                 return;
             }
-            if (slidingPage != null) content.ResumeLayout(false);
             slidingPage = settingsOpen ? settingsPage : Current.Host;
             content.PerformLayout();
             slidingBounds = slidingPage.Bounds;
@@ -451,6 +451,14 @@ namespace Automation
             shellAnimation.Start(frame.Animate, FinishShellAnimation2);
         }
 
+        // Under Mono a page that is made and sized as its slide starts can keep a part laid out at its earlier size (short by
+        // the address bar); laying the shown controls out again when the slide ends puts each in its place.
+        static void LayOutAgain(Control control)
+        {
+            control.PerformLayout();
+            foreach (Control child in control.Controls) if (child.Visible) LayOutAgain(child);
+        }
+
         void ClearSlideAnimation()
         {
             if (shellAnimation != null) shellAnimation.Cancel();
@@ -459,6 +467,7 @@ namespace Automation
             if (shellBackdrop != null) { shellBackdrop.Dispose(); shellBackdrop = null; }
             if (pages == null) return;
             if (settingsOpen) settingsPage.BringToFront(); else Current.Host.BringToFront();
+            LayOutAgain(content);
             shellLinks.SetHighlight(settingsOpen ? RectangleF.Empty : shellLinks.GetSlotBounds(tabs[selected]));
             settingsButton.VisualSelection = settingsOpen ? 1f : 0f;
             settingsButton.Invalidate();
