@@ -3,7 +3,7 @@ using System;
 using System.Threading.Tasks;
 internal interface ICurrencyListener {
     /// <summary>
-    /// A plain multicast invoke returns only the last handler's Task to await.
+    /// Publishers await every handler's Task, as a plain multicast invoke returns only the last one.
     /// </summary>
     event Func<Expense, Task> CurrencySpent;
     void Spend(long p0);

@@ -16,6 +16,7 @@ sealed class CraftTracker : Automation.ICurrencyListener {
     // from the publish.
     var spent = CurrencySpent; var record = activeRecord;
     if (record == 0 || spent == null) throw new InvalidOperationException("No active craft record.");
-    return spent(new Automation.Expense(record, currency, quantity, DateTimeOffset.UtcNow));
+    var expense = new Automation.Expense(record, currency, quantity, DateTimeOffset.UtcNow);
+    return Task.WhenAll(Array.ConvertAll(spent.GetInvocationList(), h => ((Func<Automation.Expense, Task>)h)(expense)));
   }
 }
