@@ -15,7 +15,7 @@ namespace App.Vision {
             List<IconModel> loaded = new JavaScriptSerializer { MaxJsonLength = 16000000 }.Deserialize<List<IconModel>>(File.ReadAllText(path));
             string samplesPath = Path.Combine(Path.GetDirectoryName(path), "CatalogIconSamples.json");
             if (File.Exists(samplesPath))
-                loaded.AddRange(new JavaScriptSerializer().Deserialize<List<IconModel>>(File.ReadAllText(samplesPath)));
+                loaded.AddRange(new JavaScriptSerializer { MaxJsonLength = 16000000 }.Deserialize<List<IconModel>>(File.ReadAllText(samplesPath)));
             return loaded;
         }
 
