@@ -13,7 +13,7 @@ namespace App.Vision
         /// first item for a repeated Key. A null book gives an empty index.
         /// </summary>
         internal static Dictionary<string,MarketItem> BuildItemIndex(PriceBook s) { if (s != null && s.CachedItemIndex != null) return s.CachedItemIndex; var result=new Dictionary<string,MarketItem>(StringComparer.Ordinal); if (s != null) foreach (var item in s.Items) { string key=item.Key; if (!result.ContainsKey(key)) result.Add(key,item); } return result; }
-        internal static void RebuildItemIndex(PriceBook s) { s.CachedItemIndex=BuildItemIndex(s); }
+        internal static void RebuildItemIndex(PriceBook s) { s.CachedItemIndex=null; s.CachedItemIndex=BuildItemIndex(s); }
 
         /// <summary>
         /// Chooses currencies the same way as Convert, but returns false for a null book, a
