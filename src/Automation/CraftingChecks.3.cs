@@ -88,9 +88,9 @@ private static Bitmap ApplyColorMatrix(Bitmap source, float scale, float offset)
             Matrix00 = scale,
             Matrix11 = scale,
             Matrix22 = scale,
-            Matrix04 = offset,
-            Matrix14 = offset,
-            Matrix24 = offset,
+            Matrix40 = offset,
+            Matrix41 = offset,
+            Matrix42 = offset,
         });
         // Passing both the destination rectangle and the source pixel rectangle copies 1:1,
         // whatever DPI the source file carries.
