@@ -520,8 +520,8 @@ namespace Automation
                     + Math.Abs(sample.G - meanPatternGreen - ((int)(color >> 8 & 255) - meanImageGreen))
                     + Math.Abs(sample.B - meanPatternBlue - ((int)(color & 255) - meanImageBlue));
             }
-            double iv = yy - ib * (ib / count);
-            double xv = xy - ib * (pb / count);
+            double iv = yy - ib * ((double)ib / count);
+            double xv = xy - ib * ((double)pb / count);
             double denominator = Math.Sqrt(Math.Max(0, iv * pv));
             // A flat patch counts as zero correlation, which alone adds 0.18 and puts the score
             // above MaximumError.
