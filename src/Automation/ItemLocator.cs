@@ -582,7 +582,7 @@ namespace Automation
                     return default(long?);
                 }
 
-                stripMatches = StashLayoutMatcher.ImagesMatch(item.TabTitle, CaptureTabTitle(image, geometry, item.Tab, false), true);
+                stripMatches = StashLayoutMatcher.ImagesMatch(item.TabTitle, CaptureTabTitle(image, geometry, item.Tab ?? this.DetectTab(image, geometry), false), true);
             }
 
             // A changed title strip ends the read only when there is no saved tab top; with one,
