@@ -428,7 +428,7 @@ internal partial class MainForm : global::System.Windows.Forms.Form
         if (global::System.Uri.TryCreate(candidate, global::System.UriKind.Absolute, out global::System.Uri uri) &&
             (uri.Scheme == "https" || uri.Scheme == "http"))
         {
-            global::System.Diagnostics.Process.Start(candidate);
+            global::System.Diagnostics.Process.Start(new global::System.Diagnostics.ProcessStartInfo(candidate) { UseShellExecute = true });
         }
     }
 
