@@ -97,7 +97,7 @@ internal partial class OverlayForm : Form
         {
             // Nothing opens while no league is known. The page path is built from the league slug
             // and the current currency code.
-            if (league is not null) Process.Start("https://poe.ninja/poe2/economy/" + league.Slug + "/" + CurrentCurrencyCode());
+            if (league is not null) Process.Start(new ProcessStartInfo("https://poe.ninja/poe2/economy/" + league.Slug + "/" + CurrentCurrencyCode()) { UseShellExecute = true });
         }
         private void MarkClosing(object by, FormClosingEventArgs db)
         {
