@@ -28,6 +28,18 @@ public class VisionTests
     }
 
     [Fact]
+    public void AWeakTabMustBeSeenTwiceEachTimeItReturns()
+    {
+        var tracker = new TemplateTracker();
+        Func<string, double, bool> apply = (name, score) => tracker.Apply(new LayoutMatch { Name = name, Score = score, HeaderVerified = true });
+        Assert.False(apply("template-13", 0.65));
+        Assert.True(apply("template-13", 0.65));
+        Assert.True(apply("template-07", 0.9));
+        Assert.False(apply("template-13", 0.65));
+        Assert.Null(tracker.Template);
+    }
+
+    [Fact]
     public void GridRecognizerPlacesOneObjectOnce()
     {
         var engine = new GridRecognizer(Path.Combine(Dir, "UniqueModels.json"), null, false);

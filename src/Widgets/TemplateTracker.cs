@@ -68,6 +68,8 @@ namespace Widgets
                     return false;
                 }
             }
+            pending = null;
+            hits = 0;
             if (Template != match.Name)
             {
                 Template = match.Name;
