@@ -23,20 +23,20 @@ namespace Automation
   public bool Direct{get{return direct;}}
   public string LastError="";
 
-  public WindowFrameCapture(Func<IWindowCapture>aa,Func<bool,bool>ab,Func<Rectangle,Bitmap>ac,Func<DateTime>ad=null)
+  public WindowFrameCapture(Func<IWindowCapture>createBackend,Func<bool,bool>setAffinity,Func<Rectangle,Bitmap>readScreen,Func<DateTime>utcNow=null)
   {
-   create=aa;
-   protect=ab;
-   screen=ac;
-   clock=ad??(()=>DateTime.UtcNow);
+   create=createBackend;
+   protect=setAffinity;
+   screen=readScreen;
+   clock=utcNow??(()=>DateTime.UtcNow);
   }
 
-  bool SetDirectMode(bool aa)
+  bool SetDirectMode(bool enabled)
   {
    // protect receives the inverse of the requested mode. If it fails, direct keeps its old value.
-   if(protectionInitialized&&direct==aa)return true;
-   if(!protect(!aa))return false;
-   direct=aa;
+   if(protectionInitialized&&direct==enabled)return true;
+   if(!protect(!enabled))return false;
+   direct=enabled;
    protectionInitialized=true;
    return true;
   }
@@ -49,17 +49,17 @@ namespace Automation
    backend=null;
   }
 
-  public Bitmap CaptureFrame(IntPtr aa,Rectangle ab,int ac=100)
+  public Bitmap CaptureFrame(IntPtr handle,Rectangle bounds,int interval=100)
   {
    // Every return except a versioned backend frame reports 0.
    FrameVersion=0;
    if(disposed)throw new ObjectDisposedException("GameFrameCapture");
-   if(aa==IntPtr.Zero||ab.Width<1||ab.Height<1){Reset();return null;}
+   if(handle==IntPtr.Zero||bounds.Width<1||bounds.Height<1){Reset();return null;}
    // A new window clears the backoff, so the backend is tried at once.
-   if(window!=aa)
+   if(window!=handle)
    {
     ReleaseBackend();
-    window=aa;
+    window=handle;
     retryAt=DateTime.MinValue;
     waitingSince=DateTime.MinValue;
     if(!SetDirectMode(false))return null;
@@ -70,17 +70,17 @@ namespace Automation
     {
      backend=create();
      waitingSince=DateTime.MinValue;
-     backend.Attach(aa);
+     backend.Attach(handle);
     }
     if(backend!=null)
     {
      if(backend.Closed)throw new InvalidOperationException("Window capture ended");
     IErrorSink wc=backend as IErrorSink;
-    if(wc!=null)wc.Report(ac);
-     Bitmap frame=backend.Capture(ab);
+    if(wc!=null)wc.Report(interval);
+     Bitmap frame=backend.Capture(bounds);
      if(frame!=null)
      {
-      if(frame.Size!=ab.Size)
+      if(frame.Size!=bounds.Size)
       {
        frame.Dispose();
        throw new InvalidOperationException("Capture/client dimensions differ");
@@ -111,7 +111,7 @@ namespace Automation
     if((clock()-waitingSince).TotalMilliseconds<1500)
     {
      if(direct)return null;
-     return SetDirectMode(false)?screen(ab):null;
+     return SetDirectMode(false)?screen(bounds):null;
     }
     throw new TimeoutException("Window capture did not supply a frame");
     }
@@ -122,7 +122,7 @@ namespace Automation
     ReleaseBackend();
     retryAt=clock().AddSeconds(10);
    }
-   return SetDirectMode(false)?screen(ab):null;
+   return SetDirectMode(false)?screen(bounds):null;
   }
 
   public void Reset()
