@@ -111,20 +111,20 @@ namespace Widgets
             return key == "Divine Orb" || key == "Chaos Orb" || key == "Exalted Orb";
         }
 
-        internal void UpdatePrices(PriceBook p) {
+        internal void UpdatePrices(PriceBook book) {
             // Reindexing and renormalizing happen only when a different PriceBook instance
             // arrives.
-            if (ReferenceEquals(prices, p)) return;
-            prices = p;
-            quotes = MarketData.BuildItemIndex(p);
-            if (p == null || string.IsNullOrEmpty(p.League)) return;
-            var league = GetLeague(p.League, true);
-            foreach (var price in p.Prices.Where(i => BuiltIn(i.Key) && i.Value > 0)) {
+            if (ReferenceEquals(prices, book)) return;
+            prices = book;
+            quotes = MarketData.BuildItemIndex(book);
+            if (book == null || string.IsNullOrEmpty(book.League)) return;
+            var league = GetLeague(book.League, true);
+            foreach (var price in book.Prices.Where(i => BuiltIn(i.Key) && i.Value > 0)) {
                 decimal old;
                 if (!league.Rates.TryGetValue(price.Key, out old) || old != price.Value) { league.Rates[price.Key] = price.Value; Dirty = true; }
             }
-            if (league.PrimaryName != p.PrimaryName || league.SecondaryName != p.SecondaryName) {
-                league.PrimaryName = p.PrimaryName; league.SecondaryName = p.SecondaryName; Dirty = true;
+            if (league.PrimaryName != book.PrimaryName || league.SecondaryName != book.SecondaryName) {
+                league.PrimaryName = book.PrimaryName; league.SecondaryName = book.SecondaryName; Dirty = true;
             }
             // Pending sets held back by unpriced items get another chance under the new prices.
             foreach (var period in league.Periods) Normalize(period.Value, Members(period.Key));

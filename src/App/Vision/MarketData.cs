@@ -170,32 +170,32 @@ namespace App.Vision
             return snap;
         }
 
-        public static string Convert(decimal ex, PriceBook s, string unit)
+        public static string Convert(decimal ex, PriceBook book, string unit)
         {
             string cur = unit == "Divine" ? "Divine Orb" : unit == "Chaos" ? "Chaos Orb" : "Exalted Orb";
             // Adaptive picks the more valuable of primary and secondary only when the amount is
             // strictly above both prices; otherwise it picks the cheaper one. With only a primary
             // price it uses that. With neither, or with an unrecognised unit, it stays in Exalted.
-            if (unit == "Adaptive") { decimal p=s.PrimaryName != null && s.Prices.TryGetValue(s.PrimaryName, out decimal pv) ? pv : 0, q=s.SecondaryName != null && s.Prices.TryGetValue(s.SecondaryName, out decimal qv) ? qv : 0;
-                if (p>0 && q>0) { cur=p>=q?s.PrimaryName:s.SecondaryName; cur=ex > Math.Max(p,q) ? cur : (p>=q?s.SecondaryName:s.PrimaryName); } else if (p>0) cur=s.PrimaryName; }
+            if (unit == "Adaptive") { decimal p=book.PrimaryName != null && book.Prices.TryGetValue(book.PrimaryName, out decimal pv) ? pv : 0, q=book.SecondaryName != null && book.Prices.TryGetValue(book.SecondaryName, out decimal qv) ? qv : 0;
+                if (p>0 && q>0) { cur=p>=q?book.PrimaryName:book.SecondaryName; cur=ex > Math.Max(p,q) ? cur : (p>=q?book.SecondaryName:book.PrimaryName); } else if (p>0) cur=book.PrimaryName; }
             decimal rate;
             // A missing or non-positive rate returns a translated message instead of throwing.
             if (cur == "Exalted Orb") rate = 1;
-            else if (!s.Prices.TryGetValue(cur, out rate) || rate <= 0) return StashText.TranslateFormat("NoRate", new object[] { StashText.CurrencyDisplayName(cur) });
+            else if (!book.Prices.TryGetValue(cur, out rate) || rate <= 0) return StashText.TranslateFormat("NoRate", new object[] { StashText.CurrencyDisplayName(cur) });
             return (ex / rate).ToString("0.####", StashText.Culture) + " " + StashText.CurrencyUnit(cur);
         }
 
         public static void VerifyPriceConversions(string movedFixture)
         {
-            var s = ParseCurrencyOverview(movedFixture, "Fixture");
-            if (s.League != "Fixture" || s.Prices["Exalted Orb"] != 1 || s.Prices["Divine Orb"] != 726
-                || s.Prices["Chaos Orb"] != 72.382851445663010967098703888m
-                || s.Prices["Orb of Alchemy"] != 5.240268m)
+            var book = ParseCurrencyOverview(movedFixture, "Fixture");
+            if (book.League != "Fixture" || book.Prices["Exalted Orb"] != 1 || book.Prices["Divine Orb"] != 726
+                || book.Prices["Chaos Orb"] != 72.382851445663010967098703888m
+                || book.Prices["Orb of Alchemy"] != 5.240268m)
                 throw new Exception("Price conversion");
             // 1452 is twice the fixture's Divine price, so Divine shows "2". 726 equals that price
             // rather than exceeding it, so Adaptive falls to the cheaper currency.
-            if (!Convert(1452m, s, "Divine").StartsWith("2 ") || !Convert(1452m, s, "Adaptive").EndsWith(" " + StashText.CurrencyUnit("Divine Orb"))
-                || !Convert(726m, s, "Adaptive").EndsWith(" " + StashText.CurrencyUnit("Chaos Orb")) || !Convert(s.Prices["Chaos Orb"], s, "Chaos").StartsWith("1 "))
+            if (!Convert(1452m, book, "Divine").StartsWith("2 ") || !Convert(1452m, book, "Adaptive").EndsWith(" " + StashText.CurrencyUnit("Divine Orb"))
+                || !Convert(726m, book, "Adaptive").EndsWith(" " + StashText.CurrencyUnit("Chaos Orb")) || !Convert(book.Prices["Chaos Orb"], book, "Chaos").StartsWith("1 "))
                 throw new Exception("Display currencies");
             if (!BuildCurrencyOverviewUrl("HC Forbidden Rites").Contains("league=HC%20Forbidden%20Rites")) throw new Exception("League URL");
             var leagues = ParseLeagues("{\"economyLeagues\":[{\"name\":\"HC Test\",\"url\":\"testhc\",\"displayName\":\"HC Test\"}]}");
