@@ -27,28 +27,28 @@ namespace Automation {
    public List<ExpectedCount> expected{get;set;}
   }
 
-  public static string RunBootsCalibration(string bn, string bo) {
-   List<CalibrationEntry> q = new JavaScriptSerializer().Deserialize<List<CalibrationEntry>>(File.ReadAllText(bo));
-   StashReader ji=new StashReader(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Templates"));
-   int rx=0, ry=0;
+  public static string RunBootsCalibration(string cropDirectory, string casesPath) {
+   List<CalibrationEntry> entries = new JavaScriptSerializer().Deserialize<List<CalibrationEntry>>(File.ReadAllText(casesPath));
+   StashReader reader=new StashReader(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Templates"));
+   int quantities=0, zeros=0;
    
-   foreach(CalibrationEntry s in q) {
-    using(Bitmap b=new Bitmap(Path.Combine(bn,s.File)))
-    using(Bitmap t=new Bitmap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Templates",s.Name+".png"))){
-     DrawingRectangle jh=new DrawingRectangle(s.X,s.Y,s.Width,s.Height);
-     List<ItemReading> v=new Widgets.DigitReader(null).ReadCellCounts(b,new LayoutMatch{Name=s.Name,Area=jh},t,ji.GetInteriors(s.Name),false,null).Result;
+   foreach(CalibrationEntry entry in entries) {
+    using(Bitmap crop=new Bitmap(Path.Combine(cropDirectory,entry.File)))
+    using(Bitmap template=new Bitmap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Templates",entry.Name+".png"))){
+     DrawingRectangle tabArea=new DrawingRectangle(entry.X,entry.Y,entry.Width,entry.Height);
+     List<ItemReading> readings=new Widgets.DigitReader(null).ReadCellCounts(crop,new LayoutMatch{Name=entry.Name,Area=tabArea},template,reader.GetInteriors(entry.Name),false,null).Result;
      // Expected indexes are 1-based, so index 0 or one past the reading count throws instead of
      // failing the comparison.
-     foreach(ExpectedCount c in s.expected) {ItemReading k=v[c.index-1];
-      if(k.Count!=c.value)throw new Exception(s.File+" #"+c.index+" expected="+c.value+" got="+k.Count);
+     foreach(ExpectedCount sample in entry.expected) {ItemReading reading=readings[sample.index-1];
+      if(reading.Count!=sample.value)throw new Exception(entry.File+" #"+sample.index+" expected="+sample.value+" got="+reading.Count);
       // Expected zeros and positive quantities are tallied apart so the summary reports each.
-      if(c.value==0)ry++;else rx++;}
+      if(sample.value==0)zeros++;else quantities++;}
     }
    }
 
     string[] names={"Luminous Pace","Amor Mandragora","Wanderlust","Bushwhack","Blackheart","The Everlasting Gaze"};
-    List<MarketItem> cat=names.Select((bq,i)=>new MarketItem{Name=bq,Id="fixture-"+i,Category=(bq=="Blackheart"||bq=="The Everlasting Gaze")?"UniqueAccessories":"UniqueArmours",Value=100M}).ToList();
-    using(Bitmap content=new Bitmap(Path.Combine(bn,"sample6.png")))
+    List<MarketItem> cat=names.Select((name,i)=>new MarketItem{Name=name,Id="fixture-"+i,Category=(name=="Blackheart"||name=="The Everlasting Gaze")?"UniqueAccessories":"UniqueArmours",Value=100M}).ToList();
+    using(Bitmap content=new Bitmap(Path.Combine(cropDirectory,"sample6.png")))
     foreach(double scale in new[]{1.0,1.5}){
     using(Bitmap input=new Bitmap((int)Math.Round(content.Width*scale),(int)Math.Round(content.Height*scale))){
     using(Graphics g=Graphics.FromImage(input)){g.InterpolationMode=InterpolationMode.HighQualityBilinear;g.DrawImage(content,new Rectangle(Point.Empty,input.Size));}
@@ -66,54 +66,54 @@ namespace Automation {
     }
    // Zero-width cells are skipped, so readings without a placed cell never count as overlaps.
    for(int i=0;i<found.Count;i++)for(int j=i+1;j<found.Count;j++)if(found[i].SourceCell.Width>0&&found[j].SourceCell.Width>0&&found[i].SourceCell.IntersectsWith(found[j].SourceCell))throw new Exception("Overlapping unique detections");}}
-      return "PASS: supplied unscaled diagnostic crops: "+rx+" quantities, "+ry+" zero counts; all three boots priced, including empty/filled sockets; second boot test uses controlled 1.5x rescaling, not another native game capture. Mageblood exists in catalogue; no native Mageblood screenshot supplied.";
+      return "PASS: supplied unscaled diagnostic crops: "+quantities+" quantities, "+zeros+" zero counts; all three boots priced, including empty/filled sockets; second boot test uses controlled 1.5x rescaling, not another native game capture. Mageblood exists in catalogue; no native Mageblood screenshot supplied.";
   }
  }
 }
 namespace Automation {
  static class FourKCalibration {
   public sealed class CalibrationSample{public string File{get;set;}public int X{get;set;}public int Y{get;set;}public int value{get;set;}public bool training{get;set;}}
-  public static string RunFourKCalibration(string bo){
-   string fs=AppDomain.CurrentDomain.BaseDirectory;
-   List<CalibrationSample> kn=new JavaScriptSerializer().Deserialize<List<CalibrationSample>>(File.ReadAllText(Path.Combine(fs,"Digits4kTestCases.json")));
-   StashReader ji=new StashReader(Path.Combine(fs,"Templates"));
-   int x=0,y=0,z=0;
+  public static string RunFourKCalibration(string frameDirectory){
+   string appDir=AppDomain.CurrentDomain.BaseDirectory;
+   List<CalibrationSample> samples=new JavaScriptSerializer().Deserialize<List<CalibrationSample>>(File.ReadAllText(Path.Combine(appDir,"Digits4kTestCases.json")));
+   StashReader reader=new StashReader(Path.Combine(appDir,"Templates"));
+   int counted=0,heldOut=0,empty=0;
    StringBuilder sb=new StringBuilder();
    // A 638x639 frame must not be taken as large scale, or Full HD stashes would go through the 4K
    // reader.
    if(LargeDigitReader.IsLargeScale(new DrawingSize(638,639),new DrawingRectangle(14,124,636,636)))throw new Exception("4K calibration enabled on Full HD");
-   foreach(var file in kn.GroupBy(k=>k.File)){
-    using(Bitmap b=new Bitmap(Path.Combine(bo,Native4KChecks.FrameFileName(file.Key)))){
-     var layout=ji.ReadStash(b,false);
+   foreach(var file in samples.GroupBy(k=>k.File)){
+    using(Bitmap frame=new Bitmap(Path.Combine(frameDirectory,Native4KChecks.FrameFileName(file.Key)))){
+     var layout=reader.ReadStash(frame,false);
      if(!layout.Accepted)throw new Exception("4K calibration layout not found: "+file.Key);
-     using(Bitmap t=new Bitmap(Path.Combine(fs,"Templates",layout.Name+".png"))){
-      List<ItemReading> found=new Widgets.DigitReader(null).ReadCellCounts(b,layout,t,ji.GetInteriors(layout.Name),false,null).GetAwaiter().GetResult();
-      foreach(CalibrationSample k in file){
+     using(Bitmap template=new Bitmap(Path.Combine(appDir,"Templates",layout.Name+".png"))){
+      List<ItemReading> found=new Widgets.DigitReader(null).ReadCellCounts(frame,layout,template,reader.GetInteriors(layout.Name),false,null).GetAwaiter().GetResult();
+      foreach(CalibrationSample sample in file){
        // The nearest reading by Manhattan distance is taken; First throws if the frame gave no
        // readings.
-       var d=found.OrderBy(c=>Math.Abs(c.SourceCell.X-k.X)+Math.Abs(c.SourceCell.Y-k.Y)).First();
+       var reading=found.OrderBy(c=>Math.Abs(c.SourceCell.X-sample.X)+Math.Abs(c.SourceCell.Y-sample.Y)).First();
        // More than 15 pixels from the label means the sample matched another slot.
-       if(Math.Abs(d.SourceCell.X-k.X)+Math.Abs(d.SourceCell.Y-k.Y)>15)throw new Exception("Calibration sample mapped to wrong slot");
+       if(Math.Abs(reading.SourceCell.X-sample.X)+Math.Abs(reading.SourceCell.Y-sample.Y)>15)throw new Exception("Calibration sample mapped to wrong slot");
        // An empty label passes with a null or zero count and skips the quantity check.
-       if(k.value==0){if(d.Count.HasValue&&d.Count.Value>0)throw new Exception("Empty slot false quantity: "+file.Key+" "+k.X+","+k.Y+" = "+d.Count);z++;continue;}
-       if(d.Count!=k.value)throw new Exception("4K quantity mismatch: "+file.Key+" "+k.X+","+k.Y+" expected "+k.value+", got "+d.Count);
+       if(sample.value==0){if(reading.Count.HasValue&&reading.Count.Value>0)throw new Exception("Empty slot false quantity: "+file.Key+" "+sample.X+","+sample.Y+" = "+reading.Count);empty++;continue;}
+       if(reading.Count!=sample.value)throw new Exception("4K quantity mismatch: "+file.Key+" "+sample.X+","+sample.Y+" expected "+sample.value+", got "+reading.Count);
        // Only samples not marked training add to the held-out tally.
-       x++;if(!k.training)y++;
+       counted++;if(!sample.training)heldOut++;
       }
       sb.AppendLine("PASS native 4K "+file.Key+" ("+layout.Name+") manually labeled quantities");
      }
     }
    }
-   sb.AppendLine("PASS: "+x+" positive counts, "+y+" not used to create digit glyph samples; "+z+" empty slots with no false positive counts; Full HD gate disabled.");
+   sb.AppendLine("PASS: "+counted+" positive counts, "+heldOut+" not used to create digit glyph samples; "+empty+" empty slots with no false positive counts; Full HD gate disabled.");
    return sb.ToString();
   }
  }
 }
 namespace Automation {
  static class FocusMatrixCheck {
-  public static string RunFocusMatrixCheck(string bo){
+  public static string RunFocusMatrixCheck(string directory){
    // Raised above the serializer's default length limit so a large catalogue still loads.
-   var cat=new JavaScriptSerializer{MaxJsonLength=16000000}.Deserialize<List<Dictionary<string,object>>>(File.ReadAllText(Path.Combine(bo,"catalog.json")));
+   var cat=new JavaScriptSerializer{MaxJsonLength=16000000}.Deserialize<List<Dictionary<string,object>>>(File.ReadAllText(Path.Combine(directory,"catalog.json")));
    var first=cat.First(k=>(string)k["name"]=="Rathpith Globe");int pass=0;
    var category=new List<MarketItem>{new MarketItem{Name="Rathpith Globe",Category="UniqueArmours",Id="focus",Value=10M}};
    using(var src=new Bitmap((string)first["file"]))
