@@ -60,7 +60,7 @@ public class MarketTests : IClassFixture<PriceServiceStandIn>
     public void RecordsFailedCategoryAndKeepsTheRest()
     {
         // Hardcore's Runes file is cut off, so the service answers 500 for that category.
-        var book = MarketData.LoadMarketAsync(new Label2 { Name = "Hardcore", Slug = "hardcore", Display = "Hardcore" }).Result;
+        var book = MarketData.LoadMarketAsync(new League { Name = "Hardcore", Slug = "hardcore", Display = "Hardcore" }).Result;
         Assert.Equal(new[] { MarketData.Categories.First(c => c[1] == "Runes")[0] }, book.Errors);
         Assert.Equal(250m, book.Prices["Divine Orb"]);
         Assert.Equal(20m, book.Prices["Chaos Orb"]);

@@ -145,7 +145,7 @@ public class ReadersTests
             using (var tracker = new Automation.OverlayForm(true, true))
             {
                 tracker.Show();
-                Field<List<Label2>>(tracker, "leagues").Add(new Label2 { Name = "Fixture" });
+                Field<List<League>>(tracker, "leagues").Add(new League { Name = "Fixture" });
                 Assert.True(UiThread.Wait(tracker.ApplyModeAsync(false, "Fixture", "Divine", false), 5000));
                 ApplyFixturePrices(tracker);
                 SetField(tracker, "testFrame", frame);

@@ -67,7 +67,7 @@ public class TrackerTests
         string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PoEHub", "tracker-settings.txt");
         using (var first = new OverlayForm(false, true))
         {
-            Field<List<Label2>>(first, "leagues").AddRange(new[] { new Label2 { Name = "Standard" }, new Label2 { Name = "Hardcore" } });
+            Field<List<League>>(first, "leagues").AddRange(new[] { new League { Name = "Standard" }, new League { Name = "Hardcore" } });
             first.ApplyModeAsync(false, "Hardcore", "Chaos", false);
             Assert.Throws<ArgumentException>(() => first.ApplyModeAsync(false, "Hardcore", "Gold", false).GetAwaiter().GetResult());
         }

@@ -139,7 +139,7 @@ namespace Automation {
     /// Same layout as the Win32 RECT. It is passed to native code by value, so the field order and
     /// types must not change.
     /// </summary>
-    public struct Rect2 {
+    public struct Rect {
       public int Left;
       public int Top;
       public int Right;
@@ -167,10 +167,10 @@ namespace Automation {
     public delegate int SetText(IntPtr self, [MarshalAs(UnmanagedType.LPWStr)] string value);
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-    public delegate int GetRect(IntPtr self, out Rect2 bounds);
+    public delegate int GetRect(IntPtr self, out Rect bounds);
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-    public delegate int SetBounds(IntPtr self, Rect2 bounds);
+    public delegate int SetBounds(IntPtr self, Rect bounds);
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     public delegate int AddNavigationCompleted(IntPtr self, INavigationDone handler, out Int64 token);

@@ -21,7 +21,7 @@ namespace Automation {
             var click = new Point(context.cell.X + 33, context.cell.Y + 33);
             context.badgeII = new Rectangle(181, 520, 12, 16);
             context.badgeIII = new Rectangle(256, 520, 18, 16);
-            var names = CurrencyCatalog.GetSearchNames(new Snapshot2()).ToArray();
+            var names = CurrencyCatalog.GetSearchNames(new LedgerSnapshot()).ToArray();
             var failures = new List<string>();
             // These names must be missing both from the search names and from the known set.
             foreach (var excluded in new[] { "Scroll of Wisdom", "Cryptic Key", "Chance Shard", "Regal Shard", "Transmutation Shard", "Artificer's Shard", "An Audience with the King", "Breachstone", "Simulacrum", "Expedition Logbook" })

@@ -18,7 +18,7 @@ namespace Automation
         /// order they were queued. Every path, including the early returns after disposal, reaches
         /// the finally block below.
         /// </summary>
-        async Task RunQueuedLoad(Task previous, Func<Task<Snapshot2>> change, bool expenseOnly, bool selectNewGroup)
+        async Task RunQueuedLoad(Task previous, Func<Task<LedgerSnapshot>> change, bool expenseOnly, bool selectNewGroup)
         {
             try
             {
@@ -137,7 +137,7 @@ namespace Automation
             public bool fromClick;
             public CraftingChecks page8;
             public TaskCompletionSource<bool> completion;
-            public Task<Snapshot2> StoreExpense() => page8.storage.AddExpenseAsync(expense, fromClick);
+            public Task<LedgerSnapshot> StoreExpense() => page8.storage.AddExpenseAsync(expense, fromClick);
             /// <summary>
             /// Posted to the UI thread; the caller on the other thread waits on completion.
             /// </summary>
@@ -189,20 +189,20 @@ namespace Automation
                 if (e.KeyCode == Keys.F2)
                     owner.RenameRecord(record.Id);
             }
-            public Task<Snapshot2> LoadRecord() => owner.storage.SetTrackingAsync(record.Id, !active);
+            public Task<LedgerSnapshot> LoadRecord() => owner.storage.SetTrackingAsync(record.Id, !active);
         }
         private sealed class NamedLoader
         {
             public string name;
             public CraftingChecks owner;
-            public Task<Snapshot2> LoadByName() => owner.storage.AddGroupAsync(name);
+            public Task<LedgerSnapshot> LoadByName() => owner.storage.AddGroupAsync(name);
         }
         private sealed class GroupNameLoader
         {
             public long groupId;
             public string name;
             public CraftingChecks owner;
-            public Task<Snapshot2> LoadByGroupAndName() => owner.storage.InsertRecordAsync(groupId, name);
+            public Task<LedgerSnapshot> LoadByGroupAndName() => owner.storage.InsertRecordAsync(groupId, name);
         }
         private sealed class RecordNameLoader
         {
@@ -210,7 +210,7 @@ namespace Automation
             public CraftingChecks owner;
             public long id;
             public bool MatchesGroup(Group group) => group.Id == id;
-            public Task<Snapshot2> LoadByIdAndName() => owner.storage.RenameGroupAsync(id, name);
+            public Task<LedgerSnapshot> LoadByIdAndName() => owner.storage.RenameGroupAsync(id, name);
         }
         private sealed class RecordFinder
         {
@@ -218,21 +218,21 @@ namespace Automation
             public CraftingChecks owner;
             public long id;
             public bool MatchesRecord(Record record) => record.Id == id;
-            public Task<Snapshot2> LoadRecordByIdAndName() => owner.storage.RenameRecordAsync(id, name);
+            public Task<LedgerSnapshot> LoadRecordByIdAndName() => owner.storage.RenameRecordAsync(id, name);
         }
         private sealed class GroupIdLoader
         {
             public CraftingChecks owner;
             public long id;
             public bool MatchesGroupId(Group group) => group.Id == id;
-            public Task<Snapshot2> LoadGroupById() => owner.storage.DeleteGroupAsync(id);
+            public Task<LedgerSnapshot> LoadGroupById() => owner.storage.DeleteGroupAsync(id);
         }
         private sealed class RecordIdLoader
         {
             public CraftingChecks owner;
             public long id;
             public bool MatchesRecordId(Record record) => record.Id == id;
-            public Task<Snapshot2> LoadRecordById() => owner.storage.DeleteRecordAsync(id);
+            public Task<LedgerSnapshot> LoadRecordById() => owner.storage.DeleteRecordAsync(id);
         }
         private sealed class NameInputHandlers
         {
@@ -601,13 +601,13 @@ namespace Automation
             /// <summary>
             /// Adds a 99 Chaos Orb expense to the first record through storage directly.
             /// </summary>
-            public Task<Snapshot2> AddChaosOrb() => owner.storage.AddExpenseAsync(new Expense(firstRecord, "Chaos Orb", 99, DateTimeOffset.UtcNow), false);
+            public Task<LedgerSnapshot> AddChaosOrb() => owner.storage.AddExpenseAsync(new Expense(firstRecord, "Chaos Orb", 99, DateTimeOffset.UtcNow), false);
             /// <summary>
             /// Unlike AddChaosOrb, this goes through SaveClickExpense with a count of 1.
             /// </summary>
             public Task AddRegalEntry() => owner.SaveClickExpense(new Expense(firstRecord, regalFamily, 1, DateTimeOffset.UtcNow));
-            public Task<Snapshot2> LoadFirstGroup() => owner.storage.DeleteGroupAsync(firstGroup);
-            public Task<Snapshot2> LoadSecondRecord() => owner.storage.DeleteRecordAsync(secondRecord);
+            public Task<LedgerSnapshot> LoadFirstGroup() => owner.storage.DeleteGroupAsync(firstGroup);
+            public Task<LedgerSnapshot> LoadSecondRecord() => owner.storage.DeleteRecordAsync(secondRecord);
         }
     }
 }

@@ -43,7 +43,7 @@ namespace Automation
         private readonly Dictionary<string, Image> icons = new Dictionary<string, Image>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<long, Label> recordLabels = new Dictionary<long, Label>();
         private readonly Dictionary<long, Button> recordButtons = new Dictionary<long, Button>();
-        private Snapshot2 data;
+        private LedgerSnapshot data;
         private long selectedGroup, selectedRecord, contextGroup, contextRecord;
         private bool rebuilding, collapsed;
         private int queued;
@@ -368,7 +368,7 @@ namespace Automation
             for (Task last = null; last != Pending;) await (last = Pending);
         }
 
-        private Task QueueLoad(Func<Task<Snapshot2>> change, bool expenseOnly = false, bool selectNewGroup = false)
+        private Task QueueLoad(Func<Task<LedgerSnapshot>> change, bool expenseOnly = false, bool selectNewGroup = false)
         {
             // The counter rises before RefreshState, so editing is disabled and "saving" is shown
             // from the moment work is queued.
@@ -380,7 +380,7 @@ namespace Automation
             return Pending;
         }
 
-        private static bool SameState(Snapshot2 left, Snapshot2 right)
+        private static bool SameState(LedgerSnapshot left, LedgerSnapshot right)
         {
             // Groups are compared pairwise in order, so the same groups in a different order count
             // as a different state. Counts are checked first because Zip stops at the shorter

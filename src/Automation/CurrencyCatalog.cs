@@ -106,7 +106,7 @@ namespace Automation {
 		///     Currency families, their tiered variants, the catalogue names and the currencies already present in
 		///     `snapshot`.
 		/// </summary>
-		internal static IEnumerable<string> GetSearchNames(Snapshot2 snapshot) { return Families.Concat(from family in Tiered from variant in new[] { "Greater " + family, "Perfect " + family } select variant).Concat(CatalogNames.Value).Concat(snapshot.Currencies).Distinct(StringComparer.OrdinalIgnoreCase); }
+		internal static IEnumerable<string> GetSearchNames(LedgerSnapshot snapshot) { return Families.Concat(from family in Tiered from variant in new[] { "Greater " + family, "Perfect " + family } select variant).Concat(CatalogNames.Value).Concat(snapshot.Currencies).Distinct(StringComparer.OrdinalIgnoreCase); }
 		internal static string Describe(string name) { if (!HasUnidentifiedTier(name)) return StashText.CurrencyDisplayName(name); return StashText.CurrencyDisplayName(StripTier(name)) + " (" + Localizer.Translate("уровень неизвестен") + ")"; }
 		/// <summary>
 		/// Unknown tier gives " ?", a base or untiered name gives "", Greater gives " II" and
@@ -117,6 +117,6 @@ namespace Automation {
 		/// Matches either the stored name or its display text, ignoring case. Input with no match
 		/// comes back unchanged.
 		/// </summary>
-		internal static string FindName(Snapshot2 snapshot, string input) { return GetSearchNames(snapshot).FirstOrDefault(name => string.Equals(name, input, StringComparison.OrdinalIgnoreCase) || string.Equals(Describe(name), input, StringComparison.OrdinalIgnoreCase)) ?? input; }
+		internal static string FindName(LedgerSnapshot snapshot, string input) { return GetSearchNames(snapshot).FirstOrDefault(name => string.Equals(name, input, StringComparison.OrdinalIgnoreCase) || string.Equals(Describe(name), input, StringComparison.OrdinalIgnoreCase)) ?? input; }
 	}
 }

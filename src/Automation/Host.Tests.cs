@@ -133,7 +133,7 @@ namespace Automation {
 			await Pending;
 			// A separate LedgerStore reads the database file, so this checks what was persisted
 			// rather than what is held in memory.
-			Snapshot2 restored = await new LedgerStore(database).LoadAsync();
+			LedgerSnapshot restored = await new LedgerStore(database).LoadAsync();
 			Require(
 				(restored.Groups[0].Name == "Сапоги '24'") && (restored.Groups[0].Totals["Divine Orb"] == 2) && (restored.Groups[1].Name == "Самоцветы") && (restored.ActiveRecord == seeder.secondRecord) && (restored.Groups[1].Records.Single().Name == "Перековка") && (restored.Groups[1].Totals["Regal Orb"] == 3),
 				"Restore persisted state"

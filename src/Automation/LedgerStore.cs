@@ -7,7 +7,7 @@ sealed class LedgerStore {
   readonly string file;
   internal LedgerStore(string file) { this.file = file; }
 
-  internal System.Threading.Tasks.Task<Snapshot2> LoadAsync() { return System.Threading.Tasks.Task.Run(delegate { System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+  internal System.Threading.Tasks.Task<LedgerSnapshot> LoadAsync() { return System.Threading.Tasks.Task.Run(delegate { System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
     // The journal mode is required to be WAL, and anything else stops the load.
     using (var db = new SqliteDatabase(file)) { string journal = null; db.ExecuteWithRows("PRAGMA journal_mode=WAL", r => journal = r.ReadString(0));
       if (journal != "wal") throw new System.IO.IOException("Could not enable SQLite WAL mode.");
@@ -23,22 +23,22 @@ sealed class LedgerStore {
         db.Execute("CREATE UNIQUE INDEX IF NOT EXISTS one_active_record ON records(is_tracking) WHERE is_tracking=1;");
         return ReadSnapshot(db); }); } }); }
 
-  internal System.Threading.Tasks.Task<Snapshot2> AddGroupAsync(string name) { return ChangeAsync(delegate(SqliteDatabase db) {
+  internal System.Threading.Tasks.Task<LedgerSnapshot> AddGroupAsync(string name) { return ChangeAsync(delegate(SqliteDatabase db) {
     // New groups sort last, starting at 0 when the table is empty.
     db.Execute("INSERT INTO groups(name,sort_order) SELECT ?,COALESCE(MAX(sort_order)+1,0) FROM groups", name); }); }
-  internal System.Threading.Tasks.Task<Snapshot2> RenameGroupAsync(long id, string name) { return ChangeAsync(delegate(SqliteDatabase db) { db.Execute("UPDATE groups SET name=? WHERE id=?", name, id); }); }
-  internal System.Threading.Tasks.Task<Snapshot2> DeleteGroupAsync(long id) { return ChangeAsync(delegate(SqliteDatabase db) { db.Execute("DELETE FROM groups WHERE id=?", id); }); }
-  internal System.Threading.Tasks.Task<Snapshot2> InsertRecordAsync(long groupId, string name) { return ChangeAsync(delegate(SqliteDatabase db) {
+  internal System.Threading.Tasks.Task<LedgerSnapshot> RenameGroupAsync(long id, string name) { return ChangeAsync(delegate(SqliteDatabase db) { db.Execute("UPDATE groups SET name=? WHERE id=?", name, id); }); }
+  internal System.Threading.Tasks.Task<LedgerSnapshot> DeleteGroupAsync(long id) { return ChangeAsync(delegate(SqliteDatabase db) { db.Execute("DELETE FROM groups WHERE id=?", id); }); }
+  internal System.Threading.Tasks.Task<LedgerSnapshot> InsertRecordAsync(long groupId, string name) { return ChangeAsync(delegate(SqliteDatabase db) {
     db.Execute("INSERT INTO records(group_id,name,created_at) VALUES(?,?,?)", groupId, name, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()); }); }
-  internal System.Threading.Tasks.Task<Snapshot2> RenameRecordAsync(long id, string name) { return ChangeAsync(delegate(SqliteDatabase db) { db.Execute("UPDATE records SET name=? WHERE id=?", name, id); }); }
-  internal System.Threading.Tasks.Task<Snapshot2> DeleteRecordAsync(long id) { return ChangeAsync(delegate(SqliteDatabase db) { db.Execute("DELETE FROM records WHERE id=?", id); }); }
-  internal System.Threading.Tasks.Task<Snapshot2> SetTrackingAsync(long id, bool enabled) { CraftLog.LogInfo("db.tracking", "record", id, "enabled", enabled); return ChangeAsync(delegate(SqliteDatabase db) {
+  internal System.Threading.Tasks.Task<LedgerSnapshot> RenameRecordAsync(long id, string name) { return ChangeAsync(delegate(SqliteDatabase db) { db.Execute("UPDATE records SET name=? WHERE id=?", name, id); }); }
+  internal System.Threading.Tasks.Task<LedgerSnapshot> DeleteRecordAsync(long id) { return ChangeAsync(delegate(SqliteDatabase db) { db.Execute("DELETE FROM records WHERE id=?", id); }); }
+  internal System.Threading.Tasks.Task<LedgerSnapshot> SetTrackingAsync(long id, bool enabled) { CraftLog.LogInfo("db.tracking", "record", id, "enabled", enabled); return ChangeAsync(delegate(SqliteDatabase db) {
     // Other records are cleared first because the unique index rejects a second tracking row. The
     // EXISTS check leaves the current one tracking when id matches no record.
     if (enabled) db.Execute("UPDATE records SET is_tracking=0 WHERE is_tracking=1 AND id<>?\n                    AND EXISTS (SELECT 1 FROM records WHERE id=?)", id, id);
     db.Execute("UPDATE records SET is_tracking=? WHERE id=?", enabled ? 1L : 0L, id); }); }
 
-  internal System.Threading.Tasks.Task<Snapshot2> AddExpenseAsync(Expense expense, bool capturedWhileActive = false) { return ChangeAsync(delegate(SqliteDatabase db) {
+  internal System.Threading.Tasks.Task<LedgerSnapshot> AddExpenseAsync(Expense expense, bool capturedWhileActive = false) { return ChangeAsync(delegate(SqliteDatabase db) {
     // Currencies are matched by an upper-cased key, so names that differ only in case share one
     // row. INSERT OR IGNORE keeps the first name and icon stored.
     var key = expense.Currency.ToUpperInvariant();
@@ -59,13 +59,13 @@ sealed class LedgerStore {
       "quantity", expense.Quantity, "fromClick", capturedWhileActive, "recordActive", recordActive, "currencyRows", currencies, "eventRows", events);
     }); }
 
-  System.Threading.Tasks.Task<Snapshot2> ChangeAsync(System.Action<SqliteDatabase> change) { return System.Threading.Tasks.Task.Run(delegate {
+  System.Threading.Tasks.Task<LedgerSnapshot> ChangeAsync(System.Action<SqliteDatabase> change) { return System.Threading.Tasks.Task.Run(delegate {
     // The change and the snapshot share one transaction, so the result reflects the change.
     // Failures are logged and rethrown.
     try { using (var db = new SqliteDatabase(file)) return db.WithTransaction(delegate { change(db); return ReadSnapshot(db); }); }
     catch (Exception ex) { CraftLog.LogError("db.change.failed", ex, "database", file); throw; } }); }
 
-  static Snapshot2 ReadSnapshot(SqliteDatabase db) { var result = new Snapshot2(); var groups = new System.Collections.Generic.Dictionary<long, Group>();
+  static LedgerSnapshot ReadSnapshot(SqliteDatabase db) { var result = new LedgerSnapshot(); var groups = new System.Collections.Generic.Dictionary<long, Group>();
     var records = new System.Collections.Generic.Dictionary<long, Record>();
     db.ExecuteWithRows("SELECT id,name FROM groups ORDER BY sort_order,id", r => {
       var group = new Group { Id = r.ReadInt64(0), Name = r.ReadString(1) }; groups.Add(group.Id, group); result.Groups.Add(group); });

@@ -46,7 +46,7 @@ internal partial class MainForm : Form
             if(page.ManagedController!=null) {
                 if(page.ManagedController.Bounds!=page.ViewHost.ClientRectangle) throw new Exception("Managed framed bounds "+i);
             } else {
-                WebView2Native.Rect2 bounds;
+                WebView2Native.Rect bounds;
                 // Bounds read straight from the native controller must fill the host's client
                 // area.
                 WebView2Native.ThrowIfFailed(WebView2Native.GetComDelegate<WebView2Native.GetRect>(page.Controller,5).Invoke(page.Controller,out bounds));
@@ -148,7 +148,7 @@ internal partial class MainForm : Form
         if(stashTracker.IntegratedTracking==false) throw new Exception("Tracker interrupted");
         // Stops the tracking started at the beginning, so the test leaves it off.
         await stashTracker.ApplyModeAsync(false,stashTracker.IntegratedLeagueName,"Adaptive",false);
-        FinishShellAnimation2();
+        FinishShellAnimation();
         allowShellMotionForTest=false;
         expected.Add("PASS lazy initialization, native WebView2 tabs, managed YouTube/Twitch, ad filter, active overlay, hide/restore, minimize/restore, settings and independent tracker");
         File.WriteAllText("browser-test.txt",string.Join(Environment.NewLine,expected));

@@ -416,7 +416,7 @@ namespace Automation
 
         bool TryBeginShellTransition(int target, bool openSettings)
         {
-            if (shellAnimating) FinishShellAnimation2();
+            if (shellAnimating) FinishShellAnimation();
             if (!shellReady || overlayEnabled || videoFullscreen || !Visible || WindowState == FormWindowState.Minimized
                 || (testing && !allowShellMotionForTest) || (target == selected && openSettings == settingsOpen)) return false;
             shellDirection = openSettings ? 1 : settingsOpen ? -1 : target < selected ? -1 : 1;
@@ -448,7 +448,7 @@ namespace Automation
             content.SuspendLayout();
             var frame = new ShellSlideFrame { owner = this, start = shellStartHighlight, gear = settingsButton, title = shellTitle,
                 target = settingsOpen ? RectangleF.Empty : shellLinks.GetSlotBounds(tabs[selected]), gearTarget = settingsOpen ? 1f : 0f };
-            shellAnimation.Start(frame.Animate, FinishShellAnimation2);
+            shellAnimation.Start(frame.Animate, FinishShellAnimation);
         }
 
         // Under Mono a page that is made and sized as its slide starts can keep a part laid out at its earlier size (short by

@@ -442,7 +442,7 @@ internal partial class MainForm : global::System.Windows.Forms.Form
 
     private void HandleShown(object _, global::System.EventArgs __)
     {
-        FinishShellAnimation2();
+        FinishShellAnimation();
         UpdatePageVisibility();
         QueueBrowserLayout();
         UpdateOverlayNavigation();

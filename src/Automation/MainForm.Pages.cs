@@ -120,7 +120,7 @@ namespace Automation {
             UpdateOverlayIconLabels();
         }
 
-        void FinishShellAnimation2() {
+        void FinishShellAnimation() {
             shellAnimating = false;
             ClearSlideAnimation();
             UpdateHeading();

@@ -106,7 +106,7 @@ internal partial class MainForm : Form
                     {
                         if (pages[index].Controller != IntPtr.Zero)
                         {
-                            WebView2Native.Rect2 bounds; WebView2Native.ThrowIfFailed(WebView2Native.GetComDelegate<WebView2Native.GetRect>(pages[index].Controller, 5)(pages[index].Controller, out bounds));
+                            WebView2Native.Rect bounds; WebView2Native.ThrowIfFailed(WebView2Native.GetComDelegate<WebView2Native.GetRect>(pages[index].Controller, 5)(pages[index].Controller, out bounds));
                             // Each browser must fill its view host exactly, from origin 0,0 to the
                             // host's client width and height.
                             if (bounds.Left != 0 || bounds.Top != 0 || bounds.Right != pages[index].ViewHost.ClientSize.Width || bounds.Bottom != pages[index].ViewHost.ClientSize.Height) throw new Exception("Browser bounds do not match host " + index);
@@ -382,14 +382,14 @@ internal partial class MainForm : Form
             stashExpedition.Text = Localizer.Translate("Отслеживать ревнанты экспедиции"); stashAutomatic.Checked = stashTracker.IntegratedAutomatic;
             stashRitual.Checked = stashTracker.IntegratedRitual;
             stashRitual.Text = Localizer.Translate("Отслеживать Ритуал"); stashLeague.Items.Clear();
-            List<Label2> leagues = stashTracker.IntegratedLeagues;
-            foreach (Label2 league in leagues) stashLeague.Items.Add(league);
+            List<League> leagues = stashTracker.IntegratedLeagues;
+            foreach (League league in leagues) stashLeague.Items.Add(league);
             // With no league list, the current league name becomes the single entry, so the list
             // is never empty.
-            if (leagues.Count == 0) stashLeague.Items.Add(new Label2 { Name = stashTracker.IntegratedLeagueName, Display = stashTracker.IntegratedLeagueName });
+            if (leagues.Count == 0) stashLeague.Items.Add(new League { Name = stashTracker.IntegratedLeagueName, Display = stashTracker.IntegratedLeagueName });
             // If several entries share the name, the last one stays selected.
             for (int index = 0; index < stashLeague.Items.Count; index++)
-                if (((Label2)stashLeague.Items[index]).Name == stashTracker.IntegratedLeagueName) stashLeague.SelectedIndex = index;
+                if (((League)stashLeague.Items[index]).Name == stashTracker.IntegratedLeagueName) stashLeague.SelectedIndex = index;
             // The first entry is selected when no name matches.
             if (stashLeague.SelectedIndex < 0) stashLeague.SelectedIndex = 0;
             // Each currency is swapped for a copy with the same Code and Title, so the list

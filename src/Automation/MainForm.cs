@@ -493,8 +493,8 @@ namespace Automation
 
         void SetOverlayEnabled(bool value)
         {
-            FinishShellAnimation2();
-            // FinishShellAnimation2 runs before this check, so even a no-op call ends a running
+            FinishShellAnimation();
+            // FinishShellAnimation runs before this check, so even a no-op call ends a running
             // animation.
             if (value == overlayEnabled) return;
             if (!value && watchMode) SetWatchMode(false);

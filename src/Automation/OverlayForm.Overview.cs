@@ -97,7 +97,7 @@ namespace Automation {
         /// <summary>
         /// A copy is returned, so callers cannot change the form's league list.
         /// </summary>
-        public List<Label2> IntegratedLeagues { get { return new List<Label2>(leagues); } }
+        public List<League> IntegratedLeagues { get { return new List<League>(leagues); } }
         /// <summary>
         /// Before a league is picked, the saved name is reported.
         /// </summary>

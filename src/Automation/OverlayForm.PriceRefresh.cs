@@ -44,7 +44,7 @@ namespace Automation
             // The generation and league are captured because settings can change both during the
             // awaits. Any later increment makes this run stale.
             int generation = ++requestVersion;
-            Label2 selectedLeague = league;
+            League selectedLeague = league;
             refreshButton.Enabled = false;
             settingsButton.Enabled = false;
             try

@@ -423,7 +423,7 @@ namespace Automation
         {
             public string saved;
             public NameMatcher() { }
-            public bool MatchesName(Label2 label)
+            public bool MatchesName(League label)
             {
                 return label.Name == this.saved;
             }

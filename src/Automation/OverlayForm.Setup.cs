@@ -56,7 +56,7 @@ namespace Automation
         Label status = new Label();
         Label total = new Label();
         CheckBox watch = new CheckBox();
-        List<Label2> leagues = new List<Label2>();
+        List<League> leagues = new List<League>();
         Label priceStatus = new Label();
         string valuation = "Adaptive";
         List<OverviewEntry> overviewEntries = new List<OverviewEntry>();

@@ -99,7 +99,7 @@ namespace Automation
                     Width = 430,
                     DropDownStyle = ComboBoxStyle.DropDownList
                 };
-                foreach (Label2 value in leagues) combo.Items.Add(value);
+                foreach (League value in leagues) combo.Items.Add(value);
                 combo.SelectedItem = league;
                 // A current league that is not in the list leaves no selection, so the first entry
                 // is used.
@@ -131,7 +131,7 @@ namespace Automation
                 // Cancelling returns before anything changes. The later refresh is not reached, so
                 // the unassigned flag is never read.
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                Label2 selected = (Label2)combo.SelectedItem;
+                League selected = (League)combo.SelectedItem;
                 valuation = Convert.ToString(mode.SelectedItem);
                 UpdateTotals();
                 RefreshTemplatePreview();

@@ -59,7 +59,7 @@ namespace Automation
 			}
 		}
 
-		private async Task LoadLeagueAsync(Label2 selected, int version)
+		private async Task LoadLeagueAsync(League selected, int version)
 		{
 			if (omenRefreshLeague != selected.Name)
 			{
@@ -184,7 +184,7 @@ namespace Automation
 				valuation = mode;
 				// An unknown league name leaves the current league as it is, but the mode and
 				// flags are still applied.
-				Label2 league2 = leagues.Find((Label2 by) => by.Name == leagueName);
+				League league2 = leagues.Find((League by) => by.Name == leagueName);
 				bool flag2 = league2 != null && (league == null || league2.Name != league.Name);
 				if (flag2)
 				{

@@ -143,7 +143,7 @@ namespace Automation
         bool loading;
         bool closing;
         PriceBook prices;
-        Label2 league;
+        League league;
         Button settingsButton;
         Button refreshButton;
         int requestVersion;

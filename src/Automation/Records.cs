@@ -9,7 +9,7 @@ namespace Automation;
 sealed class Group { internal long Id; internal string Name; internal readonly List<Record> Records = new List<Record>();
   internal readonly Dictionary<string, long> Totals = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase); public override string ToString() { return Name;  } }
 sealed class Record { internal long Id; internal string Name; internal readonly Dictionary<string, long> Totals = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase); }
-sealed class Snapshot2 { internal long ActiveRecord;
+sealed class LedgerSnapshot { internal long ActiveRecord;
   internal readonly List<Group> Groups = new List<Group>();
   internal readonly List<string> Currencies = new List<string>();
 }

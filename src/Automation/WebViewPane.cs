@@ -141,7 +141,7 @@ namespace Automation
             // bounds match the last write.
             if(hasViewport&&viewportController==Controller&&ReferenceEquals(viewportManaged,ManagedController)&&viewportBounds==client)return;
             if(ManagedController!=null){ManagedController.Bounds=client;BoundsWrites++;} else if(Controller!=IntPtr.Zero&&ViewHost.IsHandleCreated){
-                WebView2Native.ThrowIfFailed(WebView2Native.GetComDelegate<WebView2Native.SetBounds>(Controller,6).Invoke(Controller,new WebView2Native.Rect2(){Right=client.Width,Bottom=client.Height}));BoundsWrites++;
+                WebView2Native.ThrowIfFailed(WebView2Native.GetComDelegate<WebView2Native.SetBounds>(Controller,6).Invoke(Controller,new WebView2Native.Rect(){Right=client.Width,Bottom=client.Height}));BoundsWrites++;
             }else return;
             viewportController=Controller;viewportManaged=ManagedController;viewportBounds=client;hasViewport=true;
         }

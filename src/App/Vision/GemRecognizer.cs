@@ -186,7 +186,7 @@ namespace App.Vision
             double bestSealScore = 0;
             bool baseAccepted = false;
             string baseKind = null;
-            ImageSolver.Match2 exactBase = null;
+            ImageSolver.LevelMatch exactBase = null;
             var tieScores = new Dictionary<string, double>();
             var candidateScores = new Dictionary<string, double>();
             string cacheKey = rect.ToString() + ":" + scan + ":" + readLevel;
@@ -319,7 +319,7 @@ namespace App.Vision
             return result;
         }
 
-        internal static GemMatch ResolveMatch(Dictionary<string, double> scores, ImageSolver.Match2 exact)
+        internal static GemMatch ResolveMatch(Dictionary<string, double> scores, ImageSolver.LevelMatch exact)
         {
             // At least two kinds are needed for the top-two gap. Supports are capped at level 5
             // and spirits require level 4 or more.

@@ -11,7 +11,7 @@ namespace App.Vision;
 /// <summary>Reads the level numeral of a cell from the glyph strips of the gem models.</summary>
 internal sealed class ImageSolver
 {
-    internal sealed class Match2 { public int Level; public double Score; public double Margin; }
+    internal sealed class LevelMatch { public int Level; public double Score; public double Margin; }
 
     readonly List<KeyValuePair<int, float[]>> glyphs = new();
 
@@ -27,7 +27,7 @@ internal sealed class ImageSolver
     }
 
     /// <summary>Best level needs a glyph score of .79 and a lead of .035 over the next level, as in GemRecognizer.</summary>
-    public Match2 MatchLevel(Bitmap image, Rectangle rect)
+    public LevelMatch MatchLevel(Bitmap image, Rectangle rect)
     {
         if (rect.Width < 15 || rect.Height < 15 || !new Rectangle(Point.Empty, image.Size).Contains(rect)) return null;
         float[] glyph;
@@ -39,7 +39,7 @@ internal sealed class ImageSolver
         var levels = glyphs.GroupBy(v => v.Key).Select(l => new { Level = l.Key, Score = l.Max(v => GemRecognizer.GlyphScore(glyph, v.Value)) }).OrderByDescending(l => l.Score).ToList();
         if (levels.Count == 0) return null;
         double margin = levels[0].Score - (levels.Count > 1 ? levels[1].Score : 0);
-        return levels[0].Score >= .79 && margin >= .035 ? new Match2 { Level = levels[0].Level, Score = levels[0].Score, Margin = margin } : null;
+        return levels[0].Score >= .79 && margin >= .035 ? new LevelMatch { Level = levels[0].Level, Score = levels[0].Score, Margin = margin } : null;
     }
 
     public int? RecognizeLevel(Bitmap image, Rectangle rect) => MatchLevel(image, rect)?.Level;

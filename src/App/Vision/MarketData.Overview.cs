@@ -80,7 +80,7 @@ namespace App.Vision
             if (s.Items.Count != 148 || s.Items[0].Name != "Winter's Bite" || s.Items[0].Listings != 1 || s.Items[0].History.Count != 7 || s.Items[147].Value != 0.99981m || s.Items[147].BaseType != "Runeforged Wooden Club") throw new Exception("Item overview parsing");
         }
 
-        internal static async Task<PriceBook> LoadRitualOmensAsync(Label2 league)
+        internal static async Task<PriceBook> LoadRitualOmensAsync(League league)
         {
             var cat = Categories.First(IsRitualCategory);
             // The 8-second token ends the request before the client's 25-second timeout.
@@ -115,7 +115,7 @@ namespace App.Vision
             var result = new PriceBook { League = quote.League, PrimaryName = quote.PrimaryName }; result.Items=quote.Items.Select(CloneMarketEstimate).ToList(); ApplySharedRates(target, result); return result;
         }
 
-        public static async Task<PriceBook> LoadMarketAsync(Label2 league, PriceBook ritualPart = null, bool independentRitual = false)
+        public static async Task<PriceBook> LoadMarketAsync(League league, PriceBook ritualPart = null, bool independentRitual = false)
         {
             string json = await Client.GetStringAsync(BuildCurrencyOverviewUrl(league.Name));
             var s = ParseCategoryOverview(json, league.Name, Categories[0]);
@@ -190,7 +190,7 @@ namespace App.Vision
         /// </summary>
         static bool TryParseQuoteNumber(object value, out decimal number) { return decimal.TryParse(System.Convert.ToString(value, CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out number); }
 
-        static async Task<PriceBook> FetchCategory(Label2 league, string[] cat, SemaphoreSlim gate)
+        static async Task<PriceBook> FetchCategory(League league, string[] cat, SemaphoreSlim gate)
         {
             // Waiting before the try keeps Release from running for a slot that was never taken.
             await gate.WaitAsync();

@@ -114,22 +114,22 @@ namespace App.Vision
             return "https://poe.ninja/poe2/api/economy/exchange/current/overview?league=" + Uri.EscapeDataString(league) + "&type=Currency";
         }
 
-        public static async Task<List<Label2>> GetLeaguesAsync()
+        public static async Task<List<League>> GetLeaguesAsync()
         {
             string json = await Client.GetStringAsync("https://poe.ninja/poe2/api/data/index-state");
             return ParseLeagues(json);
         }
 
-        public static List<Label2> ParseLeagues(string json)
+        public static List<League> ParseLeagues(string json)
         {
-            var leagues = new List<Label2>();
+            var leagues = new List<League>();
             foreach (var o in AsSequence(ParseJson(json)["economyLeagues"])) { var a = AsMap(o);
-                leagues.Add(new Label2 { Name = (string)a["name"], Slug = (string)a["url"], Display = (string)a["displayName"] }); }
+                leagues.Add(new League { Name = (string)a["name"], Slug = (string)a["url"], Display = (string)a["displayName"] }); }
             if (leagues.Count == 0) throw new Exception("poe.ninja не вернул список лиг.");
             return leagues;
         }
 
-        public static async Task<PriceBook> LoadPricesAsync(Label2 league)
+        public static async Task<PriceBook> LoadPricesAsync(League league)
         {
             string json = await Client.GetStringAsync(BuildCurrencyOverviewUrl(league.Name));
             return ParseCurrencyOverview(json, league.Name);

@@ -14,7 +14,7 @@ internal sealed class PriceBook
     [ScriptIgnore] public Dictionary<string, MarketItem> CachedItemIndex;
 }
 
-internal sealed class Label2
+internal sealed class League
 {
     public string Name, Slug, Display;
     public override string ToString() => Display ?? Name;
