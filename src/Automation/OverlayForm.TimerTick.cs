@@ -172,24 +172,24 @@ namespace Automation
 				{
 					BumpExpeditionGeneration();
 				}
-				bool flag = watch.Checked != automatic;
+				bool watchChanged = watch.Checked != automatic;
 				backgroundProfit = countInBackground;
 				watch.Checked = automatic;
 				// Assigning an unchanged Checked value raises no CheckedChanged event, so the
 				// watcher state is refreshed here directly.
-				if (!flag)
+				if (!watchChanged)
 				{
 					UpdateWatcherState();
 				}
 				valuation = mode;
 				// An unknown league name leaves the current league as it is, but the mode and
 				// flags are still applied.
-				League league2 = leagues.Find((League by) => by.Name == leagueName);
-				bool flag2 = league2 != null && (league == null || league2.Name != league.Name);
-				if (flag2)
+				League chosen = leagues.Find((League candidate) => candidate.Name == leagueName);
+				bool leagueChanged = chosen != null && (league == null || chosen.Name != league.Name);
+				if (leagueChanged)
 				{
-					league = league2;
-					savedIntegratedLeague = league2.Name;
+					league = chosen;
+					savedIntegratedLeague = chosen.Name;
 					// Bumping the version makes pending loads for the previous league discard
 					// their results.
 					requestVersion++;
@@ -220,7 +220,7 @@ namespace Automation
 						SetPriceStatus("SaveFailed", new object[0]);
 					}
 				}
-				if (flag2)
+				if (leagueChanged)
 				{
 					// While a load is running, the refresh is marked pending instead of starting a
 					// second one.
@@ -318,7 +318,7 @@ namespace Automation
 						attempt.Quantity = reading.Count;
 						if (attempt.QuoteKey != null)
 						{
-							MarketItem item = snapshot.Items.First((MarketItem by) => by.Key == attempt.QuoteKey);
+							MarketItem item = snapshot.Items.First((MarketItem quote) => quote.Key == attempt.QuoteKey);
 							// Unique items with no visible count are taken as a quantity of one.
 							if (!reading.Count.HasValue && MarketData.IsUniqueCategory(item.Category))
 							{
@@ -411,7 +411,7 @@ namespace Automation
 		private async Task ScanRitualTooltipAsync()
 		{
 			Rectangle cell = GetHoveredRitualCell();
-			ItemReading reading = slotReadings.FirstOrDefault(by => by.SourceCell == cell);
+			ItemReading reading = slotReadings.FirstOrDefault(item => item.SourceCell == cell);
 			PriceBook snapshot = prices;
 			if (cell.IsEmpty || reading == null || snapshot == null)
 			{
@@ -480,9 +480,9 @@ namespace Automation
 		{
 			public MarketItem item;
 
-			internal bool MatchesItemWithoutCount(ItemReading by)
+			internal bool MatchesItemWithoutCount(ItemReading reading)
 			{
-				return by.ItemKey == item.Key && !by.Count.HasValue;
+				return reading.ItemKey == item.Key && !reading.Count.HasValue;
 			}
 		}
 
@@ -539,7 +539,7 @@ namespace Automation
 				}
 			}
 
-			internal void OnShowSlotIdsChanged(object by, EventArgs db)
+			internal void OnShowSlotIdsChanged(object sender, EventArgs e)
 			{
 				templateState.Owner.showSlotIds = ids.Checked;
 			}
@@ -552,9 +552,9 @@ namespace Automation
 			public BindingTemplateScope templateState;
 			public string selected;
 
-			internal bool MatchesSelectedKey(CategoryOption by)
+			internal bool MatchesSelectedKey(CategoryOption option)
 			{
-				return by.Key == selected;
+				return option.Key == selected;
 			}
 		}
 
@@ -562,10 +562,10 @@ namespace Automation
 		{
 			public Rectangle source;
 
-			internal bool MatchesSourceCell(ItemReading by)
+			internal bool MatchesSourceCell(ItemReading reading)
 			{
 				// This matches unbound, non-empty cells whose count is unknown or nonzero.
-				return by.SourceCell == source && !by.Empty && (by.Count != 0L || !by.Count.HasValue) && string.IsNullOrEmpty(by.ItemKey);
+				return reading.SourceCell == source && !reading.Empty && (reading.Count != 0L || !reading.Count.HasValue) && string.IsNullOrEmpty(reading.ItemKey);
 			}
 		}
 	}
