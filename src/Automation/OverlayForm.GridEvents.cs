@@ -15,22 +15,22 @@ using System.Windows.Forms;
 
 internal partial class OverlayForm : Form
     {
-        private static RitualRow<Rectangle, string, string, long?, long?, string> CreateSlotRecord(ItemReading by)
+        private static RitualRow<Rectangle, string, string, long?, long?, string> CreateSlotRecord(ItemReading reading)
         {
-            return new RitualRow<Rectangle, string, string, long?, long?, string>(by.SourceCell, by.RitualName, by.ItemKey, by.Count, by.DisplayCount, by.Status);
+            return new RitualRow<Rectangle, string, string, long?, long?, string>(reading.SourceCell, reading.RitualName, reading.ItemKey, reading.Count, reading.DisplayCount, reading.Status);
         }
         /// <summary>
         /// In test mode no cache path is passed.
         /// </summary>
         private OmenScanner CreateMarketStore() { return new OmenScanner(AppDomain.CurrentDomain.BaseDirectory, testMode ? null : MarketCachePath); }
-        private void HandleFormClosing(object by, FormClosingEventArgs db)
+        private void HandleFormClosing(object sender, FormClosingEventArgs e)
         {
             StopWatchers();
         }
-        private static ItemReading CopyReading(ItemReading by) { return by.ShallowCopy(); }
-        private static bool HasPositiveCount(ItemReading by)
+        private static ItemReading CopyReading(ItemReading reading) { return reading.ShallowCopy(); }
+        private static bool HasPositiveCount(ItemReading reading)
         {
-            long? value = by.Count;
+            long? value = reading.Count;
             // A null count gives the default 0, so this is false for both null and non-positive
             // counts.
             return value.GetValueOrDefault() > 0L && value != null;
@@ -38,22 +38,22 @@ internal partial class OverlayForm : Form
         /// <summary>
         /// This matches a cell that holds something but whose count could not be read.
         /// </summary>
-        private static bool HasNoCount(ItemReading by) { return !by.Empty && by.Count == null; }
-        private static IEnumerable<Rectangle> GetGemCellRects(GemScanner.GemBand by) { return by.Cells; }
-        private static ItemReading DuplicateReading(ItemReading by) { return by.ShallowCopy(); }
+        private static bool HasNoCount(ItemReading reading) { return !reading.Empty && reading.Count == null; }
+        private static IEnumerable<Rectangle> GetGemCellRects(GemScanner.GemBand band) { return band.Cells; }
+        private static ItemReading DuplicateReading(ItemReading reading) { return reading.ShallowCopy(); }
         /// <summary>
         /// For example, a cell at 10,20 of size 40x40 with count 5 gives "10,20x40x40=5". Without a
         /// count, the "=" part is left off.
         /// </summary>
-        private static string BuildCellKey(ItemReading by) { return by.SourceCell.X + "," + by.SourceCell.Y + "x" + by.SourceCell.Width + "x" + by.SourceCell.Height +
-                    (by.Count == null ? "" : "=" + by.Count.Value); }
-        private static bool HasCount(ItemReading by) { return by.Count != null; }
+        private static string BuildCellKey(ItemReading reading) { return reading.SourceCell.X + "," + reading.SourceCell.Y + "x" + reading.SourceCell.Width + "x" + reading.SourceCell.Height +
+                    (reading.Count == null ? "" : "=" + reading.Count.Value); }
+        private static bool HasCount(ItemReading reading) { return reading.Count != null; }
         /// <summary>
         /// Status, DisplayCount and RitualName are not compared, so readings that differ only in
         /// those count as equivalent.
         /// </summary>
-        private static bool AreEquivalentReadings(ItemReading by, ItemReading db) { return by.SourceCell == db.SourceCell && by.Count == db.Count && by.Empty == db.Empty && by.ItemKey == db.ItemKey; }
-        private static bool PassThrough(bool by) { return by; }
+        private static bool AreEquivalentReadings(ItemReading first, ItemReading second) { return first.SourceCell == second.SourceCell && first.Count == second.Count && first.Empty == second.Empty && first.ItemKey == second.ItemKey; }
+        private static bool PassThrough(bool value) { return value; }
         private static DateTime GetUtcNow() { return DateTime.UtcNow; }
         private void OnPriceCellFormatting(object by, DataGridViewCellFormattingEventArgs db)
         {
