@@ -55,25 +55,25 @@ internal partial class OverlayForm : Form
         private static bool AreEquivalentReadings(ItemReading first, ItemReading second) { return first.SourceCell == second.SourceCell && first.Count == second.Count && first.Empty == second.Empty && first.ItemKey == second.ItemKey; }
         private static bool PassThrough(bool value) { return value; }
         private static DateTime GetUtcNow() { return DateTime.UtcNow; }
-        private void OnPriceCellFormatting(object by, DataGridViewCellFormattingEventArgs db)
+        private void OnPriceCellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
             decimal value;
             // Only column 2 is reformatted, and only once prices are loaded. A value that does not
             // parse keeps its raw text.
-            if (db.ColumnIndex != 2 || db.Value == null || prices == null || !TryParseCount(db.Value, out value)) return;
-            db.Value = MarketData.FormatPrice(value, prices, valuation);
-            db.FormattingApplied = true;
+            if (e.ColumnIndex != 2 || e.Value == null || prices == null || !TryParseCount(e.Value, out value)) return;
+            e.Value = MarketData.FormatPrice(value, prices, valuation);
+            e.FormattingApplied = true;
         }
-        private void HandleCellClick(object by, DataGridViewCellEventArgs db)
+        private void HandleCellClick(object sender, DataGridViewCellEventArgs e)
         {
             UpdateTotals();
         }
-        private static void SuppressDataError(object by, DataGridViewDataErrorEventArgs db) { db.ThrowException = false; }
+        private static void SuppressDataError(object sender, DataGridViewDataErrorEventArgs e) { e.ThrowException = false; }
         private void ToggleOverlay()
         {
             if (overlay.Visible) overlay.Hide(); else overlay.Show();
         }
-        private void HandleWatchToggled(object by, EventArgs db)
+        private void HandleWatchToggled(object sender, EventArgs e)
         {
             if (watch.Checked)
             {
@@ -83,15 +83,15 @@ internal partial class OverlayForm : Form
             }
             UpdateWatcherState();
         }
-        private void ShowOverlayIfHidden(object by, EventArgs db)
+        private void ShowOverlayIfHidden(object sender, EventArgs e)
         {
             if (!overlay.Visible) CloseTotalHud();
         }
-        private void HideOnUserClose(object by, FormClosingEventArgs db)
+        private void HideOnUserClose(object sender, FormClosingEventArgs e)
         {
             // Closing by the user only hides the form. Other close reasons, such as application
             // exit, let it close.
-            if (db.CloseReason == CloseReason.UserClosing) { db.Cancel = true; overlay.Hide(); }
+            if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; overlay.Hide(); }
         }
         private void OpenMarketPage()
         {
@@ -99,14 +99,14 @@ internal partial class OverlayForm : Form
             // and the current currency code.
             if (league is not null) Process.Start(new ProcessStartInfo("https://poe.ninja/poe2/economy/" + league.Slug + "/" + CurrentCurrencyCode()) { UseShellExecute = true });
         }
-        private void MarkClosing(object by, FormClosingEventArgs db)
+        private void MarkClosing(object sender, FormClosingEventArgs e)
         {
             closing = true;
             // Bumping the version on close means work started under the old value no longer
             // matches the current one.
             requestVersion++;
         }
-        private void DisposeResources(object by, FormClosedEventArgs db)
+        private void DisposeResources(object sender, FormClosedEventArgs e)
         {
             // The watchers are stopped first, before the resources are released and the overlay is
             // disposed.
@@ -118,68 +118,68 @@ internal partial class OverlayForm : Form
             if (template != null) template.Dispose();
             overlay.Dispose();
         }
-        private static bool IsRitualItem(MarketItem by)
+        private static bool IsRitualItem(MarketItem item)
         {
-            return by.Category == "Ritual";
+            return item.Category == "Ritual";
         }
-        private void PaintRowColorDot(object by, DataGridViewCellPaintingEventArgs db)
+        private void PaintRowColorDot(object sender, DataGridViewCellPaintingEventArgs e)
         {
             // The header row (-1) and other columns keep the default painting.
-            if (db.RowIndex < 0 || db.ColumnIndex != 0) return;
-            db.PaintBackground(db.ClipBounds, true);
-            OverviewEntry row = overviewRows.Rows[db.RowIndex].Tag as OverviewEntry;
+            if (e.RowIndex < 0 || e.ColumnIndex != 0) return;
+            e.PaintBackground(e.ClipBounds, true);
+            OverviewEntry row = overviewRows.Rows[e.RowIndex].Tag as OverviewEntry;
             // A 10 px dot sits 9 px from the left edge and is centred vertically. For example, a
             // cell height of 22 puts it 6 px below the top.
-            if (row != null) using (var brush = new SolidBrush(row.Color)) db.Graphics.FillEllipse(brush, db.CellBounds.Left + 9, db.CellBounds.Top + (db.CellBounds.Height - 10) / 2, 10, 10);
+            if (row != null) using (var brush = new SolidBrush(row.Color)) e.Graphics.FillEllipse(brush, e.CellBounds.Left + 9, e.CellBounds.Top + (e.CellBounds.Height - 10) / 2, 10, 10);
             // Handled stops the grid from painting the cell's own content over the dot.
-            db.Handled = true;
+            e.Handled = true;
         }
-        private static bool HasPositiveTotal(OverviewEntry by) { return by.Total > 0; }
-        private static decimal TotalOf(OverviewEntry by) { return by.Total; }
-        private void OnOverviewRefresh(object by, EventArgs db)
+        private static bool HasPositiveTotal(OverviewEntry entry) { return entry.Total > 0; }
+        private static decimal TotalOf(OverviewEntry entry) { return entry.Total; }
+        private void OnOverviewRefresh(object sender, EventArgs e)
         {
             SaveCacheIfDue(false);
             RefreshOverview();
         }
-        private void OnOverviewClosing(object by, FormClosingEventArgs db)
+        private void OnOverviewClosing(object sender, FormClosingEventArgs e)
         {
             SaveCacheIfDue(true);
         }
-        private void DisposeOverviewClock(object by, FormClosedEventArgs db)
+        private void DisposeOverviewClock(object sender, FormClosedEventArgs e)
         {
             overviewClock.Dispose();
         }
-        private static bool HasUnknownValue(OverviewEntry by) { return by.HasValue && by.Unknown > 0; }
-        private static bool IsValued(OverviewEntry by) { return by.HasValue; }
-        private static decimal ValueOf(OverviewEntry by) { return by.Total; }
+        private static bool HasUnknownValue(OverviewEntry entry) { return entry.HasValue && entry.Unknown > 0; }
+        private static bool IsValued(OverviewEntry entry) { return entry.HasValue; }
+        private static decimal ValueOf(OverviewEntry entry) { return entry.Total; }
         /// <summary>
         /// This returns -1 when the Id is not in OverviewTabs.
         /// </summary>
-        private static int FindTabIndex(OverviewEntry by) { return Array.FindIndex(OverviewTabs, layout => by.Id == layout[0]); }
+        private static int FindTabIndex(OverviewEntry entry) { return Array.FindIndex(OverviewTabs, layout => entry.Id == layout[0]); }
         /// <summary>
         /// Total uses the invariant culture so the key does not change with the locale. LastScanUtc
         /// and Color are not part of the key.
         /// </summary>
-        private static string FormatRowKey(OverviewEntry by) { return by.Id + ":" + by.HasValue + ":" + by.Total.ToString(CultureInfo.InvariantCulture) + ":" + by.Unknown + ":" + by.Profit + ":" + by.BaselineUtc + ":" + by.ProfitUtc + ":" + by.Stale; }
-        private static bool RowHasValue(OverviewEntry by) { return by.HasValue; }
-        private static decimal TotalAmount(OverviewEntry by) { return by.Total; }
-        private static bool HasUnknownItems(OverviewEntry by) { return by.Unknown > 0; }
-        private bool IsActionControl(Control by)
+        private static string FormatRowKey(OverviewEntry entry) { return entry.Id + ":" + entry.HasValue + ":" + entry.Total.ToString(CultureInfo.InvariantCulture) + ":" + entry.Unknown + ":" + entry.Profit + ":" + entry.BaselineUtc + ":" + entry.ProfitUtc + ":" + entry.Stale; }
+        private static bool RowHasValue(OverviewEntry entry) { return entry.HasValue; }
+        private static decimal TotalAmount(OverviewEntry entry) { return entry.Total; }
+        private static bool HasUnknownItems(OverviewEntry entry) { return entry.Unknown > 0; }
+        private bool IsActionControl(Control control)
         {
-            return by is Button || by == watch;
+            return control is Button || control == watch;
         }
-        private void OnIntegratedClosing(object by, FormClosingEventArgs db)
+        private void OnIntegratedClosing(object sender, FormClosingEventArgs e)
         {
             integratedRefresh.Stop();
         }
-        private void DisposeTimers(object by, FormClosedEventArgs db)
+        private void DisposeTimers(object sender, FormClosedEventArgs e)
         {
             integratedRefresh.Dispose();
             categoryTip.Dispose();
         }
-        private void UpdateCategoryTip(object by, MouseEventArgs db)
+        private void UpdateCategoryTip(object sender, MouseEventArgs e)
         {
-            int item = categories.IndexFromPoint(db.Location);
+            int item = categories.IndexFromPoint(e.Location);
             string text = item >= 0 ? Convert.ToString(categories.Items[item]) : "";
             // The tooltip is set again only when the hovered text changes. Outside any item the
             // text is empty.
@@ -190,62 +190,62 @@ internal partial class OverlayForm : Form
         /// <summary>
         /// Uncut and lineage support gems are left out of this category list.
         /// </summary>
-        private static bool IsStandardCategory(MarketItem by) { return by.Category != "UncutGems" && by.Category != "LineageSupportGems"; }
-        private static string GetKey(MarketItem by) { return by.Key; }
-        private static MarketItem FirstOfGroup(IGrouping<string, MarketItem> by) { return by.First(); }
-        private static string GetName(MarketItem by) { return by.Name; }
-        private static bool IsExaltedOrb(MarketItem by) { return by.Category == "Currency" && by.Name == "Exalted Orb"; }
-        private static bool HasPopularRate(MarketItem by) { return by.PopularRate.HasValue && by.PopularCurrency != null; }
-        private static bool IsLineageSupportGem(MarketItem by) { return by.Category == "LineageSupportGems"; }
-        private static string FormatItemRecord(MarketItem by) { return by.Key + "|" + by.Name + "|" + by.BaseType + "|" + by.Variant; }
-        private static bool IsMirrorOfKalandra(SlotMap.SlotEntry by) { return by.Name == "Mirror of Kalandra"; }
-        private static bool IsPerfectRegalOrb(SlotMap.SlotEntry by) { return by.Name == "Perfect Regal Orb"; }
-        private static Rectangle GetSourceCellBounds(ItemReading by) { return by.SourceCell; }
-        private static string GetSourceCellLabel(ItemReading by) { return by.ItemKey; }
+        private static bool IsStandardCategory(MarketItem item) { return item.Category != "UncutGems" && item.Category != "LineageSupportGems"; }
+        private static string GetKey(MarketItem item) { return item.Key; }
+        private static MarketItem FirstOfGroup(IGrouping<string, MarketItem> group) { return group.First(); }
+        private static string GetName(MarketItem item) { return item.Name; }
+        private static bool IsExaltedOrb(MarketItem item) { return item.Category == "Currency" && item.Name == "Exalted Orb"; }
+        private static bool HasPopularRate(MarketItem item) { return item.PopularRate.HasValue && item.PopularCurrency != null; }
+        private static bool IsLineageSupportGem(MarketItem item) { return item.Category == "LineageSupportGems"; }
+        private static string FormatItemRecord(MarketItem item) { return item.Key + "|" + item.Name + "|" + item.BaseType + "|" + item.Variant; }
+        private static bool IsMirrorOfKalandra(SlotMap.SlotEntry slot) { return slot.Name == "Mirror of Kalandra"; }
+        private static bool IsPerfectRegalOrb(SlotMap.SlotEntry slot) { return slot.Name == "Perfect Regal Orb"; }
+        private static Rectangle GetSourceCellBounds(ItemReading reading) { return reading.SourceCell; }
+        private static string GetSourceCellLabel(ItemReading reading) { return reading.ItemKey; }
         /// <summary>
         /// For example, a name "A" with base type "B" and variant "C" shows as "A - B (C)". The
         /// base and variant parts are dropped when they are empty.
         /// </summary>
-        private static CategoryOption ToCategoryOption(MarketItem by) { return new CategoryOption { Key = by.Key, Name = StashText.CurrencyDisplayName(by.Name) + (string.IsNullOrEmpty(by.BaseType) ? "" : " - " + StashText.CurrencyDisplayName(by.BaseType)) + (string.IsNullOrEmpty(by.Variant) ? "" : " (" + StashText.LocalizeCorrupted(by.Variant) + ")") }; }
-        private static void IgnoreDataError(object by, DataGridViewDataErrorEventArgs db) { db.ThrowException = false; }
-        private static CellSnapshot<Rectangle, string, long?, long?, string> ToPriceRecord(ItemReading by) { return new CellSnapshot<Rectangle, string, long?, long?, string>(by.SourceCell, by.ItemKey, by.Count, by.DisplayCount, by.Status); }
-        private void OnLayoutTick(object by, EventArgs db)
+        private static CategoryOption ToCategoryOption(MarketItem item) { return new CategoryOption { Key = item.Key, Name = StashText.CurrencyDisplayName(item.Name) + (string.IsNullOrEmpty(item.BaseType) ? "" : " - " + StashText.CurrencyDisplayName(item.BaseType)) + (string.IsNullOrEmpty(item.Variant) ? "" : " (" + StashText.LocalizeCorrupted(item.Variant) + ")") }; }
+        private static void IgnoreDataError(object sender, DataGridViewDataErrorEventArgs e) { e.ThrowException = false; }
+        private static CellSnapshot<Rectangle, string, long?, long?, string> ToPriceRecord(ItemReading reading) { return new CellSnapshot<Rectangle, string, long?, long?, string>(reading.SourceCell, reading.ItemKey, reading.Count, reading.DisplayCount, reading.Status); }
+        private void OnLayoutTick(object sender, EventArgs e)
         {
             StopSectionAnimation();
         }
-        private void OnTotalsTabChecked(object by, EventArgs db)
+        private void OnTotalsTabChecked(object sender, EventArgs e)
         {
             if (stashTotalsTab.Checked) AnimateSectionSwitch();
         }
-        private void OnHourlyTabChecked(object by, EventArgs db)
+        private void OnHourlyTabChecked(object sender, EventArgs e)
         {
             if (stashHourlyTab.Checked) AnimateSectionSwitch();
         }
-        private void OnStripLayout(object by, LayoutEventArgs db)
+        private void OnStripLayout(object sender, LayoutEventArgs e)
         {
             // While the switch animation runs, it owns the highlight. Layout passes move the
             // highlight only when no animation is running.
             if (sectionAnimation == null || !sectionAnimation.Running)
                 stashSectionStrip.SetHighlight(stashSectionStrip.GetSlotBounds(stashHourlyTab.Checked ? stashHourlyTab : stashTotalsTab));
         }
-        private void DisposeSectionResources(object by, FormClosedEventArgs db)
+        private void DisposeSectionResources(object sender, FormClosedEventArgs e)
         {
             if (sectionAnimation != null) sectionAnimation.Dispose();
             if (sectionCanvas != null) sectionCanvas.Dispose();
         }
-        private static bool IsVisibleDataRow(DataGridViewRow by) { return by.Visible && !by.IsNewRow; }
-        private static bool IsRowVisible(DataGridViewRow by) { return by.Visible; }
-        private void OnTabletTick(object by, EventArgs db)
+        private static bool IsVisibleDataRow(DataGridViewRow row) { return row.Visible && !row.IsNewRow; }
+        private static bool IsRowVisible(DataGridViewRow row) { return row.Visible; }
+        private void OnTabletTick(object sender, EventArgs e)
         {
             UpdateGradeOverlay();
         }
-        private void OnTabletClosing(object by, FormClosingEventArgs db)
+        private void OnTabletClosing(object sender, FormClosingEventArgs e)
         {
             // The timer stops before the overlays are reset, so no later tick redraws them.
             tabletTimer.Stop();
             ResetTabletOverlays();
         }
-        private void DisposeTabletTimers(object by, FormClosedEventArgs db)
+        private void DisposeTabletTimers(object sender, FormClosedEventArgs e)
         {
             tabletTimer.Dispose();
             tabletBadgeTimer.Dispose();
