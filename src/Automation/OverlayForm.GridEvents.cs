@@ -252,55 +252,55 @@ internal partial class OverlayForm : Form
             // The scan cache is cleared once the form has closed.
             tabletScanCache.Clear();
         }
-        private static bool HasTier(TabletReader.TextBlock by) { return by.Tier != null; }
-        private static Rectangle GetArea(LayoutRegion by) { return by.Area; }
+        private static bool HasTier(TabletReader.TextBlock block) { return block.Tier != null; }
+        private static Rectangle GetArea(LayoutRegion region) { return region.Area; }
         private bool IsStash12WatcherActive()
         {
             // This is true only while the "stash-12" layout is active and watcher3 is running.
             return activeLayout != null && activeLayout.Name == "stash-12" && watcher3.Enabled;
         }
-        private static bool IsNotEmpty(ItemReading by) { return !by.Empty; }
+        private static bool IsNotEmpty(ItemReading reading) { return !reading.Empty; }
         private bool HasStash12FullRow()
         {
             // This needs at least 5 "test-mega" jewel readings from the last "stash-12" scan.
             return lastReadingTemplate == "stash-12" && slotReadings.Count(IsTestJewelSlot) >= 5;
         }
-        private static bool IsTestJewelEntry(ItemReading by) { return by.ItemKey == "UniqueJewels:test-mega"; }
+        private static bool IsTestJewelEntry(ItemReading reading) { return reading.ItemKey == "UniqueJewels:test-mega"; }
         private bool HasStash24FullRow()
         {
             // The "stash-24" template needs only 3 "test-mega" jewel readings.
             return lastReadingTemplate == "stash-24" && slotReadings.Count(IsTestJewelReading) >= 3;
         }
-        private static bool IsTestJewelItem(ItemReading by) { return by.ItemKey == "UniqueJewels:test-mega"; }
-        private static bool HasItemKey(ItemReading by) { return by.ItemKey != null; }
-        private static string BuildStatusKey(ItemReading by) { return by.Status + ":" + by.ItemKey; }
+        private static bool IsTestJewelItem(ItemReading reading) { return reading.ItemKey == "UniqueJewels:test-mega"; }
+        private static bool HasItemKey(ItemReading reading) { return reading.ItemKey != null; }
+        private static string BuildStatusKey(ItemReading reading) { return reading.Status + ":" + reading.ItemKey; }
         private bool HasStash12FullRowAtTop()
         {
             // The area's Y must be within 2 px of 124 (122 to 126), with at least 10 readings that
             // have a cell width.
             return lastReadingTemplate == "stash-12" && activeLayout != null && Math.Abs(activeLayout.Area.Y - 124) <= 2 && slotReadings.Count(HasPositiveWidth2) >= 10;
         }
-        private static bool HasCellWidth(ItemReading by) { return by.SourceCell.Width > 0; }
+        private static bool HasCellWidth(ItemReading reading) { return reading.SourceCell.Width > 0; }
         private bool HasAnySlot()
         {
             return slotReadings.Any(IsFixtureSlot);
         }
-        private static bool IsFixtureIngenuity(ItemReading by)
+        private static bool IsFixtureIngenuity(ItemReading reading)
         {
             // The expected cell is computed for a 638 x 638 area, so this matches only readings
             // taken at that size.
-            return by.ItemKey == "UniqueAccessories:fixture-ingenuity" && by.SourceCell == StashDetector.GetCellBounds(new Size(638, 638), 12, 6, 2, 2, 1);
+            return reading.ItemKey == "UniqueAccessories:fixture-ingenuity" && reading.SourceCell == StashDetector.GetCellBounds(new Size(638, 638), 12, 6, 2, 2, 1);
         }
-        private static bool IsTestJewelSlot(ItemReading by) { return by.ItemKey == "UniqueJewels:test-mega"; }
-        private static bool IsTestJewelReading(ItemReading by) { return by.ItemKey == "UniqueJewels:test-mega"; }
-        private static bool HasPositiveWidth2(ItemReading by) { return by.SourceCell.Width > 0; }
-        private static bool IsFixtureSlot(ItemReading by)
+        private static bool IsTestJewelSlot(ItemReading reading) { return reading.ItemKey == "UniqueJewels:test-mega"; }
+        private static bool IsTestJewelReading(ItemReading reading) { return reading.ItemKey == "UniqueJewels:test-mega"; }
+        private static bool HasPositiveWidth2(ItemReading reading) { return reading.SourceCell.Width > 0; }
+        private static bool IsFixtureSlot(ItemReading reading)
         {
-            return by.ItemKey == "UniqueAccessories:fixture-ingenuity" && by.SourceCell == StashDetector.GetCellBounds(new Size(638, 638), 12, 6, 2, 2, 1);
+            return reading.ItemKey == "UniqueAccessories:fixture-ingenuity" && reading.SourceCell == StashDetector.GetCellBounds(new Size(638, 638), 12, 6, 2, 2, 1);
         }
-        private static bool HasCellArea(ItemReading by) { return by.SourceCell.Width > 0; }
-        private static string GetTabKey(string[] by) { return by[0]; }
-        private static bool IsNotSocketTab(string by) { return by != "socketables"; }
+        private static bool HasCellArea(ItemReading reading) { return reading.SourceCell.Width > 0; }
+        private static string GetTabKey(string[] tab) { return tab[0]; }
+        private static bool IsNotSocketTab(string key) { return key != "socketables"; }
     private sealed class ResizeBlockerWindow : NativeWindow
     {
         internal bool Resized;
@@ -353,19 +353,19 @@ internal partial class OverlayForm : Form
         /// Reuse needs the same template name, the same area and identical tab strip pixels. A null
         /// strip never matches.
         /// </summary>
-        internal bool MatchesLayout(LayoutMatch by, PixelBuffer db) { return Template == by.Name && Area == by.Area && db != null && db.SamePixels(TabStrip); }
-        internal bool UpdateMarket(PriceBook by)
+        internal bool MatchesLayout(LayoutMatch layout, PixelBuffer strip) { return Template == layout.Name && Area == layout.Area && strip != null && strip.SamePixels(TabStrip); }
+        internal bool UpdateMarket(PriceBook book)
         {
             // The same price book instance is always accepted.
-            if (ReferenceEquals(Market, by)) return true;
+            if (ReferenceEquals(Market, book)) return true;
             // A missing book or a change of league rejects the cached scan.
-            if (Market == null || by == null || Market.League != by.League) return false;
-            Dictionary<string, MarketItem> index = MarketData.BuildItemIndex(by);
+            if (Market == null || book == null || Market.League != book.League) return false;
+            Dictionary<string, MarketItem> index = MarketData.BuildItemIndex(book);
             // A newer book from the same league is accepted only if every reading with a positive
             // count has a key that book can price. Readings with a null or zero count are ignored
             // here.
             if (Readings.Any(reading => reading.Count > 0 && (string.IsNullOrEmpty(reading.ItemKey) || !index.ContainsKey(reading.ItemKey)))) return false;
-            Market = by;
+            Market = book;
             return true;
         }
     }
