@@ -17,19 +17,19 @@ namespace Automation
 {
 	internal partial class OverlayForm : Form
 	{
-		private void ApplyPriceList(PriceBook by)
+		private void ApplyPriceList(PriceBook book)
 		{
 			BumpExpeditionGeneration();
 			ResetMarketView();
 			// Quantities survive reloads of the same league and the first load. They are cleared
 			// only when the league actually changes, since keys from another league would not
 			// match.
-			if (marketLeague != null && marketLeague != by.League) quantities.Clear();
-			marketLeague = by.League;
-			prices = by;
-			string db = categories.SelectedIndex < 0 ? null : MarketData.Categories[categoryOffset + categories.SelectedIndex][1];
-			string @do = search.Text.Trim();
-			List<DataGridViewRow> en = new List<DataGridViewRow>(by.Items.Count);
+			if (marketLeague != null && marketLeague != book.League) quantities.Clear();
+			marketLeague = book.League;
+			prices = book;
+			string category = categories.SelectedIndex < 0 ? null : MarketData.Categories[categoryOffset + categories.SelectedIndex][1];
+			string query = search.Text.Trim();
+			List<DataGridViewRow> rows = new List<DataGridViewRow>(book.Items.Count);
 			grid.SuspendLayout();
 			try
 			{
@@ -37,29 +37,29 @@ namespace Automation
 				// no cell on a row being removed.
 				grid.CurrentCell = null;
 				grid.Rows.Clear();
-				foreach (MarketItem id in by.Items.OrderBy<MarketItem, string>(GetName, StringComparer.OrdinalIgnoreCase))
+				foreach (MarketItem item in book.Items.OrderBy<MarketItem, string>(GetName, StringComparer.OrdinalIgnoreCase))
 				{
-					DataGridViewRow @in = (DataGridViewRow)grid.RowTemplate.Clone();
-					DataGridViewRow ys = @in;
-					DataGridView @add = grid;
+					DataGridViewRow row = (DataGridViewRow)grid.RowTemplate.Clone();
+					DataGridViewRow target = row;
+					DataGridView view = grid;
 					// Nine cells match the grid's nine columns; indexes 3, 4 and 6 stay null, and
 					// column 6 is drawn by PaintPriceHistory.
-					object[] on = new object[9];
-					on[0] = StashText.CurrencyDisplayName(id.Name) + (string.IsNullOrEmpty(id.BaseType) ? "" : " — " + StashText.CurrencyDisplayName(id.BaseType)) + (string.IsNullOrEmpty(id.Variant) ? "" : " (" + StashText.LocalizeCorrupted(id.Variant) + ")");
+					object[] values = new object[9];
+					values[0] = StashText.CurrencyDisplayName(item.Name) + (string.IsNullOrEmpty(item.BaseType) ? "" : " — " + StashText.CurrencyDisplayName(item.BaseType)) + (string.IsNullOrEmpty(item.Variant) ? "" : " (" + StashText.LocalizeCorrupted(item.Variant) + ")");
 					// The boxed 0 gives both branches the type object for the cell array.
-					on[1] = (quantities.TryGetValue(id.Key, out var @if) ? @if : (object)0);
-					on[2] = id.Value;
-					on[5] = id.Change;
-					on[7] = id.Volume;
-					on[8] = id.Popular ?? "—";
-					ys.CreateCells(@add, on);
-					@in.Tag = id;
+					values[1] = (quantities.TryGetValue(item.Key, out var quantity) ? quantity : (object)0);
+					values[2] = item.Value;
+					values[5] = item.Change;
+					values[7] = item.Volume;
+					values[8] = item.Popular ?? "—";
+					target.CreateCells(view, values);
+					row.Tag = item;
 					// This is the same visibility rule as RefreshVisibleRows. With no category
-					// selected, db is null, so only rows whose Category is null stay visible.
-					@in.Visible = id.Category == db && StashText.MatchesSearch(id.Name, @do);
-					en.Add(@in);
+					// selected, category is null, so only rows whose Category is null stay visible.
+					row.Visible = item.Category == category && StashText.MatchesSearch(item.Name, query);
+					rows.Add(row);
 				}
-				grid.Rows.AddRange(en.ToArray());
+				grid.Rows.AddRange(rows.ToArray());
 				// This returns early when no category is selected, leaving the visibility set
 				// above.
 				RefreshVisibleRows();
@@ -82,15 +82,15 @@ namespace Automation
 		private void RefreshVisibleRows()
 		{
 			if (categories.SelectedIndex < 0) return;
-			string by = MarketData.Categories[categoryOffset + categories.SelectedIndex][1];
-			string db = search.Text.Trim();
+			string category = MarketData.Categories[categoryOffset + categories.SelectedIndex][1];
+			string query = search.Text.Trim();
 			grid.CurrentCell = null;
-			foreach (DataGridViewRow @do in grid.Rows)
+			foreach (DataGridViewRow row in grid.Rows)
 			{
-				if (@do.Tag is MarketItem en)
+				if (row.Tag is MarketItem item)
 				{
-					bool id = en.Category == by && StashText.MatchesSearch(en.Name, db);
-					@do.Visible = id;
+					bool visible = item.Category == category && StashText.MatchesSearch(item.Name, query);
+					row.Visible = visible;
 				}
 			}
 			ScheduleImageWork();
@@ -99,70 +99,70 @@ namespace Automation
 			if (prices != null) status.Text = MarketData.Categories[categoryOffset + categories.SelectedIndex][0] + (prices.Errors.Contains(MarketData.Categories[categoryOffset + categories.SelectedIndex][0]) ? " — категория недоступна" : "");
 		}
 
-		private void PaintPriceHistory(object by, DataGridViewCellPaintingEventArgs db)
+		private void PaintPriceHistory(object sender, DataGridViewCellPaintingEventArgs e)
 		{
-			if (db.ColumnIndex != 6 || db.RowIndex < 0) return;
-			MarketItem @do = grid.Rows[db.RowIndex].Tag as MarketItem;
-			if (@do == null) return;
-			db.PaintBackground(db.ClipBounds, true);
-			List<decimal?> en = @do.History;
-			int id = 0;
-			decimal @if = default(decimal);
-			decimal @in = default(decimal);
-			foreach (decimal? @is in en)
+			if (e.ColumnIndex != 6 || e.RowIndex < 0) return;
+			MarketItem item = grid.Rows[e.RowIndex].Tag as MarketItem;
+			if (item == null) return;
+			e.PaintBackground(e.ClipBounds, true);
+			List<decimal?> history = item.History;
+			int count = 0;
+			decimal min = default(decimal);
+			decimal max = default(decimal);
+			foreach (decimal? value in history)
 			{
-				if (@is.HasValue)
+				if (value.HasValue)
 				{
-					if (id == 0)
+					if (count == 0)
 					{
-						@if = (@in = @is.Value);
+						min = (max = value.Value);
 					}
 					else
 					{
-						@if = Math.Min(@if, @is.Value);
-						@in = Math.Max(@in, @is.Value);
+						min = Math.Min(min, value.Value);
+						max = Math.Max(max, value.Value);
 					}
-					id++;
+					count++;
 				}
 			}
 			// A line needs at least two slots and two known values; otherwise a dash is drawn.
-			if (en.Count < 2 || id < 2)
+			if (history.Count < 2 || count < 2)
 			{
-				TextRenderer.DrawText(db.Graphics, "—", Font, db.CellBounds, Color.Gray, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-				db.Handled = true;
+				TextRenderer.DrawText(e.Graphics, "—", Font, e.CellBounds, Color.Gray, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+				e.Handled = true;
 				return;
 			}
 			// A flat series would divide by zero. Widening the range by 1 draws it along the
 			// bottom edge.
-			if (@in == @if) @in += 1m;
-			Rectangle on = Rectangle.Inflate(db.CellBounds, -6, -10);
+			if (max == min) max += 1m;
+			Rectangle area = Rectangle.Inflate(e.CellBounds, -6, -10);
 			// Clip and smoothing are changed on the shared cell Graphics, so its state is saved
 			// and restored around the drawing.
-			GraphicsState @or = db.Graphics.Save();
-			db.Graphics.SetClip(db.CellBounds);
-			db.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			using (Pen xs = new Pen((@do.Change ?? 0m) >= 0m ? Color.FromArgb(113, 194, 142) : Color.FromArgb(222, 125, 112), 1.6f))
+			GraphicsState state = e.Graphics.Save();
+			e.Graphics.SetClip(e.CellBounds);
+			e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+			using (Pen pen = new Pen((item.Change ?? 0m) >= 0m ? Color.FromArgb(113, 194, 142) : Color.FromArgb(222, 125, 112), 1.6f))
 			{
-				PointF? ys = null;
-				for (int @add = 0; @add < en.Count; @add++)
+				PointF? previous = null;
+				for (int i = 0; i < history.Count; i++)
 				{
-					if (!en[@add].HasValue)
+					if (!history[i].HasValue)
 					{
 						// A null value ends the current segment rather than bridging the gap.
-						ys = null;
+						previous = null;
 						continue;
 					}
 					// X is spaced by index, gaps included, so missing points keep their time slot.
 					// Y runs from the bottom (min) to the top (max). For example, history [5,
 					// null, 7, 6] gives min 5 and max 7, so 7 sits at the top, 5 at the bottom,
 					// and the null breaks the line.
-					PointF @and = new PointF((float)on.Left + (float)(@add * on.Width) / (float)(en.Count - 1), (float)on.Bottom - (float)((en[@add].Value - @if) / (@in - @if)) * (float)on.Height);
-					if (ys.HasValue) db.Graphics.DrawLine(xs, ys.Value, @and);
-					ys = @and;
+					PointF point = new PointF((float)area.Left + (float)(i * area.Width) / (float)(history.Count - 1), (float)area.Bottom - (float)((history[i].Value - min) / (max - min)) * (float)area.Height);
+					if (previous.HasValue) e.Graphics.DrawLine(pen, previous.Value, point);
+					previous = point;
 				}
 			}
-			db.Graphics.Restore(@or);
-			db.Handled = true;
+			e.Graphics.Restore(state);
+			e.Handled = true;
 		}
 
 		private string CurrentCurrencyCode()
@@ -173,14 +173,14 @@ namespace Automation
 
 		public void RunItemGroupTest()
 		{
-			PriceBook by = MarketData.ParseCategoryOverview(File.ReadAllText("price-fixture.json"), "Fixture", MarketData.Categories[0]);
-			PriceBook db = MarketData.ParseItemOverview(File.ReadAllText("items-fixture.json"), "Fixture", MarketData.Categories[14]);
-			foreach (MarketItem @do in db.Items.Take(3))
+			PriceBook book = MarketData.ParseCategoryOverview(File.ReadAllText("price-fixture.json"), "Fixture", MarketData.Categories[0]);
+			PriceBook itemBook = MarketData.ParseItemOverview(File.ReadAllText("items-fixture.json"), "Fixture", MarketData.Categories[14]);
+			foreach (MarketItem item in itemBook.Items.Take(3))
 			{
-				@do.Image = null;
-				by.Items.Add(@do);
+				item.Image = null;
+				book.Items.Add(item);
 			}
-			ApplyPriceList(by);
+			ApplyPriceList(book);
 			marketGroup.SelectedIndex = 1;
 			// The item group is expected to list 7 categories and hide column 7, and the currency
 			// group to list 14 and show it.
@@ -193,8 +193,8 @@ namespace Automation
 
 		public void RunMarketGridTest()
 		{
-			PriceBook by = MarketData.ParseCategoryOverview(File.ReadAllText("price-fixture.json"), "Fixture", MarketData.Categories[0]);
-			ApplyPriceList(by);
+			PriceBook book = MarketData.ParseCategoryOverview(File.ReadAllText("price-fixture.json"), "Fixture", MarketData.Categories[0]);
+			ApplyPriceList(book);
 			if (grid.Columns.Count != 9 || grid.Rows.Count < 40) throw new Exception("Market grid");
 			categories.SelectedIndex = 1;
 			if (grid.Rows.GetRowCount(DataGridViewElementStates.Visible) != 0) throw new Exception("Category filter");
@@ -204,18 +204,18 @@ namespace Automation
 			search.Text = "";
 			PerformLayout();
 			Application.DoEvents();
-			Stopwatch db = Stopwatch.StartNew();
+			Stopwatch stopwatch = Stopwatch.StartNew();
 			// This waits up to 10 seconds for pending images, pumping messages so they can arrive,
 			// before capturing the preview.
-			while (pendingImages.Count > 0 && db.ElapsedMilliseconds < 10000)
+			while (pendingImages.Count > 0 && stopwatch.ElapsedMilliseconds < 10000)
 			{
 				Application.DoEvents();
 				Thread.Sleep(20);
 			}
-			using (Bitmap @do = new Bitmap(Width, Height))
+			using (Bitmap bitmap = new Bitmap(Width, Height))
 			{
-				DrawToBitmap(@do, new Rectangle(Point.Empty, Size));
-				@do.Save("preview.png");
+				DrawToBitmap(bitmap, new Rectangle(Point.Empty, Size));
+				bitmap.Save("preview.png");
 			}
 		}
 
