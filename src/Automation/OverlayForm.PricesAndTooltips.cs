@@ -219,35 +219,35 @@ namespace Automation
 			}
 		}
 
-		private string FindQuoteForSlot(string by, Rectangle db)
+		private string FindQuoteForSlot(string templateName, Rectangle cell)
 		{
 			// A cell with no slot entry is a free slot and yields null; a known slot with no
 			// matching quote yields "unquoted:" plus its name.
-			SlotMap.SlotEntry en = SlotMap.Find(by, db);
-			if (en == null) return null;
-			if (prices == null) return "unquoted:" + en.Name;
+			SlotMap.SlotEntry entry = SlotMap.Find(templateName, cell);
+			if (entry == null) return null;
+			if (prices == null) return "unquoted:" + entry.Name;
 			// A slot whose variant is "Normal" also matches a quote with no variant.
-			MarketItem @do = prices.Items.Find((MarketItem id) => id.Name == en.Name && (StashText.MatchesSearch(id.Variant ?? "", en.variant ?? "") || (en.variant == "Normal" && string.IsNullOrEmpty(id.Variant))));
-			if (@do != null)
+			MarketItem quote = prices.Items.Find((MarketItem item) => item.Name == entry.Name && (StashText.MatchesSearch(item.Variant ?? "", entry.variant ?? "") || (entry.variant == "Normal" && string.IsNullOrEmpty(item.Variant))));
+			if (quote != null)
 			{
-				return @do.Key;
+				return quote.Key;
 			}
-			return "unquoted:" + en.Name;
+			return "unquoted:" + entry.Name;
 		}
 
 		public void VerifySlotMap()
 		{
-			List<SlotMap.SlotEntry> by = SlotMap.LoadSlots();
-			HashSet<string> db = new HashSet<string>();
-			foreach (SlotMap.SlotEntry @do in by)
+			List<SlotMap.SlotEntry> slots = SlotMap.LoadSlots();
+			HashSet<string> keys = new HashSet<string>();
+			foreach (SlotMap.SlotEntry slot in slots)
 			{
-				Rectangle en = new Rectangle(@do.Cell[0], @do.Cell[1], @do.Cell[2], @do.Cell[3]);
+				Rectangle cell = new Rectangle(slot.Cell[0], slot.Cell[1], slot.Cell[2], slot.Cell[3]);
 				// Each cell must pass the template's Contains check, and no template and rectangle
 				// pair may repeat.
-				if (!matcher.GetInteriors(@do.template).Contains(en) || !db.Add(FormatLayoutKey(@do.template, en))) throw new Exception("Invalid slot map");
+				if (!matcher.GetInteriors(slot.template).Contains(cell) || !keys.Add(FormatLayoutKey(slot.template, cell))) throw new Exception("Invalid slot map");
 			}
-			if (by.Count < 470 || !by.Exists(IsMirrorOfKalandra) || !by.Exists(IsPerfectRegalOrb)) throw new Exception("Incomplete slot map");
-			PriceBook id = prices;
+			if (slots.Count < 470 || !slots.Exists(IsMirrorOfKalandra) || !slots.Exists(IsPerfectRegalOrb)) throw new Exception("Incomplete slot map");
+			PriceBook savedPrices = prices;
 			try
 			{
 				// The price book is swapped for the fixture and restored in finally, even when a
@@ -260,25 +260,25 @@ namespace Automation
 					Category = "Currency",
 					Value = 100m
 				});
-				Rectangle @if = matcher.GetInteriors("template-07")[51];
+				Rectangle mirrorCell = matcher.GetInteriors("template-07")[51];
 				// This expects keys of the form Category:Id.
-				if (FindQuoteForSlot("template-07", @if) != "Currency:mirror") throw new Exception("Mirror binding");
+				if (FindQuoteForSlot("template-07", mirrorCell) != "Currency:mirror") throw new Exception("Mirror binding");
 				if (FindQuoteForSlot("template-07", matcher.GetInteriors("template-07")[36]) != null) throw new Exception("Free slot bound");
 				if (!FindQuoteForSlot("template-07", matcher.GetInteriors("template-07")[50]).StartsWith("unquoted:")) throw new Exception("Unquoted slot guessed");
 			}
 			finally
 			{
-				prices = id;
+				prices = savedPrices;
 			}
 		}
 
 		public void RunBindingTest()
 		{
-			PriceBook by = prices;
-			LayoutMatch db = activeLayout;
-			Bitmap @do = referenceFrame;
-			List<ItemReading> en = slotReadings;
-			string id = valuation;
+			PriceBook savedPrices = prices;
+			LayoutMatch savedLayout = activeLayout;
+			Bitmap savedFrame = referenceFrame;
+			List<ItemReading> savedReadings = slotReadings;
+			string savedValuation = valuation;
 			try
 			{
 				VerifySlotMap();
@@ -300,35 +300,35 @@ namespace Automation
 					Name = "template-07"
 				};
 				referenceFrame = new Bitmap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates", "template-07.png"));
-				Rectangle @if = matcher.GetInteriors("template-07")[0];
+				Rectangle cell = matcher.GetInteriors("template-07")[0];
 				slotReadings = new List<ItemReading>
 				{
 					new ItemReading
 					{
-						SourceCell = @if,
+						SourceCell = cell,
 						Count = 1374L,
 						ItemKey = "Currency:test"
 					}
 				};
-				using (Bitmap @in = RenderTemplatePreview())
+				using (Bitmap preview = RenderTemplatePreview())
 				{
-					int @is = 0;
-					for (int on = 0; on < @in.Height; on++)
+					int drawn = 0;
+					for (int y = 0; y < preview.Height; y++)
 					{
-						for (int or = 0; or < @in.Width; or++)
+						for (int x = 0; x < preview.Width; x++)
 						{
-							if (@in.GetPixel(or, on).A != 0)
+							if (preview.GetPixel(x, y).A != 0)
 							{
-								@is++;
+								drawn++;
 								// Every drawn pixel must lie in a band from 25 px above to 2 px
 								// below the cell bottom and within 18 px of either side. At least
 								// 10 pixels must be drawn.
-								if (on < @if.Bottom - 25 || on > @if.Bottom + 2 || or < @if.Left - 18 || or > @if.Right + 18) throw new Exception("Slot frame remains");
+								if (y < cell.Bottom - 25 || y > cell.Bottom + 2 || x < cell.Left - 18 || x > cell.Right + 18) throw new Exception("Slot frame remains");
 							}
 						}
 					}
-					if (@is < 10) throw new Exception("Slot price missing");
-					@in.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "price-guide-test.png"));
+					if (drawn < 10) throw new Exception("Slot price missing");
+					preview.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "price-guide-test.png"));
 				}
 				RunRitualRewardTest();
 			}
@@ -336,23 +336,23 @@ namespace Automation
 			{
 				// Only the bitmap loaded by this test is disposed; the caller's frame is put back
 				// untouched.
-				if (referenceFrame != @do)
+				if (referenceFrame != savedFrame)
 				{
 					referenceFrame?.Dispose();
 				}
-				prices = by;
-				activeLayout = db;
-				referenceFrame = @do;
-				slotReadings = en;
-				valuation = id;
+				prices = savedPrices;
+				activeLayout = savedLayout;
+				referenceFrame = savedFrame;
+				slotReadings = savedReadings;
+				valuation = savedValuation;
 			}
 		}
 
 		private void RunRitualRewardTest()
 		{
-			string by = Localizer.Code;
+			string savedCode = Localizer.Code;
 			Rectangle art = new Rectangle(16, 20, 53, 53);
-			MarketItem db = new MarketItem
+			MarketItem ordinary = new MarketItem
 			{
 				Id = "ordinary",
 				Name = "Fixture",
@@ -360,7 +360,7 @@ namespace Automation
 				BaseType = "Cap",
 				Value = 1m
 			};
-			MarketItem @do = new MarketItem
+			MarketItem mastered = new MarketItem
 			{
 				Id = "mastered",
 				Name = "Fixture",
@@ -368,7 +368,7 @@ namespace Automation
 				BaseType = "Runemastered Cap",
 				Value = 9m
 			};
-			MarketItem en = new MarketItem
+			MarketItem forged = new MarketItem
 			{
 				Id = "forged",
 				Name = "Fixture",
@@ -376,29 +376,29 @@ namespace Automation
 				BaseType = "Runeforged Cap",
 				Value = 8m
 			};
-			List<MarketItem> id = new List<MarketItem>
+			List<MarketItem> quotes = new List<MarketItem>
 			{
-				@do,
-				en
+				mastered,
+				forged
 			};
 			// Runemastered and Runeforged quotes alone must not match by name; only the plain base
 			// type may.
-			if (PriceLookup.FindItemByName(id, "Fixture", "UniqueArmours", null) != null) throw new Exception("Ritual accepted an upgraded quote");
-			id.Add(db);
-			if (PriceLookup.FindItemByName(id, "Fixture", "UniqueArmours", null) != db) throw new Exception("Ritual missed the ordinary quote");
-			db.Image = (en.Image = (@do.Image = "/fixture.png"));
+			if (PriceLookup.FindItemByName(quotes, "Fixture", "UniqueArmours", null) != null) throw new Exception("Ritual accepted an upgraded quote");
+			quotes.Add(ordinary);
+			if (PriceLookup.FindItemByName(quotes, "Fixture", "UniqueArmours", null) != ordinary) throw new Exception("Ritual missed the ordinary quote");
+			ordinary.Image = (forged.Image = (mastered.Image = "/fixture.png"));
 			// The tiered lookup prefers the plain quote, then Runeforged over Runemastered, and it
 			// requires the same artwork path.
-			if (PriceLookup.FindTieredItem(id, "Fixture", "UniqueArmours", "/fixture.png", null) != db) throw new Exception("Ritual fallback replaced the ordinary quote");
-			id.Remove(db);
-			if (PriceLookup.FindTieredItem(id, "Fixture", "UniqueArmours", "/fixture.png", null) != en) throw new Exception("Ritual missed the Runeforged quote");
-			id.Remove(en);
-			if (PriceLookup.FindTieredItem(id, "Fixture", "UniqueArmours", "/fixture.png", null) != @do || PriceLookup.FindTieredItem(id, "Fixture", "UniqueArmours", "/another.png", null) != null) throw new Exception("Ritual fallback did not enforce artwork identity");
+			if (PriceLookup.FindTieredItem(quotes, "Fixture", "UniqueArmours", "/fixture.png", null) != ordinary) throw new Exception("Ritual fallback replaced the ordinary quote");
+			quotes.Remove(ordinary);
+			if (PriceLookup.FindTieredItem(quotes, "Fixture", "UniqueArmours", "/fixture.png", null) != forged) throw new Exception("Ritual missed the Runeforged quote");
+			quotes.Remove(forged);
+			if (PriceLookup.FindTieredItem(quotes, "Fixture", "UniqueArmours", "/fixture.png", null) != mastered || PriceLookup.FindTieredItem(quotes, "Fixture", "UniqueArmours", "/another.png", null) != null) throw new Exception("Ritual fallback did not enforce artwork identity");
 			activeLayout = new LayoutMatch
 			{
 				Name = "ritual-rewards"
 			};
-			ItemReading @if = new ItemReading
+			ItemReading reading = new ItemReading
 			{
 				SourceCell = art,
 				Count = 1L,
@@ -406,9 +406,9 @@ namespace Automation
 			};
 			slotReadings = new List<ItemReading>
 			{
-				@if
+				reading
 			};
-			Action<Color?> @in = delegate(Color? value)
+			Action<Color?> render = delegate(Color? value)
 			{
 				using (Bitmap bitmap = new Bitmap(96, 64))
 				{
@@ -433,29 +433,29 @@ namespace Automation
 				foreach (string item in StashText.Codes)
 				{
 					Localizer.Code = item;
-					@in(Color.LightGreen);
+					render(Color.LightGreen);
 				}
-				@if.Count = null;
-				@in(null);
-				@if.Count = 1L;
-				@if.RecognizedWithoutQuote = false;
-				@in(null);
-				prices.Items.Add(en);
-				@if.ItemKey = en.Key;
-				@if.Status = "Unique: Fixture";
+				reading.Count = null;
+				render(null);
+				reading.Count = 1L;
+				reading.RecognizedWithoutQuote = false;
+				render(null);
+				prices.Items.Add(forged);
+				reading.ItemKey = forged.Key;
+				reading.Status = "Unique: Fixture";
 				prices.Prices["Chaos Orb"] = 1m;
 				prices.Prices["Divine Orb"] = 2m;
-				@in(Color.FromArgb(255, 125, 125));
-				@if.ItemKey = "Currency:test";
-				@in(Color.White);
-				@if.Count = 60L;
-				@in(Color.Red);
-				@if.Count = 90L;
-				@in(Color.Red);
+				render(Color.FromArgb(255, 125, 125));
+				reading.ItemKey = "Currency:test";
+				render(Color.White);
+				reading.Count = 60L;
+				render(Color.Red);
+				reading.Count = 90L;
+				render(Color.Red);
 			}
 			finally
 			{
-				Localizer.Code = by;
+				Localizer.Code = savedCode;
 			}
 		}
 
