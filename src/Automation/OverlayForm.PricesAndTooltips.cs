@@ -459,19 +459,19 @@ namespace Automation
 			}
 		}
 
-		private Image GetCurrencyIcon(string by)
+		private Image GetCurrencyIcon(string name)
 		{
 			// Only non-null icons are cached, so a failed or missing lookup is retried on the next
 			// call.
-			if (currencyIcons.TryGetValue(by, out var db))
+			if (currencyIcons.TryGetValue(name, out var icon))
 			{
-				return db;
+				return icon;
 			}
 			try
 			{
-				db = CurrencyCatalogue.GetIcon(by);
-				if (db != null) currencyIcons[by] = db;
-				return db;
+				icon = CurrencyCatalogue.GetIcon(name);
+				if (icon != null) currencyIcons[name] = icon;
+				return icon;
 			}
 			catch
 			{
@@ -481,9 +481,9 @@ namespace Automation
 
 		private void PaintCurrencyOverlays()
 		{
-			foreach (DataGridViewRow @by in grid.Rows)
+			foreach (DataGridViewRow row in grid.Rows)
 			{
-				if (@by.Tag is MarketItem { Category: "Currency" } @do && (@do.Name == "Divine Orb" || @do.Name == "Chaos Orb" || @do.Name == "Exalted Orb")) RequestRowImage(@by, @do);
+				if (row.Tag is MarketItem { Category: "Currency" } item && (item.Name == "Divine Orb" || item.Name == "Chaos Orb" || item.Name == "Exalted Orb")) RequestRowImage(row, item);
 			}
 		}
 
@@ -496,10 +496,10 @@ namespace Automation
 			{
 				if (File.Exists(RitualTooltipLanguagePath))
 				{
-					string by = OverlaySettings.NormalizeLanguageTag(File.ReadAllText(RitualTooltipLanguagePath));
+					string tag = OverlaySettings.NormalizeLanguageTag(File.ReadAllText(RitualTooltipLanguagePath));
 					// A stored tag is kept only if it maps to a culture. Read errors leave the
 					// current setting in place.
-					if (OverlaySettings.ToCultureName(by) != null) ritualTooltipLanguage = by;
+					if (OverlaySettings.ToCultureName(tag) != null) ritualTooltipLanguage = tag;
 				}
 			}
 			catch (IOException)
@@ -510,18 +510,18 @@ namespace Automation
 			}
 		}
 
-		public void SetTooltipLanguage(string by)
+		public void SetTooltipLanguage(string tag)
 		{
 			// "auto" or any tag with a culture is accepted. Repeats and calls during shutdown are
 			// ignored, and test mode skips the disk write.
-			if (!closing && !(by == ritualTooltipLanguage) && (by == "auto" || !(OverlaySettings.ToCultureName(by) == null)))
+			if (!closing && !(tag == ritualTooltipLanguage) && (tag == "auto" || !(OverlaySettings.ToCultureName(tag) == null)))
 			{
 				if (!testMode)
 				{
 					Directory.CreateDirectory(Path.GetDirectoryName(RitualTooltipLanguagePath));
-					File.WriteAllText(RitualTooltipLanguagePath, by);
+					File.WriteAllText(RitualTooltipLanguagePath, tag);
 				}
-				ritualTooltipLanguage = by;
+				ritualTooltipLanguage = tag;
 				ritualGameOptions = OverlaySettings.LoadUserSettings();
 				ResetRitualTooltipState();
 				ResetStashTooltip();
@@ -548,26 +548,26 @@ namespace Automation
 		private Rectangle GetHoveredRitualCell()
 		{
 			if (activeLayout == null || activeLayout.Name != "ritual-rewards" || trackingFrame == null) return Rectangle.Empty;
-			Point by = Cursor.Position;
-			by.Offset(-gameBounds.X, -gameBounds.Y);
-			Rectangle db = activeLayout.Area;
-			if (!db.Contains(by)) return Rectangle.Empty;
+			Point point = Cursor.Position;
+			point.Offset(-gameBounds.X, -gameBounds.Y);
+			Rectangle area = activeLayout.Area;
+			if (!area.Contains(point)) return Rectangle.Empty;
 			// The area splits into 12 columns and 10 rows. For example, an offset of 125 in a
 			// 600-wide area gives column 125 * 12 / 600 = 2.
-			int @do = (by.X - db.X) * 12 / db.Width;
-			int en = (by.Y - db.Y) * 10 / db.Height;
-			return OmenScanner.GridCellBounds(@do, en);
+			int column = (point.X - area.X) * 12 / area.Width;
+			int row = (point.Y - area.Y) * 10 / area.Height;
+			return OmenScanner.GridCellBounds(column, row);
 		}
 
-		private void CaptureRitualTooltip(ItemSnapshot by, Bitmap db)
+		private void CaptureRitualTooltip(ItemSnapshot snapshot, Bitmap frame)
 		{
 			// The previous crops are disposed before being replaced. The header crop is null when
 			// the snapshot has no header.
 			lastRitualTooltipHeader?.Dispose();
 			lastRitualTooltipCell?.Dispose();
-			lastRitualTooltipHeader = db == null || by.Header.IsEmpty ? null : db.Clone(by.Header, PixelFormat.Format32bppArgb);
-			lastRitualTooltipCell = db == null ? null : db.Clone(by.Cell, PixelFormat.Format32bppArgb);
-			lastRitualTooltip = by;
+			lastRitualTooltipHeader = frame == null || snapshot.Header.IsEmpty ? null : frame.Clone(snapshot.Header, PixelFormat.Format32bppArgb);
+			lastRitualTooltipCell = frame == null ? null : frame.Clone(snapshot.Cell, PixelFormat.Format32bppArgb);
+			lastRitualTooltip = snapshot;
 		}
 
 		public void SaveRitualDiagnostics()
@@ -653,9 +653,9 @@ namespace Automation
 		/// confirmation; version 0, as the self-test passes, is always processed. Frames are also
 		/// ignored while the cursor is over a tracked cell.
 		/// </summary>
-		private void ProcessRitualFrame(Bitmap by, long db)
+		private void ProcessRitualFrame(Bitmap frame, long version)
 		{
-			if (db != 0L && db == ritualObservedVersion && ritualPendingScene == null)
+			if (version != 0L && version == ritualObservedVersion && ritualPendingScene == null)
 			{
 				return;
 			}
@@ -663,11 +663,11 @@ namespace Automation
 			{
 				return;
 			}
-			ritualObservedVersion = db;
-			BoardSnapshot scene = new BoardSnapshot(by, activeLayout.Area, ritualLocator.IsRedVariant(by, activeLayout.Area));
+			ritualObservedVersion = version;
+			BoardSnapshot scene = new BoardSnapshot(frame, activeLayout.Area, ritualLocator.IsRedVariant(frame, activeLayout.Area));
 			if (ritualScene == null)
 			{
-				ScanStashSlots(by);
+				ScanStashSlots(frame);
 				ritualScene = scene;
 				ritualRevision++;
 			}
@@ -688,7 +688,7 @@ namespace Automation
 				{
 					ritualRetainedPrices.AddRange(slotReadings.Where((ItemReading slot) => ritualScene.Contains(slot.SourceCell) && scene.Contains(slot.SourceCell)));
 				}
-				ScanStashSlots(by);
+				ScanStashSlots(frame);
 				ritualScene = scene;
 				ritualPendingScene = null;
 				// Bumping the revision makes TrackRitualFrame report false to any caller holding
@@ -718,41 +718,41 @@ namespace Automation
 			}
 		}
 
-		private void ScanStashSlots(Bitmap by)
+		private void ScanStashSlots(Bitmap frame)
 		{
-			Rectangle db = activeLayout.Area;
+			Rectangle area = activeLayout.Area;
 			// The scan is skipped when the layout area does not fit inside the captured bitmap.
-			if (new Rectangle(Point.Empty, by.Size).Contains(db))
+			if (new Rectangle(Point.Empty, frame.Size).Contains(area))
 			{
-				stashSlots.SetPanel(new PixelBuffer(by, db), db);
+				stashSlots.SetPanel(new PixelBuffer(frame, area), area);
 			}
 		}
 
-		private bool ScanStashSlotsIfVisible(Bitmap by)
+		private bool ScanStashSlotsIfVisible(Bitmap frame)
 		{
-			Rectangle db = activeLayout.Area;
-			if (stashSlots.MatchesPanel(db) && new Rectangle(Point.Empty, by.Size).Contains(db))
+			Rectangle area = activeLayout.Area;
+			if (stashSlots.MatchesPanel(area) && new Rectangle(Point.Empty, frame.Size).Contains(area))
 			{
-				return stashSlots.HasPanelSignature(new PixelBuffer(by, db), db);
+				return stashSlots.HasPanelSignature(new PixelBuffer(frame, area), area);
 			}
 			return false;
 		}
 
-		private static void MergeSlotReadings(List<ItemReading> by, List<ItemReading> db)
+		private static void MergeSlotReadings(List<ItemReading> readings, List<ItemReading> retained)
 		{
 			// Old readings are added only for cells missing from the new list, and then all
 			// readings are renumbered from 1.
-			foreach (ItemReading old in db)
+			foreach (ItemReading old in retained)
 			{
-				if (!by.Any((ItemReading slot) => slot.SourceCell == old.SourceCell))
+				if (!readings.Any((ItemReading slot) => slot.SourceCell == old.SourceCell))
 				{
-					by.RemoveAll((ItemReading slot) => slot.SourceCell == old.SourceCell);
-					by.Add(old);
+					readings.RemoveAll((ItemReading slot) => slot.SourceCell == old.SourceCell);
+					readings.Add(old);
 				}
 			}
-			for (int i = 0; i < by.Count; i++)
+			for (int i = 0; i < readings.Count; i++)
 			{
-				by[i].Index = i + 1;
+				readings[i].Index = i + 1;
 			}
 		}
 
@@ -783,15 +783,15 @@ namespace Automation
 			}
 		}
 
-		private bool TrackRitualFrame(int by)
+		private bool TrackRitualFrame(int revision)
 		{
 			if (closing || !ritualTracking || activeLayout == null || activeLayout.Name != "ritual-rewards")
 			{
 				return false;
 			}
-			Rectangle db;
+			Rectangle bounds;
 			long num;
-			using (Bitmap bitmap = CaptureGameFrameWithVersion(out db, out num, 0))
+			using (Bitmap bitmap = CaptureGameFrameWithVersion(out bounds, out num, 0))
 			{
 				if (bitmap == null)
 				{
@@ -800,16 +800,16 @@ namespace Automation
 				LayoutMatch m = LocateRitualItems(bitmap);
 				// A rejected layout or moved or resized game bounds invalidates tracking instead
 				// of applying the frame.
-				if (!m.Accepted || db != gameBounds)
+				if (!m.Accepted || bounds != gameBounds)
 				{
 					ResetWatchers();
 					return false;
 				}
-				ApplyCapture(bitmap, db, m, num);
+				ApplyCapture(bitmap, bounds, m, num);
 			}
 			// True only if no scene change was committed or queued during this capture and the
 			// cursor is clear of the cells.
-			if (by == ritualRevision && ritualPendingScene == null)
+			if (revision == ritualRevision && ritualPendingScene == null)
 			{
 				return !IsCursorOverTrackedCell();
 			}
