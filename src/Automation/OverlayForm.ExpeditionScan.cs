@@ -59,7 +59,7 @@ namespace Automation
                     {
                         ulong key = HashPixels(frame, panel);
                         // A cache hit needs the same frame size, panel rectangle and pixel hash.
-                        ExpeditionEntry cached = expeditionCache.FirstOrDefault(by => by.FrameSize == frame.Size && by.Panel == panel && by.Key == key);
+                        ExpeditionEntry cached = expeditionCache.FirstOrDefault(entry => entry.FrameSize == frame.Size && entry.Panel == panel && entry.Key == key);
                         if (cached != null)
                         {
                             // The overlay is redrawn only when something it shows differs: bounds,
@@ -114,7 +114,7 @@ namespace Automation
                     // Any older entry with this key is removed first, so the list stays most
                     // recent first with no duplicates. With three entries, inserting a fourth
                     // drops the one pushed to index 3.
-                    expeditionCache.RemoveAll(by => by.Key == sourceKey);
+                    expeditionCache.RemoveAll(entry => entry.Key == sourceKey);
                     expeditionCache.Insert(0, new ExpeditionEntry { Key = sourceKey,
                         FrameSize = frame.Size, Panel = scan.Panel, Scan = scan });
                     if (expeditionCache.Count > 3) expeditionCache.RemoveAt(3);
