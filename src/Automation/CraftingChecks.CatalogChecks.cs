@@ -46,7 +46,7 @@ namespace Automation {
                     var drawer = new BadgeDrawer();
                     drawer.nameHolder = nameHolder;
                     drawer.sceneHolder = sceneHolder;
-                    drawer.layout3 = context;
+                    drawer.layout = context;
                     // If there is no local icon, the PNG named after the untiered name in the
                     // artwork directory is used.
                     using (drawer.icon = CurrencyCatalogue.LoadLocalIcon(CurrencyCatalog.StripTier(nameHolder.name)) ?? new Bitmap(Path.Combine(context.artworkDirectory, CurrencyCatalog.StripTier(nameHolder.name) + ".png"))) {
@@ -70,7 +70,7 @@ namespace Automation {
                         matcher.drawer = drawer;
                         matcher.nameHolder = nameHolder;
                         matcher.sceneHolder = sceneHolder;
-                        matcher.layout4 = context;
+                        matcher.layout = context;
                         using (matcher.capture = Snapshot.Create(sceneHolder.scene, layout, Point.Empty)) {
                             // Going from 2 to 1 must be reported as exactly one spend under the
                             // item's own name.

@@ -433,7 +433,7 @@ namespace Automation
         {
             public NameHolder nameHolder;
             public ArtworkSceneHolder sceneHolder;
-            public BadgeLayout layout3;
+            public BadgeLayout layout;
             public Bitmap icon;
             public void DrawBadge(string text)
             {
@@ -441,21 +441,21 @@ namespace Automation
                 {
                     // First the cell is restored from the reference image. This erases any earlier
                     // icon or digits, so the same cell can be redrawn for each case.
-                    graphics.DrawImage(layout3.reference, layout3.cell, layout3.cell, GraphicsUnit.Pixel);
-                    graphics.DrawImage(icon, layout3.cell);
+                    graphics.DrawImage(layout.reference, layout.cell, layout.cell, GraphicsUnit.Pixel);
+                    graphics.DrawImage(icon, layout.cell);
                     // The digits go 3 px right and 4 px down from the cell corner, drawn over the
                     // icon.
-                    CraftingChecks.DrawGlyphText(graphics, layout3.cell.X + 3, layout3.cell.Y + 4, layout3.glyphs, text);
+                    CraftingChecks.DrawGlyphText(graphics, layout.cell.X + 3, layout.cell.Y + 4, layout.glyphs, text);
                     string baseName = CurrencyCatalog.StripTier(nameHolder.name);
                     if (baseName != nameHolder.name)
                     {
                         // Only names whose tier was stripped get a badge. A "Greater " prefix uses
                         // badgeII, and any other tier uses badgeIII.
-                        Rectangle badge = nameHolder.name.StartsWith("Greater ", StringComparison.Ordinal) ? layout3.badgeII : layout3.badgeIII;
+                        Rectangle badge = nameHolder.name.StartsWith("Greater ", StringComparison.Ordinal) ? layout.badgeII : layout.badgeIII;
                         // The badge sits 2 px in from the right edge, with its top 21 px above the
                         // cell bottom.
-                        graphics.DrawImage(layout3.reference,
-                            new Rectangle(layout3.cell.Right - badge.Width - 2, layout3.cell.Bottom - 21, badge.Width, badge.Height),
+                        graphics.DrawImage(layout.reference,
+                            new Rectangle(layout.cell.Right - badge.Width - 2, layout.cell.Bottom - 21, badge.Width, badge.Height),
                             badge, GraphicsUnit.Pixel);
                     }
                 }
@@ -466,9 +466,9 @@ namespace Automation
             public BadgeDrawer drawer;
             public NameHolder nameHolder;
             public ArtworkSceneHolder sceneHolder;
-            public BadgeLayout layout4;
+            public BadgeLayout layout;
             public Snapshot capture;
-            public long? MatchBadgeCapture(ItemLocator.ItemMatch area) => layout4.reader.ReadItemQuantity(capture, area, false, false);
+            public long? MatchBadgeCapture(ItemLocator.ItemMatch area) => layout.reader.ReadItemQuantity(capture, area, false, false);
         }
         private sealed class AreaReader
         {

@@ -154,8 +154,8 @@ return target[num];
 }
 }
 System.Collections.Generic.List<int> order = new System.Collections.Generic.List<int>();
-for (int num2 = 0; num2 < source.Length; num2++) {
-order.Add(num2);
+for (int index = 0; index < source.Length; index++) {
+order.Add(index);
 }
 // Longest source phrases go first, so a phrase that contains a shorter one is replaced whole. From
 // "en", "Open in browser" is claimed before "Open", which would otherwise split it. Phrases of

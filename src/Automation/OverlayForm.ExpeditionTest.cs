@@ -327,9 +327,9 @@ namespace Automation
             {
                 GemOverlapFilter filter = new GemOverlapFilter();
                 filter.collector = this;
-                filter.item2 = reading;
+                filter.candidate = reading;
                 // Readings with a zero-width cell never count as overlapping a gem.
-                return filter.item2.SourceCell.Width > 0 && gems.Any(filter.OverlapsItem);
+                return filter.candidate.SourceCell.Width > 0 && gems.Any(filter.OverlapsItem);
             }
 
             private sealed class ItemOverlapFilter
@@ -354,11 +354,11 @@ namespace Automation
             private sealed class GemOverlapFilter
             {
                 public ItemCollector collector;
-                public ItemReading item2;
+                public ItemReading candidate;
 
                 public bool OverlapsItem(ItemReading item)
                 {
-                    return item.SourceCell.IntersectsWith(item2.SourceCell);
+                    return item.SourceCell.IntersectsWith(candidate.SourceCell);
                 }
             }
         }

@@ -299,8 +299,8 @@ namespace Automation
 				gfx.Clear(Color.White); gfx.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 				// Normalised coordinates map into the frame as offset + coordinate × scale.
 				// Anything outside the frame stays white.
-				var source2 = new RectangleF((float)(geometry.OffsetX + area.X * geometry.XScale), (float)(geometry.OffsetY + area.Y * geometry.YScale), (float)(area.Width * geometry.XScale), (float)(area.Height * geometry.YScale));
-				gfx.DrawImage(source, new Rectangle(Point.Empty, area.Size), source2, GraphicsUnit.Pixel);
+				var sourceArea = new RectangleF((float)(geometry.OffsetX + area.X * geometry.XScale), (float)(geometry.OffsetY + area.Y * geometry.YScale), (float)(area.Width * geometry.XScale), (float)(area.Height * geometry.YScale));
+				gfx.DrawImage(source, new Rectangle(Point.Empty, area.Size), sourceArea, GraphicsUnit.Pixel);
 			}
 			return output;
 		}
