@@ -6,6 +6,6 @@ internal interface ICurrencyListener {
     /// Publishers await every handler's Task, as a plain multicast invoke returns only the last one.
     /// </summary>
     event Func<Expense, Task> CurrencySpent;
-    void Spend(long p0);
+    void Spend(long recordId);
     void Refresh();
 }

@@ -3,5 +3,5 @@ internal interface IErrorSink {
     /// <summary>
     /// Only an integer code is passed; no message or exception travels with it.
     /// </summary>
-    void Report(int p0);
+    void Report(int milliseconds);
 }

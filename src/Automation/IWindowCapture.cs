@@ -5,7 +5,7 @@ namespace Automation;
 /// Extends IDisposable, so whoever holds an instance must dispose it.
 /// </summary>
 internal interface IWindowCapture: IDisposable {
-    void Attach(nint p0);
-    Bitmap Capture(Rectangle p0);
+    void Attach(nint hwnd);
+    Bitmap Capture(Rectangle client);
     bool Closed { get; }
 }
