@@ -38,10 +38,10 @@ namespace Widgets
             foreach (string file in new[] { "UniqueModels.json", "UniqueCatalogModels.json" })
                 foreach (var model in json.Deserialize<List<GridRecognizer.UniqueModel>>(File.ReadAllText(Path.Combine(appDir, file))))
                     if (!catalog.Any(entry => entry.Name == model.name && entry.Category == model.category))
-                        catalog.Add(new MarketItem() { Name = model.name, Category = model.category, Image = model.url, Id = "u" + catalog.Count, Value = (decimal)1 });
+                        catalog.Add(new MarketItem() { Name = model.name, Category = model.category, Image = model.url, Id = "u" + catalog.Count, Value = 1m });
             foreach (var icon in json.Deserialize<List<IconMatcher.IconModel>>(File.ReadAllText(Path.Combine(appDir, "Ritual/Catalog.json"))))
                 if (!catalog.Any(entry => entry.Name == icon.name && entry.Category == icon.category))
-                    catalog.Add(new MarketItem() { Name = icon.name, Category = icon.category, Image = icon.image, Id = "s" + catalog.Count, Value = (decimal)1 });
+                    catalog.Add(new MarketItem() { Name = icon.name, Category = icon.category, Image = icon.image, Id = "s" + catalog.Count, Value = 1m });
 
             List<RewardFrameTests.FrameSpec> frames = json.Deserialize<List<RewardFrameTests.FrameSpec>>(File.ReadAllText(Path.Combine(root, "PoEHub/tests/rewards/nov10-frames.json")));
             foreach (var frame in frames)
@@ -109,7 +109,7 @@ namespace Widgets
                             // Items are added row by row. At 100 each against Divine Orb at 100,
                             // one unit is worth one Divine, so the quote text equals the count,
                             // e.g. "3" for three Augmentations.
-                            quotes.Items.Add(new MarketItem() { Name = names[i], Category = i == 1 ? "UncutGems" : "Currency", Value = (decimal)100 });
+                            quotes.Items.Add(new MarketItem() { Name = names[i], Category = i == 1 ? "UncutGems" : "Currency", Value = 100m });
                             Require(Automation.OverlayForm.FormatRowPrice(scan.Rows[i], quotes, "Divine", out string total) == counts[i].ToString() && total == "Divine Orb", "Expedition quote/count binding");
                         }
                         report.AppendLine("PASS Expedition " + full.Size + (h == 720 ? ": Augmentation x3 and conservative rejection of unreadable labels" : ": five rows, exact quantities and synthetic quote binding"));
