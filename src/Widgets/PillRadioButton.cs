@@ -17,15 +17,15 @@ internal class PillRadioButton : RadioButton {
         // Clearing to the parent's colour blends the rounded corners into whatever hosts the card.
         g.Clear(Parent == null ? Theme.Background : Parent.BackColor);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        HighlightPanel t = Parent as HighlightPanel;
+        HighlightPanel panel = Parent as HighlightPanel;
         // Inside a HighlightPanel, the panel paints the highlight at this card's location and
         // supplies the text blend amount. Otherwise a static card reflects Checked, with the blend
         // at 1 or 0.
-        if (t != null) t.DrawHighlight(g, Location);
-        else using (GraphicsPath p = RoundedPath.CreateRoundedPath(new RectangleF(1, 1, Width - 2, Height - 2), 11))
-            using(SolidBrush br=new SolidBrush(Checked?Theme.Surface:Theme.Background)) g.FillPath(br,p);
-        float s = t == null ? (Checked ? 1 : 0) : t.GetHighlightAmount(this);
-        TextRenderer.DrawText(g, Text, Font, ClientRectangle, Animator.BlendColor(Theme.Muted, Theme.Gold, s), TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter | TextFormatFlags.EndEllipsis);
+        if (panel != null) panel.DrawHighlight(g, Location);
+        else using (GraphicsPath path = RoundedPath.CreateRoundedPath(new RectangleF(1, 1, Width - 2, Height - 2), 11))
+            using(SolidBrush brush=new SolidBrush(Checked?Theme.Surface:Theme.Background)) g.FillPath(brush,path);
+        float amount = panel == null ? (Checked ? 1 : 0) : panel.GetHighlightAmount(this);
+        TextRenderer.DrawText(g, Text, Font, ClientRectangle, Animator.BlendColor(Theme.Muted, Theme.Gold, amount), TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter | TextFormatFlags.EndEllipsis);
     }
 }
 }

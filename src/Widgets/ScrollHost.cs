@@ -24,20 +24,20 @@ namespace Widgets
 		/// 400, page 400 and range 400 give 200, and position 200 puts the top at (400-200)·200/400
 		/// = 100. Empty when there is nothing to scroll.
 		/// </summary>
-		private Rectangle ThumbBounds() { int r = Range == null ? 0 : Range(); if (r <= 0) return Rectangle.Empty; int page = Math.Max(1, Page()); int h = Math.Max(32, Height * page / (page + r)); h = Math.Min(Height, h); return new Rectangle(3, (Height - h) * Position() / Math.Max(1, r), 6, h); }
+		private Rectangle ThumbBounds() { int range = Range == null ? 0 : Range(); if (range <= 0) return Rectangle.Empty; int page = Math.Max(1, Page()); int thumbHeight = Math.Max(32, Height * page / (page + range)); thumbHeight = Math.Min(Height, thumbHeight); return new Rectangle(3, (Height - thumbHeight) * Position() / Math.Max(1, range), 6, thumbHeight); }
 		protected override void OnPaint(PaintEventArgs e)
-		{ e.Graphics.Clear(BackColor); e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; Rectangle t = ThumbBounds(); if (t.IsEmpty) return; using (GraphicsPath p = RoundedPath.CreateRoundedPath(t, 3)) using (SolidBrush b = new SolidBrush(Capture ? Theme.Gold : Theme.Muted)) e.Graphics.FillPath(b, p); }
+		{ e.Graphics.Clear(BackColor); e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; Rectangle bounds = ThumbBounds(); if (bounds.IsEmpty) return; using (GraphicsPath path = RoundedPath.CreateRoundedPath(bounds, 3)) using (SolidBrush brush = new SolidBrush(Capture ? Theme.Gold : Theme.Muted)) e.Graphics.FillPath(brush, path); }
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
 			base.OnMouseDown(e); if (e.Button != MouseButtons.Left) return;
-			Rectangle t = ThumbBounds(); if (t.IsEmpty) return;
+			Rectangle bounds = ThumbBounds(); if (bounds.IsEmpty) return;
 			// Keep the grab offset inside the thumb so dragging does not jump it.
-			if (t.Contains(e.Location)) { grab = e.Y - t.Y; Capture = true; }
-			else ScrollTo(Math.Max(0, Math.Min(Range(), Position() + (e.Y < t.Y ? -Page() : Page()))));
+			if (bounds.Contains(e.Location)) { grab = e.Y - bounds.Y; Capture = true; }
+			else ScrollTo(Math.Max(0, Math.Min(Range(), Position() + (e.Y < bounds.Y ? -Page() : Page()))));
 			Invalidate();
 		}
 		protected override void OnMouseMove(MouseEventArgs e)
-		{ base.OnMouseMove(e); if (!Capture || grab < 0) return; Rectangle t = ThumbBounds(); ScrollTo(Math.Max(0, Math.Min(Range(), (e.Y - grab) * Range() / Math.Max(1, Height - t.Height)))); Invalidate(); }
+		{ base.OnMouseMove(e); if (!Capture || grab < 0) return; Rectangle bounds = ThumbBounds(); ScrollTo(Math.Max(0, Math.Min(Range(), (e.Y - grab) * Range() / Math.Max(1, Height - bounds.Height)))); Invalidate(); }
 		protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); grab = -1; Capture = false; Invalidate(); }
 		/// <summary>
 		/// Each 120-unit notch scrolls 66 px. Deltas under 120 are lost to integer division.
@@ -67,7 +67,7 @@ namespace Widgets
 			// AutoScrollPosition is negative when scrolled down.
 			thumb.Position = delegate { return -view.AutoScrollPosition.Y; };
 			thumb.Page = delegate { return view.ClientSize.Height; };
-			thumb.ScrollTo = delegate (int v) { view.AutoScrollPosition = new Point(0, v); thumb.Invalidate(); };
+			thumb.ScrollTo = delegate (int offset) { view.AutoScrollPosition = new Point(0, offset); thumb.Invalidate(); };
 			clip.Resize += OnClipResize;
 			view.Scroll += OnViewScroll;
 			view.Layout += OnViewLayout;
@@ -82,9 +82,9 @@ namespace Widgets
 			thumb.Invalidate();
 		}
 		protected override void OnLayout(LayoutEventArgs e) { base.OnLayout(e); if (clip != null) UpdateViewBounds(); }
-		private void OnClipResize(object s, EventArgs e) { UpdateViewBounds(); }
-		private void OnViewScroll(object s, ScrollEventArgs e) { thumb.Invalidate(); }
-		private void OnViewLayout(object s, LayoutEventArgs e) { thumb.Invalidate(); }
-		private void OnViewMouseWheel(object s, MouseEventArgs e) { thumb.Invalidate(); }
+		private void OnClipResize(object sender, EventArgs e) { UpdateViewBounds(); }
+		private void OnViewScroll(object sender, ScrollEventArgs e) { thumb.Invalidate(); }
+		private void OnViewLayout(object sender, LayoutEventArgs e) { thumb.Invalidate(); }
+		private void OnViewMouseWheel(object sender, MouseEventArgs e) { thumb.Invalidate(); }
 	}
 }

@@ -17,8 +17,8 @@ internal class SwitchCheckBox : CheckBox {
         MinimumSize = new Size(0, 30);
     }
     public override Size GetPreferredSize(Size proposed) {
-        Size s = base.GetPreferredSize(proposed);
-        return new Size(s.Width + 30, Math.Max(30, s.Height));
+        Size size = base.GetPreferredSize(proposed);
+        return new Size(size.Width + 30, Math.Max(30, size.Height));
     }
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;
@@ -26,14 +26,14 @@ internal class SwitchCheckBox : CheckBox {
         g.SmoothingMode = SmoothingMode.AntiAlias;
         // Centres the 20-pixel track; the 30-pixel minimum height keeps y at 5 or more.
         int y = (Height - 20) / 2;
-        using(GraphicsPath p = RoundedPath.CreateRoundedPath(new RectangleF(1, y, 34, 20), 10))
-            using(SolidBrush b = new SolidBrush(Checked ? Theme.Gold : Theme.Line)) g.FillPath(b, p);
+        using(GraphicsPath path = RoundedPath.CreateRoundedPath(new RectangleF(1, y, 34, 20), 10))
+            using(SolidBrush brush = new SolidBrush(Checked ? Theme.Gold : Theme.Line)) g.FillPath(brush, path);
         // The knob sits 3 pixels inside either end of the 34-pixel track: x 4 when off, 18 when
         // on.
-        using(SolidBrush b = new SolidBrush(Checked ? Theme.Background : Theme.Text))
-            g.FillEllipse(b, Checked ? 18 : 4, y + 3, 14, 14);
+        using(SolidBrush brush = new SolidBrush(Checked ? Theme.Background : Theme.Text))
+            g.FillEllipse(brush, Checked ? 18 : 4, y + 3, 14, 14);
         TextRenderer.DrawText(g, Text, Font, new Rectangle(46, 0, Math.Max(0, Width - 46), Height), Enabled ? ForeColor : Theme.Muted, TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
-        if (Focused) using(Pen p = new Pen(Theme.Gold)) g.DrawRectangle(p, 43, 2, Math.Max(1, Width - 46), Height - 5);
+        if (Focused) using(Pen pen = new Pen(Theme.Gold)) g.DrawRectangle(pen, 43, 2, Math.Max(1, Width - 46), Height - 5);
     }
 }
 }
