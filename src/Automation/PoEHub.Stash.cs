@@ -100,7 +100,7 @@ namespace Automation
             var report = new List<string>();
             int checks = 0;
             // Elapsed is read after RunNegativePlates, so the reported time covers both runs.
-            var sw = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             // Samples 0 and 1 are both cut from sample0.png. Sample 2 uses sample1.png and sample
             // 3 uses sample2.png.
             for (int sample = 0; sample < Crops.Length; sample++)
@@ -124,30 +124,30 @@ namespace Automation
                         for (int y = 0; y < source.Height; y++)
                         for (int x = 0; x < source.Width; x++)
                         {
-                            var p = source.GetPixel(x, y);
-                            if (sample == 3 && p.R >= 20 && p.R < 60 && p.G < 10 && p.B < 10)
+                            var pixel = source.GetPixel(x, y);
+                            if (sample == 3 && pixel.R >= 20 && pixel.R < 60 && pixel.G < 10 && pixel.B < 10)
                                 source.SetPixel(x, y, Color.FromArgb(0, 0, 30));
-                            else if (sample != 3 && p.R < 12 && p.G < 12 && p.B >= 12 && p.B < 50)
+                            else if (sample != 3 && pixel.R < 12 && pixel.G < 12 && pixel.B >= 12 && pixel.B < 50)
                                 source.SetPixel(x, y, Color.FromArgb(40, 0, 0));
                         }
-                        using (var item = new Bitmap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ItemGrids/stash-" + grid + ".png")))
+                        using (var canvas = new Bitmap(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ItemGrids/stash-" + grid + ".png")))
                         {
                             // Must agree with the crop shapes: sample 0 is two rows tall, the rest
                             // three.
                             int rows = sample == 0 ? 2 : 3;
-                            var dest = StashDetector.GetCellBounds(item.Size, grid, locations[slot].X, locations[slot].Y, 2, rows);
-                            using (var graphics = Graphics.FromImage(item))
+                            var dest = StashDetector.GetCellBounds(canvas.Size, grid, locations[slot].X, locations[slot].Y, 2, rows);
+                            using (var graphics = Graphics.FromImage(canvas))
                             {
                                 graphics.InterpolationMode = InterpolationMode.HighQualityBilinear;
                                 graphics.DrawImage(source, dest);
                             }
                             foreach (double scale in new[] { 1, 4.0 / 3, 2 })
-                            using (var copy = new Bitmap((int)Math.Round(item.Width * scale), (int)Math.Round(item.Height * scale)))
+                            using (var copy = new Bitmap((int)Math.Round(canvas.Width * scale), (int)Math.Round(canvas.Height * scale)))
                             {
                                 using (var graphics = Graphics.FromImage(copy))
                                 {
                                     graphics.InterpolationMode = InterpolationMode.HighQualityBilinear;
-                                    graphics.DrawImage(item, new Rectangle(Point.Empty, copy.Size));
+                                    graphics.DrawImage(canvas, new Rectangle(Point.Empty, copy.Size));
                                 }
                                 var prices = new List<MarketItem>
                                 {
@@ -167,7 +167,7 @@ namespace Automation
                                 {
                                     Name = "stash-" + grid,
                                     Area = new Rectangle(Point.Empty, copy.Size)
-                                }, item.Size, prices, CancellationToken.None);
+                                }, canvas.Size, prices, CancellationToken.None);
                                 // Readings with a zero-width cell are not counted as items.
                                 var found = matches.Where(x => x.SourceCell.Width > 0).ToList();
                                 // Needs the exact footprint, the name followed by " /", and the
@@ -185,7 +185,7 @@ namespace Automation
             report.Add("PASS: " + checks + " priced identity/whole-footprint checks, one object per item, empty surrounding cells not labelled.");
             report.Add("Four original supplied Full HD fragments, including six filled sockets, four filled sockets, one empty socket, and unavailable red-background quiver. Tests compose these item crops on empty 12x12 and 24x24 meshes at two positions and switch flat background pixels in a controlled variant. 2K/4K are controlled 4/3x and 2x rescaling, not new native game captures.");
             report.Add("PASS: " + RunNegativePlates() + " negative red/blue/green socket-only plates: no invented unique items.");
-            report.Add("Elapsed " + sw.Elapsed.TotalSeconds.ToString("F2") + "s (test workload; not game FPS measurement). No new screenshot-trained models: recovery uses existing catalogue features and independent socket-layout masks.");
+            report.Add("Elapsed " + stopwatch.Elapsed.TotalSeconds.ToString("F2") + "s (test workload; not game FPS measurement). No new screenshot-trained models: recovery uses existing catalogue features and independent socket-layout masks.");
             return string.Join(Environment.NewLine, report);
         }
     }
@@ -260,7 +260,7 @@ namespace Automation
 
                         // The grid area is scaled and then rounded to even. At 0.75, sample 0
                         // gives (14,124) and 636x636, from 13.5, 124.5 and 848 × 0.75.
-                        var cell = new Rectangle((int)Math.Round((sample == 2 ? 20 : 18) * scale), (int)Math.Round((sample == 2 ? 213 : 166) * scale), (int)Math.Round(848 * scale), (int)Math.Round(848 * scale));
+                        var gridArea = new Rectangle((int)Math.Round((sample == 2 ? 20 : 18) * scale), (int)Math.Round((sample == 2 ? 213 : 166) * scale), (int)Math.Round(848 * scale), (int)Math.Round(848 * scale));
                         var engine = new GridRecognizer(Path.Combine(baseDirectory, "UniqueModels.json"), null, false);
                         // Every sample is priced with all target names, and ids follow the order
                         // in which each name first appears. Each sample therefore also has the
@@ -278,7 +278,7 @@ namespace Automation
                         var matches = engine.Recognise(native, new LayoutMatch
                         {
                             Name = "stash-12",
-                            Area = cell
+                            Area = gridArea
                         }, new Size(638, 638), prices, CancellationToken.None);
                         var found = matches.Where(x => x.SourceCell.Width > 0).ToList();
                         foreach (var expected in targets[sample])
@@ -296,7 +296,7 @@ namespace Automation
                             if (found[left].SourceCell.IntersectsWith(found[right].SourceCell)) throw new Exception("Overlap");
                         // The older build reads with its own model file from its own directory.
                         var oldPath = Path.Combine(Path.GetDirectoryName(oldBuildPath), "UniqueModels.json");
-                        var oldRecognised = ReadWithOldBuild(oldBuild, oldPath, native, cell);
+                        var oldRecognised = ReadWithOldBuild(oldBuild, oldPath, native, gridArea);
                         foreach (var key in oldRecognised)
                         {
                             // Rebuilt in the same form as ReadWithOldBuild so the strings compare

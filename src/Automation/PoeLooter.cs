@@ -31,23 +31,23 @@ namespace Automation {
     protected override void OnPaint(PaintEventArgs e) {
       // One pixel smaller because DrawRectangle covers width + 1 pixels. A 100x30 button gets an
       // outline from 0,0 to 99,29.
-      var rc = new Rectangle(0, 0, Width - 1, Height - 1);
-      using(var b = new SolidBrush(hover ? Color.FromArgb(49, 48, 42) : BackColor))
-        e.Graphics.FillRectangle(b, ClientRectangle);
-      using(var p = new Pen(hover ? Theme.Gold : Theme.Line))
-        e.Graphics.DrawRectangle(p, rc);
+      var outline = new Rectangle(0, 0, Width - 1, Height - 1);
+      using(var brush = new SolidBrush(hover ? Color.FromArgb(49, 48, 42) : BackColor))
+        e.Graphics.FillRectangle(brush, ClientRectangle);
+      using(var pen = new Pen(hover ? Theme.Gold : Theme.Line))
+        e.Graphics.DrawRectangle(pen, outline);
       // Only this exact BackColor gets the gold underline. Color equality also compares names, so
       // a named color with the same ARGB will not match.
       if(BackColor == Color.FromArgb(77, 62, 40)) {
-        using(var p = new Pen(Theme.Gold, 2))
-          e.Graphics.DrawLine(p, 8, Height - 2, Width - 9, Height - 2);
+        using(var pen = new Pen(Theme.Gold, 2))
+          e.Graphics.DrawLine(pen, 8, Height - 2, Width - 9, Height - 2);
       }
       TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle,
         Enabled ? ForeColor : Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
       // A custom focus rectangle, inset 3 pixels, because ShowFocusCues is turned off.
       if(Focused)
-        using(var p = new Pen(Theme.Gold))
-          e.Graphics.DrawRectangle(p, 3, 3, Width - 7, Height - 7);
+        using(var pen = new Pen(Theme.Gold))
+          e.Graphics.DrawRectangle(pen, 3, 3, Width - 7, Height - 7);
     }
   }
 }
