@@ -40,8 +40,8 @@ namespace Controls
 		{
 			Region old = Region;
 			if (framed && Width > 1 && Height > 1)
-				using (GraphicsPath p = RoundedPath.CreateRoundedPath(new RectangleF(0, 0, Width, Height), 14))
-					Region = new Region(p);
+				using (GraphicsPath path = RoundedPath.CreateRoundedPath(new RectangleF(0, 0, Width, Height), 14))
+					Region = new Region(path);
 			else Region = null;
 			if (old != null) old.Dispose(); UpdateViewRegion();
 		}
@@ -50,8 +50,8 @@ namespace Controls
 			if (View.Width < 2 || View.Height < 2) return;
 			Region old = View.Region;
 			if (framed)
-				using (GraphicsPath p = RoundedPath.CreateRoundedPath(new RectangleF(0, 0, View.Width, View.Height), 12))
-					View.Region = new Region(p);
+				using (GraphicsPath path = RoundedPath.CreateRoundedPath(new RectangleF(0, 0, View.Width, View.Height), 12))
+					View.Region = new Region(path);
 			else View.Region = null;
 			if (old != null) old.Dispose();
 		}
@@ -60,6 +60,6 @@ namespace Controls
 		/// Unframed, no border is painted.
 		/// </summary>
 		protected override void OnPaint(PaintEventArgs e) { if (framed) base.OnPaint(e); }
-		private void OnViewSizeChanged(object s, EventArgs e) { UpdateViewRegion(); }
+		private void OnViewSizeChanged(object sender, EventArgs e) { UpdateViewRegion(); }
 	}
 }

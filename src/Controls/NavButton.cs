@@ -23,8 +23,8 @@ namespace Controls
 			// Parent must be set before painting. Its colour fills the corners outside the rounded
 			// shape.
 			Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.Clear(Parent.BackColor);
-			using (GraphicsPath r = RoundedPath.CreateRoundedPath(new RectangleF(1, 1, Width - 2, Height - 2), 11))
-			{ using (SolidBrush b = new SolidBrush(Theme.Surface)) g.FillPath(b, r); using (Pen pen = new Pen(Focused ? Theme.Gold : Theme.Line)) g.DrawPath(pen, r); }
+			using (GraphicsPath path = RoundedPath.CreateRoundedPath(new RectangleF(1, 1, Width - 2, Height - 2), 11))
+			{ using (SolidBrush brush = new SolidBrush(Theme.Surface)) g.FillPath(brush, path); using (Pen pen = new Pen(Focused ? Theme.Gold : Theme.Line)) g.DrawPath(pen, path); }
 			using (Pen pen = new Pen(Enabled ? Theme.Gold : Theme.Muted, 1.7f)) { pen.StartCap = pen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
 				// Geometry assumes the fixed 36x36 size, centred at 18. d mirrors the arrow: the
 				// shaft runs from 11 to 25, and the head sits at 18+7d.

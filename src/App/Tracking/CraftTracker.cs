@@ -17,6 +17,6 @@ sealed class CraftTracker : Automation.ICurrencyListener {
     var spent = CurrencySpent; var record = activeRecord;
     if (record == 0 || spent == null) throw new InvalidOperationException("No active craft record.");
     var expense = new Automation.Expense(record, currency, quantity, DateTimeOffset.UtcNow);
-    return Task.WhenAll(Array.ConvertAll(spent.GetInvocationList(), h => ((Func<Automation.Expense, Task>)h)(expense)));
+    return Task.WhenAll(Array.ConvertAll(spent.GetInvocationList(), handler => ((Func<Automation.Expense, Task>)handler)(expense)));
   }
 }

@@ -45,16 +45,16 @@ internal sealed class DigitReader
     }
 
     /// <summary>Cuts a sample to the bounds of its set bits, as glyph boxes are cut from the screen.</summary>
-    static GlyphSample Trim(GlyphSample s)
+    static GlyphSample Trim(GlyphSample sample)
     {
-        int left = s.Width, top = s.Height, right = -1, bottom = -1;
-        for (int y = 0; y < s.Height; y++)
-            for (int x = 0; x < s.Width; x++)
-                if (s.Bits[y * s.Width + x] == '1') { left = Math.Min(left, x); right = Math.Max(right, x); top = Math.Min(top, y); bottom = Math.Max(bottom, y); }
+        int left = sample.Width, top = sample.Height, right = -1, bottom = -1;
+        for (int y = 0; y < sample.Height; y++)
+            for (int x = 0; x < sample.Width; x++)
+                if (sample.Bits[y * sample.Width + x] == '1') { left = Math.Min(left, x); right = Math.Max(right, x); top = Math.Min(top, y); bottom = Math.Max(bottom, y); }
         if (right < 0) return null;
         var bits = new System.Text.StringBuilder();
-        for (int y = top; y <= bottom; y++) bits.Append(s.Bits, y * s.Width + left, right - left + 1);
-        return new GlyphSample { Width = right - left + 1, Height = bottom - top + 1, Bits = bits.ToString(), digit = s.digit };
+        for (int y = top; y <= bottom; y++) bits.Append(sample.Bits, y * sample.Width + left, right - left + 1);
+        return new GlyphSample { Width = right - left + 1, Height = bottom - top + 1, Bits = bits.ToString(), digit = sample.digit };
     }
 
     public long? ReadNumber(Bitmap bitmap, Rectangle region, Size baseSize, Rectangle window) => ReadNumberWithOptions(bitmap, region, baseSize, window, 190, null, .84);
@@ -77,8 +77,8 @@ internal sealed class DigitReader
         for (int y = 0; y < band.Height; y++)
             for (int x = 0; x < band.Width; x++)
             {
-                Color c = pixels.GetColor(x, y);
-                int low = Math.Min(c.R, Math.Min(c.G, c.B)), high = Math.Max(c.R, Math.Max(c.G, c.B));
+                Color color = pixels.GetColor(x, y);
+                int low = Math.Min(color.R, Math.Min(color.G, color.B)), high = Math.Max(color.R, Math.Max(color.G, color.B));
                 if (low < threshold || high - low > Chroma) continue;
                 on[x, y] = true; peak[x] = Math.Max(peak[x], low);
             }
@@ -118,13 +118,13 @@ internal sealed class DigitReader
     /// </summary>
     static double Score(bool[,] on, Rectangle box, GlyphSample sample)
     {
-        double f = box.Height / (double)sample.Height;
-        int width = Math.Max(1, (int)Math.Round(sample.Width * f)), span = Math.Max(width, box.Width), agree = 0;
+        double scale = box.Height / (double)sample.Height;
+        int width = Math.Max(1, (int)Math.Round(sample.Width * scale)), span = Math.Max(width, box.Width), agree = 0;
         for (int y = 0; y < box.Height; y++)
             for (int x = 0; x < span; x++)
             {
                 bool seen = x < box.Width && on[box.X + x, box.Y + y];
-                int sx = (int)(x / f), sy = (int)(y / f);
+                int sx = (int)(x / scale), sy = (int)(y / scale);
                 bool wanted = x < width && sx < sample.Width && sy < sample.Height && sample.Bits[sy * sample.Width + sx] == '1';
                 if (seen == wanted) agree++;
             }

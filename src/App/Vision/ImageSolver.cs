@@ -17,12 +17,12 @@ internal sealed class ImageSolver
 
     public ImageSolver(string gemModelsJson)
     {
-        foreach (var s in new JavaScriptSerializer { MaxJsonLength = 2000000 }.Deserialize<List<GemRecognizer.GemSample>>(File.ReadAllText(gemModelsJson)))
+        foreach (var sample in new JavaScriptSerializer { MaxJsonLength = 2000000 }.Deserialize<List<GemRecognizer.GemSample>>(File.ReadAllText(gemModelsJson)))
         {
-            var b = Convert.FromBase64String(s.rgb);
+            var rgb = Convert.FromBase64String(sample.rgb);
             using var bmp = new Bitmap(48, 48);
-            for (int y = 0; y < 48; y++) for (int x = 0; x < 48; x++) { int i = (y * 48 + x) * 3; bmp.SetPixel(x, y, Color.FromArgb(b[i], b[i + 1], b[i + 2])); }
-            glyphs.Add(new KeyValuePair<int, float[]>(s.level, GemRecognizer.Glyph(bmp)));
+            for (int y = 0; y < 48; y++) for (int x = 0; x < 48; x++) { int i = (y * 48 + x) * 3; bmp.SetPixel(x, y, Color.FromArgb(rgb[i], rgb[i + 1], rgb[i + 2])); }
+            glyphs.Add(new KeyValuePair<int, float[]>(sample.level, GemRecognizer.Glyph(bmp)));
         }
     }
 
