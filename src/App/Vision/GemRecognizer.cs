@@ -67,19 +67,19 @@ namespace App.Vision
             // samples in the file.
             nativeSampleCount = samples.Count;
             var rescaled = new List<GemSample>();
-            foreach (var s in samples)
+            foreach (var sample in samples)
             {
-                var b = Convert.FromBase64String(s.rgb);
+                var rgb = Convert.FromBase64String(sample.rgb);
                 var bmp = new Bitmap(48, 48);
                 try
                 {
                     for (int y = 0; y < 48; y++) for (int x = 0; x < 48; x++)
                     {
                         int i = (y * 48 + x) * 3;
-                        bmp.SetPixel(x, y, Color.FromArgb(b[i], b[i + 1], b[i + 2]));
+                        bmp.SetPixel(x, y, Color.FromArgb(rgb[i], rgb[i + 1], rgb[i + 2]));
                     }
-                    s.Icon = Icon(bmp);
-                    s.Glyph = Glyph(bmp);
+                    sample.Icon = Icon(bmp);
+                    sample.Glyph = Glyph(bmp);
                     // Interface crops smaller than the 48px model are resized back to
                     // the same domain as the dataset, so small backpacks can be scored
                     // directly without interpolating quantized model vectors.
@@ -98,13 +98,13 @@ namespace App.Vision
                                 g.InterpolationMode = InterpolationMode.HighQualityBilinear;
                                 g.DrawImage(small, new Rectangle(0, 0, 48, 48));
                             }
-                            rescaled.Add(new GemSample { kind = s.kind, level = s.level, Icon = Icon(canvas), Glyph = Glyph(canvas) });
+                            rescaled.Add(new GemSample { kind = sample.kind, level = sample.level, Icon = Icon(canvas), Glyph = Glyph(canvas) });
                         }
                     }
                 }
                 finally { bmp.Dispose(); }
                 // The decoded features replace the base64 text, which is dropped to free memory.
-                s.rgb = null;
+                sample.rgb = null;
             }
             samples.AddRange(rescaled);
             // Spirit level 5 glyphs are synthesised from level 4 glyphs. This pairs spirits[si]
@@ -146,14 +146,14 @@ namespace App.Vision
         {
             // A 16x10 grid read at every second pixel from (2,3), giving 480 RGB values from x
             // 2-32 and y 3-21.
-            var f = new float[10 * 16 * 3];
+            var features = new float[10 * 16 * 3];
             for (int y = 0; y < 10; y++) for (int x = 0; x < 16; x++)
             {
-                var c = bmp.GetColor(2 + x * 2, 3 + y * 2);
+                var color = bmp.GetColor(2 + x * 2, 3 + y * 2);
                 int j = (y * 16 + x) * 3;
-                f[j] = c.R; f[j + 1] = c.G; f[j + 2] = c.B;
+                features[j] = color.R; features[j + 1] = color.G; features[j + 2] = color.B;
             }
-            return f;
+            return features;
         }
 
         internal static float[] Glyph(Bitmap bmp)
@@ -163,15 +163,15 @@ namespace App.Vision
 
         private static float[] Glyph(PixelBuffer bmp)
         {
-            var f = new float[11 * 44];
+            var features = new float[11 * 44];
             for (int y = 0; y < 11; y++) for (int x = 0; x < 44; x++)
             {
-                var c = bmp.GetColor(2 + x, 28 + y);
+                var color = bmp.GetColor(2 + x, 28 + y);
                 // Only pixels whose darkest channel exceeds 100 contribute. For example,
                 // (180,170,150) gives 50 and any pixel with a channel at 100 or below gives 0.
-                f[y * 44 + x] = Math.Max(0, Math.Min(c.R, Math.Min(c.G, c.B)) - 100);
+                features[y * 44 + x] = Math.Max(0, Math.Min(color.R, Math.Min(color.G, color.B)) - 100);
             }
-            return f;
+            return features;
         }
 
         private static double IconScore(float[] a, float[] b) { return CorrelationMath.PearsonCorrelation(a, b); }
@@ -193,26 +193,26 @@ namespace App.Vision
             // FNV-1a offset basis and prime over the rescaled pixels. A cached result is reused
             // only when the same rect also has identical pixels.
             ulong hash = 1469598103934665603UL;
-            using (var b = new Bitmap(48, 48))
+            using (var scaled = new Bitmap(48, 48))
             {
-                using (var g = Graphics.FromImage(b))
+                using (var g = Graphics.FromImage(scaled))
                 {
                     g.InterpolationMode = InterpolationMode.HighQualityBilinear;
                     g.DrawImage(art, new Rectangle(0, 0, 48, 48), rect, GraphicsUnit.Pixel);
                 }
-                var fb = new PixelBuffer(b);
-                for (int y = 0; y < 48; y++) for (int x = 0; x < 48; x++) hash = (hash ^ fb.GetArgb(x, y)) * 1099511628211UL;
+                var pixels = new PixelBuffer(scaled);
+                for (int y = 0; y < 48; y++) for (int x = 0; x < 48; x++) hash = (hash ^ pixels.GetArgb(x, y)) * 1099511628211UL;
                 CacheEntry cached;
                 if (cache.TryGetValue(cacheKey, out cached) && cached.Hash == hash) return cached.Result;
-                var icon0 = Icon(fb);
+                var baseIcon = Icon(pixels);
                 // The strict acceptances below are independent of crop radius and glyph
                 // translation. Determine them once, then reserve shifted glyph scoring
                 // for ambiguous items, which improves throughput without changing outcomes.
-                var tops0 = kinds.Select(k => new KindScore<string, double>(k.Name, k.Icons.Max(v => IconScore(icon0, v)))).OrderByDescending(s => s.Score).ToList();
-                baseKind = tops0[0].Kind;
-                baseAccepted = tops0[0].Score >= .90 && tops0[0].Score - tops0[1].Score >= .06;
+                var baseTops = kinds.Select(k => new KindScore<string, double>(k.Name, k.Icons.Max(v => IconScore(baseIcon, v)))).OrderByDescending(s => s.Score).ToList();
+                baseKind = baseTops[0].Kind;
+                baseAccepted = baseTops[0].Score >= .90 && baseTops[0].Score - baseTops[1].Score >= .06;
                 // A best icon score below .62 caches a null result for this rect and image.
-                if (tops0[0].Score < .62) { cache[cacheKey] = new CacheEntry { Hash = hash }; return null; }
+                if (baseTops[0].Score < .62) { cache[cacheKey] = new CacheEntry { Hash = hash }; return null; }
             }
             if (readLevel) exactBase = roman.MatchLevel(art, rect);
             // A shallow scan uses the same thresholds and level limits as ResolveMatch. Pass 0
@@ -238,25 +238,25 @@ namespace App.Vision
                             scaler.InterpolationMode = InterpolationMode.HighQualityBilinear;
                             scaler.DrawImage(art, new Rectangle(0, 0, 48, 48), shifted, GraphicsUnit.Pixel);
                         }
-                        var q = new PixelBuffer(crop);
-                        var icon = Icon(q);
+                        var pixels = new PixelBuffer(crop);
+                        var icon = Icon(pixels);
                         var tops = kinds.Select(k => new KindScore<string, double>(k.Name, k.Icons.Max(v => IconScore(icon, v)))).OrderByDescending(s => s.Score).ToList();
                         // Records the best score of every kind over all crops before any
                         // threshold, so ResolveMatch sees near rivals too.
-                        foreach (var t in tops) { double old; if (!tieScores.TryGetValue(t.Kind, out old) || t.Score > old) tieScores[t.Kind] = t.Score; }
+                        foreach (var kindScore in tops) { double old; if (!tieScores.TryGetValue(kindScore.Kind, out old) || kindScore.Score > old) tieScores[kindScore.Kind] = kindScore.Score; }
                         if (tops[0].Score < .86 || tops[0].Score - tops[1].Score < .055) continue;
                         // The last crop reaching .94 sets the fallback. It carries only Kind and
                         // Score, so its Key stays null and its Level is 0.
                         if (tops[0].Score >= .940) fallback = new GemMatch { Kind = tops[0].Kind, Score = tops[0].Score };
                         if (shallowScan && pass == 0) continue;
-                        var glyph = Glyph(q);
+                        var glyph = Glyph(pixels);
                         // Needs at least two levels for the kind, because levels[1] is read for
                         // the margin.
                         var levels = kinds.First(k => k.Name == tops[0].Kind).Levels.Select(l => new LevelScore<int, double>(l.Key, l.Max(v => GlyphScore(glyph, v.Glyph)))).OrderByDescending(l => l.Score).ToList();
                         if (tops[0].Kind == "spirit" && !levels.Any(v => v.Level == 5))
                         {
-                            var peculiarity = samples.First(v => v.kind == "skill" && v.level == 5);
-                            levels.Add(new LevelScore<int, double>(5, GlyphScore(glyph, peculiarity.Glyph)));
+                            var skillLevel5 = samples.First(v => v.kind == "skill" && v.level == 5);
+                            levels.Add(new LevelScore<int, double>(5, GlyphScore(glyph, skillLevel5.Glyph)));
                             levels = levels.OrderByDescending(l => l.Score).ToList();
                         }
                         double margin = levels[0].Score - levels[1].Score;
@@ -330,16 +330,16 @@ namespace App.Vision
 
         internal List<ItemReading> ScanGrid(Bitmap art, LayoutMatch plan, Size fallback)
         {
-            int n = StashDetector.GetStashSize(plan.Name);
+            int gridSize = StashDetector.GetStashSize(plan.Name);
             var results = new List<ItemReading>();
-            for (int r = 0; r < n; r++) for (int c = 0; c < n; c++)
+            for (int row = 0; row < gridSize; row++) for (int column = 0; column < gridSize; column++)
             {
-                var cell = StashDetector.GetCellBounds(fallback, n, c, r, 1, 1);
+                var cell = StashDetector.GetCellBounds(fallback, gridSize, column, row, 1, 1);
                 var rect = ScaleRectangle(cell, plan.Area, fallback);
                 // The level numeral is read by the level reader only on 12x12 grids. Index numbers
                 // found gems from 1 in row-major order.
-                var g = Recognize(art, rect, true, n == 12);
-                if (g != null) results.Add(CreateItem(g, cell, results.Count + 1));
+                var match = Recognize(art, rect, true, gridSize == 12);
+                if (match != null) results.Add(CreateItem(match, cell, results.Count + 1));
             }
             return results;
         }

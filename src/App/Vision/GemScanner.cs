@@ -62,7 +62,7 @@ namespace App.Vision
             readReader = reader;
             // The lookup items are copied field by field, so a later change to any compared field
             // of a MarketItem stops the cache from matching.
-            readQuotes = lineageLookup == null ? null : lineageLookup.Select(q => new ItemSnapshot(q)).ToList();
+            readQuotes = lineageLookup == null ? null : lineageLookup.Select(item => new ItemSnapshot(item)).ToList();
             readBands = Clone(bands);
         }
 
@@ -113,23 +113,23 @@ namespace App.Vision
 
         internal LayoutMatch DetectBest(Bitmap source, LayoutScale region)
         {
-            var none = new LayoutMatch();
+            var found = new LayoutMatch();
             // The score must exceed .89. DetectAt also accepts exactly .89.
             var best = .89;
             var bounds = new Rectangle(System.Drawing.Point.Empty, source.Size);
-            var diamond = Rectangle.Empty;
+            var sweepArea = Rectangle.Empty;
             // The four ±8 corners bound every title rectangle the sweep below can produce. One
             // clone of their union, plus a 16 px scaled margin, serves all 289 positions.
             foreach (var dy in new[] { -8, 8 }) foreach (var dx in new[] { -8, 8 })
             {
                 var scaled = region.ScaleRect(new Rectangle(14 + dx, 124 + dy, 636, 636));
                 var title = GemRecognizer.ScaleRectangle(new Rectangle(18, 14, 596, 44), scaled, new Size(636, 636));
-                diamond = diamond.IsEmpty ? title : Rectangle.Union(diamond, title);
+                sweepArea = sweepArea.IsEmpty ? title : Rectangle.Union(sweepArea, title);
             }
-            diamond.Inflate((int)Math.Ceiling(16 * region.XScale), (int)Math.Ceiling(16 * region.YScale));
-            diamond = Rectangle.Intersect(bounds, diamond);
-            if (diamond.IsEmpty) return none;
-            using (var clipped = source.Clone(diamond, PixelFormat.Format32bppArgb))
+            sweepArea.Inflate((int)Math.Ceiling(16 * region.XScale), (int)Math.Ceiling(16 * region.YScale));
+            sweepArea = Rectangle.Intersect(bounds, sweepArea);
+            if (sweepArea.IsEmpty) return found;
+            using (var clipped = source.Clone(sweepArea, PixelFormat.Format32bppArgb))
             {
                 for (var dy = -8; dy <= 8; dy++)
                     for (var dx = -8; dx <= 8; dx++)
@@ -139,11 +139,11 @@ namespace App.Vision
                     var title = GemRecognizer.ScaleRectangle(new Rectangle(18, 14, 596, 44), outer, new Size(636, 636));
                     // This converts the title rectangle into coordinates within the clipped
                     // bitmap.
-                    title.Offset(-diamond.X, -diamond.Y);
+                    title.Offset(-sweepArea.X, -sweepArea.Y);
                     var score = Score(Gray(clipped, title));
-                    if (score > best) { best = score; none = new LayoutMatch { Name = Name, Area = outer, Score = .98, RunnerUp = 0 }; }
+                    if (score > best) { best = score; found = new LayoutMatch { Name = Name, Area = outer, Score = .98, RunnerUp = 0 }; }
                 }
-                return none;
+                return found;
             }
         }
 
@@ -182,11 +182,11 @@ namespace App.Vision
                         var candidate = new float[90 * 20];
                         for (var sy = 0; sy < 20; sy++) for (var sx = 0; sx < 90; sx++) candidate[sy * 90 + sx] = luma[(y + sy) * 636 + x + sx];
                         candidate = Blur(candidate, 90, 20);
-                        double identity = 0, tierScore = 0; var tier = 0;
+                        double bestScore = 0, tierScore = 0; var tier = 0;
                         // The header with the highest correlation sets the level. Templates are
                         // checked in file order, and on a tie the earlier one wins.
-                        foreach (var header in headers) { var other = Corr(candidate, header.Pixels); if (other > identity) { if (header.level != tier) tierScore = identity; identity = other; tier = header.level; } else if (header.level != tier) tierScore = Math.Max(tierScore, other); }
-                        if (identity >= .88 && (best == null || identity > best.Score)) best = new GemBand { Level = tier, Y = y, X = x - 5, Score = identity };
+                        foreach (var header in headers) { var correlation = Corr(candidate, header.Pixels); if (correlation > bestScore) { if (header.level != tier) tierScore = bestScore; bestScore = correlation; tier = header.level; } else if (header.level != tier) tierScore = Math.Max(tierScore, correlation); }
+                        if (bestScore >= .88 && (best == null || bestScore > best.Score)) best = new GemBand { Level = tier, Y = y, X = x - 5, Score = bestScore };
                     }
                     // Detections less than 24 rows apart are taken as one header seen at nearby y.
                     // The higher score is kept.
@@ -214,8 +214,8 @@ namespace App.Vision
                     var count = 0; var top = 636; var low = 0;
                     for (var y = 75; y < 620; y++)
                     {
-                        var p = lightLuma.GetColor(sx, y);
-                        if (p.R > 85 && p.G > 60 && p.B < 100) { count++; top = Math.Min(top, y); low = Math.Max(low, y); }
+                        var pixel = lightLuma.GetColor(sx, y);
+                        if (pixel.R > 85 && pixel.G > 60 && pixel.B < 100) { count++; top = Math.Min(top, y); low = Math.Max(low, y); }
                     }
                     if (count > stripBest) { stripBest = count; diamondTop = top; diamondLow = low; }
                 }
@@ -228,9 +228,9 @@ namespace App.Vision
                     band.AtTop = i == 0 && stripBest > 40 && diamondTop < 90;
                     band.AtBottom = i == bands.Count - 1 && stripBest > 40 && diamondLow > 570;
                     band.Complete = i + 1 < bands.Count || band.AtBottom;
-                    for (var y = top; y + 48 <= next + 2; y += 48) for (var p = 0; p < 12; p++)
+                    for (var y = top; y + 48 <= next + 2; y += 48) for (var column = 0; column < 12; column++)
                     {
-                        var cell = new Rectangle(band.X + 48 * p, y, 48, 48);
+                        var cell = new Rectangle(band.X + 48 * column, y, 48, 48);
                         // With band.X above 24, the twelfth cell passes 600 and is dropped.
                         if (cell.Right > 600) continue;
                         band.Cells.Add(cell);
@@ -271,10 +271,10 @@ namespace App.Vision
                 ResolveScrollBoundaryBands(page, pixels, stride, reader, bands, topUncut, lineageLookup);
                 // An uncut page with fewer than 20 near-white pixels gets one level-1 band
                 // covering the whole page and holding no cells.
-                if (bands.Count == 0 && topUncut) { var ink = 0; for (var y = 80; y < 610; y++) for (var x = 25; x < 590; x++) { var p = lightLuma.GetColor(x, y); if (Math.Min(p.R, Math.Min(p.G, p.B)) > 100) ink++; } if (ink < 20) bands.Add(new GemBand { Level = 1, AtTop = true, AtBottom = true, Complete = true, UncutView = true }); }
+                if (bands.Count == 0 && topUncut) { var ink = 0; for (var y = 80; y < 610; y++) for (var x = 25; x < 590; x++) { var pixel = lightLuma.GetColor(x, y); if (Math.Min(pixel.R, Math.Min(pixel.G, pixel.B)) > 100) ink++; } if (ink < 20) bands.Add(new GemBand { Level = 1, AtTop = true, AtBottom = true, Complete = true, UncutView = true }); }
                 // Row indexes are renumbered from 1 across all bands, including injected ones.
                 // This replaces the per-band numbering set above.
-                int row2 = 0; foreach (var band in bands) foreach (var slot in band.Rows) slot.Index = ++row2;
+                int index = 0; foreach (var band in bands) foreach (var slot in band.Rows) slot.Index = ++index;
                 RememberPages(pixels, reader, lineageLookup, bands);
                 return bands;
             }
@@ -301,23 +301,23 @@ namespace App.Vision
             return dst;
         }
 
-        private static bool DivideLine(byte[] p, int stride, int y)
+        private static bool DivideLine(byte[] pixels, int stride, int y)
         {
             if (y < 0 || y >= 636) return false;
             var support = 0;
             // 58 columns (120..576, step 8) are sampled. At least 43 must have every channel above
             // 25.
-            for (var x = 120; x < 580; x += 8) { var o = y * stride + x * 4; if (Math.Min(p[o], Math.Min(p[o + 1], p[o + 2])) > 25) support++; }
+            for (var x = 120; x < 580; x += 8) { var offset = y * stride + x * 4; if (Math.Min(pixels[offset], Math.Min(pixels[offset + 1], pixels[offset + 2])) > 25) support++; }
             return support >= 43;
         }
 
-        private static bool NearDivider(byte[] p, int stride, int y)
+        private static bool NearDivider(byte[] pixels, int stride, int y)
         {
-            var any = false; var ten = false;
-            for (var d0 = -3; d0 <= 0; d0++) any |= DivideLine(p, stride, y + d0);
-            if (!any) return false;
-            for (var d0 = 19; d0 <= 24; d0++) ten |= DivideLine(p, stride, y + d0);
-            return ten;
+            var above = false; var below = false;
+            for (var dy = -3; dy <= 0; dy++) above |= DivideLine(pixels, stride, y + dy);
+            if (!above) return false;
+            for (var dy = 19; dy <= 24; dy++) below |= DivideLine(pixels, stride, y + dy);
+            return below;
         }
 
         private static ItemReading ReadCell(Bitmap page, Rectangle cell, GemRecognizer reader, List<MarketItem> lineageLookup)
@@ -325,10 +325,10 @@ namespace App.Vision
             // A keyed recognizer result wins. The lineage matcher runs only when the lookup holds
             // LineageSupportGems. Otherwise an unkeyed recognizer result is still returned as a
             // reading.
-            var pre = reader.Recognize(page, cell, false, true);
-            if (pre != null && pre.Key != null) return GemRecognizer.CreateItem(pre, cell, 0);
+            var recognized = reader.Recognize(page, cell, false, true);
+            if (recognized != null && recognized.Key != null) return GemRecognizer.CreateItem(recognized, cell, 0);
 
-            if (lineageLookup != null && lineageLookup.Any(g => g.Category == "LineageSupportGems"))
+            if (lineageLookup != null && lineageLookup.Any(item => item.Category == "LineageSupportGems"))
             {
                 // A single matcher is created on first use and shared by all calls.
                 var lineage = lineageIcons == null
@@ -337,23 +337,23 @@ namespace App.Vision
                 var guess = lineage.Match(page, cell, lineageLookup, "LineageSupportGems", false, null);
                 if (guess != null && guess.Key != null) return new ItemReading { SourceCell = cell, Count = 1, ItemKey = guess.Key, Status = "Lineage: " + guess.Name };
             }
-            return pre == null ? null : GemRecognizer.CreateItem(pre, cell, 0);
+            return recognized == null ? null : GemRecognizer.CreateItem(recognized, cell, 0);
         }
 
-        private static bool LineSegment(byte[] p, int stride, int x, int y)
+        private static bool LineSegment(byte[] pixels, int stride, int x, int y)
         {
             if (x < 0 || x >= 636 || y < 0 || y >= 636) return false;
-            var o = y * stride + x * 4;
-            var mn = Math.Min(p[o], Math.Min(p[o + 1], p[o + 2])); var mx = Math.Max(p[o], Math.Max(p[o + 1], p[o + 2]));
+            var offset = y * stride + x * 4;
+            var low = Math.Min(pixels[offset], Math.Min(pixels[offset + 1], pixels[offset + 2])); var high = Math.Max(pixels[offset], Math.Max(pixels[offset + 1], pixels[offset + 2]));
             // This accepts dim, near-grey pixels: every channel is from 15 to 95, and the spread
             // is under 40.
-            return mn >= 15 && mx <= 95 && mx - mn < 40;
+            return low >= 15 && high <= 95 && high - low < 40;
         }
 
-        private static bool DivisionSignal(byte[] p, int stride, int y)
+        private static bool DivisionSignal(byte[] pixels, int stride, int y)
         {
             var support = 0;
-            for (var x = 20; x < 590; x += 6) if (LineSegment(p, stride, x, y)) support++;
+            for (var x = 20; x < 590; x += 6) if (LineSegment(pixels, stride, x, y)) support++;
             // 95 columns (20..584, step 6) are sampled. At least 78 must be a grey segment.
             return support >= 78;
         }
@@ -368,8 +368,8 @@ namespace App.Vision
         private sealed class ItemSnapshot
         {
             public string Id, Name, Category, Image, Base, Variant; public decimal? Value; public int? Listings;
-            public ItemSnapshot(MarketItem g) { Id = g.Id; Name = g.Name; Category = g.Category; Image = g.Image; Base = g.BaseType; Variant = g.Variant; Value = g.Value; Listings = g.Listings; }
-            public bool MatchesItem(MarketItem g) { return Id == g.Id && Name == g.Name && Category == g.Category && Image == g.Image && Base == g.BaseType && Variant == g.Variant && Value == g.Value && Listings == g.Listings; }
+            public ItemSnapshot(MarketItem item) { Id = item.Id; Name = item.Name; Category = item.Category; Image = item.Image; Base = item.BaseType; Variant = item.Variant; Value = item.Value; Listings = item.Listings; }
+            public bool MatchesItem(MarketItem item) { return Id == item.Id && Name == item.Name && Category == item.Category && Image == item.Image && Base == item.BaseType && Variant == item.Variant && Value == item.Value && Listings == item.Listings; }
         }
         private byte[] readPixels;
         private GemRecognizer readReader;
@@ -406,9 +406,9 @@ namespace App.Vision
                     if (candidate > share) { share = candidate; x = candidateX; }
                 }
                 if (share < .72) continue;
-                for (var p = 0; p < 12; p++)
+                for (var column = 0; column < 12; column++)
                 {
-                    var cell = new Rectangle(x + 1 + 48 * p, y + 2, 48, 48);
+                    var cell = new Rectangle(x + 1 + 48 * column, y + 2, 48, 48);
                     if (cell.Bottom > 630 || cell.Right > 600 || claimed.Any(other => { var overlap = Rectangle.Intersect(other, cell); return overlap.Width * overlap.Height > 1658.88; })) continue;
                     claimed.Add(cell); injected.Cells.Add(cell);
                     var row = ReadCell(page, cell, reader, lineageLookup);
