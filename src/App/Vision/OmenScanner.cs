@@ -177,9 +177,9 @@ namespace App.Vision {
                     if (pending.Count > 2) {
                         // Each worker reads its own bitmap copy. Results are stored by index, so
                         // row order does not depend on which worker finishes first.
-                        using (var copy = new Bitmap(square))
-                        using (var copy2 = new Bitmap(square)) {
-                            var copies = new[] { copy, copy2 };
+                        using (var firstCopy = new Bitmap(square))
+                        using (var secondCopy = new Bitmap(square)) {
+                            var copies = new[] { firstCopy, secondCopy };
                             Parallel.For(0, 2, new ParallelOptions { MaxDegreeOfParallelism = 2, CancellationToken = cancellation }, start => {
                                 for (int i = start; i < pending.Count; i += 2) {
                                     cancellation.ThrowIfCancellationRequested();
@@ -251,14 +251,14 @@ namespace App.Vision {
         /// This is a field-by-field copy, so a field added to ItemReading is lost on cache reuse
         /// unless it is copied here.
         /// </summary>
-        private static ItemReading CopyRow(ItemReading s) {
+        private static ItemReading CopyRow(ItemReading source) {
             return new ItemReading {
-                Index = s.Index, SourceCell = s.SourceCell, Count = s.Count, DisplayCount = s.DisplayCount,
-                RecognizedWithoutQuote = s.RecognizedWithoutQuote,
-                RitualName = s.RitualName, RitualCategory = s.RitualCategory,
-                RitualImage = s.RitualImage, RitualTooltipKey = s.RitualTooltipKey,
-                RitualCurrencyTier = s.RitualCurrencyTier, RitualDeferred = s.RitualDeferred,
-                ItemKey = s.ItemKey, Empty = s.Empty, Status = s.Status
+                Index = source.Index, SourceCell = source.SourceCell, Count = source.Count, DisplayCount = source.DisplayCount,
+                RecognizedWithoutQuote = source.RecognizedWithoutQuote,
+                RitualName = source.RitualName, RitualCategory = source.RitualCategory,
+                RitualImage = source.RitualImage, RitualTooltipKey = source.RitualTooltipKey,
+                RitualCurrencyTier = source.RitualCurrencyTier, RitualDeferred = source.RitualDeferred,
+                ItemKey = source.ItemKey, Empty = source.Empty, Status = source.Status
             };
         }
     }

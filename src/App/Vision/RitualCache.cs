@@ -25,9 +25,9 @@ namespace App.Vision {
     readonly Dictionary<Tuple<Size, bool, ulong>, CacheEntry> entries = new Dictionary<Tuple<Size, bool, ulong>, CacheEntry>();
     readonly Dictionary<ulong, SqliteArtStore.ArtEntry> omens = new Dictionary<ulong, SqliteArtStore.ArtEntry>();
 
-    internal RitualCache(string program = null) {
-      if (string.IsNullOrEmpty(program)) return;
-      omenStore = new SqliteArtStore(program);
+    internal RitualCache(string storePath = null) {
+      if (string.IsNullOrEmpty(storePath)) return;
+      omenStore = new SqliteArtStore(storePath);
       // If loading fails, omens stays the empty dictionary from its initializer, so detection
       // carries on without stored omens.
       try { omens = omenStore.LoadEntries(352); } catch (Exception error) { ToolLog.LogError("ritual.omen-cache.read", error, new object[0]); }
@@ -255,13 +255,13 @@ namespace App.Vision {
     /// Looks at the bottom-right 6x6 pixels and needs at least 8 of the 36 to pass the colour rule.
     /// </summary>
     bool HasBadge(int column, int row) {
-      int number = 0;
+      int badgePixels = 0;
       for (int y = 17; y < 23; y++)
         for (int x = 17; x < 23; x++) {
           System.Drawing.Color color = pixels.GetColor(column * CellPixels + x, row * CellPixels + y);
-          if (color.R >= 130 && color.G >= 95 && color.R > color.G && color.G >= color.B + 40) ++number;
+          if (color.R >= 130 && color.G >= 95 && color.R > color.G && color.G >= color.B + 40) ++badgePixels;
         }
-      return number >= 8;
+      return badgePixels >= 8;
     }
 
     /// <summary>
@@ -363,7 +363,7 @@ namespace App.Vision {
           if (this.HasBadge(column, row) != other.HasBadge(column, row) || this.EdgeMask(column, row) != other.EdgeMask(column, row)) return true;
 
           double sumA = 0, sumB = 0, sumAA = 0, sumBB = 0, sumAB = 0, drift = 0;
-          int substantial = 0, strong = 0, seal = 0, abrupt = 0, same = 0, different = 0;
+          int substantial = 0, strong = 0, counterFlips = 0, abrupt = 0, tintedLeft = 0, tintedRight = 0;
           for (int y = 1; y < 23; y++)
             for (int x = 1; x < 23; x++) {
               uint left = pixels.GetArgb(column * CellPixels + x, row * CellPixels + y);
@@ -372,10 +372,10 @@ namespace App.Vision {
               int rr = (int)((right >> 16) & 0xff), rg = (int)((right >> 8) & 0xff), rb = (int)(right & 0xff);
 
               if (x >= 3 && x <= 20 && y >= 3 && y <= 20) {
-                // same counts pixels in this snapshot, and different those in the other, where
+                // tintedLeft counts pixels in this snapshot, and tintedRight those in the other, where
                 // blue or red leads both other channels by 8 or more.
-                if ((lb >= lr + 8 && lb >= lg + 8) || (lr >= lb + 8 && lr >= lg + 8)) ++same;
-                if ((rb >= rr + 8 && rb >= rg + 8) || (rr >= rb + 8 && rr >= rg + 8)) ++different;
+                if ((lb >= lr + 8 && lb >= lg + 8) || (lr >= lb + 8 && lr >= lg + 8)) ++tintedLeft;
+                if ((rb >= rr + 8 && rb >= rg + 8) || (rr >= rb + 8 && rr >= rg + 8)) ++tintedRight;
               }
 
               int change = Math.Abs(lr - rr) + Math.Abs(lg - rg) + Math.Abs(lb - rb);
@@ -384,7 +384,7 @@ namespace App.Vision {
               // correlation. This leaves 407 of the 484 pixels.
               if (x < 12 && y < 8) {
                 if (change > 96 && (Math.Min(lr, Math.Min(lg, lb)) > 80 || Math.Min(rr, Math.Min(rg, rb)) > 80)) ++abrupt;
-                if (change > 72 && (Math.Min(lr, Math.Min(lg, lb)) >= 170) != (Math.Min(rr, Math.Min(rg, rb)) >= 170)) ++seal;
+                if (change > 72 && (Math.Min(lr, Math.Min(lg, lb)) >= 170) != (Math.Min(rr, Math.Min(rg, rb)) >= 170)) ++counterFlips;
                 continue;
               }
               double graysA = (lr + lg + lb) / 3.0, graysB = (rr + rg + rb) / 3.0;
@@ -395,12 +395,12 @@ namespace App.Vision {
               drift += Math.Abs(graysA - graysB);
               if (Math.Abs(graysA - graysB) > 24) ++strong;
             }
-          if (seal >= 2 || abrupt >= 3) {
-            if (Diagnostic != null) Diagnostic(column + "," + row + " counter " + seal);
+          if (counterFlips >= 2 || abrupt >= 3) {
+            if (Diagnostic != null) Diagnostic(column + "," + row + " counter " + counterFlips);
             return true;
           }
           // Exactly one side reaches 50 coloured pixels, and they differ by at least 40.
-          bool sealBlinked = same >= 50 != different >= 50 && Math.Abs(same - different) >= 40;
+          bool tintBlinked = tintedLeft >= 50 != tintedRight >= 50 && Math.Abs(tintedLeft - tintedRight) >= 40;
 
           double saa = sumAA - sumA * sumA / substantial, sbb = sumBB - sumB * sumB / substantial;
           double denominator = saa * sbb;
@@ -410,10 +410,10 @@ namespace App.Vision {
           // && binds first: either a colour blink with correlation below .92, or correlation below
           // .8 together with 18 strong pixels or a mean drift of 3. Even then, a uniform
           // brightness shift does not count as a change.
-          if (sealBlinked && shapeCorrelation < .92 || shapeCorrelation < .8 && (strong >= 18 || drift / substantial >= 3))
+          if (tintBlinked && shapeCorrelation < .92 || shapeCorrelation < .8 && (strong >= 18 || drift / substantial >= 3))
           {
             if (!this.MatchesWithOffset(other, column, row)) {
-              if (Diagnostic != null) Diagnostic(column + "," + row + " shape " + shapeCorrelation + " strong=" + strong + " avg=" + drift / substantial + " filled=" + same + "/" + different);
+              if (Diagnostic != null) Diagnostic(column + "," + row + " shape " + shapeCorrelation + " strong=" + strong + " avg=" + drift / substantial + " filled=" + tintedLeft + "/" + tintedRight);
               return true;
             }
           }

@@ -14,8 +14,8 @@ namespace App.Vision {
         internal SqliteArtStore(string file) {
             path = file;
         }
-        internal static bool IsOmenName(string image, string category) {
-            return category == "Ritual" && image != null && image.StartsWith("Omen of ", StringComparison.Ordinal);
+        internal static bool IsOmenName(string name, string category) {
+            return category == "Ritual" && name != null && name.StartsWith("Omen of ", StringComparison.Ordinal);
         }
         SqliteDatabase OpenDatabase() {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
