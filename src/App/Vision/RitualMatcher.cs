@@ -84,18 +84,18 @@ namespace App.Vision
             models = serializer.Deserialize<List<RitualModel>>(File.ReadAllText(Path.Combine(folder,"Ritual/DimModels.json")));
             catalogue = serializer.Deserialize<List<RitualModel>>(File.ReadAllText(Path.Combine(folder, "UniqueModels.json")));
             // Both lists are checked the same way; any bad entry aborts the whole load.
-            foreach (var m in models.Concat(catalogue))
+            foreach (var model in models.Concat(catalogue))
             {
-                m.Pixels = Convert.FromBase64String(m.PixelsBase64);
+                model.Pixels = Convert.FromBase64String(model.PixelsBase64);
                 // 768 bytes is 16x16 cells times 3 channels; sizes are limited to the 12x10 grid.
-                if (m.Pixels.Length != 768 || m.Width < 1 || m.Height < 1 || m.Width > 12 || m.Height > 10)
+                if (model.Pixels.Length != 768 || model.Width < 1 || model.Height < 1 || model.Width > 12 || model.Height > 10)
                     throw new Exception("Invalid Ritual descriptor");
-                if (m.VisibilityMask != null && (m.VisibilityMask.Length != 256 || m.VisibilityMask.Any(ch => ch != '0' && ch != '1')))
+                if (model.VisibilityMask != null && (model.VisibilityMask.Length != 256 || model.VisibilityMask.Any(ch => ch != '0' && ch != '1')))
                     throw new Exception("Invalid Ritual visibility mask");
                 // An explicit mask of '0' and '1' takes precedence; otherwise a cell counts when
                 // red is at least 14 and green at least 12.
-                m.Mask = Enumerable.Range(0, 256)
-                    .Select(index => m.VisibilityMask != null ? m.VisibilityMask[index] == '1' : m.Pixels[index * 3] >= 14 && m.Pixels[index * 3 + 1] >= 12).ToArray();
+                model.Mask = Enumerable.Range(0, 256)
+                    .Select(index => model.VisibilityMask != null ? model.VisibilityMask[index] == '1' : model.Pixels[index * 3] >= 14 && model.Pixels[index * 3 + 1] >= 12).ToArray();
             }
         }
 
@@ -213,25 +213,25 @@ namespace App.Vision
                         // A model needs a correlation of at least 0.97, and later models must tie
                         // or beat the current best.
                         double bestEvidence = .97;
-                        double runnerUp = 0;
+                        double topEvidence = 0;
                         for (int i = 0; i < offsets.Count; i++)
                         {
                             // The outer rings are searched only when the 3x3 shifts accepted
                             // nothing but some model reached 0.85.
-                            if (i == 9 && (best != null || runnerUp < .85))
+                            if (i == 9 && (best != null || topEvidence < .85))
                                 break;
-                            var o = offsets[i];
-                            if (!frames.TryGetValue(o, out var shifted))
+                            var offset = offsets[i];
+                            if (!frames.TryGetValue(offset, out var shifted))
                             {
-                                using (var frame = ToCanvas(image, o.X, o.Y))
+                                using (var frame = ToCanvas(image, offset.X, offset.Y))
                                     shifted = new PixelBuffer(frame);
-                                frames.Add(o, shifted);
+                                frames.Add(offset, shifted);
                             }
                             var candidate = SampleGridFromReader(shifted, column, row, first.Width, first.Height);
                             foreach (var model in group)
                             {
                                 var evidence = Correlate(candidate, model.Pixels, model.Mask);
-                                runnerUp = Math.Max(runnerUp, evidence);
+                                topEvidence = Math.Max(topEvidence, evidence);
                                 if (evidence < bestEvidence) continue;
                                 // The strongest other model of the same size, scored with this
                                 // model's mask, must trail by at least 0.20.

@@ -216,7 +216,7 @@ namespace App.Vision
                 int y = line + (farEdge ? -offset : offset);
                 if (y < 0 || y >= height)
                     continue;
-                int tier = 0, checks = 0;
+                int inBand = 0, checks = 0;
                 for (int x = Math.Max(0, min + inset); x < Math.Min(width, max - inset); x += 2)
                 {
                     Color color = horizontal ? image.GetPixel(x, y) : image.GetPixel(y, x);
@@ -225,21 +225,21 @@ namespace App.Vision
                     {
                         case ColorKind.Gold:
                             if (color.R >= 110 && color.G >= 75 && color.R >= color.G && color.R < color.G * 2.5 && color.B < color.G * 0.68)
-                                tier++;
+                                inBand++;
                             break;
                         case ColorKind.Red:
                             if (color.R >= 80 && color.R >= color.G + 45 && color.R >= color.B + 45)
-                                tier++;
+                                inBand++;
                             break;
                         case ColorKind.Blue:
                             if (color.B >= 95 && color.B >= color.R + 45 && color.B >= color.G + 20)
-                                tier++;
+                                inBand++;
                             break;
                     }
                 }
                 // A line passes with at least 8 samples, taken every second pixel, and 55% of them
                 // in the colour band.
-                if (checks >= 8 && tier >= checks * 0.55)
+                if (checks >= 8 && inBand >= checks * 0.55)
                     return true;
             }
             return false;
