@@ -87,10 +87,10 @@ namespace App.Vision
 			// in.
 			g.Clear(Parent == null ? Theme.Background : Parent.BackColor);
 			// Inset by 1 px so the border stroke is not cut off at the edges.
-			using (GraphicsPath p = RoundedPath.CreateRoundedPath(new RectangleF(1f, 1f, Width - 2, Height - 2), 8))
+			using (GraphicsPath path = RoundedPath.CreateRoundedPath(new RectangleF(1f, 1f, Width - 2, Height - 2), 8))
 			{
-				using (SolidBrush b = new SolidBrush(BackColor)) g.FillPath(b, p);
-				using (Pen pen = new Pen(Focused || hot || DroppedDown ? Theme.Gold : Theme.Line)) g.DrawPath(pen, p);
+				using (SolidBrush brush = new SolidBrush(BackColor)) g.FillPath(brush, path);
+				using (Pen pen = new Pen(Focused || hot || DroppedDown ? Theme.Gold : Theme.Line)) g.DrawPath(pen, path);
 			}
 			// Text starts at x=11 and leaves 44 px on the right for the chevron. Max keeps the
 			// width positive on a narrow control. With nothing selected, Text is shown.
@@ -141,11 +141,11 @@ namespace App.Vision
 		/// <summary>
 		/// Keeps Text in step with the model and re-raises the event with this control as sender.
 		/// </summary>
-		private void OnModelSelectedIndexChanged(object s, EventArgs e) { Text = model.GetItemText(model.SelectedItem); Invalidate(); var h = SelectedIndexChanged; if (h != null) h(this, e); }
+		private void OnModelSelectedIndexChanged(object sender, EventArgs e) { Text = model.GetItemText(model.SelectedItem); Invalidate(); var handler = SelectedIndexChanged; if (handler != null) handler(this, e); }
 		/// <summary>
 		/// Repaint so the gold open-state border reverts.
 		/// </summary>
-		private void OnPopupClosed(object s, ToolStripDropDownClosedEventArgs e) { Invalidate(); }
+		private void OnPopupClosed(object sender, ToolStripDropDownClosedEventArgs e) { Invalidate(); }
 	}
 
 	internal class MenuRenderer: ToolStripProfessionalRenderer
@@ -154,16 +154,16 @@ namespace App.Vision
 		protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e)
 		{
 			e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			using (GraphicsPath p = RoundedPath.CreateRoundedPath(new RectangleF(.5f, .5f, e.ToolStrip.Width - 1, e.ToolStrip.Height - 1), 8))
-			using (Pen pen = new Pen(Theme.Line)) e.Graphics.DrawPath(pen, p);
+			using (GraphicsPath path = RoundedPath.CreateRoundedPath(new RectangleF(.5f, .5f, e.ToolStrip.Width - 1, e.ToolStrip.Height - 1), 8))
+			using (Pen pen = new Pen(Theme.Line)) e.Graphics.DrawPath(pen, path);
 		}
 		protected override void OnRenderMenuItemBackground(ToolStripItemRenderEventArgs e)
 		{
 			// Only the hovered item and the checked (current) item get a rounded fill.
 			if (!e.Item.Selected && !(e.Item is ToolStripMenuItem && ((ToolStripMenuItem)e.Item).Checked)) return;
 			e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-			using (GraphicsPath p = RoundedPath.CreateRoundedPath(new RectangleF(1, 1, e.Item.Width - 2, e.Item.Height - 2), 6))
-			using (SolidBrush b = new SolidBrush(Theme.Surface)) e.Graphics.FillPath(b, p);
+			using (GraphicsPath path = RoundedPath.CreateRoundedPath(new RectangleF(1, 1, e.Item.Width - 2, e.Item.Height - 2), 6))
+			using (SolidBrush brush = new SolidBrush(Theme.Surface)) e.Graphics.FillPath(brush, path);
 		}
 		/// <summary>
 		/// Text is always gold with a 10 px inset, whatever the item's ForeColor.
