@@ -19,7 +19,7 @@ namespace Hotkeys {
         this.value = value;
         // Text is computed only here, so ModifiersOnly must be set before Value. The constructor
         // does this in that order.
-        Text = ModifiersOnly ? FormatModifiers(value) : ((Keys)(int)value).ToString();
+        Text = ModifiersOnly ? FormatModifiers(value) : ((Keys)value).ToString();
         Invalidate();
       }
     }
