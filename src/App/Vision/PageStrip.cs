@@ -108,9 +108,9 @@ namespace App.Vision
                     for (int index = 0; index < buttons.Length; index++)
                     {
                         int offset = index * (thickness + Gap) ;
-                        var bounds2 = new Rectangle(horizontal ? offset : 0, horizontal ? 0 : offset, thickness, thickness);
-                        buttons[index].Bounds = bounds2;
-                        path.AddEllipse(bounds2);
+                        var buttonBounds = new Rectangle(horizontal ? offset : 0, horizontal ? 0 : offset, thickness, thickness);
+                        buttons[index].Bounds = buttonBounds;
+                        path.AddEllipse(buttonBounds);
                     }
                     // The region clips the form to the circles. The old region is disposed only
                     // after the new one is set.

@@ -60,8 +60,8 @@ namespace App.Vision
 
                         foreach (string variant in variants)
                         {
-                            Rectangle areaFraction;
-                            using (Bitmap scaled = BitmapTools.ResizeToFit(capture, clientSize, variant, out areaFraction))
+                            Rectangle captureArea;
+                            using (Bitmap scaled = BitmapTools.ResizeToFit(capture, clientSize, variant, out captureArea))
                             {
                                 string caseName = expectedNames[index] + " " + clientSize.Width + "x" + clientSize.Height + " " + variant;
                                 LayoutScale stashLayout;
@@ -72,11 +72,11 @@ namespace App.Vision
                                 if (!result.Accepted || result.Name != expectedNames[index])
                                     throw new Exception(caseName + " wrong layout " + result.Name + " score=" + result.Score);
 
-                                Rectangle expectedArea = Widgets.DigitReader.ScaleRegion(nativeMatch.Area, capture.Size, areaFraction);
+                                Rectangle expectedArea = Widgets.DigitReader.ScaleRegion(nativeMatch.Area, capture.Size, captureArea);
                                 // The tolerance grows with the scale factor and never drops below
                                 // 5 px. A 1080-high capture fitted to 2160 allows 12 px, while one
                                 // fitted to 720 computes 4 and is raised to 5.
-                                int areaTolerance = Math.Max(5, areaFraction.Height * 6 / capture.Height);
+                                int areaTolerance = Math.Max(5, captureArea.Height * 6 / capture.Height);
                                 if (Math.Abs(result.Area.X - expectedArea.X) > areaTolerance ||
                                     Math.Abs(result.Area.Y - expectedArea.Y) > areaTolerance ||
                                     Math.Abs(result.Area.Width - expectedArea.Width) > areaTolerance ||

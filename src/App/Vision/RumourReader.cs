@@ -29,21 +29,21 @@ namespace App.Vision
 
         internal RumourReader(string dir = null) {
             var root=dir ?? System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Expedition");
-            var js=new JavaScriptSerializer();
+            var serializer=new JavaScriptSerializer();
             lettering=new LetterRecognizer(System.IO.Path.Combine(root, "atlas-rumour-lettering.json"));
-            var data=js.Deserialize<string[][]>(System.IO.File.ReadAllText(System.IO.Path.Combine(root, "IslandRumours.json")));
+            var data=serializer.Deserialize<string[][]>(System.IO.File.ReadAllText(System.IO.Path.Combine(root, "IslandRumours.json")));
             // Each row is indexed under its Russian caption and its English caption. A duplicate
             // key throws.
             foreach(var item in data) { byRumour.Add(NormalizeKey(item[0]), item); byRumour.Add(NormalizeKey(item[2]), item); }
-            var loc=js.Deserialize<Dictionary<string, Dictionary<string, string[]>>>(System.IO.File.ReadAllText(System.IO.Path.Combine(root, "atlas-rumour-locales.json")));
-            foreach(var row in loc) {
+            var locales=serializer.Deserialize<Dictionary<string, Dictionary<string, string[]>>>(System.IO.File.ReadAllText(System.IO.Path.Combine(root, "atlas-rumour-locales.json")));
+            foreach(var row in locales) {
                 // Every locale key must name a known rumour.
                 var item=byRumour[NormalizeKey(row.Key)];
                 localized.Add(item, row.Value);
                 foreach(var pair in row.Value) if(!String.IsNullOrEmpty(pair.Value[0])) { languages.Add(pair.Key); Alias(row.Key, pair.Value[0]); }
             }
-            var raw=js.Deserialize<Dictionary<string, string[]>>(System.IO.File.ReadAllText(System.IO.Path.Combine(root, "atlas-rumour-forms.json")));
-            foreach(var row in raw) {
+            var encodedForms=serializer.Deserialize<Dictionary<string, string[]>>(System.IO.File.ReadAllText(System.IO.Path.Combine(root, "atlas-rumour-forms.json")));
+            foreach(var row in encodedForms) {
                 var all=new List<Point[]>();
                 foreach(var form in row.Value) {
                     var bytes=Convert.FromBase64String(form);
@@ -78,7 +78,7 @@ namespace App.Vision
         /// <summary>
         /// FormD decomposition gives composed and decomposed accents the same key.
         /// </summary>
-        internal static string NormalizeKey(string s) { return PanelScanner.NormalizeText((s??string.Empty).Normalize(NormalizationForm.FormD)); }
+        internal static string NormalizeKey(string text) { return PanelScanner.NormalizeText((text??string.Empty).Normalize(NormalizationForm.FormD)); }
 
         internal string ReadRumour(byte[] pixels, string language)
         {
@@ -96,7 +96,7 @@ namespace App.Vision
                 // Each stored form is tried at 25 offsets of up to 2 px on each axis, and the row
                 // keeps its best score.
                 foreach(var form in row.Value) for(int dy=-2;dy<=2;dy++) for(int dx=-2;dx<=2;dx++) {
-                    int hit=0; foreach(var p in form) { int x=p.X+dx, y=p.Y+dy; if(x>=InkLeft && x<InkRight && y>=InkTop && y<InkBottom && pixels[y*FrameWidth+x]<85) hit++; }
+                    int hit=0; foreach(var point in form) { int x=point.X+dx, y=point.Y+dy; if(x>=InkLeft && x<InkRight && y>=InkTop && y<InkBottom && pixels[y*FrameWidth+x]<85) hit++; }
                     // This is a Dice overlap between the frame's ink and the form's points. With
                     // 200 ink pixels, a 180-point form and 160 hits, the score is 320/380 ≈ 0.84.
                     score=Math.Max(score, 2.0*hit/(ink+form.Length));
@@ -200,7 +200,7 @@ namespace App.Vision
                 string text=NormalizeKey(raw);
                 // Captions before the heading are skipped. After the heading, text following it in
                 // the same caption is still matched.
-                foreach(var h in Headings.Select(NormalizeKey)) if(text.StartsWith(h, StringComparison.Ordinal)) { heading=true; text=text.Substring(h.Length); break; }
+                foreach(var title in Headings.Select(NormalizeKey)) if(text.StartsWith(title, StringComparison.Ordinal)) { heading=true; text=text.Substring(title.Length); break; }
                 var rumour=heading ? TranslateRumour(text, language) : null;
                 if(rumour!=null) result.Add(rumour);
             }
