@@ -84,11 +84,11 @@ sealed class RuneReader
                 if (outer < RingArea * MinimumCrownShare) continue;
                 int inset = TileSize - 2 * FrameWidth;
                 // This counts the 3-pixel ring only: the whole window minus the 32×32 inset.
-                int innerCount = outer - Sum(total, width, x + FrameWidth, y + FrameWidth, inset, inset);
-                if (innerCount < RingArea * MinimumCrownShare) continue;
+                int ringCount = outer - Sum(total, width, x + FrameWidth, y + FrameWidth, inset, inset);
+                if (ringCount < RingArea * MinimumCrownShare) continue;
                 // Needs at least three of the four frame edges to carry 8 or more frame pixels.
-                if (!CentreIsEmpty(total, width, x, y)) continue;
-                candidates.Add(new TileCandidate { Tile = new Rectangle(x, y, TileSize, TileSize), Score = innerCount });
+                if (!HasFrameEdges(total, width, x, y)) continue;
+                candidates.Add(new TileCandidate { Tile = new Rectangle(x, y, TileSize, TileSize), Score = ringCount });
             }
 
         var placed = new List<Rectangle>();
@@ -150,21 +150,21 @@ sealed class RuneReader
     /// </summary>
     static int[] Integral(PixelBuffer image, int width)
     {
-        var frame = new int[width * (image.Height + 1)];
+        var table = new int[width * (image.Height + 1)];
         for (int row = 0; row < image.Height; row++)
         {
-            int cascade = 0, above = row * width, below = above + width;
+            int rowCount = 0, above = row * width, below = above + width;
             for (int column = 0; column < image.Width; column++)
             {
                 uint pixel = image.GetArgb(column, row);
                 int r = (int)(pixel >> 16) & 255, g = (int)(pixel >> 8) & 255, b = (int)pixel & 255;
                 int spread = r - b;
                 if (r >= 151 && spread * 255 >= r * 125 && (g - b) * 5 >= 2 * spread && (g - b) * 15 <= 14 * spread)
-                    cascade++;
-                frame[below + column + 1] = frame[above + column + 1] + cascade;
+                    rowCount++;
+                table[below + column + 1] = table[above + column + 1] + rowCount;
             }
         }
-        return frame;
+        return table;
     }
 
     /// <summary>
@@ -172,18 +172,18 @@ sealed class RuneReader
     /// </summary>
     static int Sum(int[] integral, int width, int left, int top, int sideX, int sideY)
     {
-        int bottom = (top + sideY) * width + left, top_left = top * width + left;
-        return integral[bottom + sideX] - integral[bottom] - integral[top_left + sideX] + integral[top_left];
+        int bottom = (top + sideY) * width + left, topLeft = top * width + left;
+        return integral[bottom + sideX] - integral[bottom] - integral[topLeft + sideX] + integral[topLeft];
     }
 
-    static bool CentreIsEmpty(int[] total, int width, int left, int top)
+    static bool HasFrameEdges(int[] total, int width, int left, int top)
     {
-        int innerCaps = 0;
-        if (Sum(total, width, left, top, TileSize, FrameWidth) >= 8) innerCaps++;
-        if (Sum(total, width, left, top + TileSize - FrameWidth, TileSize, FrameWidth) >= 8) innerCaps++;
-        if (Sum(total, width, left, top, FrameWidth, TileSize) >= 8) innerCaps++;
-        if (Sum(total, width, left + TileSize - FrameWidth, top, FrameWidth, TileSize) >= 8) innerCaps++;
-        return innerCaps >= 3;
+        int framedEdges = 0;
+        if (Sum(total, width, left, top, TileSize, FrameWidth) >= 8) framedEdges++;
+        if (Sum(total, width, left, top + TileSize - FrameWidth, TileSize, FrameWidth) >= 8) framedEdges++;
+        if (Sum(total, width, left, top, FrameWidth, TileSize) >= 8) framedEdges++;
+        if (Sum(total, width, left + TileSize - FrameWidth, top, FrameWidth, TileSize) >= 8) framedEdges++;
+        return framedEdges >= 3;
     }
 
     /// <summary>
@@ -210,8 +210,8 @@ sealed class RuneReader
     bool SquareInscription(PixelBuffer image, Rectangle tile)
     {
         if (inscription == null) return false;
-        foreach (int my in GlyphOffsets)
-            foreach (int mx in GlyphOffsets)
+        foreach (int dy in GlyphOffsets)
+            foreach (int dx in GlyphOffsets)
             {
                 var samples = new float[InscriptionSide * InscriptionSide];
                 for (int sy = 0; sy < InscriptionSide; sy++)
@@ -221,7 +221,7 @@ sealed class RuneReader
                         for (int by = 0; by < 2; by++)
                             for (int bx = 0; bx < 2; bx++)
                             {
-                                uint pixel = image.GetArgb(tile.Left + Padding + mx + sx * 2 + bx, tile.Top + Padding + my + sy * 2 + by);
+                                uint pixel = image.GetArgb(tile.Left + Padding + dx + sx * 2 + bx, tile.Top + Padding + dy + sy * 2 + by);
                                 sum += ((int)(pixel >> 16) & 255) + 2 * ((int)(pixel >> 8) & 255) + ((int)pixel & 255);
                             }
                         samples[sy * InscriptionSide + sx] = sum / 16f;
@@ -240,13 +240,13 @@ sealed class RuneReader
     RuneModel ReadRune(PixelBuffer image, Rectangle tile)
     {
         bool crown;
-        var receptor = Response(image, tile, out crown);
+        var response = Response(image, tile, out crown);
         double best, lead, cross;
-        var match = Match(receptor, false, out best, out lead, out cross);
+        var match = Match(response, false, out best, out lead, out cross);
         if (best >= MinimumMatch && (lead >= MinimumLead
             || (crown && match.violet && cross >= MinimumLead))) return match;
         if (best < MinimumOpulentMatch || (match.id != "Opulent" && match.id != "Wisdom")) return null;
-        match = Match(receptor, true, out best, out lead, out cross);
+        match = Match(response, true, out best, out lead, out cross);
         return match.id == "Opulent" && best >= MinimumOpulentMatch && lead >= MinimumLead ? match : null;
     }
 
@@ -254,9 +254,8 @@ sealed class RuneReader
     /// Each model keeps its best correlation over 4 glyph sizes × 25 offsets, and negative
     /// correlations count as 0.
     /// </summary>
-    RuneModel Match(float[] receptor, bool fullGlyph, out double best, out double lead, out double cross)
+    RuneModel Match(float[] response, bool fullGlyph, out double best, out double lead, out double cross)
     {
-        int window = TileSize;
         var scores = new double[models.Length];
         foreach (int side in GlyphSizes)
             foreach (int dy in GlyphOffsets)
@@ -268,9 +267,9 @@ sealed class RuneReader
                         {
                             // Example: side 26, column 21 gives 6 + 43·26/44 = 6 + 25 = 31, plus
                             // dx. The largest side, 32, with dx = 2 reaches 36, still inside 38.
-                            int x = (window - side) / 2 + dx + (2 * column + 1) * side / (2 * SampleSize);
-                            int y = (window - side) / 2 + dy + (2 * row + 1) * side / (2 * SampleSize);
-                            samples[row * SampleSize + column] = receptor[y * window + x];
+                            int x = (TileSize - side) / 2 + dx + (2 * column + 1) * side / (2 * SampleSize);
+                            int y = (TileSize - side) / 2 + dy + (2 * row + 1) * side / (2 * SampleSize);
+                            samples[row * SampleSize + column] = response[y * TileSize + x];
                         }
                     var glyph = Downsample(Sharpen(samples), fullGlyph ? GlyphWidth : GlyphWidth - 3);
                     for (int i = 0; i < models.Length; ++i)
@@ -336,48 +335,48 @@ sealed class RuneReader
     /// red and blue both 15 or more above green, with blue ≥ red, crown is set and only that excess
     /// is used.
     /// </summary>
-    static float[] Response(PixelBuffer image, Rectangle panel, out bool crown)
+    static float[] Response(PixelBuffer image, Rectangle tile, out bool crown)
     {
-        var colours = new int[panel.Width * panel.Height];
-        var greens = new int[colours.Length];
-        var blues = new int[colours.Length];
-        var saturation = new int[colours.Length];
-        for (int y = 0; y < panel.Height; ++y)
-            for (int x = 0; x < panel.Width; ++x)
+        var reds = new int[tile.Width * tile.Height];
+        var greens = new int[reds.Length];
+        var blues = new int[reds.Length];
+        var saturation = new int[reds.Length];
+        for (int y = 0; y < tile.Height; ++y)
+            for (int x = 0; x < tile.Width; ++x)
             {
-                int index = y * panel.Width + x;
-                uint pixel = image.GetArgb(panel.X + x, panel.Y + y);
-                colours[index] = (int)(pixel >> 16) & 255;
+                int index = y * tile.Width + x;
+                uint pixel = image.GetArgb(tile.X + x, tile.Y + y);
+                reds[index] = (int)(pixel >> 16) & 255;
                 greens[index] = (int)(pixel >> 8) & 255;
                 blues[index] = (int)pixel & 255;
-                int brightest = Math.Max(colours[index], Math.Max(greens[index], blues[index]));
-                int darkest = Math.Min(colours[index], Math.Min(greens[index], blues[index]));
+                int brightest = Math.Max(reds[index], Math.Max(greens[index], blues[index]));
+                int darkest = Math.Min(reds[index], Math.Min(greens[index], blues[index]));
                 saturation[index] = brightest == 0 ? 0 : 255 * (brightest - darkest) / brightest;
             }
-        var response = new float[colours.Length];
+        var response = new float[reds.Length];
         int crownPixels = 0;
-        for (int i = 0; i < colours.Length; ++i)
+        for (int i = 0; i < reds.Length; ++i)
         {
-            int spread = Math.Min(colours[i], blues[i]) - greens[i];
-            if (spread >= 15 && blues[i] >= colours[i])
+            int spread = Math.Min(reds[i], blues[i]) - greens[i];
+            if (spread >= 15 && blues[i] >= reds[i])
             {
                 response[i] = spread;
                 ++crownPixels;
             }
         }
-        crown = crownPixels >= colours.Length / 40;
+        crown = crownPixels >= reds.Length / 40;
         if (crown) return response;
 
-        int red = MinorityLevel(colours);
-        int green = MinorityLevel(greens);
-        int blue = MinorityLevel(blues);
-        int peak = MinorityLevel(saturation);
-        for (int i = 0; i < colours.Length; ++i)
+        int red = MedianLevel(reds);
+        int green = MedianLevel(greens);
+        int blue = MedianLevel(blues);
+        int medianSaturation = MedianLevel(saturation);
+        for (int i = 0; i < reds.Length; ++i)
         {
             // Otherwise a pixel scores by how much darker it is than the median colour, capped at
             // 380, or by three times its saturation above the median saturation, never below 0.
-            int glyph = red + green + blue - colours[i] - greens[i] - blues[i];
-            response[i] = Math.Max(0, Math.Max(Math.Min(380, glyph), 3 * (saturation[i] - peak)));
+            int darkness = red + green + blue - reds[i] - greens[i] - blues[i];
+            response[i] = Math.Max(0, Math.Max(Math.Min(380, darkness), 3 * (saturation[i] - medianSaturation)));
         }
         return response;
     }
@@ -386,7 +385,7 @@ sealed class RuneReader
     /// Median: the first level where the cumulative count passes half, e.g. 723 of 1444. Returns 0
     /// for an empty channel.
     /// </summary>
-    static int MinorityLevel(int[] channel)
+    static int MedianLevel(int[] channel)
     {
         var histogram = new int[256];
         foreach (var value in channel) ++histogram[value];
