@@ -141,7 +141,7 @@ namespace App.Vision
                     if (!areas.Exists(area => Math.Abs(area.Left - candidate.Left) < 12 && Math.Abs(area.Top - candidate.Top) < 12)) areas.Add(candidate);
                 return areas;
             }
-            if (name == "template-13" || name == "template-14" || name == "template-01" || name == "template-11") return StripLimitedReserve(name, areas);
+            if (name == "template-13" || name == "template-14" || name == "template-01" || name == "template-11") return AlignFixedCells(name, areas);
             if (name != "template-12") return areas;
 
             // Составляем полную сетку, а найденными границами только выравниваем её:
@@ -190,7 +190,7 @@ namespace App.Vision
                 areas.Add(new Rectangle(left + 5, top + 5, width - 10, height - 10));
         }
 
-        private static List<Rectangle> StripLimitedReserve(string name, List<Rectangle> detected)
+        private static List<Rectangle> AlignFixedCells(string name, List<Rectangle> detected)
         {
             List<Rectangle> expected = new List<Rectangle>();
             if (name == "template-13")
@@ -261,16 +261,16 @@ namespace App.Vision
         readonly List<TemplateEntry> entries = new List<TemplateEntry>();
         readonly Dictionary<string, Rectangle> learnedAreas = new Dictionary<string, Rectangle>();
 
-        public StashReader(string executablePath)
+        public StashReader(string templateFolder)
         {
-            string headerPath = Path.Combine(Path.GetDirectoryName(executablePath), "stash-header.png");
-            // The header is looked up beside executablePath, while templates are listed inside it.
+            string headerPath = Path.Combine(Path.GetDirectoryName(templateFolder), "stash-header.png");
+            // The header is looked up beside templateFolder, while templates are listed inside it.
             // If that directory does not exist, the reader ends with no entries and Count is 0.
             if (File.Exists(headerPath)) geometryHeader = new StashLayoutMatcher(headerPath);
             // Загружаем как маленькие изображения, чтобы не держать сетки трафаретов
             // постоянно в памяти. При распознавании по одному сравнивается 128×128.
-            if (!Directory.Exists(executablePath)) return;
-            foreach (string file in Directory.GetFiles(executablePath, "*.png"))
+            if (!Directory.Exists(templateFolder)) return;
+            foreach (string file in Directory.GetFiles(templateFolder, "*.png"))
             {
                 try
                 {
@@ -460,11 +460,11 @@ namespace App.Vision
         {
             if (StashDetector.IsStashName(name))
             {
-                int width = StashDetector.GetStashSize(name);
+                int gridSize = StashDetector.GetStashSize(name);
                 List<Rectangle> areas = new List<Rectangle>();
-                for (int row = 0; row < width; row++)
-                    for (int column = 0; column < width; column++)
-                        areas.Add(StashDetector.GetCellBounds(new Size(638, name == "stash-12" ? 638 : 637), width, column, row, 1, 1));
+                for (int row = 0; row < gridSize; row++)
+                    for (int column = 0; column < gridSize; column++)
+                        areas.Add(StashDetector.GetCellBounds(new Size(638, name == "stash-12" ? 638 : 637), gridSize, column, row, 1, 1));
                 return areas;
             }
             TemplateEntry entry = entries.Find(candidate => candidate.Name == name);
@@ -477,16 +477,16 @@ namespace App.Vision
         {
             // GemScanner is tried first, then the template scores; StashDetector runs only when
             // neither is accepted.
-            LayoutMatch padded = GemScanner.Instance.DetectAt(bitmap, region);
-            if (padded.Accepted) return padded;
+            LayoutMatch gemMatch = GemScanner.Instance.DetectAt(bitmap, region);
+            if (gemMatch.Accepted) return gemMatch;
             LayoutMatch fromIndex = indexCandidate ?? MatchRegion(bitmap, region, 0);
             // When indexCandidate is given, its HeaderVerified is overwritten on the caller's
             // object.
             fromIndex.HeaderVerified = headerVerified;
             if (!fromIndex.Accepted)
             {
-                LayoutMatch limited = StashDetector.DetectStash(bitmap);
-                if (limited.Accepted) return limited;
+                LayoutMatch detectorMatch = StashDetector.DetectStash(bitmap);
+                if (detectorMatch.Accepted) return detectorMatch;
             }
             return fromIndex;
         }
@@ -496,21 +496,21 @@ namespace App.Vision
             // Screenshots smaller than 960×540 are never matched.
             if (bitmap.Width < 960 || bitmap.Height < 540) return new LayoutMatch();
             LayoutScale pixelGeometry = Geometry(bitmap);
-            LayoutMatch padded = GemScanner.Instance.DetectBest(bitmap, pixelGeometry);
-            if (padded.Accepted) return padded;
+            LayoutMatch gemMatch = GemScanner.Instance.DetectBest(bitmap, pixelGeometry);
+            if (gemMatch.Accepted) return gemMatch;
             LayoutMatch geometryFirst = LocateStash(bitmap, pixelGeometry);
             if (geometryFirst.Accepted) return geometryFirst;
             LayoutMatch result = MatchBestTemplate(bitmap, pixelGeometry);
             result.HeaderVerified = headerVerified;
             if (result.Accepted) return result;
 
-            LayoutMatch limited = StashDetector.DetectStash(bitmap);
-            if (!limited.Accepted) return result;
+            LayoutMatch detectorMatch = StashDetector.DetectStash(bitmap);
+            if (!detectorMatch.Accepted) return result;
             // The StashDetector area is re-scored against the templates. A template result wins
             // and is marked header-verified; otherwise the StashDetector result is returned.
-            LayoutMatch verified = MatchRegion(bitmap, limited.Area, 0);
+            LayoutMatch verified = MatchRegion(bitmap, detectorMatch.Area, 0);
             verified.HeaderVerified = true;
-            return verified.Accepted ? verified : limited;
+            return verified.Accepted ? verified : detectorMatch;
         }
 
         internal LayoutMatch MatchBestTemplate(Bitmap bitmap, LayoutScale pixelGeometry)
@@ -592,16 +592,16 @@ namespace App.Vision
             if (name == "stash-gems") return new Bitmap(636, 636, PixelFormat.Format32bppArgb);
             if (StashDetector.IsStashName(name))
             {
-                int width = StashDetector.GetStashSize(name);
+                int gridSize = StashDetector.GetStashSize(name);
                 Bitmap generated = new Bitmap(638, name == "stash-12" ? 638 : 637, PixelFormat.Format32bppArgb);
                 using (Graphics g = Graphics.FromImage(generated))
                 using (Pen pen = new Pen(Color.Gold, 1))
                 {
-                    for (int i = 0; i <= width; i++)
+                    for (int i = 0; i <= gridSize; i++)
                     {
-                        // Lines sit at 2 + round(i * 634 / width); with width 12, the first inner
+                        // Lines sit at 2 + round(i * 634 / gridSize); with gridSize 12, the first inner
                         // line is at 2 + round(52.83) = 55.
-                        int x = 2 + (int)Math.Round(i * 634.0 / width), y = 2 + (int)Math.Round(i * (generated.Height - 4.0) / width);
+                        int x = 2 + (int)Math.Round(i * 634.0 / gridSize), y = 2 + (int)Math.Round(i * (generated.Height - 4.0) / gridSize);
                         g.DrawLine(pen, x, 2, x, generated.Height - 2);
                         g.DrawLine(pen, 2, y, 636, y);
                     }
