@@ -87,14 +87,14 @@ namespace App.Vision
                 else using (var crop = bitmap.Clone(bounds, PixelFormat.Format32bppArgb)) crop.Save(path, ImageFormat.Png);
                 framesLeft--; LogPipeline("frame.saved", "reason", reason, "area", bounds, "path", path);
             }
-            catch (Exception t) { Write(LevelOff, "frame.failed", t, "reason", reason); }
+            catch (Exception error) { Write(LevelOff, "frame.failed", error, "reason", reason); }
         }
         internal static bool WaitForFlush(int milliseconds = 2000)
         {
-            if (!Enabled) return true; int top = Environment.TickCount + milliseconds;
+            if (!Enabled) return true; int deadline = Environment.TickCount + milliseconds;
             // The marker queues behind pending lines. This waits until the queue empties or the
             // timeout passes, and returns true only if it emptied.
-            try { bool accepted = false; try { accepted = lines.TryAdd("##flush##", Math.Max(1, milliseconds)); } catch (Exception) { } while (accepted && lines.Count > 0 && Environment.TickCount < top) Thread.Sleep(5); return lines.Count == 0; }
+            try { bool accepted = false; try { accepted = lines.TryAdd("##flush##", Math.Max(1, milliseconds)); } catch (Exception) { } while (accepted && lines.Count > 0 && Environment.TickCount < deadline) Thread.Sleep(5); return lines.Count == 0; }
             catch (Exception) { return false; }
         }
         private static void Write(int minimum, string events, Exception failure, params object[] fields)
@@ -146,12 +146,12 @@ namespace App.Vision
         private static void Startup()
         {
             // The config file is read first. Environment variables then override its values.
-            int configuration = LevelOff; bool configuredFrames = false;
-            var base40 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PoEHub");
-            string configuredDirectory = Path.Combine(base40, "logs");
+            int configuredLevel = LevelOff; bool configuredFrames = false;
+            var dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PoEHub");
+            string configuredDirectory = Path.Combine(dataFolder, "logs");
             try
             {
-                var configurationPath = Path.Combine(base40, "tool-log.txt");
+                var configurationPath = Path.Combine(dataFolder, "tool-log.txt");
                 if (File.Exists(configurationPath)) foreach (var row in File.ReadAllLines(configurationPath))
                 {
                         var split = row.IndexOf('=');
@@ -160,7 +160,7 @@ namespace App.Vision
                         if (split <= 0) continue;
                         var key = row.Substring(0, split).Trim().ToLowerInvariant();
                         var value = row.Substring(split + 1).Trim();
-                        if (key == "level") { int parsed; if (int.TryParse(value, out parsed)) configuration = parsed; }
+                        if (key == "level") { int parsed; if (int.TryParse(value, out parsed)) configuredLevel = parsed; }
                         else if (key == "frames") { int parsed; if (int.TryParse(value, out parsed)) configuredFrames = parsed != LevelOff; }
                         else if (key == "dir" && value.Length > 0) configuredDirectory = value;
                 }
@@ -169,12 +169,12 @@ namespace App.Vision
             var tool = ReadEnvironment("POEHUB_TOOL_LOG"); if (tool != null) tool = tool.ToLowerInvariant();
             // "off" forces logging off, though POEHUB_TOOL_LOG_LEVEL below can still turn it back
             // on. "on" only raises an off level to LevelPipeline.
-            if (tool == "off" || tool == "0") configuration = LevelOff; if (tool == "on" && configuration == LevelOff) configuration = LevelPipeline;
-            var variable = ReadEnvironment("POEHUB_TOOL_LOG_LEVEL"); int parsedLevel; if (variable != null && int.TryParse(variable, out parsedLevel)) configuration = parsedLevel;
+            if (tool == "off" || tool == "0") configuredLevel = LevelOff; if (tool == "on" && configuredLevel == LevelOff) configuredLevel = LevelPipeline;
+            var variable = ReadEnvironment("POEHUB_TOOL_LOG_LEVEL"); int parsedLevel; if (variable != null && int.TryParse(variable, out parsedLevel)) configuredLevel = parsedLevel;
             variable = ReadEnvironment("POEHUB_TOOL_FRAMES"); int parsedFrames; if (variable != null && int.TryParse(variable, out parsedFrames)) configuredFrames = parsedFrames != LevelOff;
             variable = ReadEnvironment("POEHUB_TOOL_LOG_DIR"); if (variable != null && variable.Length > 0) configuredDirectory = variable;
             // Clamped to 0..2, e.g. 5 becomes 2 and -1 becomes 0.
-            level = Math.Max(LevelOff, Math.Min(LevelVerbose, configuration));
+            level = Math.Max(LevelOff, Math.Min(LevelVerbose, configuredLevel));
             // When off, no thread starts and the paths stay null.
             if (level == LevelOff) return;
             framesLeft = configuredFrames ? MaximumFrameCount : LevelOff; directory = configuredDirectory;
