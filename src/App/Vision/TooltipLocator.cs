@@ -110,10 +110,10 @@ namespace App.Vision {
                 var sumSquares = 0;
                 var dot = 0.0;
                 for (var i = 0; i < gray.Length; i++) {
-                    var v = image.Gray[start + offsets[i]];
-                    sum += v;
-                    sumSquares += v * v;
-                    dot += v * gray[i];
+                    var pixel = image.Gray[start + offsets[i]];
+                    sum += pixel;
+                    sumSquares += pixel * pixel;
+                    dot += pixel * gray[i];
                 }
                 // This is n times the window's variance; at variance 16 or below, which is flat
                 // area, the score is 0, which also avoids dividing by zero.
@@ -255,11 +255,11 @@ namespace App.Vision {
                     if (area.Width < 24 || area.Height < SampleRows) continue;
                     // Horizontal gap between the header span and the cell; it is 0 when they
                     // overlap.
-                    var offset = Math.Max(0, Math.Max(point.X - cell.Right, cell.Left - (rightX + right.Width)));
-                    if (offset > 160 * ratio) continue;
+                    var gap = Math.Max(0, Math.Max(point.X - cell.Right, cell.Left - (rightX + right.Width)));
+                    if (gap > 160 * ratio) continue;
                     // Gap penalty: at ratio 1, a 95 px gap costs 0.1.
-                    var score2 = (leftScore + rightScore) / 2 - offset / Math.Max(1, ratio * 950);
-                    if (best == null || score2 > best.Score) best = new TooltipMatch { Area = area, Unique = header.Unique, Score = score2 };
+                    var combinedScore = (leftScore + rightScore) / 2 - gap / Math.Max(1, ratio * 950);
+                    if (best == null || combinedScore > best.Score) best = new TooltipMatch { Area = area, Unique = header.Unique, Score = combinedScore };
                 }
             }
             return best;

@@ -12,7 +12,7 @@ namespace App.Vision {
 	internal sealed class TooltipResolver {
 		private readonly TooltipLocator locator;
 		private readonly Dictionary<string,OcrEngine> engines=new Dictionary<string,OcrEngine>();
-		internal TooltipResolver(string gameLog){locator=new TooltipLocator(gameLog);}
+		internal TooltipResolver(string root){locator=new TooltipLocator(root);}
 		// Shortcut image → OCRed title → match against the chosen market's items.
 		// No hover, no panel scraping: the shortcut hands us everything.
 		internal async Task<ItemSnapshot> RecognizeAsync(Bitmap frame,Rectangle cell,double popupScale,string language,List<MarketItem>market,string iconName,double gameUiScale){
