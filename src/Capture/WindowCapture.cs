@@ -287,13 +287,13 @@ namespace Capture
                     if (permission.Status == TaskStatus.RanToCompletion && permission.Result) TryDisableBorder();
                     return null;
                 }
-                WindowRect value;
-                if (!GetWindowRect(target, out value)) throw new InvalidOperationException("Window geometry unavailable");
-                WindowRect rect;
+                WindowRect windowRect;
+                if (!GetWindowRect(target, out windowRect)) throw new InvalidOperationException("Window geometry unavailable");
+                WindowRect extendedFrame;
                 // Falls back to the plain window rectangle when the DWM query fails.
-                if (DwmGetWindowAttribute(target, 9, out rect, Marshal.SizeOf(typeof(WindowRect))) < 0) rect = value;
+                if (DwmGetWindowAttribute(target, 9, out extendedFrame, Marshal.SizeOf(typeof(WindowRect))) < 0) extendedFrame = windowRect;
                 // At this point poolSize equals the frame's content size, as checked above.
-                var crop = ComputeCropRegion(poolSize, client, rect.Value, value.Value);
+                var crop = ComputeCropRegion(poolSize, client, extendedFrame.Value, windowRect.Value);
                 var surface = (IDirect3DDxgiInterfaceAccess)frame.Surface;
                 var textureIid = new Guid("6F15AAF2-D208-4E89-9AB4-489535D34F9C");
                 var texture = surface.GetInterface(ref textureIid);
