@@ -53,7 +53,7 @@ namespace App.Tracking
             // session awaits before consuming anything.
             Refresh();
             session = new CaptureSession(recordId, stackReader, stopped,
-                capturedSpend => CurrencySpent == null ? Task.FromResult(0) : Task.WhenAll(Array.ConvertAll(CurrencySpent.GetInvocationList(), h => ((Func<Expense, Task>)h)(capturedSpend))),
+                capturedSpend => CurrencySpent == null ? Task.FromResult(0) : Task.WhenAll(Array.ConvertAll(CurrencySpent.GetInvocationList(), handler => ((Func<Expense, Task>)handler)(capturedSpend))),
                 (record, status, item, count) => StatusChanged?.Invoke(record, status, item, count));
         }
 
