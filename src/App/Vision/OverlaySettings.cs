@@ -27,7 +27,7 @@ namespace App.Vision {
 		internal string Language = "en";
 		internal double PopupScale = 1;
 		internal static OverlaySettings ParseIni(IEnumerable<string> lines) {
-			var locale = new OverlaySettings();
+			var settings = new OverlaySettings();
 			var section = "";
 			foreach (var raw in lines) {
 				var line = raw.Trim();
@@ -40,12 +40,12 @@ namespace App.Vision {
 				var key = line.Substring(0, separator).Trim().ToLowerInvariant();
 				var value = line.Substring(separator + 1).Trim();
 				// A blank tag keeps the default "en"; a later line overrides an earlier one.
-				if (section == "[LANGUAGE]" && key == "language") { var lang = NormalizeLanguageTag(value); if (lang.Length > 0) locale.Language = lang; }
+				if (section == "[LANGUAGE]" && key == "language") { var lang = NormalizeLanguageTag(value); if (lang.Length > 0) settings.Language = lang; }
 				// Parsed with the invariant culture; an unparsable value or one outside 0.5 to 2.5
 				// keeps 1.
-				if (section == "[UI]" && key == "popup_size_scale" && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var scale) && scale >= .5 && scale <= 2.5) locale.PopupScale = scale;
+				if (section == "[UI]" && key == "popup_size_scale" && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var scale) && scale >= .5 && scale <= 2.5) settings.PopupScale = scale;
 			}
-			return locale;
+			return settings;
 		}
 		internal static OverlaySettings LoadUserSettings() {
 			var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "My Games", "Path of Exile 2", "poe2_production_Config.ini");
