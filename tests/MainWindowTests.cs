@@ -97,6 +97,9 @@ public class MainWindowTests
             Assert.True(form.TopMost && form.FormBorderStyle == FormBorderStyle.None);
             Assert.NotEqual(before, form.Bounds);
             Assert.Equal(Screen.FromControl(form).WorkingArea.Right - 10 - 40 - 8, form.Bounds.Right);
+            // The slider gives transparency: 40 leaves the overlay 60% opaque.
+            Field<TrackBar>(form, "opacityChoice").Value = 40;
+            Assert.Equal(0.6, form.Opacity, 2);
             toggle.Checked = false; Pump();
             Assert.False(form.TopMost);
             Assert.Equal(FormBorderStyle.Sizable, form.FormBorderStyle);

@@ -98,7 +98,7 @@ public class ReadersTests
 
     // A tablet tooltip at 600,200, 500 wide: its header's ends marked as TabletHeaders.json samples them, the name, the
     // two separators 80 and 216 px below the header, and the modifier lines between them.
-    internal static Bitmap TabletFrame()
+    internal static Bitmap TabletFrame(string title)
     {
         const int left = 600, top = 200, right = 1099, body = top + 34;
         var frame = new Bitmap(1920, 1080);
@@ -108,7 +108,7 @@ public class ReadersTests
         using (var separator = new Pen(Color.FromArgb(69, 64, 111)))
         {
             g.Clear(Color.FromArgb(12, 10, 14));
-            g.DrawString("Breach Precursor Tablet", font, Brushes.White, left + 140, top + 6);
+            g.DrawString(title, font, Brushes.White, left + 140, top + 6);
             for (int i = 0; i < Modifiers.Length; i++) g.DrawString(Modifiers[i].text, font, blue, left + 30, body + 92 + 30 * i);
             foreach (int y in new[] { body + 80, body + 216 }) g.DrawLine(separator, left + 10, y, right - 10, y);
         }
@@ -245,10 +245,13 @@ public class ReadersTests
         }
     });
 
-    [Fact]
-    public void TabletTooltipGivesItsTierLettersAndGrade() => UiThread.Run(() =>
+    // The second title is misspelt as OCR may read it: the English name is found by its distance.
+    [Theory]
+    [InlineData("Breach Precursor Tablet")]
+    [InlineData("Breach Precursar Tablet")]
+    public void TabletTooltipGivesItsTierLettersAndGrade(string title) => UiThread.Run(() =>
     {
-        using (var frame = TabletFrame())
+        using (var frame = TabletFrame(title))
         {
             // Left to UiThread's clean-up, whose close stops the tracker's timers before they read the disposed frame.
             var tracker = new Automation.OverlayForm(true, true);

@@ -104,7 +104,7 @@ namespace Automation
             opacityChoice.ValueChanged += delegate
             {
                 opacityLabel.Text = Localizer.Translate("Прозрачность: ") + opacityChoice.Value + "%";
-                if (overlayEnabled) Opacity = opacityChoice.Value / 100.0;
+                if (overlayEnabled) Opacity = (100 - opacityChoice.Value) / 100.0;
             };
             panel.Controls.Add(opacityChoice);
             AddOverlayIconControls(panel);

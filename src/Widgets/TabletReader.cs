@@ -156,6 +156,7 @@ internal sealed class TabletReader {
 	{
 		switch (locale)
 		{
+			case "en": return key.Contains("tablet");
 			case "de": return key.Contains("tafel");
 			case "fr": return key.Contains("tablette");
 			case "es": return key.Contains("tablilla");
